@@ -1,0 +1,6 @@
+namespace WarCrawlers.Actors
+{
+    public class PlayerStart : Actor
+    {
+    }
+}

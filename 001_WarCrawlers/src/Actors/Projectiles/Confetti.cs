@@ -1,0 +1,9 @@
+namespace WarCrawlers.Actors.Projectiles
+{
+    public class Confetti : Projectile
+    {
+        public Confetti()
+        {
+        }
+    }
+}

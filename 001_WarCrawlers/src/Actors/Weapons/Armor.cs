@@ -1,0 +1,10 @@
+namespace WarCrawlers.Actors.Weapons
+{
+    public class Armor : Module
+    {
+        public Armor()
+        {
+            this.ShowKeyBinding = false;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace WarCrawlers.Settings
+{
+    using System.Collections.Generic;
+
+    public class WarCrawlerPreset
+    {
+        public List<WeaponPreset> Weapons { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// Backed by a short; StoreOnline is zero and is the default.
+/// </summary>
+public enum CacheOption : short
+{
+    StoreOnline,
+    StoreLocal,
+    StoreSmallLocal,
+}

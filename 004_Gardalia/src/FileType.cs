@@ -1,0 +1,9 @@
+/// <summary>
+/// Unknown is zero and is the default value.
+/// </summary>
+public enum FileType : short
+{
+    Unknown,
+    File,
+    Folder
+}

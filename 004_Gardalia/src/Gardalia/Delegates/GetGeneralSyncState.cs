@@ -1,0 +1,5 @@
+namespace Gardalia.Delegates
+{
+	//Gets the state of the sync.
+	public delegate SyncState GetGeneralSyncState();
+}

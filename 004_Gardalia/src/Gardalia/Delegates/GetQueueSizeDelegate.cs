@@ -1,0 +1,7 @@
+namespace Gardalia.Delegates
+{
+	/// <summary>
+	/// Returns how many items are currently queued.
+	/// </summary>
+	public delegate int GetQueueSizeDelegate();
+}

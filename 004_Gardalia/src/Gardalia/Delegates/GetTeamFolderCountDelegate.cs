@@ -1,0 +1,7 @@
+namespace Gardalia.Delegates
+{
+	/// <summary>
+	/// Returns how many team folders there are.
+	/// </summary>
+	public delegate int GetTeamFolderCountDelegate();
+}

@@ -1,0 +1,16 @@
+namespace Gardalia.Mac {
+    /// <summary>
+    /// Returns the team folder count exactly as reported by the client startup code.
+    /// </summary>
+    public class GetTeamFolderCount : Command {
+        public GetTeamFolderCount() {
+
+        }
+
+        public override int Execute() {
+            int returnValue = LanveVan.Startup.welcome_GetTeamFolderCount();
+
+            return returnValue;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+/// <summary>
+/// InSync is zero and is the default value.
+/// </summary>
+public enum SyncState : short
+{
+    InSync,
+    DownSync,
+    UpSync,
+    Both,
+    Offline,
+    OfflinePending,
+    None,
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace Tunnelizer.Core
+{
+	public class Configuration
+	{
+		public Configuration()
+		{
+			PollingRate = TimeSpan.FromSeconds(5);
+			MobilizerRestServiceBaseUrl = "https://app.tunnel-service.example";
+		}
+
+		public TimeSpan PollingRate { get; set; }
+		public string MobilizerRestServiceBaseUrl { get; set; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace Tunnelizer.Core.ControlAdapters
+{
+	public abstract class LabelAdapter
+	{
+		public abstract string Text { get; set; }
+	}
+}
