@@ -295,8 +295,8 @@ namespace BelleFen.SystemInformation {
                 get {
                     // Microsoft 3.x shares the 2.0 runtime, and 4.5 and later all map to Net_4_5.
                     // For Mono, 1.0–1.1 maps to 1.0, 1.2–1.8 to 1.1, 1.9 through 2.7 to 2.0, and
-                    // 2.8 or later to 4.0. Any other Microsoft major, such as 5, throws
-                    // ArgumentException.
+                    // 2.8 or later to 4.0. Microsoft majors above 4 (.NET 5 and later) take the 4.x
+                    // rule.
                     switch (FrameworkID) {
                         case FrameworkID.Microsoft:
                             if (Version.Major == 1) {
@@ -309,7 +309,7 @@ namespace BelleFen.SystemInformation {
                                 return FrameworkRuntime.Net_2_0;
                             } else if (Version.Major == 3) {
                                 return FrameworkRuntime.Net_2_0;
-                            } else if (Version.Major == 4) {
+                            } else if (Version.Major >= 4) {
                                 if (Version.Minor >= 5) {
                                     return FrameworkRuntime.Net_4_5;
                                 } else {

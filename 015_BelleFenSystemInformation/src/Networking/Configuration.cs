@@ -24,7 +24,7 @@ namespace BelleFen.SystemInformation.Networking
         private readonly List<Interface> m_interfaces = new List<Interface>();
 
         /// <summary>
-        /// If the standard API throws, interfaces already added stay in the list. On MacOSX the
+        /// If the standard API throws, interfaces already added stay in the list. On MacOSX and Unix the
         /// fallback entries are appended after them; elsewhere the exception is rethrown.
         /// </summary>
         internal InterfaceCollection()
@@ -45,6 +45,7 @@ namespace BelleFen.SystemInformation.Networking
                 switch (OperatingSystem.PlatformID)
                 {
                     case PlatformID.MacOSX:
+                    case PlatformID.Unix:
                         var mac = MacOSX.NetworkInterface.GetAllNetworkInterfaces();
 
                         foreach (MacOSX.NetworkInterface networkInterface in mac)

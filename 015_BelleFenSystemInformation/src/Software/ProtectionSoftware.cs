@@ -76,11 +76,14 @@ namespace BelleFen.SystemInformation.Software
     }
 
     /// <summary>
-    /// This constructor does no platform check. It queries antispyware, then antivirus, then
-    /// firewall.
+    /// It queries antispyware, then antivirus, then firewall; off Windows NT it stays empty.
     /// </summary>
     internal ProtectionSoftwareCollection()
     {
+      if (OperatingSystem.PlatformID != PlatformID.WinNT)
+      {
+        return;
+      }
       PopulateSoftware(ProtectionSoftwareType.AntiSpyware, "\\\\.\\root\\SecurityCenter", "SELECT * FROM AntiSpywareProduct");
       PopulateSoftware(ProtectionSoftwareType.AntiSpyware, "\\\\.\\root\\SecurityCenter2", "SELECT * FROM AntiSpywareProduct");
       PopulateSoftware(ProtectionSoftwareType.AntiVirus, "\\\\.\\root\\SecurityCenter", "SELECT * FROM AntiVirusProduct");
