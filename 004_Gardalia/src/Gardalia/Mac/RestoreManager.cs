@@ -3,7 +3,6 @@ using System.Collections;
 using System.Threading;
 using System.Timers;
 using System.Text;
-using Gardalia.Configuration;
 using Gardalia.Exceptions;
 using Gardalia.FileHandling;
 using Gardalia.Interfaces;

@@ -2,7 +2,6 @@ using System;
 using Gardalia.Interfaces;
 using Gardalia.Exceptions;
 using Gardalia.Objects;
-using Gardalia.SystemTools;
 using Gardalia.Synchronisation.LiveSync;
 using Gardalia.Synchronisation.DownSync;
 using Gardalia.Tools;

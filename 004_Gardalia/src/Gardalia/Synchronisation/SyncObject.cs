@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Gardalia.Objects;
-using Gardalia.Encryption;
 using Gardalia.Interfaces;
-using Gardalia.Configuration;
 using System.Diagnostics;
 
 namespace Gardalia.Synchronisation

@@ -3,7 +3,6 @@ using Gardalia.Interfaces;
 using Gardalia.Exceptions;
 using Gardalia.Objects;
 using Gardalia.Synchronisation.DownSync;
-using Gardalia.SystemTools;
 using Gardalia.Tools;
 
 namespace Gardalia.Synchronisation.DataTransfer

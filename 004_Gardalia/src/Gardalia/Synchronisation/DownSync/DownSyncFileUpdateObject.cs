@@ -2,7 +2,6 @@ using System;
 using Gardalia.Objects;
 using Gardalia.Interfaces;
 using Gardalia.Utilities;
-using Gardalia.Logging;
 using System.Collections.Generic;
 using Gardalia.Synchronisation.DataTransfer;
 using Gardalia.Synchronisation.DownSync;

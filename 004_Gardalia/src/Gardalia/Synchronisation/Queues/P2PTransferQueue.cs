@@ -9,7 +9,6 @@ using System.IO;
 using System.Threading;
 using Gardalia.SocketClient.Packets.Request;
 using Gardalia.Communications;
-using Gardalia.Object;
 using Gardalia.SocketClient;
 using Gardalia.Servers;
 

@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using Gardalia.Objects;
+
+namespace Gardalia.Interfaces
+{
+	/// <summary>
+	/// A logged-in user's running session: its configuration, factory, metadata, synchronisation
+	/// handler and the services they share.
+	/// </summary>
+	public interface IUserSession : ILogName, IRunnable
+	{
+		IConfiguration Config { get; }
+
+		IFactory Factory { get; }
+
+		IMetaDataHandler MetadataHandler { get; }
+
+		ISynchronisationHandler SynchronisationHandler { get; }
+
+		ISystemTools SystemTools { get; }
+
+		IFilesystem FileSystem { get; }
+
+		ICoordinator Coordinator { get; }
+
+		IDownloadHandler DownloadHandler { get; }
+
+		INotificationManager NotificationManager { get; }
+
+		ILogger Logger { get; }
+
+		Account Account { get; }
+
+		MachineIdleState IdleState { get; }
+
+		bool IsPresyncing { get; }
+
+		bool HasConflicts { get; }
+
+		/// <summary>
+		/// Called when the user clicks the notification that asks for an integrity check.
+		/// </summary>
+		Action<bool> IntegrityCheckDelegate { get; }
+
+		void LogEvent(object sender, string message);
+
+		void LogEvent(object sender, string format, params object[] args);
+
+		string GetResourceString(string key);
+
+		Dictionary<string, int> LoadPriority();
+
+		void RestartIntegrity();
+
+		void SetAccount(Account account, AccountSettings settings, ThumbnailData logo);
+
+		void AuthenticationFailed(int code, Account account);
+
+		void HandleUpdateMessage(Message msg);
+
+		void RebuildChangeStack(bool justRebuild);
+
+		IPathLock LockPathForReading(string path);
+
+		void SetFolderWatchers(bool enabled);
+
+		ITransmittable GetComputerDetails();
+
+		LogDetails PrepareLogsForUpload(IFileProgress progress, string message, string username, string email, string source, out string zippath);
+	}
+}
