@@ -266,6 +266,22 @@ namespace BelleFen.Logging
             return lineNumber.Value;
         }
 
+        /// <summary>
+        /// Writes a formatted line at the default level and type.
+        /// </summary>
+        public static long WriteLine(string text, params object[] args)
+        {
+            return WriteLine(null, DefaultLogLevel, DefaultLogType, null, 0, (args == null || args.Length == 0) ? text : text.FormatWithLimits(args));
+        }
+
+        /// <summary>
+        /// Writes an exception at the default level.
+        /// </summary>
+        public static void WriteException(Exception exception)
+        {
+            WriteException(null, DefaultLogLevel, 0, exception);
+        }
+
         public static void WriteException(LogGroup group = null, LogLevels logLevel = DefaultLogLevel, int indent = 0, Exception exception = null)
         {
             // Outputs get the raw exception at once, on the caller's thread, before its formatted

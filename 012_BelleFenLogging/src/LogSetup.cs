@@ -9,6 +9,7 @@ namespace BelleFen.Logging
   public enum LogLevels
     : ulong
   {
+    Silent = 1, // "Silent": no log takes it by default
     Critical = 2, // "Critical"
     Minimal = 4, // "Minimal"
     Limited = 8, // "Limited"
@@ -26,6 +27,9 @@ namespace BelleFen.Logging
     Warning = 8,
     Exception = 16,
     Header = 32,
-    Background = 64
+    Background = 64,
+    Debug = 128,
+    Normal = Info,
+    Informational = Info
   };
 }
