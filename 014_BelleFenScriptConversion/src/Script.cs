@@ -33,7 +33,7 @@ namespace BelleFen.ScriptConversion
 
         public static string CurrentPlatformExtension
         {
-            get { return GetPlatformExtension(OperatingSystem.PlatformID); }
+            get { return GetPlatformExtension((Platforms)OperatingSystem.PlatformID); }
         }
 
         public static string GetPlatformExtension(Platforms platform)
@@ -205,7 +205,7 @@ namespace BelleFen.ScriptConversion
 
         public void ToFile(string filename, bool reverse = false, bool append = false)
         {
-            ToFile(OperatingSystem.PlatformID, filename, reverse, append);
+            ToFile((Platforms)OperatingSystem.PlatformID, filename, reverse, append);
         }
 
         public void ToFile(Platforms platform, string filename, bool reverse = false, bool append = false)
@@ -282,7 +282,7 @@ namespace BelleFen.ScriptConversion
         {
             // Converts for the operating system it is running on, not for the script's source
             // platform.
-            var platform = OperatingSystem.PlatformID;
+            var platform = (Platforms)OperatingSystem.PlatformID;
             return ToString(platform);
         }
     }
