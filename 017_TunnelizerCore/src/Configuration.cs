@@ -7,7 +7,7 @@ namespace Tunnelizer.Core
 		public Configuration()
 		{
 			PollingRate = TimeSpan.FromSeconds(5);
-			MobilizerRestServiceBaseUrl = "https://app.tunnel-service.example";
+			MobilizerRestServiceBaseUrl = Environment.GetEnvironmentVariable("MOBILIZER_SERVICE_URL") ?? "https://app.tunnel-service.example";
 		}
 
 		public TimeSpan PollingRate { get; set; }
