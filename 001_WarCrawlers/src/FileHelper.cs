@@ -6,7 +6,7 @@ namespace WarCrawlers
   {
     public static string CleanPath(string path)
     {
-      return path.Replace( '/', '\\' );
+      return path.Replace( '\\', System.IO.Path.DirectorySeparatorChar );
     }
   }
 }

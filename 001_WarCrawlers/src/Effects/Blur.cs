@@ -63,7 +63,9 @@ namespace WarCrawlers.Effects
 
         public void LoadContent()
         {
-            this._effect = this._game.ContentManager.Load<Effect>("Effects/GaussianBlur");
+            // The blur effect can't be built on every machine; without it End() draws the scene unblurred.
+            try { this._effect = this._game.ContentManager.Load<Effect>("Effects/GaussianBlur"); }
+            catch (Microsoft.Xna.Framework.Content.ContentLoadException) { return; }
             this._weightsParameter = this._effect.Parameters["SampleWeights"];
             this._offsetsParameter = this._effect.Parameters["SampleOffsets"];
             int length = this._weightsParameter.Elements.Count;
@@ -119,8 +121,8 @@ namespace WarCrawlers.Effects
         public void End()
         {
             this._game.GraphicsDevice.SetRenderTarget(this._renderTargetY);
-            this._weightsParameter.SetValue(_sampleWeightsX);
-            this._offsetsParameter.SetValue(_sampleOffsetsX);
+            this._weightsParameter?.SetValue(_sampleWeightsX);
+            this._offsetsParameter?.SetValue(_sampleOffsetsX);
 
             this._game.XnaSpriteBatch.Begin(SpriteSortMode.Deferred, null, null, null, null, this._effect, Matrix.Identity);
             this._game.XnaSpriteBatch.Draw(this._renderTargetX, Vector2.Zero, Color.White);
@@ -130,8 +132,8 @@ namespace WarCrawlers.Effects
             this._game.GraphicsDevice.Clear(Color.Black);
             this._game.GraphicsDevice.Viewport = this._game.ResolutionManager.DisplayViewport;
 
-            this._weightsParameter.SetValue(_sampleWeightsY);
-            this._offsetsParameter.SetValue(_sampleOffsetsY);
+            this._weightsParameter?.SetValue(_sampleWeightsY);
+            this._offsetsParameter?.SetValue(_sampleOffsetsY);
 
             this._game.XnaSpriteBatch.Begin(SpriteSortMode.Deferred, null, null, null, null, this._effect, this._inverseTransformMatrix);
             this._game.XnaSpriteBatch.Draw(this._renderTargetY, Vector2.Zero, Color.White);

@@ -76,7 +76,7 @@ namespace WarCrawlers.Input
 
         private Vector2 GetRotation(GamePadState gps)
         {
-            if (this.PlayerInput.RotationThumbStick == ControllerThumbStick.Left)
+            if (this.PlayerInput.RotationThumbStick == ThumbStick.Left)
             {
                 return new Vector2(gps.ThumbSticks.Left.X, -gps.ThumbSticks.Left.Y);
             }
@@ -85,7 +85,7 @@ namespace WarCrawlers.Input
 
         private Vector2 GetMovement(GamePadState gps)
         {
-            if (this.PlayerInput.MovementThumbStick == ControllerThumbStick.Left)
+            if (this.PlayerInput.MovementThumbStick == ThumbStick.Left)
             {
                 return new Vector2(gps.ThumbSticks.Left.X, -gps.ThumbSticks.Left.Y);
             }

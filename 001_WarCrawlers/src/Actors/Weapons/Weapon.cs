@@ -72,7 +72,7 @@ namespace WarCrawlers.Actors.Weapons
 		public void Shoot()
 		{
 			// Once a winner exists, confetti replaces firing and no recoil is applied.
-			if (Owner.Scene.WinnerTeam != ColorType.None && ConfettiEmitter != null)
+			if (Owner.Scene.WinnerTeam != Team.None && ConfettiEmitter != null)
 			{
 				MainGame.SoundManager.GetCue("Confetti").Play();
 				ConfettiEmitter.Emit();
