@@ -1662,10 +1662,10 @@ namespace BelleFen.Application.Zander
 
 			Byte[] payload = null; // Payload should never occur here...
 			var buffer = new Byte[0];
+			var length = 0;
 			while (response == null)
 			{
 				// Prepare Buffer
-				var length = buffer.Length;
 				Array.Resize(ref buffer, length + 32767);
 
 				// Blocking call to receive the available bytes; stops when the connection is closed
@@ -1674,7 +1674,8 @@ namespace BelleFen.Application.Zander
 				{
 					break;
 				}
-				response = (T)DecodePacket(ref buffer, ref received, ref payload);
+				length += received;
+				response = (T)DecodePacket(ref buffer, ref length, ref payload);
 			}
 			return response;
 		}
