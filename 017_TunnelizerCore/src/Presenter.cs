@@ -148,6 +148,7 @@ namespace Tunnelizer.Core
 			view.PasswordTextBox.Show();
 			foreach (var tunnel in tunnels.Values)
 				tunnel.Dispose();
+			tunnels.Clear();
 			SetStartMessage();
 		}
 
