@@ -43,6 +43,9 @@ public interface IDataTransferObject : IEquatable<IDataTransferObject>
     //True if the transfer has started and not finished.
     bool InProcess { get; }
 
+    //Identifies the item the transfer is for.
+    string UniqueIdentifier { get; }
+
     //Path to the transfer.
     string Path { get; }
 

@@ -67,6 +67,30 @@ namespace Gardalia.Interfaces
 
 		ITransmittable GetComputerDetails();
 
+		void AddConflict(ConflictFile clientFile, ConflictFile serverFile, ConflictType type, Change[] changes);
+
+		void UpdateRunningServices();
+
+		void RunBackupScanNow(bool userRequested);
+
+		void AbortBackupAtPath(string path);
+
+		void StatusGetScanDetails(out string rootPath, out DateTime? lastScan, out DateTime? nextScan, out string currentDirectory);
+
+		void GetSummaryStats(out long totalBackupUploadPosition, out long totalBackupUploadSize,
+		                     out long totalBriefcaseUploadPosition, out long totalBriefcaseUploadSize,
+		                     out int totalUploadCount, out int totalDownloadCount,
+		                     out int totalBackupCount, out int totalBackupUploadCount,
+		                     out SyncState backupState, out SyncState briefcaseState);
+
+		bool RetrieveNasSettings(out int clientLimit, out int nasLimit, out int clientUsage, out int nasUsage);
+
+		string GetWebPortalURL();
+
+		string GetWebPortalSettingsUrl();
+
+		string GetWebPortalExclusionsUrl();
+
 		LogDetails PrepareLogsForUpload(IFileProgress progress, string message, string username, string email, string source, out string zippath);
 	}
 }
