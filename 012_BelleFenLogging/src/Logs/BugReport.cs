@@ -19,7 +19,7 @@ namespace BelleFen.Logging.Logs
 {
 	public class BugReport : LogBase
 	{
-		private const string c_url = "http://bugreport.example:8075/Submit";
+		private static readonly string c_url = Environment.GetEnvironmentVariable("BELLEFEN_BUGREPORT_URL") ?? "http://bugreport.example:8075/Submit";
 		private const int
 			c_queueTickRate = 500;
 

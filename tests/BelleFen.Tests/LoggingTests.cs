@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BelleFen.Logging;
+using BelleFen.Logging.Logs;
+using Xunit;
+
+namespace BelleFen.Tests
+{
+	public class LoggingTests
+	{
+		static string ReadRollingFile()
+		{
+			var file = Directory.GetFiles(RollingFiles.LogPath, "testhost.*.log").OrderBy(File.GetLastWriteTimeUtc).Last();
+			using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+			using (var reader = new StreamReader(stream))
+			{
+				return reader.ReadToEnd();
+			}
+		}
+
+		[Fact]
+		public void LinesReachTheLoadedTargetsWithFiltersAndLevelsApplied()
+		{
+			var targets = LogManager.Logs.Select(l => l.GetType()).ToList();
+			Assert.Contains(typeof(RollingFiles), targets);
+			Assert.Contains(typeof(BelleFen.Logging.Logs.Console), targets);
+
+			var filtered = new List<string>();
+			LogManager.RegisterFilter("test", item => filtered.Add(item.Text));
+			try
+			{
+				var marker = Guid.NewGuid().ToString("N");
+				Log.WriteLine("normal {0} {1}", marker, 42);
+				Log.WriteLine(null, LogLevels.Excessive, LogTypes.Info, null, 0, "excessive " + marker);
+				Log.WriteException(new InvalidOperationException("boom " + marker));
+				Log.WaitForQueue();
+
+				var text = ReadRollingFile();
+				Assert.Contains("normal " + marker + " 42", text);
+				Assert.DoesNotContain("excessive " + marker, text);
+				Assert.Contains("boom " + marker, text);
+				Assert.Contains("excessive " + marker, filtered);
+			}
+			finally
+			{
+				LogManager.UnregisterFilter("test");
+			}
+		}
+	}
+}

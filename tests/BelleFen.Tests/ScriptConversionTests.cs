@@ -1,0 +1,43 @@
+using System.IO;
+using BelleFen.ScriptConversion;
+using Xunit;
+
+namespace BelleFen.Tests
+{
+	public class ScriptConversionTests
+	{
+		[Fact]
+		public void LegacyLogonBatchBecomesAShellScriptThatRuns()
+		{
+			var folder = Directory.CreateTempSubdirectory().FullName;
+			var output = Path.Combine(folder, "ran.txt");
+			var batch = Path.Combine(folder, "logon.bat");
+			File.WriteAllLines(batch, new[]
+			{
+				"@echo off",
+				"REM Logon script for the office",
+				"",
+				"set SERVER=fileserver",
+				"net use H: \\\\%SERVER%\\home /persistent:no",
+				"frobnicate /x",
+				"echo logon done > " + output,
+			});
+
+			var script = new Script(Platforms.WinNT, batch);
+			var unix = script.ToString(Platforms.Unix);
+
+			Assert.StartsWith("#!/bin/bash", unix);
+			Assert.Contains("#Logon script for the office", unix);
+			Assert.Contains("SERVER=fileserver", unix);
+			Assert.Contains("net_use \"home on $SERVER\" \"//$SERVER/home\" False", unix);
+			Assert.Contains("# WinNT \"frobnicate /x\"", unix);
+
+			var file = Path.Combine(folder, "logon.sh");
+			script.ToFile(Platforms.Unix, file);
+			Assert.Equal(unix.Trim(), File.ReadAllText(file).Trim());
+
+			Assert.True(script.ExecuteScript(silent: true));
+			Assert.Equal("logon done", File.ReadAllText(output).Trim());
+		}
+	}
+}
