@@ -27,6 +27,7 @@ namespace BelleFen.Tests
 			var unix = script.ToString(Platforms.Unix);
 
 			Assert.StartsWith("#!/bin/bash", unix);
+			Assert.Contains("net_use()", unix);
 			Assert.Contains("#Logon script for the office", unix);
 			Assert.Contains("SERVER=fileserver", unix);
 			Assert.Contains("net_use \"home on $SERVER\" \"//$SERVER/home\" False", unix);

@@ -161,6 +161,33 @@ net_use()
 ");
                         }
                         break;
+                    case Platforms.Unix:
+                        {
+                            // net_use parameters: localPath,remotePath,deleteMount; remotePath is
+                            // //user:password@server/share once credentials are known.
+                            stringWriter.WriteLine(@"# net_use parameters: localPath,remotePath,deleteMount
+net_use()
+{
+   localPath=$1
+   remotePath=$2
+   deleteMount=$3
+   share=${remotePath#*@}
+   share=//${share#//}
+
+   if [ $deleteMount = 'True' ]; then
+       echo ""Disconnecting Network Path: $localPath""
+   elif [ ""$share"" = ""$remotePath"" ]; then
+       echo ""Connecting Network Path: $localPath""
+       smbclient ""$share"" -N -c ls
+   else
+       echo ""Connecting Network Path: $localPath""
+       auth=${remotePath#//}; auth=${auth%%@*}
+       smbclient ""$share"" -U ""${auth%%:*}%${auth#*:}"" -c ls
+   fi
+}
+");
+                        }
+                        break;
                     default:
                         return;
                 }

@@ -29,5 +29,14 @@ namespace BelleFen.Util.Extensions
 			}
 			return (T)Convert.ChangeType( value, type, CultureInfo.InvariantCulture );
 		}
+
+		/// <summary>
+		/// Runs the action on the value and hands the value back, so it can be worked on inline.
+		/// </summary>
+		public static T With<T>( this T value, Action<T> action )
+		{
+			action( value );
+			return value;
+		}
 	}
 }

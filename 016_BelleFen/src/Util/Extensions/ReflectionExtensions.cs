@@ -40,5 +40,25 @@ namespace BelleFen.Util.Extensions
 			}
 			return Environment.Is64BitProcess;
 		}
+
+		/// <summary>
+		/// True when the type has a public property of that name, static or instance.
+		/// </summary>
+		public static bool HasProperty( this Type type, string name )
+		{
+			return type.GetProperty( name, BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance ) != null;
+		}
+
+		/// <summary>
+		/// Reads a public property (instance is null for a static one) and converts it to T.
+		/// </summary>
+		public static T GetPropertyValue<T>( this Type type, object instance, string name )
+		{
+			var property = type.GetProperty( name, BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance );
+			if ( property == null ) {
+				throw new MissingMemberException( type.FullName, name );
+			}
+			return property.GetValue( instance ).CastValue<T>();
+		}
 	}
 }

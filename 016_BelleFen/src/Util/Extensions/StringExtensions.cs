@@ -58,6 +58,16 @@ namespace BelleFen.Util.Extensions
 			return value.IndexOf( search, StringComparison.OrdinalIgnoreCase ) >= 0;
 		}
 
+		public static bool ContainsIgnoreCase( this IEnumerable<string> values, string value )
+		{
+			foreach ( var item in values ) {
+				if ( string.Equals( item, value, StringComparison.OrdinalIgnoreCase ) ) {
+					return true;
+				}
+			}
+			return false;
+		}
+
 		public static string ReplaceIgnoreCase( this string value, string oldValue, string newValue )
 		{
 			return value.Replace( oldValue, newValue ?? string.Empty, StringComparison.OrdinalIgnoreCase );

@@ -23,14 +23,17 @@ namespace BelleFen.Util.FileSystem
 			return System.IO.Path.GetDirectoryName( path );
 		}
 
+		/// <summary>
+		/// The name after the last '/' or '\\', so Windows paths (UNC too) split on every platform.
+		/// </summary>
 		public static string GetFileName( string path )
 		{
-			return System.IO.Path.GetFileName( path );
+			return path == null ? null : path.Substring( path.LastIndexOfAny( new[] { '/', '\\' } ) + 1 );
 		}
 
 		public static string GetFileNameWithoutExtension( string path )
 		{
-			return System.IO.Path.GetFileNameWithoutExtension( path );
+			return System.IO.Path.GetFileNameWithoutExtension( GetFileName( path ) );
 		}
 
 		/// <summary>
