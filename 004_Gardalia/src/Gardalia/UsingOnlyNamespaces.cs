@@ -51,6 +51,8 @@ namespace Gardalia.Synchronisation.UpSync { }
 namespace Gardalia.Threading { }
 namespace Gardalia.Tools { }
 namespace Gardalia.UIService { }
+namespace Gardalia.UIService.Events { }
+namespace Gardalia.UIService.Utils { }
 namespace Gardalia.Utilities { }
 namespace Gardalia.Utils { }
 namespace Gardalia.WebServices { }

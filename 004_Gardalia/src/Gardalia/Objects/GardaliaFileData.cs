@@ -154,6 +154,29 @@ namespace Gardalia.Objects
 			}
 		}
 
+		private bool _changeLogDirty;
+
+		/// <summary>
+		/// Marks that changes were flagged Processed; the next save drops them.
+		/// </summary>
+		public void MarkChangeLogDirty()
+		{
+			_changeLogDirty = true;
+		}
+
+		/// <summary>
+		/// Drops the processed changes if the log was marked dirty.
+		/// </summary>
+		public void RemoveProcessedChanges()
+		{
+			lock (_changes)
+			{
+				if (_changeLogDirty)
+					_changes.RemoveAll(c => c.Processed);
+				_changeLogDirty = false;
+			}
+		}
+
 		public void ClearChangeLog()
 		{
 			lock (_changes)

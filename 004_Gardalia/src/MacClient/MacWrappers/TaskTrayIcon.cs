@@ -17,7 +17,7 @@ namespace MacClient.MacWrappers
 	/// Implements ITaskTrayIcon by passing every notification overload unchanged to the injected
 	/// tray service. Start and Stop do nothing here.
 	/// </summary>
-	public class TaskTrayIcon : ITaskTrayIcon
+	public class TaskTrayIcon : ITaskTrayIcon, INotificationManager
 	{
 		public event Gardalia.Delegates.GetGeneralSyncState OnGetGeneralSyncState;
 
