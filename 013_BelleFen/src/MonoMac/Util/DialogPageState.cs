@@ -4,7 +4,8 @@ using MonoMac.AppKit;
 
 namespace BelleFen.MonoMac.Util {
     public enum DialogPageResult {
-        Accept, Cancel
+        Accept, Cancel,
+        OK = Accept, Ok = Accept
     }
 
     /// <summary>
