@@ -30,12 +30,9 @@ namespace MonoMac.Foundation
 		internal static Nib Load (NSObject owner, string nibName, Type baseType)
 		{
 			var type = FindType (owner.GetType ().Assembly, nibName, baseType) ?? baseType;
-			var root = (NSObject)(type.GetConstructor (new[] { typeof (IntPtr) }) != null
-				? Activator.CreateInstance (type, IntPtr.Zero)
-				: Activator.CreateInstance (type, true));
-			var nib = new Nib (owner, root);
+			var nib = new Nib (owner, Create (type));
 			nib.Fill (owner);
-			nib.Fill (root);
+			nib.Fill (nib.Root);
 			lock (loaded)
 				loaded.Add (nib);
 			return nib;
@@ -61,6 +58,14 @@ namespace MonoMac.Foundation
 				?? types.FirstOrDefault (t => t.Name == nibName);
 		}
 
+		// Objects in a nib are made as Cocoa makes them, through the (IntPtr) constructor if any.
+		static NSObject Create (Type type)
+		{
+			return (NSObject)(type.GetConstructor (new[] { typeof (IntPtr) }) != null
+				? Activator.CreateInstance (type, IntPtr.Zero)
+				: Activator.CreateInstance (type, true));
+		}
+
 		void Fill (NSObject target)
 		{
 			const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
@@ -71,7 +76,7 @@ namespace MonoMac.Foundation
 					var memberType = property != null ? property.PropertyType : field.FieldType;
 					var value = (NSObject)(property != null ? property.GetValue (target) : field.GetValue (target));
 					if (value == null) {
-						value = (NSObject)Activator.CreateInstance (memberType, true);
+						value = Create (memberType);
 						if (property != null)
 							property.SetValue (target, value);
 						else
