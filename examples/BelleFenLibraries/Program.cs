@@ -12,7 +12,6 @@ using BelleFen.Copyright;
 using BelleFen.Logging;
 using BelleFen.ScriptConversion;
 using BelleFen.SystemInformation.Networking;
-using BelleFen.Util.Compression;
 using BelleFen.Util.Cryptography;
 using BelleFen.Util.Dynamic;
 using BelleFen.Util.Types;

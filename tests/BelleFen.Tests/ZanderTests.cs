@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading;
 using BelleFen.Application;
 using BelleFen.Application.Zander;
-using BelleFen.Util.Compression;
 using BelleFen.Util.Cryptography;
 using BelleFen.Util.Types;
 using Xunit;

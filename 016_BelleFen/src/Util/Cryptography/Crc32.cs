@@ -1,6 +1,6 @@
 using System.IO;
 
-namespace BelleFen.Util.Compression
+namespace BelleFen.Util.Cryptography
 {
 	/// <summary>
 	/// The IEEE CRC-32 checksum.
