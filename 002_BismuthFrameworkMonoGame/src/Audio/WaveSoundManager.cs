@@ -16,7 +16,6 @@ namespace Bismuth.Framework.MonoGame.Audio
 
 		public void Update(GameTime gameTime)
 		{
-			throw new NotImplementedException();
 		}
 
 		public void PlayCue(string name)

@@ -1,0 +1,8 @@
+namespace Bismuth.Framework.Animations
+{
+	public enum AnimationDirection
+	{
+		Forward,
+		Backward
+	}
+}

@@ -1,0 +1,10 @@
+namespace Bismuth.Framework.Animations
+{
+	public enum AnimationState
+	{
+		Stopped,
+		Playing,
+		Completed,
+		Finished = Completed
+	}
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Bismuth.Framework.Physics
+{
+	public interface IPhysicsSimulator
+	{
+		List<PhysicsBody> Bodies { get; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace Bismuth.Framework.Primitives
+{
+	public interface IPrimitive
+	{
+		void Draw(PrimitiveBatch primitiveBatch);
+	}
+}
