@@ -26,5 +26,7 @@ public enum BackupWatchStatus : int
     /// <summary>
     /// Path is excluded.
     /// </summary>
-    Excluded
+    Excluded,
+    WatchedWithInclusions,
+    WatchedExcluded
 }

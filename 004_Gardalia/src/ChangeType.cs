@@ -10,5 +10,6 @@ public enum ChangeType : short
     Contents,
     Update,
     Duplicate,
-    Upload
+    Upload,
+    Ready
 }

@@ -10,5 +10,6 @@ public enum FailureReason : short
     ConnectionTerminated,
     MaximumResendReached,
     MaximumStepsReached,
-    CommsError
+    CommsError,
+    None
 }

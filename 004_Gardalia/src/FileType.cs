@@ -5,5 +5,6 @@ public enum FileType : short
 {
     Unknown,
     File,
-    Folder
+    Folder,
+    eFile = File
 }

@@ -4,5 +4,6 @@
 public enum SharePermission : short
 {
     ReadOnly = 1,
-    ReadWrite
+    ReadWrite,
+    ViewOnly = ReadOnly
 }

@@ -7,5 +7,7 @@ public enum SyncDirection : int
     Up = 1,
     Down = 2,
     Information = 3,
-    Sync = 4
+    Sync = 4,
+    Backup = 5,
+    BackupDown = 6
 }

@@ -19,5 +19,16 @@ public enum TransferFailedReason : int
     AbortPriority = 13,
     AbortUser = 14,
     AbortFilesystem = 15,
-    AbortOther = 16
+    AbortOther = 16,
+    AbortCacheCleanup = 17,
+    AbortFile = 18,
+    AbortSyncRequired = 19,
+    AbortDelete = 20,
+    AbortProgramming = 21,
+    AbortFilechange = 22,
+    AbortPriorityConnection = 23,
+    AbortSoft = 24,
+    AbortSoftfPriority = 25,
+    AbortSync = 26,
+    AbortQueue = 27
 }

@@ -477,6 +477,10 @@ namespace Gardalia.Interfaces
         /// </summary>
         Stream OpenFile(GardaliaFileData fileData, bool create, bool write);
         /// <summary>
+        /// Opens the data file of the metadata object for reading.
+        /// </summary>
+        Stream OpenFile(GardaliaFileData fileData);
+        /// <summary>
         /// Same, with an explicit path.
         /// </summary>
         Stream OpenFile(GardaliaFileData fileData, bool create, bool write, string path);

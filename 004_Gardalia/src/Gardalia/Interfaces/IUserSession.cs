@@ -16,7 +16,7 @@ namespace Gardalia.Interfaces
 
 		IMetaDataHandler MetadataHandler { get; }
 
-		ISynchronisationHandler SynchronisationHandler { get; }
+		Gardalia.Synchronisation.ISynchronisationHandlerInternal SynchronisationHandler { get; }
 
 		ISystemTools SystemTools { get; }
 
@@ -37,6 +37,11 @@ namespace Gardalia.Interfaces
 		bool IsPresyncing { get; }
 
 		bool HasConflicts { get; }
+
+		/// <summary>
+		/// The folder the backup scan is in, for the status display.
+		/// </summary>
+		string ScanCurrentFolderPath { get; set; }
 
 		/// <summary>
 		/// Called when the user clicks the notification that asks for an integrity check.

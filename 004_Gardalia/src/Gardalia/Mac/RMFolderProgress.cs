@@ -398,7 +398,7 @@ namespace Gardalia.Mac
 			Logging.LogDetail("RMFolderProgress Session_RestoreEntryRead");
 
 			// Counts total number of files so we can show progress indicator
-			if (EventArgs.Type == FileType.eFile)
+			if (EventArgs.Type == (short)FileType.eFile)
 			{
 				this.FilesFound++;
 			}

@@ -74,27 +74,14 @@ namespace Gardalia.Objects
 	/// </summary>
 	public class CreateShareResponse : WireRecord
 	{
-		public CreateShareResponse() { FailedFiles = new List<string>(); }
-		public CreateShareResponse(byte[] data) : this() { Unpack(data); }
+		public CreateShareResponse() { }
+		public CreateShareResponse(byte[] data) { Unpack(data); }
 
 		public int ShareCount { get; set; }
-		public List<string> FailedFiles { get; set; }
+		public int FailedFiles { get; set; }
 
-		protected override void Write(BinaryWriter bw)
-		{
-			bw.Write(ShareCount);
-			bw.Write(FailedFiles.Count);
-			foreach (string f in FailedFiles)
-				bw.Write(f);
-		}
-
-		protected override void Read(BinaryReader br)
-		{
-			ShareCount = br.ReadInt32();
-			FailedFiles.Clear();
-			for (int i = br.ReadInt32(); i > 0; i--)
-				FailedFiles.Add(br.ReadString());
-		}
+		protected override void Write(BinaryWriter bw) { bw.Write(ShareCount); bw.Write(FailedFiles); }
+		protected override void Read(BinaryReader br) { ShareCount = br.ReadInt32(); FailedFiles = br.ReadInt32(); }
 	}
 
 	/// <summary>

@@ -135,7 +135,8 @@ namespace Gardalia.Objects {
             NoMatch,
             Exact,
             Ancestor,
-            Descendent
+            Descendent,
+            None = NoMatch
         }
     }
 
@@ -226,7 +227,7 @@ namespace Gardalia.Objects {
             get {
                 if(this._session == null)
                     return this._idlethreadsleep;
-                if(this._session.IdleState == UserSessionIdle.IdleTypes.Busy)
+                if(this._session.IdleState == MachineIdleState.Busy)
                     return this._busythreadsleep;
                 return this._idlethreadsleep;
             }

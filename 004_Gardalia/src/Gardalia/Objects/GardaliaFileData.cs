@@ -209,6 +209,45 @@ namespace Gardalia.Objects
 			return i < 0 ? trimmed : (trimmed.Length == 0 ? path : trimmed.Substring(i + 1));
 		}
 
+		/// <summary>
+		/// The item's place in the tree: id, parent id and name.
+		/// </summary>
+		public void WriteMapEntry(System.IO.Stream stream)
+		{
+			var bw = new System.IO.BinaryWriter(stream);
+			bw.Write(Id ?? string.Empty);
+			bw.Write(ParentId ?? string.Empty);
+			bw.Write(FileName ?? string.Empty);
+			bw.Flush();
+		}
+
+		/// <summary>
+		/// The item's state: type, flags, sizes, data and change log.
+		/// </summary>
+		public void WriteMetaData(System.IO.Stream stream)
+		{
+			var bw = new System.IO.BinaryWriter(stream);
+			bw.Write((short)Type);
+			bw.Write(Backup);
+			bw.Write(Deleted);
+			bw.Write(Size);
+			bw.Write(Hash ?? string.Empty);
+			bw.Write(DataId);
+			bw.Write(Checksum);
+			bw.Write(ModifiedDate.ToBinary());
+			bw.Write((RowVersion ?? new byte[8]).Length);
+			bw.Write(RowVersion ?? new byte[8]);
+			Change[] changes = ChangeLog;
+			bw.Write(changes.Length);
+			foreach (Change c in changes)
+			{
+				byte[] b = c.Pack();
+				bw.Write(b.Length);
+				bw.Write(b);
+			}
+			bw.Flush();
+		}
+
 		public override string ToString()
 		{
 			return Path ?? FileName;

@@ -10,6 +10,7 @@ namespace Gardalia.Synchronisation {
     using Gardalia.Interfaces;
     using Gardalia.SocketClient;
     using Gardalia.Tools;
+    using File = System.IO.File;
 
     /// <summary>
     /// Uploads the client's log file over a separate throttled data stream, resuming from the

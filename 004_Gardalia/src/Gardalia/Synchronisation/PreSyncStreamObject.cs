@@ -15,6 +15,7 @@ using ICSharpCode.SharpZipLib.Tar;
 using Gardalia.SocketClient;
 using System.Collections.Generic;
 using System.Threading;
+using File = Gardalia.Objects.File;
 
 namespace Gardalia.Synchronisation
 {

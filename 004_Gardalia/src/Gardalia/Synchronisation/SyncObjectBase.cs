@@ -181,7 +181,18 @@ namespace Gardalia.Synchronisation
 			return string.Equals(a ?? string.Empty, b ?? string.Empty, StringComparison.OrdinalIgnoreCase);
 		}
 
-		protected void LogEvent(string message)
+		protected void LogEvent(Message msg)
+		{
+			LogEvent("Reply {0}", msg.Code);
+		}
+
+		public void LogEvent4(string message)
+		{
+			if (_usersession != null && _usersession.Logger != null)
+				_usersession.Logger.LogEvent4(message);
+		}
+
+		public void LogEvent(string message)
 		{
 			if (_usersession != null)
 				_usersession.LogEvent(this, message);
@@ -268,12 +279,28 @@ namespace Gardalia.Synchronisation
 
 		protected void Transmit(SyncObject item)
 		{
-			_synchronisationHandler.QueueSyncItem(item, false, IsBackup);
+			Transmit(item, false);
 		}
 
-		protected void ReQueue()
+		/// <summary>
+		/// next puts the item at the front of its queue.
+		/// </summary>
+		protected void Transmit(SyncObject item, bool next)
+		{
+			_synchronisationHandler.QueueSyncItem(item, next, IsBackup);
+		}
+
+		public void ReQueue()
 		{
 			_synchronisationHandler.ReQueue(this, IsBackup);
+		}
+
+		/// <summary>
+		/// Queues this item again at the front of its queue.
+		/// </summary>
+		protected void ReQueuePriority()
+		{
+			_synchronisationHandler.QueueSyncItem(this, true, IsBackup);
 		}
 
 		protected void QueueUpload(SyncObject upload)
@@ -291,8 +318,15 @@ namespace Gardalia.Synchronisation
 			_synchronisationHandler.QueueTransfer(transfer, IsBackup);
 		}
 
+		protected void RemoveFirstChangeType(File file, ChangeType type)
+		{
+			RemoveFirstChangeType(_usersession.MetadataHandler.LoadFileData(file.Id), type);
+		}
+
 		protected void RemoveFirstChangeType(GardaliaFileData fileData, ChangeType type)
 		{
+			if (fileData == null)
+				return;
 			fileData.RemoveFirstChangeType(type);
 			_usersession.MetadataHandler.SaveFileData(fileData);
 		}
@@ -382,6 +416,18 @@ namespace Gardalia.Synchronisation
 			_usersession.MetadataHandler.SaveFileData(fileData);
 		}
 
+		/// <summary>
+		/// Brings a local item in line with a server record that may carry another id.
+		/// </summary>
+		protected void UpdateClientItem(GardaliaFileData clientFile, File serverFile)
+		{
+			if (clientFile == null || serverFile == null)
+				return;
+			if (!StringsMatch(clientFile.Id, serverFile.Id))
+				_usersession.MetadataHandler.UpdateFileId(clientFile, serverFile.Id);
+			UpdateClientItem(serverFile);
+		}
+
 		protected void UpdateClientItems(params File[] serverFiles)
 		{
 			foreach (File f in serverFiles)
@@ -392,6 +438,21 @@ namespace Gardalia.Synchronisation
 		/// <summary>
 		/// The server does not know the parent: send the parent's create first, then this again.
 		/// </summary>
+		/// <summary>
+		/// The server does not know the parent of fileid: create the parent first.
+		/// </summary>
+		protected bool ParentNotFound(File parent, string fileid)
+		{
+			GardaliaFileData child = _usersession.MetadataHandler.LoadFileData(fileid);
+			string parentId = parent != null ? parent.Id : (child != null ? child.ParentId : null);
+			return ParentNotFound(_usersession.MetadataHandler.LoadFileData(parentId));
+		}
+
+		protected bool ParentNotFound(File parent)
+		{
+			return ParentNotFound(parent != null ? _usersession.MetadataHandler.LoadFileData(parent.Id) : null);
+		}
+
 		protected bool ParentNotFound(GardaliaFileData parent)
 		{
 			if (parent == null || parent.Deleted)

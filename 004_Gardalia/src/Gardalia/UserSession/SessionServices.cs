@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Gardalia.Interfaces;
 using Gardalia.Objects;
+using File = System.IO.File;
 
 namespace Gardalia.UserSession
 {

@@ -4,6 +4,8 @@ using System.IO;
 using Gardalia.Interfaces;
 using Gardalia.Objects;
 using Gardalia.UserSession.BackupFilter;
+using Version = System.Version;
+using File = System.IO.File;
 
 namespace Gardalia.UserSession
 {
@@ -41,7 +43,7 @@ namespace Gardalia.UserSession
 		public IConfiguration Config { get { return _config; } }
 		public IFactory Factory { get { return _factory; } }
 		public IMetaDataHandler MetadataHandler { get; private set; }
-		public ISynchronisationHandler SynchronisationHandler { get; private set; }
+		public Gardalia.Synchronisation.ISynchronisationHandlerInternal SynchronisationHandler { get; private set; }
 		public ISystemTools SystemTools { get; private set; }
 		public IFilesystem FileSystem { get; set; }
 		public ICoordinator Coordinator { get; private set; }
@@ -97,7 +99,7 @@ namespace Gardalia.UserSession
 			DownloadHandler = _factory.GetDownloadHandler(this);
 			MetadataHandler.Start();
 			LogEvent(this, "Metadata opened at {0}", MetadataHandler.BasePath);
-			SynchronisationHandler = _factory.GetSynchronisationHandler(this, _appVersion);
+			SynchronisationHandler = (Gardalia.Synchronisation.ISynchronisationHandlerInternal)_factory.GetSynchronisationHandler(this, _appVersion);
 			SynchronisationHandler.Start();
 			UpdateRunningServices();
 			Running = true;
@@ -287,7 +289,7 @@ namespace Gardalia.UserSession
 		                            out int totalBackupCount, out int totalBackupUploadCount,
 		                            out SyncState backupState, out SyncState briefcaseState)
 		{
-			ISynchronisationHandler sh = SynchronisationHandler;
+			Gardalia.Synchronisation.ISynchronisationHandlerInternal sh = SynchronisationHandler;
 			totalBackupUploadPosition = totalBackupUploadSize = totalBriefcaseUploadPosition = totalBriefcaseUploadSize = 0;
 			totalUploadCount = totalDownloadCount = totalBackupCount = totalBackupUploadCount = 0;
 			backupState = briefcaseState = SyncState.None;

@@ -14,7 +14,6 @@ namespace Gardalia.Factory.Windows {
 /// </summary>
 public class BackupSet : IBackupSet
 {
-	private static readonly char[] _slash = { '/', '\\' };
 	private PathCollection _backupRootPaths = new PathCollection();
 	/// <summary>
 	/// Case-insensitive keys, so "C:\Data" and "c:\data" name the same root.

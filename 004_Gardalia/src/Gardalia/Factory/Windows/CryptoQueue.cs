@@ -390,7 +390,7 @@ namespace Gardalia.Factory.Windows {
 
                         try
                         {
-                            fileData.Encryption = shouldEncrypt?(int)Encryption.Encrypted:(int)Encryption.Decrypted;
+                            fileData.Encryption = shouldEncrypt?(int)CacheCryptoStatus.Encrypted:(int)CacheCryptoStatus.Decrypted;
                             _userSession.MetadataHandler.SaveFileDataReal(fileData);
 
                             _userSession.SystemTools.UnicodePathTools.DeleteFile(fileData.FullDataPath + ".tmp");

@@ -10,7 +10,7 @@ namespace Gardalia.Restore.Interfaces
 		/// Callback.
 		/// </summary>
 		void Commit();
-		void Commit(Gardalia.Restore.Interfaces.IFileProgress ProgressDlg);
+		void Commit(IFileProgress ProgressDlg);
 		bool CommitNoThrow();
 		void CommitAsync(IFileProgress progressDlg, RestoreSetCommitCallback Callback);
 

@@ -18,6 +18,7 @@ using Gardalia.Objects.Security;
 using Gardalia.Interfaces;
 using Gardalia.Crypto;
 
+using File = Gardalia.Restore.Objects.File;
 namespace Gardalia.Restore.Utilities
 {
     public class GardaliaRawConnector : IGardaliaConnector

@@ -259,7 +259,7 @@ namespace Gardalia.Synchronisation.DataTransfer {
             var messages = new List<ITransmittable>();
             var fileid = new FileId(_filedata.Id, _filedata.Backup);
             messages.Add(fileid);
-            var change = _filedata.FindFirstChangeType(Gardalia.Objects.ChangeType.Upload);
+            var change = _filedata.FindFirstChangeType(ChangeType.Upload);
             var path = change.OldName;
             var buffer = new byte[READ_BUFFER];
             using (var source = _usersession.MetadataHandler.OpenFile(path, false, false, false)) {

@@ -4,6 +4,7 @@ using Gardalia.Crypto;
 using Gardalia.Interfaces;
 using Gardalia.Objects;
 using Gardalia.SocketClient;
+using File = Gardalia.Objects.File;
 
 namespace Gardalia.Synchronisation.DataTransfer
 {

@@ -421,7 +421,7 @@ namespace Gardalia.Synchronisation.DataTransfer
                 HardAborted = true;
 
                 // The reason is recorded before waiting, so the abort path in Send can report it.
-                AbortReason = fromFilesystem ? TransferFailedReason.AbortDelete : Gardalia.Synchronisation.TransferFailedReason.AbortSync;
+                AbortReason = fromFilesystem ? TransferFailedReason.AbortDelete : TransferFailedReason.AbortSync;
 
                 // With wait false, the transfer is only flagged and this call returns at once.
                 if (!wait)
@@ -457,7 +457,7 @@ namespace Gardalia.Synchronisation.DataTransfer
         {
             SoftAborted = true;
 
-            AbortReason = isPriority ? Gardalia.Synchronisation.TransferFailedReason.AbortPriority : Gardalia.Synchronisation.TransferFailedReason.AbortQueue;
+            AbortReason = isPriority ? TransferFailedReason.AbortPriority : TransferFailedReason.AbortQueue;
         }
 
         public bool Aborted

@@ -197,7 +197,7 @@ namespace Gardalia.Synchronisation.DownSync
 					// retry.
 					if (!_notified && ex.Message.IndexOf("The directory is not empty") == -1)
 					{
-						_notificationManager.ShowNotification(string.Format(GetResourceString("Sync_CannotBeDeleted"), _serverfile.Name), System.Windows.Forms.ToolTipIcon.Info);
+						_notificationManager.ShowNotification(string.Format(GetResourceString("Sync_CannotBeDeleted"), _serverfile.Name), ToolTipIcon.Info);
 						_notified = true;
 					}
 					ResetSendCount();
@@ -429,7 +429,7 @@ namespace Gardalia.Synchronisation.DownSync
 							// is retried without a notification.
 							if (!_notified && ex.Message.IndexOf("The directory is not empty") == -1)
 							{
-								_notificationManager.ShowNotification(string.Format(GetResourceString("Sync_CannotBeDeleted"), _serverfile.Name), System.Windows.Forms.ToolTipIcon.Info);
+								_notificationManager.ShowNotification(string.Format(GetResourceString("Sync_CannotBeDeleted"), _serverfile.Name), ToolTipIcon.Info);
 								_notified = true;
 							}
 							ResetSendCount();

@@ -538,7 +538,7 @@ namespace Gardalia.Synchronisation.Queues
 
                             // The delay after each item depends on whether the session is busy,
                             // which throttles how fast sends go out.
-                            if (_currentitem != null && _usersession.IdleState == IdleState.Busy)
+                            if (_currentitem != null && _usersession.IdleState == MachineIdleState.Busy)
                                 Thread.Sleep(_usersession.Config.BusyCommsDelay);
                             else
                                 Thread.Sleep(_usersession.Config.IdleCommsDelay);

@@ -701,7 +701,7 @@ namespace Gardalia.Synchronisation.Queues {
                                 }
 
                                 if (_usersession.SynchronisationHandler.HasUploads || _usersession.Config.DelayHashWhenEmpty) {
-                                    Thread.Sleep(_usersession.IdleState == IdleState.User ? _usersession.Config.BusyHashDelay : _usersession.Config.IdleHashDelay);
+                                    Thread.Sleep(_usersession.IdleState == MachineIdleState.Busy ? _usersession.Config.BusyHashDelay : _usersession.Config.IdleHashDelay);
                                 }
                             }
 

@@ -59,7 +59,7 @@ namespace Gardalia.Synchronisation.Queues
             _queuedirection = direction;
             if (encrypt) _client.Encryption = new Encryption();
             _client.ProxyType = session.Config.ProxyType;
-            if (session.Config.ProxyType != ProxyTypeEnum.None)
+            if (session.Config.ProxyType != ProxyType.None)
             {
                 _client.ProxyPassword = session.Config.ProxyPassword;
                 _client.ProxyPort = session.Config.ProxyPort;
@@ -1303,7 +1303,7 @@ namespace Gardalia.Synchronisation.Queues
                     // The pause between items depends on whether the desktop is active, so
                     // transfers use the busy delay while the user is working and the idle delay
                     // otherwise.
-                    Thread.Sleep((_usersession.IdleState == DesktopState.Active)
+                    Thread.Sleep((_usersession.IdleState == MachineIdleState.Busy)
                                             ? _usersession.Config.BusyTransferDelay
                                             : _usersession.Config.IdleTransferDelay);
 

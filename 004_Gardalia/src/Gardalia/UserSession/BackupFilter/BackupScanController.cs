@@ -109,7 +109,7 @@ namespace Gardalia.UserSession.BackupFilter
 
 				// The roots are copied so that adding or removing a root during the scan does not
 				// change this loop.
-				var roots = _userSession.MetadataHandler.BackupSet.BackupRootPaths.ToList();
+				var roots = _userSession.MetadataHandler.BackupSet.BackupRootPaths.ToList<string>();
 
 				_userSession.ScanRootPathStartTime = DateTime.Now;
 				_userSession.MetadataHandler.SkippedFileManager.ClearAll();

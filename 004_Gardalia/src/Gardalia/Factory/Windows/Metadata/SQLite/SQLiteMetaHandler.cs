@@ -941,6 +941,11 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 			return new FileStream(path, create ? FileMode.OpenOrCreate : FileMode.Open, write ? FileAccess.ReadWrite : FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
 		}
 
+		public Stream OpenFile(GardaliaFileData fileData)
+		{
+			return OpenFile(fileData, false, false);
+		}
+
 		public Stream OpenFile(GardaliaFileData fileData, bool create, bool write)
 		{
 			return OpenFile(fileData.FullDataPath, create, write, false);

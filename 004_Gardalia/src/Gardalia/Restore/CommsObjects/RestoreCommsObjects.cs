@@ -1,0 +1,249 @@
+using System;
+using System.Collections.Generic;
+using Gardalia.Interfaces;
+using Gardalia.Objects;
+using Gardalia.Restore.Objects;
+using Gardalia.SocketClient;
+using File = Gardalia.Restore.Objects.File;
+
+namespace Gardalia.Restore.CommsObjects
+{
+	/// <summary>
+	/// Base of the restore's conversations with the server: one request, one reply.
+	/// </summary>
+	public abstract class RestoreCommsObject : ICommunicationObject
+	{
+		public event GetAdditionalDataDelegate OnGetAdditionalData;
+		public event DetailRetrievedDelegate OnDetailsRetrieved;
+		public event SendAdditionalDataDelegate OnSendAdditionalData;
+		public event GetPassPhraseDelegate OnGetPassPhrase;
+		public event GetInitVectorDelegate OnGetInitVector;
+		public event CloseDataPortDelegate OnCloseDataPort;
+		public event ResetSocketTimeoutDelegate OnResetTimeout;
+		public event UpdateConnectionDetails OnUpdateConnection;
+
+		public abstract Message Message { get; }
+
+		public string UniqueIdentifier { get { return string.Empty; } }
+
+		public string DisplayName { get { return GetType().Name; } }
+
+		public SyncDirection Direction { get { return SyncDirection.Information; } }
+
+		public bool Success { get; protected set; }
+
+		public abstract bool TransmissionComplete(Message msg);
+
+		public void TransmissionFail(FailureReason reason, string message)
+		{
+			Success = false;
+		}
+
+		protected ThrottledStreamWrapper[] SendAdditionalData(Message msg, ReadMode mode)
+		{
+			SendAdditionalDataDelegate handler = OnSendAdditionalData;
+			return handler != null ? handler(msg, mode) : null;
+		}
+
+		protected static File ToRestoreFile(Gardalia.Objects.File f, IUnicodePathTools pathTools)
+		{
+			return new File(pathTools)
+			{
+				ID = f.Id,
+				ParentID = f.ParentId,
+				Name = f.Name,
+				Type = (short)(f.Type == FileType.Folder ? Gardalia.Restore.Enumerations.ObjectType.Directory : Gardalia.Restore.Enumerations.ObjectType.File),
+				Size = f.Size,
+				DataID = f.DataId,
+				TimeStamp = f.UpdateTime,
+				RowVersion = f.RowVersion,
+				Deleted = f.DeletedDate != DateTime.MinValue,
+				DeletedDate = f.DeletedDate,
+				Uploaded = f.Uploaded
+			};
+		}
+	}
+
+	public class AuthenticationObject : RestoreCommsObject
+	{
+		private readonly string _username;
+		private readonly string _password;
+
+		public AuthenticationObject(string username, string password)
+		{
+			_username = username;
+			_password = password;
+		}
+
+		public bool IsAuthenticated { get; private set; }
+		public bool IsAdminUser { get; private set; }
+
+		public override Message Message
+		{
+			get { return new Message(MessageCode.VerifyAccount, new StringWrapper(_username), new StringWrapper(_password)); }
+		}
+
+		public override bool TransmissionComplete(Message msg)
+		{
+			IsAuthenticated = msg.Code == MessageCode.LoginSuccess;
+			Success = IsAuthenticated;
+			return true;
+		}
+	}
+
+	public class UserListObject : RestoreCommsObject
+	{
+		public UserListObject()
+		{
+			Users = new List<User>();
+		}
+
+		public List<User> Users { get; private set; }
+
+		public override Message Message
+		{
+			get { return new Message(MessageCode.GetLinkedAccounts); }
+		}
+
+		public override bool TransmissionComplete(Message msg)
+		{
+			if (msg.Code == MessageCode.LinkedAccounts)
+				foreach (byte[] d in msg.Data)
+				{
+					LinkedAccount a = new LinkedAccount(d);
+					Users.Add(new User { ID = a.Id, Username = a.Username });
+				}
+			Success = msg.Code == MessageCode.LinkedAccounts;
+			return true;
+		}
+	}
+
+	public class TransferObject : RestoreCommsObject
+	{
+		public TransferServer Server { get; private set; }
+
+		public override Message Message
+		{
+			get { return new Message(MessageCode.GetTransferServer); }
+		}
+
+		public override bool TransmissionComplete(Message msg)
+		{
+			Success = msg.Code == MessageCode.TransferServer;
+			if (Success)
+				Server = new TransferServer(msg.Data[0]);
+			return true;
+		}
+	}
+
+	/// <summary>
+	/// Lists the items below a folder (or the computers of the account).
+	/// </summary>
+	public class FileObject : RestoreCommsObject
+	{
+		private readonly string _id;
+		private readonly bool _showDeleted;
+		private readonly IUnicodePathTools _pathTools;
+
+		public FileObject(string id, bool showDeleted, IUnicodePathTools pathTools)
+		{
+			_id = id;
+			_showDeleted = showDeleted;
+			_pathTools = pathTools;
+			Files = new File(pathTools) { ID = id };
+		}
+
+		public File Files { get; private set; }
+
+		public override Message Message
+		{
+			get { return new Message(MessageCode.GetChildItems, new FileId(_id, true), new BoolWrapper(_showDeleted)); }
+		}
+
+		public override bool TransmissionComplete(Message msg)
+		{
+			Success = msg.Code == MessageCode.ChildItems;
+			if (Success)
+				foreach (byte[] d in msg.Data)
+					Files.Children.Add(ToRestoreFile(new Gardalia.Objects.File(d), _pathTools));
+			return true;
+		}
+	}
+
+	/// <summary>
+	/// Lists the stored versions of a file.
+	/// </summary>
+	public class VersionObject : RestoreCommsObject
+	{
+		private readonly string _id;
+		private readonly IUnicodePathTools _pathTools;
+
+		public VersionObject(string id, IUnicodePathTools pathTools)
+		{
+			_id = id;
+			_pathTools = pathTools;
+			File = new File(pathTools) { ID = id };
+		}
+
+		public File File { get; private set; }
+
+		public override Message Message
+		{
+			get { return new Message(MessageCode.GetSubItems, new FileId(_id, true)); }
+		}
+
+		public override bool TransmissionComplete(Message msg)
+		{
+			Success = msg.Code == MessageCode.SubItems;
+			if (Success)
+			{
+				int version = msg.Data.Length;
+				foreach (byte[] d in msg.Data)
+				{
+					File f = ToRestoreFile(new Gardalia.Objects.File(d), _pathTools);
+					f.VersionNumber = version--;
+					File.Children.Add(f);
+				}
+			}
+			return true;
+		}
+	}
+
+	/// <summary>
+	/// Asks for a file's data from an offset and opens the stream it comes on.
+	/// </summary>
+	public class DownloadObject : RestoreCommsObject
+	{
+		private readonly DownloadData _request;
+
+		public DownloadObject(string fileId, long dataId, long position)
+		{
+			_request = new DownloadData { FileId = fileId, DataId = dataId, Position = position, PartialHash = new byte[0] };
+		}
+
+		public long Length { get; private set; }
+		public string Hash { get; private set; }
+		public ThrottledStreamWrapper Stream { get; private set; }
+
+		public override Message Message
+		{
+			get { return new Message(MessageCode.GetFileDetails, new FileId(_request.FileId, true)); }
+		}
+
+		public override bool TransmissionComplete(Message msg)
+		{
+			if (msg.Code != MessageCode.FileDetails)
+			{
+				Success = false;
+				return true;
+			}
+			Gardalia.Objects.File f = new Gardalia.Objects.File(msg.Data[0]);
+			Length = f.Size;
+			Hash = f.Hash ?? string.Empty;
+			ThrottledStreamWrapper[] streams = SendAdditionalData(new Message(MessageCode.DownloadData, _request), ReadMode.Read);
+			Stream = streams != null && streams.Length > 0 ? streams[0] : null;
+			Success = Stream != null;
+			return true;
+		}
+	}
+}
