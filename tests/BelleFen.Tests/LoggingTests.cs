@@ -10,9 +10,17 @@ namespace BelleFen.Tests
 {
 	public class LoggingTests
 	{
-		static string ReadRollingFile()
+		/// <summary>The rolling file's text once it holds the expected text (the queue drains on another thread).</summary>
+		static string ReadRollingFile(string expected)
 		{
-			var file = Directory.GetFiles(RollingFiles.LogPath, "testhost.*.log").OrderBy(File.GetLastWriteTimeUtc).Last();
+			for (var i = 0; i < 50 && !Read().Contains(expected); i++) { System.Threading.Thread.Sleep(100); }
+			return Read();
+		}
+
+		static string Read()
+		{
+			var target = LogManager.Logs.OfType<RollingFiles>().Single();
+			var file = target.AdditionalInformation.Split('\n').Single(l => l.StartsWith("Current File: ")).Substring(14).Trim();
 			using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 			using (var reader = new StreamReader(stream))
 			{
@@ -37,7 +45,7 @@ namespace BelleFen.Tests
 				Log.WriteException(new InvalidOperationException("boom " + marker));
 				Log.WaitForQueue();
 
-				var text = ReadRollingFile();
+				var text = ReadRollingFile("boom " + marker);
 				Assert.Contains("normal " + marker + " 42", text);
 				Assert.DoesNotContain("excessive " + marker, text);
 				Assert.Contains("boom " + marker, text);
