@@ -97,6 +97,8 @@ namespace WarCrawlers
             MenuItemFont = Content.Load<SpriteFont>("Fonts/MenuItemFont");
             SystemFont = Content.Load<SpriteFont>("Fonts/SystemFont");
 
+            // The cues are the game's wave sounds (no XACT project ships); the manager is made from them.
+            XactSoundManager.WaveSounds = WaveContent.Load(ContentManager);
             SoundManager = new XactSoundManager(@"Content//Audio//WarCrawlers.xgs", @"Content//Audio//WarCrawlers.xwb", @"Content//Audio//WarCrawlers.xsb");
             Cues = new SfxCues(SoundManager);
 
