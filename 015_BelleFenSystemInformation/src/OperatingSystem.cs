@@ -82,7 +82,8 @@ namespace BelleFen.SystemInformation {
 
         public static bool IsElevationEnabled { get { return PlatformID == PlatformID.WinNT && Version.Major >= 6; } }
 
-        public static bool IsGenuine { get { return true; } }
+        /// <summary>No genuineness check is made here, so none is claimed.</summary>
+        public static bool IsGenuine { get { return false; } }
 
         public static bool IsServerPlatform { get { return Release("VARIANT_ID", string.Empty) == "server"; } }
 
