@@ -25,7 +25,7 @@ using ApplicationBase = BelleFen.Application.UI.ApplicationBase;
 namespace BelleFen.Authenticator
 {
 	public abstract class ApplicationCore
-		: ApplicationCoreBase
+		: BelleFen.Application.UI.ApplicationCoreBase
 	{
 		private readonly TimeSpan m_timeoutLogout = TimeSpan.FromMinutes(1);
 
@@ -1325,8 +1325,33 @@ namespace BelleFen.Authenticator
 
 					break;
 
-				case BelleFen.SystemInformation.PlatformID.MacOSX:
 				case BelleFen.SystemInformation.PlatformID.Unix:
+					{
+						// Unix has no smbfs mount: smbclient copies the script from the NETLOGON share.
+						string shellScriptPath = Path.Combine(Application.Path_Script, "belleFen.script.netlogon" + Script.CurrentPlatformExtension);
+
+						using (var writer = new System.IO.StreamWriter(shellScriptPath, false))
+						{
+							var domain = domains[userInformation.Domain];
+							var hostname = isFQDN ? domain.DomainControllers.First().HostnameFQDN : domain.DomainControllers.First().Hostname;
+							writer.WriteLine("#!/bin/sh");
+							writer.WriteLine("echo Copying scripts to Local Machine");
+							writer.WriteLine("smbclient {0} -U {1} -c {2}", QuoteShellArgument(String.Format("//{0}/NETLOGON", hostname)),
+								QuoteShellArgument(String.Format("{0}/{1}%{2}", userInformation.Domain, userInformation.Username, password)),
+								QuoteShellArgument(String.Format("get \"{0}\" \"{1}\"", Path.GetFileName(pathRemote), pathLocal)));
+
+							if (Settings["NetLogon.CleanupTemp"].CastValue<bool>())
+							{
+								writer.WriteLine("rm $0");
+							}
+						}
+
+						Execution.ExecuteScript(shellScriptPath, false, true);
+					}
+
+					break;
+
+				case BelleFen.SystemInformation.PlatformID.MacOSX:
 					{
 						string shellScriptPath = Path.Combine(Application.Path_Script, "belleFen.script.netlogon" + Script.CurrentPlatformExtension);
 
@@ -1419,7 +1444,7 @@ namespace BelleFen.Authenticator
 				throw new System.IO.FileNotFoundException("Could not retrieve script!", pathRemote);
 			}
 
-			var netLogonScript = new BelleFen.ScriptConversion.Script(Platforms.Win32, pathLocal, false);
+			var netLogonScript = new BelleFen.ScriptConversion.Script(Platforms.WinNT, pathLocal, false);
 			netLogonScript.State["domain"] = userInformation.Domain;
 			netLogonScript.State["username"] = userInformation.Username;
 			netLogonScript.State["password"] = password;

@@ -6,6 +6,7 @@ namespace BelleFen.Authenticator
         /// Close is 0, so a default value of this enum means Close.
         /// </summary>
         ChangePassword = 1,
-        Close = 0
+        Close = 0,
+        Cancel = Close
     }
 }

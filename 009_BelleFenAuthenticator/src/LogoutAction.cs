@@ -11,6 +11,7 @@ namespace BelleFen.Authenticator
         PrinterScript = 3,
         LoginScript = 2,
         Logout = 1,
-        Close = 0
+        Close = 0,
+        LogOff = Logout
     }
 }

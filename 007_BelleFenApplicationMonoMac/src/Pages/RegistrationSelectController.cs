@@ -194,9 +194,9 @@ namespace BelleFen.Application.MonoMac.Pages
 					variables.Add ("Registration.Trial.Period.Days", (int)trialPeriod.TotalDays);
 				}
 
-				txtTrial.StringValue = Resources.Strings.GetString ("Resources.Strings.txtRegistrationSelect_Trial.txt").ReplaceVariables(variables);
-				txtUniqueSiteCode.StringValue = Resources.Strings.GetString ("Resources.Strings.txtRegistrationSelect_UniqueSiteCode.txt").ReplaceVariables(variables); 
-				txtStandard.StringValue = Resources.Strings.GetString ("Resources.Strings.txtRegistrationSelect_Standard.txt").ReplaceVariables(variables); 
+				txtTrial.StringValue = Util.Resources.Strings.GetString ("Resources.Strings.txtRegistrationSelect_Trial.txt").ReplaceVariables(variables);
+				txtUniqueSiteCode.StringValue = Util.Resources.Strings.GetString ("Resources.Strings.txtRegistrationSelect_UniqueSiteCode.txt").ReplaceVariables(variables); 
+				txtStandard.StringValue = Util.Resources.Strings.GetString ("Resources.Strings.txtRegistrationSelect_Standard.txt").ReplaceVariables(variables); 
 
 				// Standard is never hidden; only Trial and UniqueSiteCode depend on the offered
 				// types.

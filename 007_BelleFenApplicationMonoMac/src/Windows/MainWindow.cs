@@ -14,6 +14,7 @@ namespace BelleFen.Application.MonoMac.Windows
 	/// Window loaded from the MainWindow nib; both constructors route through Initialize so setup
 	/// runs however the native side creates it.
 	/// </summary>
+	[Register("MainWindow")]
 	public class MainWindow : NSWindow
 	{
 		public MainWindow(IntPtr handle) : base (handle)

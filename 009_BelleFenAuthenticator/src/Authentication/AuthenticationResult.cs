@@ -28,6 +28,7 @@ namespace BelleFen.Authenticator.Authentication
         NoNetworkOrBadPath = 1203,
         NoDisconnect = 9,
         NotConnected = 2250,
-        OpenFiles = 2401
+        OpenFiles = 2401,
+        AlreadyConnected = 1219
     }
 }

@@ -31,7 +31,7 @@ namespace BelleFen.Authenticator.Authentication
 
                     // The enum values match the Win32 error codes, so the MPR return value can be
                     // passed straight back.
-                    return Mpr.WNetAddConnection2(netResource, password, userName, 4);
+                    return (AuthenticationResult)Mpr.WNetAddConnection2(netResource, password, userName, 4);
                 case PlatformID.Win32NT:
                 case PlatformID.Unix:
 
@@ -57,7 +57,7 @@ namespace BelleFen.Authenticator.Authentication
                     var remoteName = string.Format(@"\\{0}", hostname);
                     // Cancels the \\hostname connection made by Authenticate. The result code
                     // comes back unchanged.
-                    return Mpr.WNetCancelConnection2(remoteName, 0, 1);
+                    return (AuthenticationResult)Mpr.WNetCancelConnection2(remoteName, 0, 1);
                 case PlatformID.Win32NT:
                 case PlatformID.Unix:
 

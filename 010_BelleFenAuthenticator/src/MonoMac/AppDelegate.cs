@@ -29,7 +29,7 @@ namespace BelleFen.Authenticator.MonoMac
 		/// </summary>
 		public override void FinishedLaunching(NSObject notification)
 		{
-			ApplicationMain.Main<Application>();
+			ApplicationMain.Main<Application>(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Skip(System.Environment.GetCommandLineArgs(), 1)));
 		}
 	}
 }

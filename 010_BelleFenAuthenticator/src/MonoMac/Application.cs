@@ -23,12 +23,12 @@ namespace BelleFen.Authenticator.MonoMac
 			return base.OnStartThreadUI();
 		}
 
-		protected override ApplicationCoreBase OnStartApplicationCore()
+		protected override global::BelleFen.Application.UI.ApplicationCoreBase OnStartApplicationCore()
 		{
 			return new ApplicationCore();
 		}
 
-		protected override bool OnConnectCheck(Progress progress, System.Collections.Generic.SortedList<string, object> variables, ConnectCheckResults result, bool showWarning, bool isRequired)
+		protected override bool OnConnectCheck(global::BelleFen.Application.Progress progress, System.Collections.Generic.SortedList<string, object> variables, ConnectCheckResults result, bool showWarning, bool isRequired)
 		{
 			// On an internal network the host-name setting is switched on only when auto-enable is
 			// set; it is never switched off here.

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 using BelleFen.Application.Settings;
 using BelleFen.Application.UI;
@@ -32,7 +33,7 @@ namespace BelleFen.Authenticator.MonoMac
 			if (BelleFen.SystemInformation.OperatingSystem.Version.Major >= 10 &&
 				BelleFen.SystemInformation.OperatingSystem.Version.Minor >= 8)
 			{
-				Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
+				global::BelleFen.Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
 				{
 					// These are needed to show notifications when the app is not in focus
 					NSUserNotificationCenter.DefaultUserNotificationCenter.ShouldPresentNotification = delegate(NSUserNotificationCenter center, NSUserNotification notification)
@@ -57,7 +58,7 @@ namespace BelleFen.Authenticator.MonoMac
 		{
 			if (m_loginController == null)
 			{
-				Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
+				global::BelleFen.Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
 				{
 					m_loginController = new LoginController();
 				});
@@ -77,10 +78,10 @@ namespace BelleFen.Authenticator.MonoMac
 			if (BelleFen.SystemInformation.OperatingSystem.Version.Major >= 10 &&
 				BelleFen.SystemInformation.OperatingSystem.Version.Minor >= 8)
 			{
-				Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
+				global::BelleFen.Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
 				{
 					NSUserNotification notification = new NSUserNotification();
-					notification.Title = Application.UI.ApplicationBase.Current.ApplicationTitle;
+					notification.Title = global::BelleFen.Application.UI.ApplicationBase.Current.ApplicationTitle;
 					notification.InformativeText = "You have been logged in!";
 					notification.DeliveryDate = DateTime.Now;
 					notification.SoundName = NSUserNotification.NSUserNotificationDefaultSoundName;
@@ -93,7 +94,7 @@ namespace BelleFen.Authenticator.MonoMac
 		{
 			if (m_logoutController == null)
 			{
-				Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
+				global::BelleFen.Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
 				{
 					m_logoutController = new LogoutController();
 				});
@@ -107,10 +108,10 @@ namespace BelleFen.Authenticator.MonoMac
 			if (BelleFen.SystemInformation.OperatingSystem.Version.Major >= 10 &&
 				BelleFen.SystemInformation.OperatingSystem.Version.Minor >= 8)
 			{
-				Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
+				global::BelleFen.Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
 				{
 					NSUserNotification notification = new NSUserNotification();
-					notification.Title = Application.UI.ApplicationBase.Current.ApplicationTitle;
+					notification.Title = global::BelleFen.Application.UI.ApplicationBase.Current.ApplicationTitle;
 					notification.InformativeText = "You have been logged out!";
 					notification.DeliveryDate = DateTime.Now;
 					notification.SoundName = NSUserNotification.NSUserNotificationDefaultSoundName;
@@ -123,7 +124,7 @@ namespace BelleFen.Authenticator.MonoMac
 		{
 			if (m_changePasswordController == null)
 			{
-				Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
+				global::BelleFen.Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
 				{
 					m_changePasswordController = new ChangePasswordController();
 				});
@@ -137,10 +138,10 @@ namespace BelleFen.Authenticator.MonoMac
 			if (BelleFen.SystemInformation.OperatingSystem.Version.Major >= 10 &&
 				BelleFen.SystemInformation.OperatingSystem.Version.Minor >= 8)
 			{
-				Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
+				global::BelleFen.Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
 				{
 					NSUserNotification notification = new NSUserNotification();
-					notification.Title = Application.UI.ApplicationBase.Current.ApplicationTitle;
+					notification.Title = global::BelleFen.Application.UI.ApplicationBase.Current.ApplicationTitle;
 					notification.InformativeText = "Your password has been changed!";
 					notification.DeliveryDate = DateTime.Now;
 					notification.SoundName = NSUserNotification.NSUserNotificationDefaultSoundName;
@@ -156,7 +157,7 @@ namespace BelleFen.Authenticator.MonoMac
 		{
 			if (m_gotoServerController == null)
 			{
-				Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
+				global::BelleFen.Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
 				{
 					m_gotoServerController = new GoToServerController();
 				});
@@ -175,6 +176,10 @@ namespace BelleFen.Authenticator.MonoMac
 			// The hostname is inserted as-is, so it is opened as an SMB share through the system
 			// URL handler.
 			string url = string.Format("smb://{0}", hostname);
+			if (BelleFen.SystemInformation.OperatingSystem.PlatformID != BelleFen.SystemInformation.PlatformID.MacOSX)
+			{
+				return ShowServerWithOpener(url);
+			}
 			CFUrl finderURL = CFUrl.FromUrlString(url, null);
 
 			// The LaunchServices result is ignored, so this always returns true even when the
@@ -182,6 +187,37 @@ namespace BelleFen.Authenticator.MonoMac
 			LaunchServices.LSOpenCFURLRef(finderURL.Handle, IntPtr.Zero);
 
 			return true;
+		}
+
+		/// <summary>
+		/// Off the Mac: hands the smb:// URL to the desktop's opener (xdg-open, else gio open);
+		/// without one the server's address is shown to the user instead.
+		/// </summary>
+		private bool ShowServerWithOpener(string url)
+		{
+			foreach (var opener in new[] { new[] { "xdg-open" }, new[] { "gio", "open" } })
+			{
+				var startInfo = new System.Diagnostics.ProcessStartInfo(opener[0]) { UseShellExecute = false };
+				foreach (var argument in opener.Skip(1))
+				{
+					startInfo.ArgumentList.Add(argument);
+				}
+				startInfo.ArgumentList.Add(url);
+				try
+				{
+					using (System.Diagnostics.Process.Start(startInfo))
+					{
+						return true;
+					}
+				}
+				catch (System.ComponentModel.Win32Exception)
+				{
+				}
+			}
+
+			global::BelleFen.Application.UI.ApplicationBase.ShowMessageBox(global::BelleFen.Application.UI.ApplicationBase.MessageBoxButtons.OK,
+				global::BelleFen.Application.UI.ApplicationBase.MessageBoxIcons.Information, "Connect to the server with your file manager: {0}", url);
+			return false;
 		}
 
 		#endregion
@@ -192,7 +228,7 @@ namespace BelleFen.Authenticator.MonoMac
 		/// </summary>
 		public override void Dispose()
 		{
-			Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
+			global::BelleFen.Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
 			{
 				if (m_loginController != null)
 				{

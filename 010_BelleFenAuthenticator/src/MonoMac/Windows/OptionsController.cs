@@ -32,7 +32,7 @@ namespace BelleFen.Authenticator.MonoMac.Windows
 
 			Window.WillClose += Window_WillClose;
 
-			Application.MonoMac.ApplicationBase app = Application.MonoMac.ApplicationBase.Current;
+			global::BelleFen.Application.MonoMac.ApplicationBase app = global::BelleFen.Application.MonoMac.ApplicationBase.Current;
 			IDictionary<string, NSView> views = this.GetAttachedViews();
 
 			lock (m_settingMappings)
@@ -74,8 +74,8 @@ namespace BelleFen.Authenticator.MonoMac.Windows
 						{
 							((NSButton)kvp.Value).Enabled = false;
 
-							Application.UI.ApplicationBase.ShowMessageBox(Application.UI.ApplicationBase.MessageBoxButtons.OK,
-								Application.UI.ApplicationBase.MessageBoxIcons.Error, "Setting not mapped: {0}", name);
+							global::BelleFen.Application.UI.ApplicationBase.ShowMessageBox(global::BelleFen.Application.UI.ApplicationBase.MessageBoxButtons.OK,
+								global::BelleFen.Application.UI.ApplicationBase.MessageBoxIcons.Error, "Setting not mapped: {0}", name);
 						}
 					}
 				}
@@ -91,7 +91,7 @@ namespace BelleFen.Authenticator.MonoMac.Windows
 		/// </summary>
 		public void Show()
 		{
-			Application.MonoMac.ApplicationBase.Current.InvokeOnUI(delegate()
+			global::BelleFen.Application.MonoMac.ApplicationBase.Current.InvokeOnUI(delegate()
 			{
 				NSApplication.SharedApplication.RunModalForWindow(Window);
 			});
@@ -108,7 +108,7 @@ namespace BelleFen.Authenticator.MonoMac.Windows
 		/// </summary>
 		void Callback_NewValue(string name, object value)
 		{
-			Application.MonoMac.ApplicationBase.Current.InvokeOnUI(delegate()
+			global::BelleFen.Application.MonoMac.ApplicationBase.Current.InvokeOnUI(delegate()
 			{
 				lock (m_settingMappings)
 				{
@@ -131,7 +131,7 @@ namespace BelleFen.Authenticator.MonoMac.Windows
 					string name = m_settingMappings.First(sm => sm.Value == sender).Key;
 					NSButton button = (NSButton)sender;
 
-					Application.MonoMac.ApplicationBase.Current.Settings[name].Value = button.State == NSCellStateValue.On;
+					global::BelleFen.Application.MonoMac.ApplicationBase.Current.Settings[name].Value = button.State == NSCellStateValue.On;
 				}
 			}
 		}
@@ -146,7 +146,7 @@ namespace BelleFen.Authenticator.MonoMac.Windows
 			{
 				foreach (string settingName in m_settingMappings.Keys)
 				{
-					Application.MonoMac.ApplicationBase.Current.Settings[settingName].ResetDefault();
+					global::BelleFen.Application.MonoMac.ApplicationBase.Current.Settings[settingName].ResetDefault();
 				}
 			}
 		}

@@ -16,58 +16,58 @@ namespace BelleFen.Authenticator.MonoMac.Windows
 	partial class OptionsController
 	{
 		[Outlet]
-		MonoMac.AppKit.NSButton chkApplication_IsStartup { get; set; }
+		global::MonoMac.AppKit.NSButton chkApplication_IsStartup { get; set; }
 
 		[Outlet]
-		MonoMac.AppKit.NSButton chkCredentials_SaveLast_Domain { get; set; }
+		global::MonoMac.AppKit.NSButton chkCredentials_SaveLast_Domain { get; set; }
 
 		[Outlet]
-		MonoMac.AppKit.NSButton chkCredentials_SaveLast_Username { get; set; }
+		global::MonoMac.AppKit.NSButton chkCredentials_SaveLast_Username { get; set; }
 
 		[Outlet]
-		MonoMac.AppKit.NSButton chkFQDN_AutoEnable { get; set; }
+		global::MonoMac.AppKit.NSButton chkFQDN_AutoEnable { get; set; }
 
 		[Outlet]
-		MonoMac.AppKit.NSButton chkFQDN_Enabled { get; set; }
+		global::MonoMac.AppKit.NSButton chkFQDN_Enabled { get; set; }
 
 		[Outlet]
-		MonoMac.AppKit.NSButton chkGoToServer_AlwaysExit { get; set; }
+		global::MonoMac.AppKit.NSButton chkGoToServer_AlwaysExit { get; set; }
 
 		[Outlet]
-		MonoMac.AppKit.NSButton chkGoToServer_AlwaysPrompt { get; set; }
+		global::MonoMac.AppKit.NSButton chkGoToServer_AlwaysPrompt { get; set; }
 
 		[Outlet]
-		MonoMac.AppKit.NSButton chkLoginLogoff_AlternatePrinterCredentials { get; set; }
+		global::MonoMac.AppKit.NSButton chkLoginLogoff_AlternatePrinterCredentials { get; set; }
 
 		[Outlet]
-		MonoMac.AppKit.NSButton chkLoginLogoff_AuthenticateAllPrinters { get; set; }
+		global::MonoMac.AppKit.NSButton chkLoginLogoff_AuthenticateAllPrinters { get; set; }
 
 		[Outlet]
-		MonoMac.AppKit.NSButton chkLoginLogoff_AuthenticateAllServerNames { get; set; }
+		global::MonoMac.AppKit.NSButton chkLoginLogoff_AuthenticateAllServerNames { get; set; }
 
 		[Outlet]
-		MonoMac.AppKit.NSButton chkLoginLogoff_ShowResourceExceptions { get; set; }
+		global::MonoMac.AppKit.NSButton chkLoginLogoff_ShowResourceExceptions { get; set; }
 
 		[Outlet]
-		MonoMac.AppKit.NSButton chkLoginLogoff_WarnOnAccountExpiration { get; set; }
+		global::MonoMac.AppKit.NSButton chkLoginLogoff_WarnOnAccountExpiration { get; set; }
 
 		[Outlet]
-		MonoMac.AppKit.NSButton chkNetLogon_AlwaysConvert { get; set; }
+		global::MonoMac.AppKit.NSButton chkNetLogon_AlwaysConvert { get; set; }
 
 		[Outlet]
-		MonoMac.AppKit.NSButton chkNetLogon_CleanupTemp { get; set; }
+		global::MonoMac.AppKit.NSButton chkNetLogon_CleanupTemp { get; set; }
 
 		[Outlet]
-		MonoMac.AppKit.NSButton chkNetLogon_RaiseExceptions { get; set; }
+		global::MonoMac.AppKit.NSButton chkNetLogon_RaiseExceptions { get; set; }
 
 		[Outlet]
-		MonoMac.AppKit.NSButton chkNetLogon_SilentExecute { get; set; }
+		global::MonoMac.AppKit.NSButton chkNetLogon_SilentExecute { get; set; }
 
 		[Outlet]
-		MonoMac.AppKit.NSButton chkStartUp_NoPromptIfSaved { get; set; }
+		global::MonoMac.AppKit.NSButton chkStartUp_NoPromptIfSaved { get; set; }
 
 		[Outlet]
-		MonoMac.AppKit.NSButton cmdResetDefaults { get; set; }
+		global::MonoMac.AppKit.NSButton cmdResetDefaults { get; set; }
 
 		void ReleaseDesignerOutlets ()
 		{
