@@ -31,6 +31,8 @@ namespace BelleFen.Tests
 		[Fact]
 		public void LinesReachTheLoadedTargetsWithFiltersAndLevelsApplied()
 		{
+			// One file per process, so test processes running side by side don't share one.
+			RollingFiles.RollingMode = RollingFiles.RollingModeTypes.ProcessId;
 			var targets = LogManager.Logs.Select(l => l.GetType()).ToList();
 			Assert.Contains(typeof(RollingFiles), targets);
 			Assert.Contains(typeof(BelleFen.Logging.Logs.Console), targets);
