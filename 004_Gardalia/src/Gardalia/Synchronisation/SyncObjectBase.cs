@@ -41,7 +41,7 @@ namespace Gardalia.Synchronisation
 		protected SyncObject(IUserSession session, string uniqueIdentifier, bool wrapper)
 		{
 			_uniqueIdentifier = uniqueIdentifier ?? string.Empty;
-			SetUserSession(session);
+			AssignSession(session);
 		}
 
 		#region Events
@@ -143,6 +143,15 @@ namespace Gardalia.Synchronisation
 		}
 
 		public virtual void SetUserSession(IUserSession newsession)
+		{
+			AssignSession(newsession);
+		}
+
+		/// <summary>
+		/// Takes the session's handlers; the constructors use this rather than the virtual
+		/// SetUserSession, which a wrapper overrides to reach the item it wraps.
+		/// </summary>
+		private void AssignSession(IUserSession newsession)
 		{
 			_usersession = newsession;
 			if (newsession != null)

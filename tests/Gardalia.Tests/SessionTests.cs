@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Gardalia.Mac;
+using Gardalia.Objects;
+using GardaliaHost;
+using Program = GardaliaHost.Program;
+using Xunit;
+
+namespace Gardalia.Tests
+{
+	/// <summary>
+	/// The session and backup jobs as the native application runs them: log in, register the
+	/// computer, choose the cache, start the session, then the backup commands.
+	/// </summary>
+	[Collection("Gardalia session")]
+	public class SessionTests : IClassFixture<ServerFixture>, IDisposable
+	{
+		private readonly ServerFixture _fixture;
+		private readonly NativeApp _app;
+		private readonly CommandHandler _handler = new CommandHandler();
+		private readonly string _home;
+
+		public SessionTests(ServerFixture fixture)
+		{
+			_fixture = fixture;
+			_home = Path.Combine(fixture.Folder, Guid.NewGuid().ToString("N"));
+			_app = new NativeApp(Path.Combine(_home, "settings.txt"), "127.0.0.1");
+			NativeHost.Current = _app;
+			Facade.MainStartAsync();
+			Assert.Equal((int)VerifyResult.Verified, Facade.VerifyUserAndPassword("alice", "alice-pw"));
+			Assert.Equal((int)ClientIdentResult.Success, Program.Execute(_handler, CommandType.eGetClientIdent, "MachineName", "session-mac"));
+			Program.Execute(_handler, CommandType.eSetCacheLocation, "CacheLocation", Path.Combine(_home, "cache"));
+			Facade.StartupDidFinish();
+		}
+
+		public void Dispose()
+		{
+			Program.Execute(_handler, CommandType.eStopUserSession);
+		}
+
+		private string MakeFolder(string name)
+		{
+			string path = Path.Combine(_home, name);
+			Directory.CreateDirectory(path);
+			return path;
+		}
+
+		[Fact]
+		public void Start_and_stop_a_session_and_the_backup_set_persists()
+		{
+			Program.Execute(_handler, CommandType.eStartUserSession);
+			Assert.NotNull(LanveVan.Startup.UserSession);
+
+			string docs = MakeFolder("docs");
+			string skip = Path.Combine(docs, "skip");
+			Directory.CreateDirectory(skip);
+			Program.Execute(_handler, CommandType.eClearBackupSetProxy);
+			Program.Execute(_handler, CommandType.eCreateBackupSetProxy);
+			Program.Execute(_handler, CommandType.eBackupSetIncludePath, "filename", docs);
+			Program.Execute(_handler, CommandType.eBackupSetExcludePath, "filename", skip);
+			Program.Execute(_handler, CommandType.eBackupSetCommit);
+			Assert.True(SpinWait.SpinUntil(() => _app.Events.Any(e => e.StartsWith("eBackupComplete")), 10000));
+
+			Program.Execute(_handler, CommandType.eStopUserSession);
+			Assert.Null(LanveVan.Startup.UserSession);
+			Assert.Contains(_app.Events, e => e.StartsWith("eShutdownFinished"));
+
+			Program.Execute(_handler, CommandType.eStartUserSession);
+			Program.Execute(_handler, CommandType.eCreateBackupSetProxy);
+			Assert.Equal(new[] { docs }, Program.ExecuteArray(_handler, CommandType.eBackupSetGetBackupRootPaths));
+			Assert.Equal(new[] { skip }, Program.ExecuteArray(_handler, CommandType.eBackupSetGetBackupExclusions));
+			Program.Execute(_handler, CommandType.eClearBackupSetProxy);
+		}
+	}
+}
