@@ -77,7 +77,6 @@ static class Program
 			connection.DownloadFile("download.bin", local, null, (name, received, total, state) => Console.WriteLine("downloaded {0} of {1} bytes", received, total));
 			Console.WriteLine("same bytes: " + File.ReadAllBytes(local).SequenceEqual(file));
 		}
-		Console.WriteLine("discovery broadcasts sent: " + Discovery.AnnounceServer());
 
 		Console.WriteLine("== 6. Copyright");
 		foreach (var license in LicenseManager.GetLicenses(typeof(Program).Assembly))

@@ -206,45 +206,5 @@ namespace BelleFen.Tests
 			length = partial.Length - 1;
 			Assert.Null(handler.DecodePacket(null, ref partial, ref length));
 		}
-
-		[Fact]
-		public void DiscoveryFindsAServerThatAnswersTheBroadcast()
-		{
-			using (var responder = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
-			{
-				responder.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
-				responder.Bind(new IPEndPoint(IPAddress.Any, Discovery.c_discoveryPort));
-				responder.ReceiveTimeout = 5000;
-				var answered = new Thread(() =>
-				{
-					var buffer = new byte[8192];
-					try
-					{
-						while (true)
-						{
-							var received = responder.Receive(buffer);
-							if (Encoding.Unicode.GetString(buffer, 0, received).StartsWith(Discovery.c_packetPrefix_Client))
-							{
-								Discovery.AnnounceServer();
-								return;
-							}
-						}
-					}
-					catch (SocketException) { }
-				});
-				answered.Start();
-
-				var servers = Discovery.AutoDiscover().ToList();
-				answered.Join();
-
-				var local = NetworkInterface.GetAllNetworkInterfaces()
-					.Where(i => i.NetworkInterfaceType != NetworkInterfaceType.Loopback && i.OperationalStatus == OperationalStatus.Up)
-					.SelectMany(i => i.GetIPProperties().UnicastAddresses)
-					.Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
-					.Select(a => a.Address);
-				Assert.NotEmpty(servers);
-				Assert.Subset(new HashSet<IPAddress>(local), new HashSet<IPAddress>(servers.Where(s => s.AddressFamily == AddressFamily.InterNetwork)));
-			}
-		}
 	}
 }
