@@ -17,7 +17,7 @@ HostKey /etc/ssh/ssh_host_rsa_key
 HostKey /etc/ssh/ssh_host_ecdsa_key
 PasswordAuthentication yes
 KbdInteractiveAuthentication no
-UsePAM yes
+UsePAM no
 AllowTcpForwarding yes
 GatewayPorts no
 AllowUsers tunneltest
