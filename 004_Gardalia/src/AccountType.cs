@@ -15,4 +15,6 @@ public enum AccountType : short
     Gardalia,
     BusinessSharing,
     BusinessPublic,
+    Unknown = -1,
+    Unregistered = -2,
 }

@@ -51,6 +51,9 @@ namespace WarCrawlers.Tests
 		public Harness(bool test = false)
 		{
 			Game = new MainGame();
+			// One update per step: a fixed time step would run catch-up updates after a slow frame
+			// and see a pressed key twice. The sleep keeps game time near real frames.
+			Game.IsFixedTimeStep = false;
 			if (test)
 				Game.IsTest = true;
 			typeof(Keyboard).GetMethod("SetKeys", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { _keys });
@@ -61,7 +64,10 @@ namespace WarCrawlers.Tests
 		public void Step(int frames = 1)
 		{
 			for (int i = 0; i < frames; i++)
+			{
+				System.Threading.Thread.Sleep(15);
 				Game.RunOneFrame();
+			}
 		}
 
 		public void Hold(params Keys[] keys) { _keys.AddRange(keys); }
@@ -84,8 +90,10 @@ namespace WarCrawlers.Tests
 		{
 			get
 			{
-				FieldInfo f = typeof(Microsoft.Xna.Framework.Game).GetField("_shouldExit", BindingFlags.Instance | BindingFlags.NonPublic);
-				return (bool)f.GetValue(Game);
+				// Game.Exit asks the platform to stop; the SDL platform counts the request.
+				const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+				object platform = typeof(Microsoft.Xna.Framework.Game).GetField("Platform", flags).GetValue(Game);
+				return (int)platform.GetType().GetField("_isExiting", flags).GetValue(platform) > 0;
 			}
 		}
 

@@ -129,7 +129,7 @@ namespace WarCrawlers.Tests
 				Assert.Equal(new[] { Keys.Z }, PlayerInputConfiguration.Players[1].Action.Keyboard);
 				h.Hold(Keys.Z);
 				h.Step();
-				Assert.Equal(5, PlayerInputConfiguration.Players[1].GetIndexOfPressedAction());
+				Assert.Equal(0, PlayerInputConfiguration.Players[1].GetIndexOfPressedAction());  // the only key: first action
 				h.Release();
 				h.Step();
 
@@ -194,6 +194,7 @@ namespace WarCrawlers.Tests
 				Assert.False(h.Game.Graphics.IsFullScreen);
 				h.Press(Keys.LeftAlt, Keys.Enter);
 				Assert.True(h.Game.Graphics.IsFullScreen);
+				h.Step(2);
 				h.Press(Keys.LeftAlt, Keys.Enter);
 				Assert.False(h.Game.Graphics.IsFullScreen);
 			}

@@ -17,6 +17,7 @@ using Gardalia.Lib;
 using System.Xml;
 using Gardalia.Objects.ControlPanel;
 using Gardalia.Mac;
+using File = System.IO.File;
 
 namespace MacClient
 {

@@ -2,6 +2,7 @@ namespace Gardalia.Interfaces
 {
 	using System;
 	using Gardalia.Objects;
+	using Version = System.Version;
 
 	/// <summary>
 	/// Factory to produce files specific to the platform.

@@ -14,126 +14,74 @@ namespace Gardalia.Mac
 	/// </summary>
 	public class Facade
 	{
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void BackupUploadQueueCountChanged(int count, long position, long size);
+		public static void BackupUploadQueueCountChanged(int count, long position, long size) { NativeHost.Call("BackupUploadQueueCountChanged", count, position, size); }
 
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern int FileAPIFindFirstFile(string path, string mask);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern int FileAPIFindNextFile(IntPtr handle);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern string FileAPIFindFileFilename(IntPtr handle);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern string FileAPIFindFileAlternateFilename(IntPtr handle);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern uint FileAPIFindFileAttributes(IntPtr handle);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern ulong FileAPIFindFileGetFileSize(IntPtr handle);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern ulong FileAPIFindFileGetCreationFileTime(IntPtr handle);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern ulong FileAPIFindFileGetLastAccessFileTime(IntPtr handle);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern ulong FileAPIFindFileGetLastModificationFileTime(IntPtr handle);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern int FileAPIFindClose(IntPtr handle);
+		public static int FileAPIFindFirstFile(string path, string mask) { return NativeHost.Call<int>("FileAPIFindFirstFile", path, mask); }
+		public static int FileAPIFindNextFile(IntPtr handle) { return NativeHost.Call<int>("FileAPIFindNextFile", handle); }
+		public static string FileAPIFindFileFilename(IntPtr handle) { return NativeHost.Call<string>("FileAPIFindFileFilename", handle); }
+		public static string FileAPIFindFileAlternateFilename(IntPtr handle) { return NativeHost.Call<string>("FileAPIFindFileAlternateFilename", handle); }
+		public static uint FileAPIFindFileAttributes(IntPtr handle) { return NativeHost.Call<uint>("FileAPIFindFileAttributes", handle); }
+		public static ulong FileAPIFindFileGetFileSize(IntPtr handle) { return NativeHost.Call<ulong>("FileAPIFindFileGetFileSize", handle); }
+		public static ulong FileAPIFindFileGetCreationFileTime(IntPtr handle) { return NativeHost.Call<ulong>("FileAPIFindFileGetCreationFileTime", handle); }
+		public static ulong FileAPIFindFileGetLastAccessFileTime(IntPtr handle) { return NativeHost.Call<ulong>("FileAPIFindFileGetLastAccessFileTime", handle); }
+		public static ulong FileAPIFindFileGetLastModificationFileTime(IntPtr handle) { return NativeHost.Call<ulong>("FileAPIFindFileGetLastModificationFileTime", handle); }
+		public static int FileAPIFindClose(IntPtr handle) { return NativeHost.Call<int>("FileAPIFindClose", handle); }
 
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void FileSystemChangedNotification(string path);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern int FileDescriptorDup();
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void FileDescriptorClose(int handle);
+		public static void FileSystemChangedNotification(string path) { NativeHost.Call("FileSystemChangedNotification", path); }
+		public static int FileDescriptorDup() { return NativeHost.Call<int>("FileDescriptorDup"); }
+		public static void FileDescriptorClose(int handle) { NativeHost.Call("FileDescriptorClose", handle); }
 
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void PreSyncStarted();
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void PreSyncSetTotalItems(ulong itemCount);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void PreSyncItemCompleted(ulong itemCount);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void PreSyncFinished();
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void IntegrityCheckSetProgress(uint percent);
+		public static void PreSyncStarted() { NativeHost.Call("PreSyncStarted"); }
+		public static void PreSyncSetTotalItems(ulong itemCount) { NativeHost.Call("PreSyncSetTotalItems", itemCount); }
+		public static void PreSyncItemCompleted(ulong itemCount) { NativeHost.Call("PreSyncItemCompleted", itemCount); }
+		public static void PreSyncFinished() { NativeHost.Call("PreSyncFinished"); }
+		public static void IntegrityCheckSetProgress(uint percent) { NativeHost.Call("IntegrityCheckSetProgress", percent); }
 
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void BriefcaseDownloadQueueCountChanged(int count, long position, long size);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void BriefcaseUploadQueueCountChanged(int count, long position, long size);
+		public static void BriefcaseDownloadQueueCountChanged(int count, long position, long size) { NativeHost.Call("BriefcaseDownloadQueueCountChanged", count, position, size); }
+		public static void BriefcaseUploadQueueCountChanged(int count, long position, long size) { NativeHost.Call("BriefcaseUploadQueueCountChanged", count, position, size); }
 
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void BriefcaseSetStatusLabel(string text, int state, int count);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void BackupSetStatusLabel(string text, int state, int count);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void GeneralSetStatusLabel(string text, int state);
+		public static void BriefcaseSetStatusLabel(string text, int state, int count) { NativeHost.Call("BriefcaseSetStatusLabel", text, state, count); }
+		public static void BackupSetStatusLabel(string text, int state, int count) { NativeHost.Call("BackupSetStatusLabel", text, state, count); }
+		public static void GeneralSetStatusLabel(string text, int state) { NativeHost.Call("GeneralSetStatusLabel", text, state); }
 
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void BriefcaseSetUpload(string path, string identifier, int itemsCount);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void BriefcaseSetDownload(string path, string identifier, int itemsCount);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void BackupSetUpload(string path, string identifier, int itemsCount);
+		public static void BriefcaseSetUpload(string path, string identifier, int itemsCount) { NativeHost.Call("BriefcaseSetUpload", path, identifier, itemsCount); }
+		public static void BriefcaseSetDownload(string path, string identifier, int itemsCount) { NativeHost.Call("BriefcaseSetDownload", path, identifier, itemsCount); }
+		public static void BackupSetUpload(string path, string identifier, int itemsCount) { NativeHost.Call("BackupSetUpload", path, identifier, itemsCount); }
 
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void BriefcaseUploadProgressChanged(string path, string identifier, int percent, string details);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void BriefcaseDownloadProgressChanged(string path, string identifier, int percent, string details);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void BackupUploadProgressChanged(string path, string identifier, int percent, string details);
+		public static void BriefcaseUploadProgressChanged(string path, string identifier, int percent, string details) { NativeHost.Call("BriefcaseUploadProgressChanged", path, identifier, percent, details); }
+		public static void BriefcaseDownloadProgressChanged(string path, string identifier, int percent, string details) { NativeHost.Call("BriefcaseDownloadProgressChanged", path, identifier, percent, details); }
+		public static void BackupUploadProgressChanged(string path, string identifier, int percent, string details) { NativeHost.Call("BackupUploadProgressChanged", path, identifier, percent, details); }
 
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void BriefcaseUploadFinished(string path, string identifier, long size, int didComplete, int reason);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void BriefcaseDownloadFinished(string path, string identifier, long size, int didComplete, int reason);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void BackupUploadFinished(string path, string identifier, long size, int didComplete, int reason);
+		public static void BriefcaseUploadFinished(string path, string identifier, long size, int didComplete, int reason) { NativeHost.Call("BriefcaseUploadFinished", path, identifier, size, didComplete, reason); }
+		public static void BriefcaseDownloadFinished(string path, string identifier, long size, int didComplete, int reason) { NativeHost.Call("BriefcaseDownloadFinished", path, identifier, size, didComplete, reason); }
+		public static void BackupUploadFinished(string path, string identifier, long size, int didComplete, int reason) { NativeHost.Call("BackupUploadFinished", path, identifier, size, didComplete, reason); }
 
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void BackupSetScanDetails(string rootPath, string lastScan, string nextScan, string currentDirectory, int hashQueueCount);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void BriefcaseSetLastOperations(string[] lastOperations, int queueCount);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void BackupSetLastOperations(string[] lastOperations, int queueCount);
+		public static void BackupSetScanDetails(string rootPath, string lastScan, string nextScan, string currentDirectory, int hashQueueCount) { NativeHost.Call("BackupSetScanDetails", rootPath, lastScan, nextScan, currentDirectory, hashQueueCount); }
+		public static void BriefcaseSetLastOperations(string[] lastOperations, int queueCount) { NativeHost.Call("BriefcaseSetLastOperations", lastOperations, queueCount); }
+		public static void BackupSetLastOperations(string[] lastOperations, int queueCount) { NativeHost.Call("BackupSetLastOperations", lastOperations, queueCount); }
 
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void LogVerbose(string message);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void LogDetail(string message);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void LogNormal(string message);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void LogError(string message);
+		public static void LogVerbose(string message) { NativeHost.Call("LogVerbose", message); }
+		public static void LogDetail(string message) { NativeHost.Call("LogDetail", message); }
+		public static void LogNormal(string message) { NativeHost.Call("LogNormal", message); }
+		public static void LogError(string message) { NativeHost.Call("LogError", message); }
 
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern int GetSystemIdleTime();
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void ThreadSetName(string name);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern object SettingGet(int type, string username, string key, object defaultValue);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void SettingSet(int type, string username, string key, object value);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void SettingDelete(int type, string username, string key);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern object ConfigGet(string key);
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void ConfigSet(string key, object value);
+		public static int GetSystemIdleTime() { return NativeHost.Call<int>("GetSystemIdleTime"); }
+		public static void ThreadSetName(string name) { NativeHost.Call("ThreadSetName", name); }
+		public static object SettingGet(int type, string username, string key, object defaultValue) { return NativeHost.Call<object>("SettingGet", type, username, key, defaultValue); }
+		public static void SettingSet(int type, string username, string key, object value) { NativeHost.Call("SettingSet", type, username, key, value); }
+		public static void SettingDelete(int type, string username, string key) { NativeHost.Call("SettingDelete", type, username, key); }
+		public static object ConfigGet(string key) { return NativeHost.Call<object>("ConfigGet", key); }
+		public static void ConfigSet(string key, object value) { NativeHost.Call("ConfigSet", key, value); }
 
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		private static extern void __SocketSetSocketOptionNOSIGPIPE(IntPtr handle);
+		private static void __SocketSetSocketOptionNOSIGPIPE(IntPtr handle) { NativeHost.Call("__SocketSetSocketOptionNOSIGPIPE", handle); }
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		private static extern void __ShowErrorDialog(string message, byte runIntegrityCheck);
+		private static void __ShowErrorDialog(string message, byte runIntegrityCheck) { NativeHost.Call("__ShowErrorDialog", message, runIntegrityCheck); }
 
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void ShowConflictDialog();
+		public static void ShowConflictDialog() { NativeHost.Call("ShowConflictDialog"); }
 
-	    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void __AddConflict(Dictionary<string, object> conflictDictionary);
+		public static void __AddConflict(Dictionary<string, object> conflictDictionary) { NativeHost.Call("__AddConflict", conflictDictionary); }
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-		public static extern void ShowNotification(string message, int toolTipIcon);
+		public static void ShowNotification(string message, int toolTipIcon) { NativeHost.Call("ShowNotification", message, toolTipIcon); }
 
 		/// <summary>
 		/// Every file-system call goes through this cast. It needs a live user session whose
@@ -427,7 +375,7 @@ namespace Gardalia.Mac
 		{
 			// for some odd reason the user session seems to already kill itself
 			if(LanveVan.Startup.UserSession != null)
-				((MacClient.Configuration)LanveVan.Startup.UserSession.Config).InvalidateSettingCache((Gardalia.ConfigurationManagement.ConfigurationValueType)(short)type, username, valueName);
+				((MacClient.Configuration)LanveVan.Startup.UserSession.Config).InvalidateSettingCache((ConfigurationValueType)(short)type, username, valueName);
 		}
 
 		/// <summary>

@@ -1,3 +1,5 @@
+using System;
+
 namespace Gardalia.Mac
 {
   /// <summary>
@@ -17,8 +19,7 @@ namespace Gardalia.Mac
     // may not be there.... (you would have to examine C++ exe images)
 		//*****************************************************************
     
-    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-    public static extern void __ResponseStart(ResponseType command, int commandID);
+    public static void __ResponseStart(ResponseType command, int commandID) { NativeHost.Call("__ResponseStart", command, commandID); }
 
     /// <summary>
     /// Public managed wrapper that forwards to the internal call, so callers do not bind to the
@@ -29,61 +30,62 @@ namespace Gardalia.Mac
       __ResponseStart(command, commandID);
     }
 
+    /// <summary>
+    /// Starts a response that answers no particular command (id 0).
+    /// </summary>
+    public static void ResponseStart(ResponseType command)
+    {
+      ResponseStart(command, 0);
+    }
+
 		//*****************************************************************
 		// ResponseSetArgument
     //
 		// Sets a string parameter for responses.
 		//*****************************************************************
-    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-    public extern static void ResponseSetArgument(string key, string value);
+    public static void ResponseSetArgument(string key, string value) { NativeHost.Call("ResponseSetArgument", key, value); }
 
 		//*****************************************************************
 		// ResponseSetIntArgument
     //
 		// Sets an int parameter for responses.
 		//*****************************************************************
-    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-    public extern static void ResponseSetIntArgument(string key, int value);
+    public static void ResponseSetIntArgument(string key, int value) { NativeHost.Call("ResponseSetIntArgument", key, value); }
     
 		//*****************************************************************
 		// ResponseSetLongArgument
     //
 		// Sets an Long parameter for responses.
 		//*****************************************************************
-    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-    public extern static void ResponseSetLongArgument(string key, long value);
+    public static void ResponseSetLongArgument(string key, long value) { NativeHost.Call("ResponseSetLongArgument", key, value); }
 
 		//*****************************************************************
 		// ResponseSetPointerArgument
     //
 		// Sets a pointer parameter for responses.
 		//*****************************************************************
-    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-    public unsafe extern static void ResponseSetPointerArgument(string key, void* ptr, ulong length);
+    public unsafe static void ResponseSetPointerArgument(string key, void* ptr, ulong length) { NativeHost.Call("ResponseSetPointerArgument", key, (IntPtr)ptr, length); }
     
 		//*****************************************************************
 		// ResponseSetStringArrayArgument
     //
 		// Sets a string array parameter for responses.
 		//*****************************************************************
-    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-    public extern static void ResponseSetStringArrayArgument(string key, string[ ] stringList);
+    public static void ResponseSetStringArrayArgument(string key, string[ ] stringList) { NativeHost.Call("ResponseSetStringArrayArgument", key, stringList); }
 
     //*****************************************************************
     // ResponseExecuteUnsignedInt
     //
     // Sends a response with an unisigned interger as its return value
     //*****************************************************************
-    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-    public extern static uint ResponseExecuteUnsignedInt();
+    public static uint ResponseExecuteUnsignedInt() { return NativeHost.Call<uint>("ResponseExecuteUnsignedInt"); }
 
     //*****************************************************************
 		// ResponseExecute
     //
 		// Send a response with no return type.
 		//*****************************************************************
-    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-    public extern static void ResponseExecute();
+    public static void ResponseExecute() { NativeHost.Call("ResponseExecute"); }
 	
     
     //*****************************************************************
@@ -91,16 +93,14 @@ namespace Gardalia.Mac
     //
     // Sends a response with a response.
     //*****************************************************************
-    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-    public extern static string ResponseExecuteString();
+    public static string ResponseExecuteString() { return NativeHost.Call<string>("ResponseExecuteString"); }
 
     //*****************************************************************
     // ResponseExecuteUnsignedLong
     //
     // Sends a response with a response.
     //*****************************************************************
-    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-    public extern static ulong ResponseExecuteUnsignedLong();
+    public static ulong ResponseExecuteUnsignedLong() { return NativeHost.Call<ulong>("ResponseExecuteUnsignedLong"); }
 
 
     //*****************************************************************
@@ -108,24 +108,21 @@ namespace Gardalia.Mac
     //
     // Sends a response with an int response.
     //*****************************************************************
-    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-    public extern static int ResponseExecuteInt();
+    public static int ResponseExecuteInt() { return NativeHost.Call<int>("ResponseExecuteInt"); }
 	
     //*****************************************************************
     // ResponseExecuteLong
     //
     // Sends a response with a Long response.
     //*****************************************************************
-    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-    public extern static long ResponseExecuteLong();
+    public static long ResponseExecuteLong() { return NativeHost.Call<long>("ResponseExecuteLong"); }
 
     //*****************************************************************
     // ResponseExecuteArray
     //
     // Sends a response with an array response.
     //*****************************************************************
-    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-    public extern static string[ ] ResponseExecuteArray();
+    public static string[ ] ResponseExecuteArray() { return NativeHost.Call<string[]>("ResponseExecuteArray"); }
 
     //*****************************************************************
     // ResponseExecuteCompleted
@@ -133,40 +130,35 @@ namespace Gardalia.Mac
     // Send a response indicating that an asynchronous responses has
     // finished
     //*****************************************************************
-    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-    public extern static void ResponseExecuteCompleted();
+    public static void ResponseExecuteCompleted() { NativeHost.Call("ResponseExecuteCompleted"); }
 
     //*****************************************************************
 		// LogNormal
     //
 		// Messages for logging to a file
 		//*****************************************************************
-    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-    public extern static void LogNormal(string msg);
+    public static void LogNormal(string msg) { NativeHost.Call("LogNormal", msg); }
 
     //*****************************************************************
 		// LogVerbose
     //
 		// Messages for logging to a file
 		//*****************************************************************
-    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-    public extern static void LogVerbose(string msg);
+    public static void LogVerbose(string msg) { NativeHost.Call("LogVerbose", msg); }
 
     //*****************************************************************
 		// LogDetail
     //
 		// Messages for logging to a file
 		//*****************************************************************
-    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-    public extern static void LogDetail(string msg);
+    public static void LogDetail(string msg) { NativeHost.Call("LogDetail", msg); }
 
     //*****************************************************************
 		// LogError
     //
 		// Messages for logging to a file
 		//*****************************************************************
-    [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
-    public extern static void LogError(string msg);
+    public static void LogError(string msg) { NativeHost.Call("LogError", msg); }
 
 
   };

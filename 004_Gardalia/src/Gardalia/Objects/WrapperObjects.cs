@@ -7,6 +7,8 @@ using Gardalia.Exceptions;
 using ICSharpCode.SharpZipLib.GZip;
 using Gardalia.Interfaces;
 using System.Collections;
+using File = System.IO.File;
+using InvalidDataException = Gardalia.Exceptions.InvalidDataException;
 
 namespace Gardalia.Objects
 {
@@ -26,7 +28,7 @@ namespace Gardalia.Objects
                 // FileShare.ReadWrite lets a log still open for writing by another handle be read.
                 // A missing file, a null path or any read failure leaves that log as an empty
                 // array rather than failing the whole bundle.
-                if (File.Exists(logfilepath1))
+                if (System.IO.File.Exists(logfilepath1))
                     using (FileStream fs = new FileStream(logfilepath1, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         _log1 = new byte[fs.Length];
@@ -41,7 +43,7 @@ namespace Gardalia.Objects
             }
             try
             {
-                if (File.Exists(logfilepath2))
+                if (System.IO.File.Exists(logfilepath2))
                     using (FileStream fs = new FileStream(logfilepath2, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         _log2 = new byte[fs.Length];
@@ -56,7 +58,7 @@ namespace Gardalia.Objects
             }
             try
             {
-                if (File.Exists(logfilepath3))
+                if (System.IO.File.Exists(logfilepath3))
                     using (FileStream fs = new FileStream(logfilepath3, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         _log3 = new byte[fs.Length];

@@ -10,7 +10,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.IO;
 using Gardalia.Objects.Security;
-using Gardalia.SocketClient.SocksProxy;
 using System.Threading;
 using System.Diagnostics;
 

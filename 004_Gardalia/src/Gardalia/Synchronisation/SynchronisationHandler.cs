@@ -25,6 +25,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Timers;
+using Version = System.Version;
 
 namespace Gardalia.Synchronisation
 {

@@ -1,7 +1,7 @@
 using System.IO;
 using System.Net.Sockets;
-using OpenSSL.SSL;
-using OpenSSL.X509;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
 using Gardalia.Objects;
 using Gardalia.Interfaces;
 using MacClient;
@@ -109,19 +109,42 @@ namespace Gardalia.Mac.Factory
 		{
 			// Passing true makes the stream own the socket, so disposing the returned stream
 			// closes the socket too.
-			var ssl = new SslStream(new NetworkStream(socket, true), false, new RemoteCertificateValidationHandler(RemoteValidationCallback), null);
+			var ssl = new SslStream(new NetworkStream(socket, true), false, new RemoteCertificateValidationCallback(RemoteValidationCallback), null);
                         
        		// Blocks until the handshake finishes and throws if it fails or validation is refused.
        		ssl.AuthenticateAsClient(certName);
 			return ssl;	
 		}
 		
-		private bool RemoteValidationCallback(object sender, X509Certificate certificate, X509Chain chain, int depth, VerifyResult result)
+		private bool RemoteValidationCallback(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
 		{
-			// Accepts the peer only when OpenSSL reports no verification error at this depth.
-			return result == VerifyResult.X509_V_OK;
+			// Accepts the peer only when its certificate chain verifies; the name is not matched,
+			// as certName is an organisation name rather than a host.
+			return (errors & ~SslPolicyErrors.RemoteCertificateNameMismatch) == SslPolicyErrors.None;
 		}
 		
+		public void OpenUrl(string url)
+		{
+			ResponseHandler.ResponseStart(ResponseType.eOpenURL, 0);
+			ResponseHandler.ResponseSetArgument("url", url);
+			ResponseHandler.ResponseExecute();
+			ResponseHandler.ResponseExecuteCompleted();
+		}
+
+		public void OpenFolder(string restorePath)
+		{
+			// The native side opens a folder the same way as a file.
+			OpenFile(restorePath);
+		}
+
+		public void OpenFile(string restorePath)
+		{
+			ResponseHandler.ResponseStart(ResponseType.eOpenFile, 0);
+			ResponseHandler.ResponseSetArgument("filename", restorePath);
+			ResponseHandler.ResponseExecute();
+			ResponseHandler.ResponseExecuteCompleted();
+		}
+
 		public IFileSystemWatcher GetFileSystemWatcher(string path)
 		{
 			return new System.IO.LDFileSystemWatcher(path);

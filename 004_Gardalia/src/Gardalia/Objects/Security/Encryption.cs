@@ -115,7 +115,9 @@ namespace Gardalia.Objects.Security
 
 						using (CryptoStream cs = new CryptoStream(ms, t, CryptoStreamMode.Read))
 						{
-							int read = cs.Read(output, 0, output.Length);
+							int read = 0, count;
+							while ((count = cs.Read(output, read, output.Length - read)) > 0)
+								read += count;
 
 							result = new byte[read];
 							Buffer.BlockCopy(output, 0, result, 0, read);

@@ -26,12 +26,7 @@ namespace Gardalia.Objects.Security
 			{
 				if (generate)
 				{
-					CspParameters param = new CspParameters(Handshake.KEYSIZE);
-					param.ProviderType = 1;
-					param.KeyNumber = 1;
-					param.KeyContainerName = "Encryption.GardaliaKeyExchange." + Guid.NewGuid().ToString();
-					param.Flags = CspProviderFlags.UseArchivableKey;
-					_rsa = new RSACryptoServiceProvider(param);
+					_rsa = new RSACryptoServiceProvider(Handshake.KEYSIZE);
           _rsa.PersistKeyInCsp = false;
 					_privateKey = _rsa.ToXmlString(true);
 					_publicKey = _rsa.ToXmlString(false);
