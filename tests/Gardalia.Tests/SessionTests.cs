@@ -14,8 +14,8 @@ namespace Gardalia.Tests
 	/// The session and backup jobs as the native application runs them: log in, register the
 	/// computer, choose the cache, start the session, then the backup commands.
 	/// </summary>
-	[Collection("Gardalia session")]
-	public class SessionTests : IClassFixture<ServerFixture>, IDisposable
+	[Collection("Gardalia")]
+	public class SessionTests : IDisposable
 	{
 		private readonly ServerFixture _fixture;
 		private readonly NativeApp _app;
