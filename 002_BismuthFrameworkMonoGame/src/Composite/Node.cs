@@ -55,10 +55,18 @@ namespace Bismuth.Framework.Composite
 		}
 
 		/// <summary>
-		/// Updates the children; overrides call the base to keep the subtree running.
+		/// The node's own update; the subtree is walked by <see cref="INode.Update"/>.
 		/// </summary>
 		public virtual void Update(GameTime gameTime)
 		{
+		}
+
+		/// <summary>
+		/// Updates this node, then its subtree.
+		/// </summary>
+		void INode.Update(GameTime gameTime)
+		{
+			this.Update(gameTime);
 			for (int i = 0; i < this.Children.Count; i++)
 			{
 				this.Children[i].Update(gameTime);
