@@ -178,6 +178,36 @@ namespace Gardalia.Tests
 		}
 
 		[Fact]
+		public void Did_finish_hands_the_briefcase_root_to_the_session_whose_settings_follow_the_host()
+		{
+			Assert.Equal((int)VerifyResult.Verified, Facade.VerifyUserAndPassword("alice", "alice-pw"));
+			Program.Execute(_handler, CommandType.eGetClientIdent, "MachineName", "finish-mac");
+			Program.Execute(_handler, CommandType.eSetCacheLocation, "CacheLocation", Path.Combine(_fixture.Folder, "finish-cache"));
+			Facade.StartupDidFinish();
+			Program.Execute(_handler, CommandType.eStartUserSession);
+			try
+			{
+				Assert.Equal("0123456789abcdef0123456789abcdef", LanveVan.Startup.UserSession.MetadataHandler.RootId);
+
+				// The native application changes a stored setting: the session reads it once its
+				// cache of that setting, or of all settings, is dropped.
+				var config = LanveVan.Startup.UserSession.Config;
+				string before = config.SupportEmail;
+				Facade.SettingSet(4, "alice", "SupportEmail", "help@one.example");
+				Assert.Equal(before, config.SupportEmail);
+				Facade.SettingsInvalidateCache(4, "alice", "SupportEmail");
+				Assert.Equal("help@one.example", config.SupportEmail);
+				Facade.SettingSet(4, "alice", "SupportEmail", "help@two.example");
+				Facade.SettingsClearCache();
+				Assert.Equal("help@two.example", config.SupportEmail);
+			}
+			finally
+			{
+				Program.Execute(_handler, CommandType.eStopUserSession);
+			}
+		}
+
+		[Fact]
 		public void Gardalia_encryption_mode_hands_over_keys_and_carries_long_frames()
 		{
 			// The RSA handshake and AES frames of port 50234, as the session's connections use them.
