@@ -112,7 +112,6 @@ namespace WarCrawlers.Tests
 				h.Press(Action1);               // the store opens for saving
 				h.Step(20);
 				MoveTo(h, zone, zone.Gate.WorldPosition + new Vector2(240 + 84, 12 + 84));
-				System.Console.WriteLine("DBG store " + zone.StoreLayer.IsVisible + " " + zone.SaveMenuItem.IsSelected + " grabber " + zone.Grabber.Position + " slot " + NodeTree.Find<WarCrawlers.Actors.Builder.Layers.StoreSlot>(zone.StoreLayer).GetWorldBounds().Min + " cwd " + Directory.GetCurrentDirectory());
 				h.Press(Action1);               // slot 1
 				Assert.True(File.Exists(Path.Combine("Saves", "Player4")));
 
