@@ -1,0 +1,162 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Bismuth.Framework.Animations;
+using Bismuth.Framework.Xml;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using WarCrawlers.Actors;
+using WarCrawlers.Actors.Projectiles;
+using WarCrawlers.Actors.Weapons;
+using WarCrawlers.Settings;
+using Xunit;
+
+namespace WarCrawlers.Tests
+{
+	/// <summary>Issue 6: test mode, the war zone's crawlers and modules, the pause menu, victory.</summary>
+	public class WarZoneTests
+	{
+		/// <summary>Writes player N's slot 1 (the preset test mode loads): modules in a ring, action i.</summary>
+		static void SavePreset(int player, params string[] types)
+		{
+			Directory.CreateDirectory("Saves");
+			var preset = new WarCrawlerPreset { Weapons = new List<WeaponPreset>() };
+			for (int i = 0; i < types.Length; i++)
+			{
+				float angle = MathHelper.TwoPi * i / types.Length;
+				preset.Weapons.Add(new WeaponPreset { Type = types[i], ActionIndex = i, Position = new Vector2((float)System.Math.Cos(angle), (float)System.Math.Sin(angle)) * 50, Rotation = angle + MathHelper.PiOver2 });
+			}
+			new XmlSerializer<WarCrawlerPreset[]>().Save(Path.Combine("Saves", "Player" + player), new[] { null, preset, null, null });
+		}
+
+		static void ClearSaves()
+		{
+			Harness.ResetSettings();
+			if (Directory.Exists("Saves"))
+				Directory.Delete("Saves", true);
+		}
+
+		static int Count<T>(Harness h) { return h.Game.WarZoneScene.World.Actors.OfType<T>().Count(); }
+
+		[Fact]
+		public void TestModeStartsTheWarZoneWithFourTeamsAndSavedPresets()
+		{
+			ClearSaves();
+			SavePreset(2, "PixiGun", "Armor");
+			using (var h = new Harness(test: true))
+			{
+				Assert.Same(h.Game.WarZoneScene, h.Scene);
+				List<WarCrawler> crawlers = h.Game.WarZoneScene.Crawlers;
+				Assert.Equal(new[] { Team.A, Team.B, Team.C, Team.D }, crawlers.Select(c => c.Team));
+				Assert.Empty(crawlers[0].Modules);
+				Assert.Equal(new[] { typeof(PixiGun), typeof(Armor) }, crawlers[1].Modules.Select(m => m.GetType()));
+			}
+		}
+
+		[Fact]
+		public void CrawlersMoveAndEveryModuleKindWorksOnItsKey()
+		{
+			ClearSaves();
+			SavePreset(3, "PixiGun", "TheWeasel", "ThunderJack", "MetalSpitter", "Armor");
+			SavePreset(4, "Minigun", "HomeWrecker", "FusionCannon", "ACannon", "Booster");
+			using (var h = new Harness(test: true))
+			{
+				WarCrawler p3 = h.Game.WarZoneScene.Crawlers[2], p4 = h.Game.WarZoneScene.Crawlers[3];
+				Vector2 start = p4.Body.Position;
+				h.Hold(Keys.Up);                 // player 4 thrusts
+				h.Step(10);
+				h.Release();
+				Assert.True(Vector2.Distance(start, p4.Body.Position) > 5);
+				float rotation = h.Game.WarZoneScene.Controllers[3].Rotation;
+				h.Hold(Keys.Left);               // and turns
+				h.Step(5);
+				h.Release();
+				Assert.NotEqual(rotation, h.Game.WarZoneScene.Controllers[3].Rotation);
+
+				Keys[] p3Keys = { Keys.Q, Keys.Tab, Keys.D1, Keys.D2 };
+				System.Type[] p3Shots = { typeof(Bullet), typeof(Lazer), typeof(Bullet), typeof(MetalSpit) };
+				for (int i = 0; i < p3Keys.Length; i++)
+				{
+					int before = h.Game.WarZoneScene.World.Actors.Count(a => a.GetType() == p3Shots[i]);
+					h.Hold(p3Keys[i]);
+					h.Step(3);
+					h.Release();
+					h.Step();
+					Assert.True(h.Game.WarZoneScene.World.Actors.Count(a => a.GetType() == p3Shots[i]) > before, p3Keys[i] + " fired nothing");
+				}
+				Armor armor = p3.Modules.OfType<Armor>().Single();
+				Assert.Equal(h.Game.Weapons.Armor.HealthPoints, armor.HealthPoints);
+
+				h.Hold(Keys.M);                  // the minigun spins up, then fires
+				h.Step(90);
+				h.Release();
+				Assert.True(Count<Bullet>(h) > 0);
+				h.Press(Keys.N);
+				h.Step();
+				Assert.True(Count<Rocket>(h) > 0);
+				h.Press(Keys.H);
+				h.Step();
+				Assert.True(Count<FusionRay>(h) > 0);
+				h.Press(Keys.J);
+				h.Step();
+				Assert.True(Count<CannonBall>(h) > 0);
+				Vector2 velocity = p4.Body.Velocity;
+				h.Press(Keys.K);                 // the booster pushes the crawler
+				Assert.True(p4.Body.Velocity.Length() > velocity.Length() + 1);
+			}
+		}
+
+		[Fact]
+		public void PauseMenuResumesAndGoesBackToAFreshTitle()
+		{
+			ClearSaves();
+			using (var h = new Harness(test: true))
+			{
+				var warZone = h.Game.WarZoneScene;
+				h.Press(Keys.Escape);
+				Assert.True(warZone.PauseMenu.IsOpen);
+				Vector2 position = warZone.Crawlers[2].Body.Position;
+				h.Hold(Keys.R);                  // player 3's thrust
+				h.Step(5);
+				h.Release();
+				Assert.Equal(position, warZone.Crawlers[2].Body.Position);   // nothing moves while paused
+				h.Press(Keys.Enter);             // Resume
+				Assert.False(warZone.PauseMenu.IsOpen);
+
+				h.Press(Keys.Escape);
+				h.Press(Keys.Down);              // Main Menu
+				h.Press(Keys.Enter);
+				h.Fade();
+				Assert.Same(h.Game.TitleScene, h.Scene);
+				Assert.NotSame(warZone, h.Game.WarZoneScene);   // the zones were made anew
+
+				h.Press(Keys.Enter);             // Start: a fresh build zone with nobody joined
+				h.Fade();
+				Assert.Same(h.Game.BuildZoneScene, h.Scene);
+				Assert.DoesNotContain(h.Game.BuildZoneScene.BuildZones, z => z.HasJoined);
+				h.Press(Keys.Escape);
+				h.Press(Keys.Up);                // Exit
+				h.Press(Keys.Enter);
+				Assert.True(h.IsExiting);
+			}
+		}
+
+		[Fact]
+		public void ATeamWithoutWeaponsDiesAndTheLastTeamWins()
+		{
+			ClearSaves();
+			SavePreset(4, "PixiGun");
+			using (var h = new Harness(test: true))
+			{
+				var warZone = h.Game.WarZoneScene;
+				for (int i = 0; i < 900 && warZone.WinnerTeam == Team.None; i++)
+					h.Step();
+				Assert.Equal(Team.D, warZone.WinnerTeam);
+				Assert.True(warZone.Crawlers.Take(3).All(c => c.IsDestroyed));
+				Assert.False(warZone.Crawlers[3].IsDestroyed);
+				h.Step();
+				Assert.NotEqual(AnimationState.Stopped, warZone.VictoryAnimation.State);
+			}
+		}
+	}
+}
