@@ -12,8 +12,8 @@ using Xunit;
 namespace Mortis.Tests
 {
     /// <summary>
-    /// Starts the game as Program does, on the Xvfb display of .ci/setup/mortis.sh unless DISPLAY
-    /// is set, with the working directory beside the copied Resources, and steps its level.
+    /// Starts the game as Program does, on the Xvfb display :95 that .ci/setup/mortis.sh starts,
+    /// with the working directory beside the copied Resources, and steps its level.
     /// </summary>
     static class GameRun
     {
@@ -22,7 +22,7 @@ namespace Mortis.Tests
 
         public static MortisGame Start()
         {
-            setenv("DISPLAY", ":95", 0);
+            setenv("DISPLAY", ":95", 1);
             setenv("ALSOFT_DRIVERS", "null", 0);
             Directory.SetCurrentDirectory(System.IO.Path.Combine(AppContext.BaseDirectory, "Resources"));
             MortisGame game = new MortisGame();

@@ -98,6 +98,33 @@ namespace Mortis.Tests
         }
 
         [Fact]
+        public void MushroomsRegrowWhileOneLivesAndTheDoorOpensOnlyWhileAllAreDead()
+        {
+            using (MortisGame game = GameRun.Start())
+            {
+                game.LevelManager.LoadLevel(3);
+                MortisLevel level = GameRun.Level(game);
+                InteractiveMortisObject first = GameRun.Get<InteractiveMortisObject>(level, "mushroom1");
+                InteractiveMortisObject second = GameRun.Get<InteractiveMortisObject>(level, "mushroom2");
+
+                second.IsAlive = false;
+                GameRun.Step(game, 2);
+                Assert.True(second.IsAlive);
+                Assert.False(level.door.IsOpen());
+
+                first.IsAlive = false;
+                second.IsAlive = false;
+                GameRun.Step(game, 2);
+                Assert.False(second.IsAlive);
+                Assert.True(level.door.IsOpen());
+
+                first.IsAlive = true;
+                GameRun.Step(game, 2);
+                Assert.False(level.door.IsOpen());
+            }
+        }
+
+        [Fact]
         public void TheOpenDoorLoadsTheNextLevelWrappingToTheFirstAndDeathReloads()
         {
             using (MortisGame game = GameRun.Start())
