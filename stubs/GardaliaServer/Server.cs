@@ -26,6 +26,9 @@ namespace GardaliaServer
 		private readonly ServerData _data;
 		private readonly X509Certificate2 _certificate;
 		private readonly TcpListener[] _listeners;
+		private readonly BackupService _backup;
+		private readonly RestoreService _restore;
+		private readonly BriefcaseService _briefcase;
 		private volatile bool _running = true;
 
 		/// <param name="dataPath">The accounts file; registered clients are written back to it.</param>
@@ -35,12 +38,17 @@ namespace GardaliaServer
 			_dataPath = dataPath;
 			_data = ServerData.Load(dataPath);
 			_certificate = X509CertificateLoader.LoadPkcs12FromFile(certificatePath, null);
+			_backup = new BackupService(address, gardaliaPort);
+			_restore = new RestoreService(address, _certificate, _backup);
+			_briefcase = new BriefcaseService(address, _backup);
 			_listeners = new[] { new TcpListener(address, sslPort), new TcpListener(address, gardaliaPort) };
 			for (int i = 0; i < _listeners.Length; i++)
 			{
 				TcpListener listener = _listeners[i];
 				bool ssl = i == 0;
-				listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+				// SO_REUSEADDR alone (.NET's ReuseAddress adds SO_REUSEPORT on Linux, which would let a
+				// second server share the port): restarts are not held up by old connections.
+				listener.Server.SetRawSocketOption(1, 2, BitConverter.GetBytes(1));
 				listener.Start();
 				new Thread(() => Accept(listener, ssl)) { IsBackground = true }.Start();
 			}
@@ -51,11 +59,29 @@ namespace GardaliaServer
 			get { return _data; }
 		}
 
+		public BackupService Backup
+		{
+			get { return _backup; }
+		}
+
+		public RestoreService Restore
+		{
+			get { return _restore; }
+		}
+
+		public BriefcaseService Briefcase
+		{
+			get { return _briefcase; }
+		}
+
 		public void Dispose()
 		{
 			_running = false;
 			foreach (TcpListener listener in _listeners)
 				listener.Stop();
+			_backup.Dispose();
+			_restore.Dispose();
+			_briefcase.Dispose();
 		}
 
 		private void Accept(TcpListener listener, bool ssl)
@@ -234,6 +260,15 @@ namespace GardaliaServer
 				case MessageCode.ReassignClient:
 					return ReassignClient(account, new Client(request.Data[0]), new Client(request.Data[1]));
 				default:
+					Message backup = _backup.Handle(account, request);
+					if (backup != null)
+						return backup;
+					Message restore = _restore.Handle(account, request);
+					if (restore != null)
+						return restore;
+					Message briefcase = _briefcase.Handle(account, request);
+					if (briefcase != null)
+						return briefcase;
 					// Billing details and everything this stand-in does not keep.
 					return new Message(MessageCode.InvalidRequest);
 			}

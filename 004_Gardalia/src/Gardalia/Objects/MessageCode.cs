@@ -152,6 +152,8 @@ namespace Gardalia.Objects
         UploadedFiles = 143,
         VerifyAccount = 144,
         VerifyDataIds = 145,
+        GetFileVersions = 146,
+        FileVersions = 147,
         SendLogsControl = 10001,
         SendMetadataControl = 10002,
         SendRegistryControl = 10003,
