@@ -87,6 +87,9 @@ namespace Mortis.src
                 return;
             timer += seconds;
             float frameTime = 1f / fps;
+            // The run may have been moved since the last frame: start it over then.
+            if (frame < Math.Min(StartFrame, EndFrame) || frame > Math.Max(StartFrame, EndFrame))
+                frame = First;
             while (Playing && timer >= frameTime)
             {
                 timer -= frameTime;
