@@ -108,7 +108,7 @@ namespace BelleFen.Application
 		/// </summary>
 		public string Path_Data
 		{
-			get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BelleFen", ApplicationName); }
+			get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "BelleFen", ApplicationName); }
 		}
 
 		/// <summary>
@@ -265,16 +265,8 @@ namespace BelleFen.Application
 					}
 				}
 
-				// Each pass ends after a log in or log out; it goes on until the UI stops or the
-				// server is gone.
-				while (!m_applicationStopped.WaitOne(0))
-				{
-					m_applicationCore.OnMainLoop(m_connection);
-					if (!m_connection.IsConnected || m_applicationStopped.WaitOne(200))
-					{
-						break;
-					}
-				}
+				// The core's pass ends the program (after a log in, a log out or a close).
+				m_applicationCore.OnMainLoop(m_connection);
 			}
 			catch (RestartRequiredException ex)
 			{

@@ -18,7 +18,7 @@ namespace BelleFen.Authenticator.CredentialStorageProviders
 
 		public static string StorePath
 		{
-			get { return Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.ApplicationData), "BelleFen", "Credentials.xml"); }
+			get { return Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "BelleFen", "Credentials.xml"); }
 		}
 
 		protected override bool IsAvailable
