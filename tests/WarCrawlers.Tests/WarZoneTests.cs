@@ -36,7 +36,21 @@ namespace WarCrawlers.Tests
 				Directory.Delete("Saves", true);
 		}
 
-		static int Count<T>(Harness h) { return h.Game.WarZoneScene.World.Actors.OfType<T>().Count(); }
+		/// <summary>Holds the key until the crawler shoots a new projectile of the type (or gives up).</summary>
+		static bool Fires(Harness h, WarCrawler crawler, Keys key, System.Type type)
+		{
+			var before = new HashSet<Actor>(h.Game.WarZoneScene.World.Actors);
+			h.Hold(key);
+			bool fired = false;
+			for (int i = 0; i < 300 && !fired; i++)
+			{
+				h.Step();
+				fired = h.Game.WarZoneScene.World.Actors.Any(a => a.GetType() == type && !before.Contains(a) && (((Projectile)a).Owner == crawler || a is FusionRay));  // the ray is drawn, not owned
+			}
+			h.Release();
+			h.Step();
+			return fired;
+		}
 
 		[Fact]
 		public void TestModeStartsTheWarZoneWithFourTeamsAndSavedPresets()
@@ -73,33 +87,16 @@ namespace WarCrawlers.Tests
 				h.Release();
 				Assert.NotEqual(rotation, h.Game.WarZoneScene.Controllers[3].Rotation);
 
-				Keys[] p3Keys = { Keys.Q, Keys.Tab, Keys.D1, Keys.D2 };
-				System.Type[] p3Shots = { typeof(Bullet), typeof(Lazer), typeof(Bullet), typeof(MetalSpit) };
-				for (int i = 0; i < p3Keys.Length; i++)
-				{
-					int before = h.Game.WarZoneScene.World.Actors.Count(a => a.GetType() == p3Shots[i]);
-					h.Hold(p3Keys[i]);
-					h.Step(3);
-					h.Release();
-					h.Step();
-					Assert.True(h.Game.WarZoneScene.World.Actors.Count(a => a.GetType() == p3Shots[i]) > before, p3Keys[i] + " fired nothing");
-				}
+				Assert.True(Fires(h, p3, Keys.Q, typeof(Bullet)), "PixiGun");
+				Assert.True(Fires(h, p3, Keys.Tab, typeof(Lazer)), "TheWeasel");
+				Assert.True(Fires(h, p3, Keys.D1, typeof(Bullet)), "ThunderJack");
+				Assert.True(Fires(h, p3, Keys.D2, typeof(MetalSpit)), "MetalSpitter");
 				Armor armor = p3.Modules.OfType<Armor>().Single();
 				Assert.Equal(h.Game.Weapons.Armor.HealthPoints, armor.HealthPoints);
-
-				h.Hold(Keys.M);                  // the minigun spins up, then fires
-				h.Step(90);
-				h.Release();
-				Assert.True(Count<Bullet>(h) > 0);
-				h.Press(Keys.N);
-				h.Step();
-				Assert.True(Count<Rocket>(h) > 0);
-				h.Press(Keys.H);
-				h.Step();
-				Assert.True(Count<FusionRay>(h) > 0);
-				h.Press(Keys.J);
-				h.Step();
-				Assert.True(Count<CannonBall>(h) > 0);
+				Assert.True(Fires(h, p4, Keys.M, typeof(Bullet)), "Minigun");   // after spinning up
+				Assert.True(Fires(h, p4, Keys.N, typeof(Rocket)), "HomeWrecker");
+				Assert.True(Fires(h, p4, Keys.H, typeof(FusionRay)), "FusionCannon");
+				Assert.True(Fires(h, p4, Keys.J, typeof(CannonBall)), "ACannon");
 				Vector2 velocity = p4.Body.Velocity;
 				h.Press(Keys.K);                 // the booster pushes the crawler
 				Assert.True(p4.Body.Velocity.Length() > velocity.Length() + 1);
