@@ -15,18 +15,11 @@ namespace Bismuth.Framework.Audio
 		public XactSoundManager(string settingsFile, string waveBankFile, string soundBankFile)
 			: base((WaveSounds ?? new WaveSound[0]).ToDictionary(s => s.Name))
 		{
-			this.SettingsFile = settingsFile;
-			this.WaveBankFile = waveBankFile;
-			this.SoundBankFile = soundBankFile;
 		}
 
 		/// <summary>
 		/// The sounds the cues are made from, by sound name.
 		/// </summary>
 		public static IEnumerable<WaveSound> WaveSounds { get; set; }
-
-		public string SettingsFile { get; private set; }
-		public string WaveBankFile { get; private set; }
-		public string SoundBankFile { get; private set; }
 	}
 }

@@ -44,7 +44,7 @@ namespace Bismuth.Framework.Composite
 		/// <summary>
 		/// The transform from this node's space into its parent's.
 		/// </summary>
-		public Matrix LocalTransform
+		private Matrix LocalTransform
 		{
 			get
 			{

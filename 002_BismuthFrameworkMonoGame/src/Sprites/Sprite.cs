@@ -23,21 +23,6 @@ namespace Bismuth.Framework.Sprites
 		public Rectangle Rectangle { get; set; }
 		public Vector2 Origin { get; set; }
 		public Color Color { get; set; }
-		public float Depth { get; set; }
-
-		/// <summary>
-		/// Sets texture, region and origin from a sprite sheet frame.
-		/// </summary>
-		public SpriteFrame Frame
-		{
-			get { return new SpriteFrame { Texture = this.Texture, Rectangle = this.Rectangle, Origin = this.Origin }; }
-			set
-			{
-				this.Texture = value.Texture;
-				this.Rectangle = value.Rectangle;
-				this.Origin = value.Origin;
-			}
-		}
 
 		public virtual void Draw(ISpriteBatch spriteBatch)
 		{
@@ -48,7 +33,7 @@ namespace Bismuth.Framework.Sprites
 			Rectangle? source = this.Rectangle.IsEmpty ? (Rectangle?)null : this.Rectangle;
 			float scale = this.WorldScale / (this.Scale == 0 ? 1f : this.Scale);
 			SpriteEffects effects = (this.FlipX ? SpriteEffects.FlipHorizontally : SpriteEffects.None) | (this.FlipY ? SpriteEffects.FlipVertically : SpriteEffects.None);
-			spriteBatch.Draw(this.Texture, this.WorldPosition, source, this.Color * this.WorldOpacity, this.WorldRotation, this.Origin, new Vector2(this.ScaleX * scale, this.ScaleY * scale), effects, this.Depth);
+			spriteBatch.Draw(this.Texture, this.WorldPosition, source, this.Color * this.WorldOpacity, this.WorldRotation, this.Origin, new Vector2(this.ScaleX * scale, this.ScaleY * scale), effects, 0f);
 		}
 
 		protected override void CopyTo(INode node)
@@ -59,7 +44,6 @@ namespace Bismuth.Framework.Sprites
 			sprite.Rectangle = this.Rectangle;
 			sprite.Origin = this.Origin;
 			sprite.Color = this.Color;
-			sprite.Depth = this.Depth;
 		}
 	}
 }
