@@ -31,6 +31,7 @@ namespace GardaliaServer
 		private readonly Dictionary<string, DataStream> _streams = new Dictionary<string, DataStream>();
 		private readonly TcpListener _dataListener;
 		private readonly int _transferPort;
+		private readonly Dictionary<string, int> _nasCounts = new Dictionary<string, int>();
 		private long _nextDataId = 1000;
 		private long _rowVersion = 1;
 
@@ -101,6 +102,19 @@ namespace GardaliaServer
 		}
 
 		/// <summary>
+		/// The computers and NAS devices the account has, sent with its settings.
+		/// </summary>
+		public DeviceCount DeviceCount(AccountRecord account)
+		{
+			lock (_lock)
+			{
+				int nas;
+				_nasCounts.TryGetValue(account.Username, out nas);
+				return new DeviceCount { ClientCount = account.Clients.Count, NasCount = nas };
+			}
+		}
+
+		/// <summary>
 		/// The reply to a backup message, or null for a code this service does not keep.
 		/// </summary>
 		public Message Handle(AccountRecord account, Message request)
@@ -110,6 +124,13 @@ namespace GardaliaServer
 				Dictionary<string, Gardalia.Objects.File> files = Records(account.Username);
 				switch (request.Code)
 				{
+					case MessageCode.NOOP:
+						return new Message(MessageCode.NOOP);
+					case MessageCode.UpdateClientBackupSize:
+						return new Message(MessageCode.Success);
+					case MessageCode.UpdateClientNasCount:
+						_nasCounts[account.Username] = new IntWrapper(request.Data[0]).Value;
+						return new Message(MessageCode.Success);
 					case MessageCode.GetTransferServer:
 						return new Message(MessageCode.TransferServer, new TransferServer("127.0.0.1", _transferPort));
 					case MessageCode.GetServerTime:
@@ -232,7 +253,7 @@ namespace GardaliaServer
 				return new Message(MessageCode.FileDeleted);
 			long dataId = details.DataId > 0 ? details.DataId : _nextDataId++;
 			_uploads[dataId] = new Upload { DataId = dataId, FileId = details.FileId, Hash = details.Hash, Size = details.Size };
-			var reply = new UploadDetails(dataId, 0, details.Size, details.Hash, details.FileId, 0, file.Backup);
+			var reply = new UploadDetails(dataId, 0, details.Size, details.Hash, details.FileId, 0, file.Backup) { NeedsThumbnail = false };
 			return new Message(MessageCode.UploadDetails, reply, file);
 		}
 
@@ -343,6 +364,7 @@ namespace GardaliaServer
 			uint running = Crc32Calc.GetCrcValue(Crc32Calc.ChecksumStart(), 0, upload.Received, (uint)upload.Received.Length);
 			var reply = new UploadDetails(upload.DataId, upload.Received.Length, upload.Size, upload.Hash, upload.FileId, running, true);
 			reply.Checksum = Crc32Calc.GetFinalChecksum(running);
+			reply.NeedsThumbnail = false;
 			return new Message(MessageCode.UploadComplete, reply, new BoolWrapper(false));
 		}
 

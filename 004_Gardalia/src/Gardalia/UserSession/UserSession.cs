@@ -95,6 +95,8 @@ namespace Gardalia.UserSession
 			Coordinator = new Coordinator();
 			if (NotificationManager == null)
 				NotificationManager = new MacClient.MacWrappers.TaskTrayIcon(new MacClient.MacWrappers.HostTrayIconService());
+			if (FileSystem == null)
+				FileSystem = new LanveVan.Filesystem(this);
 			MetadataHandler = _factory.GetMetadataHandler(this);
 			DownloadHandler = _factory.GetDownloadHandler(this);
 			MetadataHandler.Start();

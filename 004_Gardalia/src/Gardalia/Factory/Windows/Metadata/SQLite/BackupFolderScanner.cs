@@ -82,7 +82,10 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 					if (!data.ChangeLogContains(ChangeType.Contents))
 						_metadata.LogChange(data, ChangeType.Contents);
 					else
+					{
 						_metadata.SaveFileData(data);
+						_userSession.SynchronisationHandler.AddEntryToStack(data, ChangeType.Contents);
+					}
 					count++;
 				}
 				else if (RebuildQueues)
