@@ -60,6 +60,11 @@ namespace GardaliaServer
 			new Thread(AcceptData) { IsBackground = true }.Start();
 		}
 
+		/// <summary>
+		/// Raised with the record when a file's uploaded data has been stored.
+		/// </summary>
+		public event Action<Gardalia.Objects.File> DataStored;
+
 		public int DataPort
 		{
 			get { return ((IPEndPoint)_dataListener.LocalEndpoint).Port; }
@@ -391,6 +396,8 @@ namespace GardaliaServer
 					file.Uploaded = true;
 					file.RowVersion = NextRowVersion();
 					_uploads.Remove(upload.DataId);
+					if (DataStored != null)
+						DataStored(file);
 				}
 			}
 			return new Message(MessageCode.FileDataFinalized, file);
