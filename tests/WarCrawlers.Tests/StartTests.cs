@@ -70,7 +70,11 @@ namespace WarCrawlers.Tests
 				h.Press(Keys.Down);
 				h.Press(Keys.Left);             // speed 12 -> 11
 				h.Press(Keys.Down);             // resolution
+				h.Press(Keys.Right);            // 1280 x 720 -> 1600 x 900, applied on leaving
 				h.Press(Keys.Down);             // full screen
+				Assert.Equal(1600, h.Game.Graphics.PreferredBackBufferWidth);
+				h.Press(Keys.Enter);            // full screen on
+				Assert.True(h.Game.Graphics.IsFullScreen);
 				h.Press(Keys.Down);             // music
 				h.Press(Keys.Enter);            // music off
 				Assert.False(settings.Menu.PlayMusic.Value);
@@ -84,6 +88,9 @@ namespace WarCrawlers.Tests
 				Assert.Equal(60f, h.Game.Game.Crawler.HealthPoints);
 				Assert.Equal(11f, h.Game.Game.Crawler.MovementSpeed);
 				Assert.False(h.Game.Configuration.Audio.IsMusicEnabled);
+				Assert.Equal(1600, h.Game.Configuration.Video.Width);
+				Assert.True(h.Game.Configuration.Video.IsFullScreen);
+				Assert.True(h.Game.Graphics.IsFullScreen);
 				GeneralSettingsScene settings = h.Game.GeneralSettingsScene;
 				Assert.Equal(450, settings.Menu.Credits.Value);
 
