@@ -236,7 +236,8 @@ namespace GardaliaServer
 							SharingEnabled = account.SharingEnabled,
 						},
 						// No brand logo is stored here, so the client uses its own.
-						new ThumbnailData(0, new byte[0], "", ""));
+						new ThumbnailData(0, new byte[0], "", ""),
+						_backup.DeviceCount(account));
 				case MessageCode.GetBriefcaseRoot:
 					return new Message(MessageCode.GetBriefcaseRoot, new StringWrapper(account.RootId));
 				case MessageCode.GetNewClientIdent:

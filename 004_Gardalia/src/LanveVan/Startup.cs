@@ -121,6 +121,8 @@ namespace LanveVan
 			IConfiguration config = _factory.GetConfiguration(Configuration.LastUsedUserName);
 			var session = new Gardalia.UserSession.UserSession(_factory, config, AppVersion);
 			session.Start();
+			if (UIController != null)
+				session.SynchronisationHandler.AssignStatusEvents(UIController.StatusDialog);
 			UserSession = session;
 
 			if (_briefcaseRootId != null)
@@ -157,8 +159,11 @@ namespace LanveVan
 		{
 			IUserSession session = UserSession;
 			UserSession = null;
-			if (session != null)
-				session.Stop();
+			if (session == null)
+				return;
+			if (UIController != null)
+				session.SynchronisationHandler.RemoveStatusEvents(UIController.StatusDialog);
+			session.Stop();
 		}
 	}
 }
