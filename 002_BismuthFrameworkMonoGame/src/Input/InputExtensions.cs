@@ -22,11 +22,12 @@ namespace Bismuth.Framework.Input
 		}
 
 		/// <summary>
-		/// Down in this state and up in the previous frame's input state.
+		/// Down in this newly read state and up in the last recorded input state (the game reads the
+		/// keyboard before BismuthGame.Update records this frame's state).
 		/// </summary>
 		public static bool IsKeyPressedOnce(this KeyboardState keyboardState, Keys key)
 		{
-			return keyboardState.IsKeyDown(key) && !InputState.GetPreviousState().KeyboardState.IsKeyDown(key);
+			return keyboardState.IsKeyDown(key) && !InputState.GetState().KeyboardState.IsKeyDown(key);
 		}
 	}
 }
