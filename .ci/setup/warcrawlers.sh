@@ -4,7 +4,7 @@
 # The tests use display :91 (WARCRAWLERS_DISPLAY overrides it) and set ALSOFT_DRIVERS=null themselves.
 set -euo pipefail
 export DEBIAN_FRONTEND=noninteractive
-apt-get install -y -qq xvfb xauth libgl1-mesa-dri libglx-mesa0 libegl1 fonts-dejavu-core >/dev/null
+apt-get install -y -qq xvfb xauth libgl1-mesa-dri libglx-mesa0 libegl1 >/dev/null
 DISPLAY_NUM="${WARCRAWLERS_DISPLAY:-:91}"
 if ! xdpyinfo -display "$DISPLAY_NUM" >/dev/null 2>&1 && ! [ -e "/tmp/.X11-unix/X${DISPLAY_NUM#:}" ]; then
 	setsid nohup Xvfb "$DISPLAY_NUM" -screen 0 1280x720x24 -nolisten tcp >/tmp/warcrawlers-xvfb.log 2>&1 < /dev/null &

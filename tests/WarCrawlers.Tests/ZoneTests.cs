@@ -110,22 +110,22 @@ namespace WarCrawlers.Tests
 
 				MoveTo(h, zone, zone.SaveMenuItem.WorldPosition);
 				h.Press(Action1);               // the store opens for saving
-				h.Step(20);
+				h.Step(40);
 				MoveTo(h, zone, zone.Gate.WorldPosition + new Vector2(240 + 84, 12 + 84));
 				h.Press(Action1);               // slot 1
 				Assert.True(File.Exists(Path.Combine("Saves", "Player4")));
 
 				crawler.Deattach(crawler.Modules[0]);
 				zone.Credits += 10;
-				h.Step(20);
+				h.Step(40);
 				MoveTo(h, zone, zone.LoadMenuItem.WorldPosition);
 				h.Press(Action1);
-				h.Step(20);
+				h.Step(40);
 				MoveTo(h, zone, zone.Gate.WorldPosition + new Vector2(240 + 84, 12 + 84));
 				h.Press(Action1);               // slot 1 back on the crawler
 				Assert.IsType<PixiGun>(Assert.Single(crawler.Modules));
 				Assert.Equal(390, zone.Credits);
-				h.Step(20);
+				h.Step(40);
 
 				MoveTo(h, zone, zone.ReadyMenuItem.WorldPosition);
 				h.Press(Action1);
