@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Bismuth.Framework.Animations;
+using Bismuth.Framework.Composite;
 using Bismuth.Framework.Xml;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -90,10 +91,14 @@ namespace WarCrawlers.Tests
 				Assert.True(Fires(h, p3, Keys.Q, typeof(Bullet)), "PixiGun");
 				Assert.True(Fires(h, p3, Keys.Tab, typeof(Lazer)), "TheWeasel");
 				Assert.True(Fires(h, p3, Keys.D1, typeof(Bullet)), "ThunderJack");
+				AmmoCounter ammo = NodeTree.Find<AmmoCounter>(p3.Modules.OfType<ThunderJack>().Single());
+				Assert.True(ammo.Count < ammo.Max);   // rounds used
 				Assert.True(Fires(h, p3, Keys.D2, typeof(MetalSpit)), "MetalSpitter");
 				Armor armor = p3.Modules.OfType<Armor>().Single();
 				Assert.Equal(h.Game.Weapons.Armor.HealthPoints, armor.HealthPoints);
 				Assert.True(Fires(h, p4, Keys.M, typeof(Bullet)), "Minigun");   // after spinning up
+				ammo = NodeTree.Find<AmmoCounter>(p4.Modules.OfType<Minigun>().Single());
+				Assert.True(ammo.Count < ammo.Max);
 				Assert.True(Fires(h, p4, Keys.N, typeof(Rocket)), "HomeWrecker");
 				Assert.True(Fires(h, p4, Keys.H, typeof(FusionRay)), "FusionCannon");
 				Assert.True(Fires(h, p4, Keys.J, typeof(CannonBall)), "ACannon");
