@@ -138,6 +138,8 @@ namespace LanveVan
 				s.Write(buffer, 0, (int)size);
 			}
 			fd.ModifiedDate = DateTime.Now;
+			// New contents need a new hash before they are uploaded.
+			fd.Hash = null;
 			fd.Size = Metadata.GetFileSize(fd, true);
 			if (!fd.ChangeLogContains(ChangeType.Contents))
 				Metadata.LogChange(fd, ChangeType.Contents);
@@ -174,6 +176,7 @@ namespace LanveVan
 				using (Stream s = Metadata.OpenFile(fd, true, true))
 					s.SetLength(fileSize);
 				fd.Size = fileSize;
+				fd.Hash = null;
 				Metadata.LogChange(fd, ChangeType.Contents);
 			}
 			Metadata.SetFileAttributes(fd, null, null, null,
