@@ -1,7 +1,8 @@
 // Stand-in for the native Mac application: a console program that loads the Gardalia client
 // library, calls Facade and CommandHandler in the order the application does (start, log-in,
-// client identity, cache settings, pre-sync, end of welcome), then runs the commands typed on
-// standard input, one a line: "<CommandType> [key=value ...]" or "quit".
+// client identity, cache settings, pre-sync, end of welcome, user session), then runs the commands
+// typed on standard input, one a line: "<CommandType> [key=value ...]", until "quit", and stops the
+// session.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -65,6 +66,8 @@ namespace GardaliaHost
 				Execute(handler, CommandType.eStartPreSync);
 			Facade.StartupDidFinish();
 			Console.WriteLine("welcome finished");
+			Execute(handler, CommandType.eStartUserSession);
+			Console.WriteLine("session {0}", LanveVan.Startup.UserSession != null ? "started" : "not started");
 
 			string line;
 			while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
@@ -86,6 +89,7 @@ namespace GardaliaHost
 				}
 				Console.WriteLine("{0}: {1}", command, Execute(handler, command, commandArgs.ToArray()));
 			}
+			Execute(handler, CommandType.eStopUserSession);
 			return 0;
 		}
 
