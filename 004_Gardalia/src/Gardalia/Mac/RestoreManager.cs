@@ -120,18 +120,37 @@ namespace Gardalia.Mac
         #endregion
 
         #region Public methods
+        /// <summary>
+        /// The users the restore can sign in as, filled by FetchUserList: the one signed in, then
+        /// the accounts the server links to it (their passwords are not known here).
+        /// </summary>
+        private System.Collections.Generic.List<User> _users = new System.Collections.Generic.List<User>();
+
         private string[] FetchUserList()
         {
-            return new string[] { "tom", "dick", "harry" };
+            _users = new System.Collections.Generic.List<User>();
+            if (_running)
+            {
+                _users.Add(new User { Username = _checkedUsername, Password = _checkedPassword });
+                System.Collections.Generic.List<User> linked = new System.Collections.Generic.List<User>();
+                Connector.GetUserList(ref linked, false);
+                _users.AddRange(linked.FindAll(u => !string.Equals(u.Username, _checkedUsername, StringComparison.OrdinalIgnoreCase)));
+            }
+            return _users.ConvertAll(u => u.Username).ToArray();
         }
 
         private string[] FetchPwdList()
         {
-            return new string[] { "pwd1", "pwd2", "pwd3" };
+            return _users.ConvertAll(u => u.Password ?? string.Empty).ToArray();
         }
+
+        private string _checkedUsername;
+        private string _checkedPassword;
 
         public void CheckCredentials(string username, string password)
         {
+            _checkedUsername = username;
+            _checkedPassword = password;
             bool credentialsApproved;
             if (Connector.CheckCredentials(username, password, out credentialsApproved))
             {
@@ -140,6 +159,7 @@ namespace Gardalia.Mac
                 ResponseHandler.ResponseSetIntArgument("login", 1);
                 ResponseHandler.ResponseSetStringArrayArgument("AllUsers", FetchUserList());
                 ResponseHandler.ResponseSetStringArrayArgument("AllPwds", FetchPwdList());
+                ResponseHandler.ResponseExecute();
                 ResponseHandler.ResponseExecuteCompleted();
             }
             else

@@ -39,6 +39,15 @@ namespace Gardalia.Restore.CommsObjects
 			Success = false;
 		}
 
+		/// <summary>
+		/// Sends a further message in the same conversation and returns its reply.
+		/// </summary>
+		protected Message GetAdditionalData(Message msg)
+		{
+			GetAdditionalDataDelegate handler = OnGetAdditionalData;
+			return handler != null ? handler(msg) : null;
+		}
+
 		protected ThrottledStreamWrapper[] SendAdditionalData(Message msg, ReadMode mode)
 		{
 			SendAdditionalDataDelegate handler = OnSendAdditionalData;
@@ -59,11 +68,16 @@ namespace Gardalia.Restore.CommsObjects
 				RowVersion = f.RowVersion,
 				Deleted = f.DeletedDate != DateTime.MinValue,
 				DeletedDate = f.DeletedDate,
-				Uploaded = f.Uploaded
+				Uploaded = f.Uploaded,
+				Hash = f.Hash
 			};
 		}
 	}
 
+	/// <summary>
+	/// Asks for the account: the server first asks the socket to log in with the credentials the
+	/// connector holds, so the account comes back only for the right password.
+	/// </summary>
 	public class AuthenticationObject : RestoreCommsObject
 	{
 		private readonly string _username;
@@ -80,12 +94,14 @@ namespace Gardalia.Restore.CommsObjects
 
 		public override Message Message
 		{
-			get { return new Message(MessageCode.VerifyAccount, new StringWrapper(_username), new StringWrapper(_password)); }
+			get { return new Message(MessageCode.GetAccount); }
 		}
 
 		public override bool TransmissionComplete(Message msg)
 		{
-			IsAuthenticated = msg.Code == MessageCode.LoginSuccess;
+			IsAuthenticated = msg.Code == MessageCode.Account && msg.Data.Length > 0
+				&& string.Equals(new Account(msg.Data[0]).Username, _username, StringComparison.OrdinalIgnoreCase);
+			IsAdminUser = IsAuthenticated && new Account(msg.Data[0]).Type == AccountType.BusinessMaster;
 			Success = IsAuthenticated;
 			return true;
 		}
@@ -171,7 +187,7 @@ namespace Gardalia.Restore.CommsObjects
 	}
 
 	/// <summary>
-	/// Lists the stored versions of a file.
+	/// Lists the stored versions of a file, newest first; the newest has the highest number.
 	/// </summary>
 	public class VersionObject : RestoreCommsObject
 	{
@@ -189,28 +205,33 @@ namespace Gardalia.Restore.CommsObjects
 
 		public override Message Message
 		{
-			get { return new Message(MessageCode.GetSubItems, new FileId(_id, true)); }
+			get { return new Message(MessageCode.GetFileVersions, new FileId(_id, true)); }
 		}
 
 		public override bool TransmissionComplete(Message msg)
 		{
-			Success = msg.Code == MessageCode.SubItems;
+			Success = msg.Code == MessageCode.FileVersions;
 			if (Success)
-			{
-				int version = msg.Data.Length;
-				foreach (byte[] d in msg.Data)
-				{
-					File f = ToRestoreFile(new Gardalia.Objects.File(d), _pathTools);
-					f.VersionNumber = version--;
-					File.Children.Add(f);
-				}
-			}
+				Read(msg, File, _pathTools);
 			return true;
+		}
+
+		internal static void Read(Message msg, File file, IUnicodePathTools pathTools)
+		{
+			int version = msg.Data.Length;
+			foreach (byte[] d in msg.Data)
+			{
+				File f = ToRestoreFile(new Gardalia.Objects.File(d), pathTools);
+				f.VersionNumber = version--;
+				file.Children.Add(f);
+			}
 		}
 	}
 
 	/// <summary>
-	/// Asks for a file's data from an offset and opens the stream it comes on.
+	/// Asks for a version of a file's data (its data id; 0 means the newest) from an offset: reads
+	/// the file's versions for that version's length and hash, then opens the stream the data
+	/// comes on.
 	/// </summary>
 	public class DownloadObject : RestoreCommsObject
 	{
@@ -227,19 +248,22 @@ namespace Gardalia.Restore.CommsObjects
 
 		public override Message Message
 		{
-			get { return new Message(MessageCode.GetFileDetails, new FileId(_request.FileId, true)); }
+			get { return new Message(MessageCode.GetFileVersions, new FileId(_request.FileId, true)); }
 		}
 
 		public override bool TransmissionComplete(Message msg)
 		{
-			if (msg.Code != MessageCode.FileDetails)
-			{
-				Success = false;
+			Success = false;
+			if (msg.Code != MessageCode.FileVersions)
 				return true;
-			}
-			Gardalia.Objects.File f = new Gardalia.Objects.File(msg.Data[0]);
-			Length = f.Size;
-			Hash = f.Hash ?? string.Empty;
+			File versions = new File(null);
+			VersionObject.Read(msg, versions, null);
+			File version = versions.Children.Find(v => _request.DataId == 0 || v.DataID == _request.DataId);
+			if (version == null)
+				return true;
+			_request.DataId = version.DataID;
+			Length = version.Size;
+			Hash = version.Hash ?? string.Empty;
 			ThrottledStreamWrapper[] streams = SendAdditionalData(new Message(MessageCode.DownloadData, _request), ReadMode.Read);
 			Stream = streams != null && streams.Length > 0 ? streams[0] : null;
 			Success = Stream != null;

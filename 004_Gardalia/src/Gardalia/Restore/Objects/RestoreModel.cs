@@ -40,6 +40,7 @@ namespace Gardalia.Restore.Objects
 		public short Type { get; set; }
 		public long Size { get; set; }
 		public long DataID { get; set; }
+		public string Hash { get; set; }
 		public int VersionNumber { get; set; }
 		public DateTime TimeStamp { get; set; }
 		public byte[] RowVersion { get; set; }
@@ -52,11 +53,16 @@ namespace Gardalia.Restore.Objects
 		public List<File> Children { get; set; }
 
 		/// <summary>
-		/// Where the item is written on this machine: the restore folder joined with its path.
+		/// Where the item is written on this machine: the folder chosen for it (else its Path)
+		/// joined with its name.
 		/// </summary>
 		public string FullName
 		{
-			get { return _pathTools != null ? _pathTools.CombinePaths(SelectedFolderName ?? string.Empty, Path ?? Name) : System.IO.Path.Combine(SelectedFolderName ?? string.Empty, Path ?? Name); }
+			get
+			{
+				string folder = string.IsNullOrEmpty(SelectedFolderName) ? Path ?? string.Empty : SelectedFolderName;
+				return _pathTools != null ? _pathTools.CombinePaths(folder, Name ?? string.Empty) : System.IO.Path.Combine(folder, Name ?? string.Empty);
+			}
 		}
 
 		public object Clone()
@@ -74,10 +80,18 @@ namespace Gardalia.Restore.Objects
 		public string Password { get; set; }
 	}
 
+	/// <summary>
+	/// One entry of a restore set: the item and the local path it is restored to. A file that has
+	/// no chosen folder yet is written to the folder of that path.
+	/// </summary>
 	public class RestoreObject : IRestoreObject
 	{
 		public RestoreObject(File file, string path, IUnicodePathTools pathTools)
 		{
+			// Throws ArgumentException / PathTooLongException for a path that cannot be used.
+			string full = System.IO.Path.GetFullPath(path);
+			if (string.IsNullOrEmpty(file.SelectedFolderName))
+				file.SelectedFolderName = pathTools != null ? pathTools.GetDirectoryName(full) : System.IO.Path.GetDirectoryName(full);
 			File = file;
 			Path = path;
 		}
@@ -85,6 +99,17 @@ namespace Gardalia.Restore.Objects
 		public File File { get; private set; }
 		public string Path { get; private set; }
 		public string ID { get { return File.ID; } }
+
+		public override bool Equals(object obj)
+		{
+			RestoreObject other = obj as RestoreObject;
+			return other != null && other.ID == ID && other.Path == Path;
+		}
+
+		public override int GetHashCode()
+		{
+			return (ID ?? string.Empty).GetHashCode() ^ (Path ?? string.Empty).GetHashCode();
+		}
 	}
 
 	public class FileDownloadChunkEventArgs : EventArgs
@@ -149,6 +174,9 @@ namespace Gardalia.Restore.Utilities
 
 	/// <summary>
 	/// The report of the running restore: one entry per file, with the counts the summary shows.
+	/// An entry with the "restored" status counts as restored with its size; any other counts as
+	/// not restored, a "not restored" one as an error. An entry without an ID is a note (the
+	/// cancel of a folder restore) and counts as no file.
 	/// </summary>
 	public static class Reporter
 	{
@@ -179,15 +207,16 @@ namespace Gardalia.Restore.Utilities
 			}
 		}
 
-		/// <summary>
-		/// A positive size counts the file as restored; otherwise it counts as not restored.
-		/// </summary>
 		public static void AddLogEntry(string id, string path, string status, string message, long size = 0)
 		{
 			lock (_lock)
 			{
 				LogEntries.Add(new LogEntry { ID = id, Path = path, Status = status, Message = message, Size = size, Timestamp = DateTime.Now });
-				if (size > 0)
+				if (status == "Cancelled" || status == RestoreUI.Localisation.LocalisationManager.GetString("Common_RestoreCancelled"))
+					IsCancelled = true;
+				if (string.IsNullOrEmpty(id))
+					return;
+				if (status == RestoreUI.Localisation.LocalisationManager.GetString("Common_FileRestored"))
 				{
 					FilesRestored++;
 					TotalBytes += size;
@@ -195,7 +224,8 @@ namespace Gardalia.Restore.Utilities
 				else
 				{
 					FilesNotRestored++;
-					HasErrors = true;
+					if (status == RestoreUI.Localisation.LocalisationManager.GetString("Common_FileNotRestored"))
+						HasErrors = true;
 				}
 			}
 		}
@@ -245,15 +275,38 @@ namespace Gardalia.Restore.Utilities
 namespace RestoreUI.Localisation
 {
 	/// <summary>
-	/// The restore's texts; without a resource table the key itself is shown.
+	/// The restore's texts, in English (the only table shipped): any culture reads it, and a key
+	/// without a text is shown as itself.
 	/// </summary>
 	public static class LocalisationManager
 	{
+		private static readonly Dictionary<string, string> _english = new Dictionary<string, string>
+		{
+			{ "Common_FileRestored", "Restored" },
+			{ "Common_FileNotRestored", "Not restored" },
+			{ "Common_FileNotRestored_InvalidFileName", "The file name is not valid here" },
+			{ "Common_FileNotRestored_PathTooLong", "The path is too long" },
+			{ "Common_RestoreCancelled", "Restore cancelled" },
+			{ "FolderProgress_FileNameNA", "N/A" },
+			{ "FolderProgress_CancelledByUser", "Cancelled by user" },
+			{ "DownloadFailed_Aborted", "The download was cancelled" },
+			{ "DownloadFailed_ConnectionError", "The server could not be reached" },
+			{ "DownloadFailed_HashMismatch", "The downloaded data is damaged" },
+			{ "DownloadFailed_SizeMismatch", "The download is incomplete" },
+			{ "Common_Exception_NullReference", "An internal error occurred" },
+			{ "Common_Exception_Socket", "The connection failed" },
+			{ "Common_Exception_Handshake", "The secure connection could not be set up" },
+			{ "Common_Exception_TransmissionFailed", "The transfer failed" },
+			{ "Common_Exception_Gardalia", "The server reported an error" },
+			{ "Common_Exception_Volume", "The folder is not available" },
+		};
+
 		public static System.Globalization.CultureInfo Culture { get; private set; }
 
 		public static string GetString(string key)
 		{
-			return key;
+			string text;
+			return _english.TryGetValue(key, out text) ? text : key;
 		}
 
 		public static void SetCulture(System.Globalization.CultureInfo culture)

@@ -187,16 +187,13 @@ namespace Gardalia.Restore.Utilities
         }
 
         /// <summary>
-        /// A scan is aborted without waiting. A download is joined so that no chunk callback fires
-        /// after Reset returns.
+        /// Threads cannot be aborted on .NET: a scan is left to end at its next abort check without
+        /// waiting. A download stops at its next chunk's abort check and is joined so that no chunk
+        /// callback fires after Reset returns.
         /// </summary>
         public void Reset()
         {
-            if (Scanning != null && Scanning.IsAlive) {
-                Scanning.Abort();
-            }
             if (FileDownload != null && FileDownload.IsAlive) {
-                FileDownload.Abort();
                 FileDownload.Join();
             }
         }
