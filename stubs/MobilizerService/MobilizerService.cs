@@ -93,8 +93,6 @@ namespace MobilizerService
 			var settings = JObject.Parse(File.ReadAllText(settingsPath));
 			if (path == "")
 				return Report(settings);
-			if (path == "/api/version")
-				return new JObject { { "version", "1.0" } }.ToString();
 
 			var account = FindAccount(settings, request.Headers["Authorization"]);
 			if (account == null)

@@ -111,7 +111,7 @@ namespace BelleFen.ScriptConversion.Parsers
 
         /// <summary>
         /// The shell function is written before any lines only when a mount line was converted
-        /// earlier on this same Script instance, and only for a macOS target.
+        /// earlier on this same Script instance, and only for a macOS or Unix target.
         /// </summary>
         public override void PrependScript(Script script, Platforms platform, StringWriter stringWriter)
         {
