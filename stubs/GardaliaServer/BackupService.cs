@@ -256,7 +256,8 @@ namespace GardaliaServer
 			Gardalia.Objects.File file;
 			if (!files.TryGetValue(details.FileId, out file))
 				return new Message(MessageCode.FileDeleted);
-			long dataId = details.DataId > 0 ? details.DataId : _nextDataId++;
+			// Stored data is never overwritten: a new upload of the file gets a new data id.
+			long dataId = details.DataId > 0 && _hashes.ContainsKey(details.DataId) && !_data.ContainsKey(details.DataId) ? details.DataId : _nextDataId++;
 			_uploads[dataId] = new Upload { DataId = dataId, FileId = details.FileId, Hash = details.Hash, Size = details.Size };
 			var reply = new UploadDetails(dataId, 0, details.Size, details.Hash, details.FileId, 0, file.Backup) { NeedsThumbnail = false };
 			return new Message(MessageCode.UploadDetails, reply, file);

@@ -73,5 +73,54 @@ namespace Gardalia.Tests
 			Assert.Equal(new[] { skip }, Program.ExecuteArray(_handler, CommandType.eBackupSetGetBackupExclusions));
 			Program.Execute(_handler, CommandType.eClearBackupSetProxy);
 		}
+
+		private Gardalia.Objects.File ServerFile(string name)
+		{
+			return _fixture.Server.Backup.Files("alice").SingleOrDefault(f => f.Name == name);
+		}
+
+		private void BackUp(params string[] folders)
+		{
+			Program.Execute(_handler, CommandType.eClearBackupSetProxy);
+			Program.Execute(_handler, CommandType.eCreateBackupSetProxy);
+			foreach (string folder in folders)
+			{
+				if (folder.StartsWith("-"))
+					Program.Execute(_handler, CommandType.eBackupSetExcludePath, "filename", folder.Substring(1));
+				else
+					Program.Execute(_handler, CommandType.eBackupSetIncludePath, "filename", folder);
+			}
+			_app.Events.Clear();
+			Program.Execute(_handler, CommandType.eBackupSetCommit);
+			Assert.True(SpinWait.SpinUntil(() => _app.Events.Contains("eBackupComplete val=1"), 10000));
+		}
+
+		[Fact]
+		public void Backup_scan_uploads_new_and_changed_files_and_marks_deleted_ones()
+		{
+			Program.Execute(_handler, CommandType.eStartUserSession);
+			string docs = MakeFolder("scan-docs");
+			string skip = MakeFolder(Path.Combine("scan-docs", "skip"));
+			string report = Path.Combine(docs, "report.txt");
+			System.IO.File.WriteAllText(report, "first version of the report");
+			System.IO.File.WriteAllText(Path.Combine(skip, "private.txt"), "not for backup");
+			BackUp(docs, "-" + skip);
+
+			Program.Execute(_handler, CommandType.eBackupRunManualScan);
+			Assert.True(SpinWait.SpinUntil(() => ServerFile("report.txt") != null && ServerFile("report.txt").DataId > 0, 90000));
+			Assert.Equal(System.IO.File.ReadAllBytes(report), _fixture.Server.Backup.Data(ServerFile("report.txt").DataId));
+			Assert.Null(ServerFile("private.txt"));
+			Assert.Null(ServerFile("skip"));
+
+			long first = ServerFile("report.txt").DataId;
+			System.IO.File.WriteAllText(report, "second, longer version of the report");
+			Program.Execute(_handler, CommandType.eBackupRunManualScan);
+			Assert.True(SpinWait.SpinUntil(() => ServerFile("report.txt").DataId != first, 90000));
+			Assert.Equal(System.IO.File.ReadAllBytes(report), _fixture.Server.Backup.Data(ServerFile("report.txt").DataId));
+
+			System.IO.File.Delete(report);
+			Program.Execute(_handler, CommandType.eBackupRunManualScan);
+			Assert.True(SpinWait.SpinUntil(() => ServerFile("report.txt").DeletedDate != DateTime.MinValue, 60000));
+		}
 	}
 }

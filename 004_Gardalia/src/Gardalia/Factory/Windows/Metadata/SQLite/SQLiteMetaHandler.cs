@@ -896,6 +896,9 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 			fd.Size = filesize;
 			fd.ModifiedDate = modifiedDate;
 			SaveFileData(fd);
+			// With its hash known the changed file goes on to be sent.
+			if (_session.SynchronisationHandler != null && (fd.ChangeLogContains(ChangeType.Contents) || fd.ChangeLogContains(ChangeType.Upload)))
+				_session.SynchronisationHandler.HashSet(fd);
 		}
 
 		public void SetDownloadState(string fileid, bool downloading, bool online, long dataid)

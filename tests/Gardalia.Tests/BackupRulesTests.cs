@@ -1,0 +1,58 @@
+using Gardalia.Factory;
+using Gardalia.Objects;
+using Xunit;
+
+namespace Gardalia.Tests
+{
+	/// <summary>
+	/// The rules the backup scan rests on: which paths a root backs up, and how an item's change
+	/// log is kept until the server has the change.
+	/// </summary>
+	public class BackupRulesTests
+	{
+		[Fact]
+		public void The_deepest_inclusion_or_exclusion_decides_whether_a_path_is_backed_up()
+		{
+			var root = new BackupRoot("/home/u/docs");
+			Assert.True(root.ExcludePath("/home/u/docs/tmp"));
+			Assert.False(root.ExcludePath("/home/u/docs/tmp/cache"));
+			root.IncludePath("/home/u/docs/tmp/keep");
+
+			Assert.False(root.IsPathExcluded("/home/u/docs/a.txt", false));
+			Assert.True(root.IsPathExcluded("/home/u/docs/tmp/x.txt", false));
+			Assert.False(root.IsPathExcluded("/home/u/docs/tmp/keep/y.txt", false));
+			Assert.True(root.PathHasInclusions("/home/u/docs/tmp"));
+			Assert.True(root.PathHasExclusions("/home/u/docs"));
+
+			// Including an excluded folder again drops the exclusion and what lay below it.
+			root.IncludePath("/home/u/docs/tmp");
+			Assert.False(root.IsPathExcluded("/home/u/docs/tmp/x.txt", false));
+			Assert.Empty(root.Inclusions);
+			Assert.Empty(root.Exclusions);
+		}
+
+		[Fact]
+		public void Uploaded_contents_changes_leave_the_log_and_later_ones_stay()
+		{
+			var data = new GardaliaFileData("/home/u/docs/a.txt", "0123456789abcdef0123456789abcdef");
+			data.LogChange(new Change(ChangeType.Create));
+			data.LogChange(new Change(ChangeType.Contents));
+			data.LogChange(new Change(ChangeType.Contents));
+			Assert.True(data.HasStructureChanged);
+
+			// An upload that started with one contents change removes only that one.
+			data.RemoveChanges(ChangeType.Contents, 1);
+			Assert.Equal(new[] { ChangeType.Create, ChangeType.Contents }, System.Array.ConvertAll(data.ChangeLog, c => c.Type));
+
+			// Changes marked processed go at the next save, and only when the log was marked dirty.
+			data.ChangeLog[0].Processed = true;
+			data.RemoveProcessedChanges();
+			Assert.Equal(2, data.ChangeLog.Length);
+			data.MarkChangeLogDirty();
+			data.RemoveProcessedChanges();
+			Assert.Equal(ChangeType.Contents, Assert.Single(data.ChangeLog).Type);
+			Assert.False(data.HasStructureChanged);
+			Assert.False(data.IsSynced);
+		}
+	}
+}
