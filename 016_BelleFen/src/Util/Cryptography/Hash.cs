@@ -6,10 +6,7 @@ namespace BelleFen.Util.Cryptography
 {
 	public enum HashType
 	{
-		MD5,
-		SHA1,
-		SHA256,
-		SHA512
+		MD5
 	}
 
 	/// <summary>
@@ -39,9 +36,6 @@ namespace BelleFen.Util.Cryptography
 		{
 			switch ( hashType ) {
 				case HashType.MD5: return MD5.Create();
-				case HashType.SHA1: return SHA1.Create();
-				case HashType.SHA256: return SHA256.Create();
-				case HashType.SHA512: return SHA512.Create();
 			}
 			throw new ArgumentOutOfRangeException( "hashType" );
 		}
