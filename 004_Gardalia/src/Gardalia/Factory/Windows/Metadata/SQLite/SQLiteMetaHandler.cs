@@ -381,6 +381,9 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 			if (string.IsNullOrEmpty(id))
 				return null;
 			id = NormaliseId(id);
+			// The briefcase root has no row: it stands for the drive itself.
+			if (StringComparer.OrdinalIgnoreCase.Equals(id, _rootId))
+				return new GardaliaFileData { Id = _rootId, Type = FileType.Folder, FileName = string.Empty, Path = Sep.ToString(), FullDataPath = _basePath };
 			lock (_cache)
 			{
 				GardaliaFileData fd;
@@ -799,6 +802,8 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 
 		public void ClearFile(GardaliaFileData fileData)
 		{
+			if (!fileData.Backup && fileData.Type == FileType.File && System.IO.File.Exists(fileData.FullDataPath))
+				System.IO.File.Delete(fileData.FullDataPath);
 			fileData.DataId = 0;
 			fileData.Hash = null;
 			fileData.Checksum = 0;
