@@ -42,6 +42,23 @@ namespace Authenticator.Tests
 		public string ScriptsPath => Path.Combine(Root, "config", "BelleFen", "BelleFen.Authenticator.MonoMac", "Scripts");
 		public string CredentialsPath => Path.Combine(Root, "config", "BelleFen", "Credentials.xml");
 
+		/// <summary>
+		/// Waits until check holds (polled), at most 30 seconds.
+		/// </summary>
+		public static bool Eventually(Func<bool> check)
+		{
+			var deadline = DateTime.UtcNow.AddSeconds(30);
+			while (!check())
+			{
+				if (DateTime.UtcNow > deadline)
+				{
+					return false;
+				}
+				Thread.Sleep(200);
+			}
+			return true;
+		}
+
 		public XmlElement User(string name) => (XmlElement)ServerData.SelectSingleNode("//User[@Username='" + name + "']");
 
 		/// <summary>
@@ -206,6 +223,47 @@ namespace Authenticator.Tests
 					throw new TimeoutException("page " + view + " not shown:\n" + Output + "\nserver: " + string.Join(",", m_world.Server == null ? new System.Collections.Generic.List<string>() : m_world.Server.Commands));
 				}
 			}
+		}
+
+		/// <summary>
+		/// Asks "show" until a line contains text.
+		/// </summary>
+		public string ShowUntil(string text, int seconds = 30)
+		{
+			var deadline = DateTime.UtcNow.AddSeconds(seconds);
+			while (true)
+			{
+				Send("show");
+				try
+				{
+					return WaitFor(text, 1);
+				}
+				catch (TimeoutException)
+				{
+					if (DateTime.UtcNow > deadline)
+					{
+						throw;
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Clicks the outlet until the program ends (a click that comes before the page waits again
+		/// is dropped by the page).
+		/// </summary>
+		public bool ClickUntilExit(string outlet, int seconds = 30)
+		{
+			var deadline = DateTime.UtcNow.AddSeconds(seconds);
+			while (DateTime.UtcNow < deadline)
+			{
+				Send("click " + outlet);
+				if (Exits(2))
+				{
+					return true;
+				}
+			}
+			return false;
 		}
 
 		/// <summary>
