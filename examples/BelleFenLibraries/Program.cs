@@ -37,8 +37,9 @@ static class Program
 		Console.WriteLine("rolling files in " + BelleFen.Logging.Logs.RollingFiles.LogPath);
 
 		Console.WriteLine("== 2. Script conversion");
+		// Running the script calls smbclient on the share: the server is this machine.
 		var batch = Path.Combine(folder, "logon.bat");
-		File.WriteAllLines(batch, new[] { "@echo off", "REM office logon", "", "set SERVER=fileserver", "net use H: \\\\%SERVER%\\home", "frobnicate /x", "echo logon done" });
+		File.WriteAllLines(batch, new[] { "@echo off", "REM office logon", "", "set SERVER=127.0.0.1", "net use H: \\\\%SERVER%\\home", "frobnicate /x", "echo logon done" });
 		var script = new Script(Platforms.WinNT, batch);
 		script.ToFile(Platforms.Unix, Path.Combine(folder, "logon.sh"));
 		Console.WriteLine(File.ReadAllText(Path.Combine(folder, "logon.sh")));

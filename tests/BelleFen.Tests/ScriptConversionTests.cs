@@ -17,7 +17,8 @@ namespace BelleFen.Tests
 				"@echo off",
 				"REM Logon script for the office",
 				"",
-				"set SERVER=fileserver",
+				// Running the script calls smbclient on the share: the server is this machine.
+				"set SERVER=127.0.0.1",
 				"net use H: \\\\%SERVER%\\home /persistent:no",
 				"frobnicate /x",
 				"echo logon done > " + output,
@@ -29,7 +30,7 @@ namespace BelleFen.Tests
 			Assert.StartsWith("#!/bin/bash", unix);
 			Assert.Contains("net_use()", unix);
 			Assert.Contains("#Logon script for the office", unix);
-			Assert.Contains("SERVER=fileserver", unix);
+			Assert.Contains("SERVER=127.0.0.1", unix);
 			Assert.Contains("net_use \"home on $SERVER\" \"//$SERVER/home\" False", unix);
 			Assert.Contains("# WinNT \"frobnicate /x\"", unix);
 
