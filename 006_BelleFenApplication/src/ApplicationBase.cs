@@ -276,6 +276,11 @@ namespace BelleFen.Application
 			catch (ImmediateExitException)
 			{
 			}
+			catch (OperationCanceledException ex)
+			{
+				// The core gives up when its server connection is gone: the program ends.
+				Log.WriteException(ex);
+			}
 			catch (Exception ex)
 			{
 				Log.WriteException(ex);

@@ -26,8 +26,11 @@ namespace Authenticator.Tests
 					Assert.Contains("lstDomain: combo \"bellefen.test\" of [bellefen.test]", page);
 					Assert.Contains("cmdWebsite: toolbar item \"Website\"", run.Output);
 					Assert.Contains("(MainWindow)", run.Output);
+					run.Send("click cmdWebsite");
+					Assert.True(TestWorld.Eventually(() => world.Opened.Length > 0));
 					Assert.True(run.Quit());
 				}
+				Assert.Equal("https://www.example.org/\n", world.Opened);
 				Assert.Equal(new[] { "ProtocolSupport", "Handshake", "Registration_Check", "GetSetting", "ActiveDirectory_Domains", "ActiveDirectory_Servers" },
 					world.Server.Commands.Take(6));
 			}

@@ -183,26 +183,35 @@ namespace BelleFen.Application.MonoMac.Windows
 
 		#region Event Handlers
 
+		/// <summary>
+		/// The program that opens a URL with the user's default application: "open" on the Mac,
+		/// the desktop's "xdg-open" elsewhere.
+		/// </summary>
+		static string Opener
+		{
+			get { return BelleFen.SystemInformation.OperatingSystem.PlatformID == BelleFen.SystemInformation.PlatformID.MacOSX ? "open" : "xdg-open"; }
+		}
+
 		void cmdWebsite_Activated(object sender, EventArgs e)
 		{
 			// Hands the URL to the macOS "open" command so the default browser shows it; an empty
 			// URL setting reaches "open" unchanged.
-			System.Diagnostics.Process.Start(new ProcessStartInfo("open", ApplicationBase.Current.Settings["SideBar.Website.Url"].CastValue<string>()));
+			System.Diagnostics.Process.Start(new ProcessStartInfo(Opener, ApplicationBase.Current.Settings["SideBar.Website.Url"].CastValue<string>()));
 		}
 
 		void cmdFacebook_Activated(object sender, EventArgs e)
 		{
-			System.Diagnostics.Process.Start(new ProcessStartInfo("open", ApplicationBase.Current.Settings["SideBar.Facebook.Url"].CastValue<string>()));
+			System.Diagnostics.Process.Start(new ProcessStartInfo(Opener, ApplicationBase.Current.Settings["SideBar.Facebook.Url"].CastValue<string>()));
 		}
 
 		void cmdTwitter_Activated(object sender, EventArgs e)
 		{
-			System.Diagnostics.Process.Start(new ProcessStartInfo("open", ApplicationBase.Current.Settings["SideBar.Twitter.Url"].CastValue<string>()));
+			System.Diagnostics.Process.Start(new ProcessStartInfo(Opener, ApplicationBase.Current.Settings["SideBar.Twitter.Url"].CastValue<string>()));
 		}
 
 		void cmdSupport_Activated(object sender, EventArgs e)
 		{
-			System.Diagnostics.Process.Start(new ProcessStartInfo("open", ApplicationBase.Current.Settings["SideBar.Support.Url"].CastValue<string>()));
+			System.Diagnostics.Process.Start(new ProcessStartInfo(Opener, ApplicationBase.Current.Settings["SideBar.Support.Url"].CastValue<string>()));
 		}
 
 		void cmdConfig_Activated(object sender, EventArgs e)
