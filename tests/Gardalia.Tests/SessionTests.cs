@@ -122,5 +122,73 @@ namespace Gardalia.Tests
 			Program.Execute(_handler, CommandType.eBackupRunManualScan);
 			Assert.True(SpinWait.SpinUntil(() => ServerFile("report.txt").DeletedDate != DateTime.MinValue, 60000));
 		}
+
+		private static int _commandId = 800000;
+
+		private object ExecuteObject(CommandType command, string name, object value)
+		{
+			int id = Interlocked.Increment(ref _commandId);
+			_handler.CommandStart(command, id);
+			if (name != null)
+				_handler.CommandSetIntArgument(name, (int)value, id);
+			object result = _handler.CommandExecuteObjectResponse(id);
+			_handler.CommandFinished(id);
+			return result;
+		}
+
+		private static long Stat(string key)
+		{
+			return Convert.ToInt64(Facade.GetSummaryStats()[key]);
+		}
+
+		[Fact]
+		public void Status_reports_the_held_upload_and_resume_releases_it()
+		{
+			Program.Execute(_handler, CommandType.eStartUserSession);
+			string pics = MakeFolder("status-pics");
+			byte[] photo = Enumerable.Range(0, 300000).Select(i => (byte)(i * 7)).ToArray();
+			System.IO.File.WriteAllBytes(Path.Combine(pics, "photo.raw"), photo);
+			Thread.Sleep(1100);
+			BackUp(pics);
+
+			Program.Execute(_handler, CommandType.ePauseResumeBackups);
+			Program.Execute(_handler, CommandType.eBackupRunManualScan);
+			Assert.True(SpinWait.SpinUntil(() => Stat("backupUploadCount") == 1, 60000));
+			Assert.Equal(1L, Stat("backupCount"));
+			Facade.StatusMonitorUpdate();
+			Assert.Contains(_app.Events, e => e.StartsWith("BackupSetStatusLabel"));
+			Assert.Equal(0, ServerFile("photo.raw").DataId);
+
+			Program.Execute(_handler, CommandType.ePauseResumeBackups);
+			Assert.True(SpinWait.SpinUntil(() => ServerFile("photo.raw").DataId > 0, 60000));
+			Assert.Equal(photo, _fixture.Server.Backup.Data(ServerFile("photo.raw").DataId));
+			Assert.True(SpinWait.SpinUntil(() => Stat("backupUploadCount") == 0, 10000));
+		}
+
+		[Fact]
+		public void Nas_count_reaches_the_server_and_pending_changes_are_sent_after_a_restart()
+		{
+			Program.Execute(_handler, CommandType.eStartUserSession);
+			Assert.Equal(1, Program.Execute(_handler, CommandType.eUpdateNasCount, "newCount", 2));
+			var nas = (System.Collections.Hashtable)ExecuteObject(CommandType.eRetrieveNasSettings, null, null);
+			Assert.Equal(2, nas["nasused"]);
+			Assert.Equal(_fixture.Server.Data.Accounts.Single(a => a.Username == "alice").Clients.Count, nas["clientused"]);
+
+			string notes = MakeFolder("pending-notes");
+			string note = Path.Combine(notes, "note.txt");
+			System.IO.File.WriteAllText(note, "written while the backup queue was held");
+			Thread.Sleep(1100);
+			BackUp(notes);
+			Program.Execute(_handler, CommandType.ePauseResumeBackups);
+			Program.Execute(_handler, CommandType.eBackupRunManualScan);
+			Assert.True(SpinWait.SpinUntil(() => Stat("backupUploadCount") == 1, 60000));
+			Program.Execute(_handler, CommandType.eStopUserSession);
+
+			// The change is still in the metadata; the new session puts it back on the stack.
+			Program.Execute(_handler, CommandType.eStartUserSession);
+			Facade.RebuildChangeStack();
+			Assert.True(SpinWait.SpinUntil(() => ServerFile("note.txt") != null && ServerFile("note.txt").DataId > 0, 90000));
+			Assert.Equal(System.IO.File.ReadAllBytes(note), _fixture.Server.Backup.Data(ServerFile("note.txt").DataId));
+		}
 	}
 }

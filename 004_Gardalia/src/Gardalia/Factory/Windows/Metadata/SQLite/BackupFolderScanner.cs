@@ -79,13 +79,9 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 					data.Size = entry.Length;
 					data.ModifiedDate = entry.LastWriteTime;
 					data.Hash = null;
-					if (!data.ChangeLogContains(ChangeType.Contents))
-						_metadata.LogChange(data, ChangeType.Contents);
-					else
-					{
-						_metadata.SaveFileData(data);
-						_userSession.SynchronisationHandler.AddEntryToStack(data, ChangeType.Contents);
-					}
+					// Each change gets its own entry: an upload already running removes only the
+					// changes it counted when it started.
+					_metadata.LogChange(data, ChangeType.Contents);
 					count++;
 				}
 				else if (RebuildQueues)

@@ -39,6 +39,7 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 		private readonly List<PartialUploadRule> _partialRules = new List<PartialUploadRule>();
 		private Thread _rebuildThread;
 		private volatile bool _abortRebuild;
+		private readonly object _rebuildLock = new object();
 
 		public SQLiteMetaHandler(IUserSession session)
 		{
@@ -852,33 +853,41 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 		/// </summary>
 		public void RebuildChangeStack(bool justRebuild)
 		{
-			AbortRebuildThread();
-			_abortRebuild = false;
-			_rebuildThread = new Thread(() =>
+			Thread rebuild;
+			lock (_rebuildLock)
 			{
-				foreach (object[] row in Query("SELECT FileId FROM ChangeLogs"))
+				AbortRebuildThread();
+				_abortRebuild = false;
+				rebuild = new Thread(() =>
 				{
-					if (_abortRebuild)
-						break;
-					GardaliaFileData fd = LoadFileData(IdOf(row[0]));
-					if (fd == null || _session.SynchronisationHandler == null)
-						continue;
-					foreach (Change change in fd.ChangeLog)
-						_session.SynchronisationHandler.AddEntryToStack(fd, change.Type);
-				}
-			}) { IsBackground = true, Name = "Rebuild change stack" };
-			_rebuildThread.Start();
+					foreach (object[] row in Query("SELECT FileId FROM ChangeLogs"))
+					{
+						if (_abortRebuild)
+							break;
+						GardaliaFileData fd = LoadFileData(IdOf(row[0]));
+						if (fd == null || _session.SynchronisationHandler == null)
+							continue;
+						foreach (Change change in fd.ChangeLog)
+							_session.SynchronisationHandler.AddEntryToStack(fd, change.Type);
+					}
+				}) { IsBackground = true, Name = "Rebuild change stack" };
+				rebuild.Start();
+				_rebuildThread = rebuild;
+			}
 			if (!justRebuild)
-				_rebuildThread.Join();
+				rebuild.Join();
 		}
 
 		public void AbortRebuildThread()
 		{
-			_abortRebuild = true;
-			Thread t = _rebuildThread;
-			if (t != null && t != Thread.CurrentThread)
-				t.Join(5000);
-			_rebuildThread = null;
+			lock (_rebuildLock)
+			{
+				_abortRebuild = true;
+				Thread t = _rebuildThread;
+				if (t != null && t != Thread.CurrentThread && t.IsAlive)
+					t.Join(5000);
+				_rebuildThread = null;
+			}
 		}
 
 		public void DumpDirtyIds(List<string> ids)
