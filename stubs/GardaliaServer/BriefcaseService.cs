@@ -119,8 +119,13 @@ namespace GardaliaServer
 				case MessageCode.GetPreSyncStream:
 					return Stream(PreSyncStream(account));
 				case MessageCode.DownloadData:
-					byte[] data = Data(new DownloadData(request.Data[0]).DataId);
-					return data == null ? new Message(MessageCode.FileNotFound) : Stream(data);
+					// Only a briefcase file's data; a backup file's is the restore's to send.
+					var download = new DownloadData(request.Data[0]);
+					Gardalia.Objects.File record = Record(account, download.FileId);
+					if (record == null || record.Backup)
+						return null;
+					byte[] data = Data(download.DataId);
+					return data == null ? new Message(MessageCode.DataNotFound) : Stream(data);
 				case MessageCode.GetChangedFiles:
 					// Asked with the server time too, it is the first list of a round: the items
 					// created since; asked with the bound alone, the items changed since.

@@ -27,6 +27,8 @@ namespace GardaliaServer
 		private readonly X509Certificate2 _certificate;
 		private readonly TcpListener[] _listeners;
 		private readonly BackupService _backup;
+		private readonly RestoreService _restore;
+		private readonly BriefcaseService _briefcase;
 		private volatile bool _running = true;
 
 		/// <param name="dataPath">The accounts file; registered clients are written back to it.</param>
@@ -37,6 +39,8 @@ namespace GardaliaServer
 			_data = ServerData.Load(dataPath);
 			_certificate = X509CertificateLoader.LoadPkcs12FromFile(certificatePath, null);
 			_backup = new BackupService(address, gardaliaPort);
+			_restore = new RestoreService(address, _certificate, _backup);
+			_briefcase = new BriefcaseService(address, _backup);
 			_listeners = new[] { new TcpListener(address, sslPort), new TcpListener(address, gardaliaPort) };
 			for (int i = 0; i < _listeners.Length; i++)
 			{
@@ -60,12 +64,24 @@ namespace GardaliaServer
 			get { return _backup; }
 		}
 
+		public RestoreService Restore
+		{
+			get { return _restore; }
+		}
+
+		public BriefcaseService Briefcase
+		{
+			get { return _briefcase; }
+		}
+
 		public void Dispose()
 		{
 			_running = false;
 			foreach (TcpListener listener in _listeners)
 				listener.Stop();
 			_backup.Dispose();
+			_restore.Dispose();
+			_briefcase.Dispose();
 		}
 
 		private void Accept(TcpListener listener, bool ssl)
@@ -248,6 +264,12 @@ namespace GardaliaServer
 					Message backup = _backup.Handle(account, request);
 					if (backup != null)
 						return backup;
+					Message briefcase = _briefcase.Handle(account, request);
+					if (briefcase != null)
+						return briefcase;
+					Message restore = _restore.Handle(account, request);
+					if (restore != null)
+						return restore;
 					// Billing details and everything this stand-in does not keep.
 					return new Message(MessageCode.InvalidRequest);
 			}
