@@ -31,7 +31,7 @@ namespace BelleFen.Application
 		}
 
 		/// <summary>
-		/// One pass of the core's work; ApplicationBase calls it again while the application runs.
+		/// The core's work; the program ends when it returns.
 		/// </summary>
 		protected internal abstract void OnMainLoop(Connection connection);
 

@@ -27,7 +27,7 @@ namespace BelleFen.Application.Settings
 
 		public Type ValueType { get; private set; }
 
-		public object DefaultValue { get; internal set; }
+		public object DefaultValue { get; private set; }
 
 		public bool IsDefault
 		{

@@ -75,11 +75,6 @@ namespace BelleFen.Application.UI
 			return m_settings.ContainsKey(name);
 		}
 
-		public IEnumerable<Setting> All
-		{
-			get { return m_settings.Values; }
-		}
-
 		/// <summary>
 		/// Writes every value that differs from its default to the user's file.
 		/// </summary>

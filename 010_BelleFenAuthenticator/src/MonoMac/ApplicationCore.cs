@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 
 using BelleFen.Application.Settings;
 using BelleFen.Application.UI;
@@ -178,7 +177,9 @@ namespace BelleFen.Authenticator.MonoMac
 			string url = string.Format("smb://{0}", hostname);
 			if (BelleFen.SystemInformation.OperatingSystem.PlatformID != BelleFen.SystemInformation.PlatformID.MacOSX)
 			{
-				return ShowServerWithOpener(url);
+				// Off the Mac the desktop's opener takes the URL.
+				System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdg-open", url));
+				return true;
 			}
 			CFUrl finderURL = CFUrl.FromUrlString(url, null);
 
@@ -187,37 +188,6 @@ namespace BelleFen.Authenticator.MonoMac
 			LaunchServices.LSOpenCFURLRef(finderURL.Handle, IntPtr.Zero);
 
 			return true;
-		}
-
-		/// <summary>
-		/// Off the Mac: hands the smb:// URL to the desktop's opener (xdg-open, else gio open);
-		/// without one the server's address is shown to the user instead.
-		/// </summary>
-		private bool ShowServerWithOpener(string url)
-		{
-			foreach (var opener in new[] { new[] { "xdg-open" }, new[] { "gio", "open" } })
-			{
-				var startInfo = new System.Diagnostics.ProcessStartInfo(opener[0]) { UseShellExecute = false };
-				foreach (var argument in opener.Skip(1))
-				{
-					startInfo.ArgumentList.Add(argument);
-				}
-				startInfo.ArgumentList.Add(url);
-				try
-				{
-					using (System.Diagnostics.Process.Start(startInfo))
-					{
-						return true;
-					}
-				}
-				catch (System.ComponentModel.Win32Exception)
-				{
-				}
-			}
-
-			global::BelleFen.Application.UI.ApplicationBase.ShowMessageBox(global::BelleFen.Application.UI.ApplicationBase.MessageBoxButtons.OK,
-				global::BelleFen.Application.UI.ApplicationBase.MessageBoxIcons.Information, "Connect to the server with your file manager: {0}", url);
-			return false;
 		}
 
 		#endregion
