@@ -38,10 +38,12 @@ namespace WarCrawlers.Tests
 
 		public Bismuth.Framework.Scenes.Scene Scene { get { return Game.SceneManager.CurrentScene; } }
 
-		/// <summary>Writes the shipped defaults back (earlier tests save settings and slots).</summary>
+		/// <summary>Writes the shipped defaults back and drops the saved slots (earlier tests save settings and slots).</summary>
 		public static void ResetSettings()
 		{
 			Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+			if (Directory.Exists("Saves"))
+				Directory.Delete("Saves", true);
 			Configuration.Save(Configuration.CreateDefault());
 			GameConfiguration.Save(GameConfiguration.CreateDefault());
 			PlayerInputConfiguration.Players = PlayerInputConfiguration.CreateDefault();

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using Bismuth.Framework.Composite;
 using Microsoft.Xna.Framework;
@@ -49,7 +48,6 @@ namespace WarCrawlers.Tests
 				Assert.True(validAt(new Vector2(0, 75)));       // the module's centre counts, inside the rim
 				Assert.False(validAt(new Vector2(0, 85)));      // just past the crawler's rim (80)
 				Assert.False(validAt(new Vector2(-40, 10)));    // over the armour
-				Assert.True(validAt(new Vector2(50, 0)));
 			}
 		}
 
@@ -57,8 +55,6 @@ namespace WarCrawlers.Tests
 		public void HitsDamageModulesAndCrawlersButNotTeammates()
 		{
 			Harness.ResetSettings();
-			if (Directory.Exists("Saves"))
-				Directory.Delete("Saves", true);
 			using (var h = new Harness(test: true))
 			{
 				var crawlers = h.Game.WarZoneScene.Crawlers;

@@ -30,13 +30,6 @@ namespace WarCrawlers.Tests
 			new XmlSerializer<WarCrawlerPreset[]>().Save(Path.Combine("Saves", "Player" + player), new[] { null, preset, null, null });
 		}
 
-		static void ClearSaves()
-		{
-			Harness.ResetSettings();
-			if (Directory.Exists("Saves"))
-				Directory.Delete("Saves", true);
-		}
-
 		/// <summary>Holds the key until the crawler shoots a new projectile of the type (or gives up).</summary>
 		static bool Fires(Harness h, WarCrawler crawler, Keys key, System.Type type)
 		{
@@ -54,29 +47,19 @@ namespace WarCrawlers.Tests
 		}
 
 		[Fact]
-		public void TestModeStartsTheWarZoneWithFourTeamsAndSavedPresets()
+		public void TestModeLoadsPresetsAndCrawlersMoveAndEveryModuleKindWorksOnItsKey()
 		{
-			ClearSaves();
-			SavePreset(2, "PixiGun", "Armor");
+			Harness.ResetSettings();
+			SavePreset(3, "PixiGun", "TheWeasel", "ThunderJack", "MetalSpitter", "Armor");
+			SavePreset(4, "Minigun", "HomeWrecker", "FusionCannon", "ACannon", "Booster");
 			using (var h = new Harness(test: true))
 			{
 				Assert.Same(h.Game.WarZoneScene, h.Scene);
 				List<WarCrawler> crawlers = h.Game.WarZoneScene.Crawlers;
 				Assert.Equal(new[] { Team.A, Team.B, Team.C, Team.D }, crawlers.Select(c => c.Team));
 				Assert.Empty(crawlers[0].Modules);
-				Assert.Equal(new[] { typeof(PixiGun), typeof(Armor) }, crawlers[1].Modules.Select(m => m.GetType()));
-			}
-		}
-
-		[Fact]
-		public void CrawlersMoveAndEveryModuleKindWorksOnItsKey()
-		{
-			ClearSaves();
-			SavePreset(3, "PixiGun", "TheWeasel", "ThunderJack", "MetalSpitter", "Armor");
-			SavePreset(4, "Minigun", "HomeWrecker", "FusionCannon", "ACannon", "Booster");
-			using (var h = new Harness(test: true))
-			{
-				WarCrawler p3 = h.Game.WarZoneScene.Crawlers[2], p4 = h.Game.WarZoneScene.Crawlers[3];
+				Assert.Equal(new[] { typeof(PixiGun), typeof(TheWeasel), typeof(ThunderJack), typeof(MetalSpitter), typeof(Armor) }, crawlers[2].Modules.Select(m => m.GetType()));
+				WarCrawler p3 = crawlers[2], p4 = crawlers[3];
 				Vector2 start = p4.Body.Position;
 				h.Hold(Keys.Up);                 // player 4 thrusts
 				h.Step(10);
@@ -111,7 +94,7 @@ namespace WarCrawlers.Tests
 		[Fact]
 		public void PauseMenuResumesAndGoesBackToAFreshTitle()
 		{
-			ClearSaves();
+			Harness.ResetSettings();
 			using (var h = new Harness(test: true))
 			{
 				var warZone = h.Game.WarZoneScene;
@@ -146,7 +129,7 @@ namespace WarCrawlers.Tests
 		[Fact]
 		public void ATeamWithoutWeaponsDiesAndTheLastTeamWins()
 		{
-			ClearSaves();
+			Harness.ResetSettings();
 			SavePreset(4, "PixiGun");
 			using (var h = new Harness(test: true))
 			{

@@ -17,13 +17,6 @@ namespace WarCrawlers.Tests
 	{
 		const Keys Action1 = Keys.M, Action2 = Keys.N;
 
-		static void ClearSaves()
-		{
-			Harness.ResetSettings();
-			if (Directory.Exists("Saves"))
-				Directory.Delete("Saves", true);
-		}
-
 		/// <summary>Moves player 4's grabber with the arrow keys until it is near the target.</summary>
 		static void MoveTo(Harness h, BuildZone zone, Vector2 target)
 		{
@@ -61,7 +54,7 @@ namespace WarCrawlers.Tests
 		[Fact]
 		public void BuildZoneBuysPlacesBindsTrashesSavesLoadsAndStarts()
 		{
-			ClearSaves();
+			Harness.ResetSettings();
 			using (var h = new Harness())
 			{
 				BuildZone zone = EnterBuildZone(h);

@@ -1,2 +1,2 @@
 // WarCrawlers.Util is imported (HomeWrecker.cs) but holds nothing the game uses.
-namespace WarCrawlers.Util { internal static class NamespaceMarker { } }
+namespace WarCrawlers.Util { }
