@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Xml;
+using Xunit;
 using ZanderServer;
 
 namespace Authenticator.Tests
@@ -115,6 +116,26 @@ namespace Authenticator.Tests
 
 		public AuthenticatorRun Run(params string[] args) => new AuthenticatorRun(this, args);
 
+		/// <summary>
+		/// Logs alice in through the Login page; the program ends after the message of the day.
+		/// </summary>
+		public void LogInAlice(bool savePassword = false)
+		{
+			using (var run = Run())
+			{
+				run.ShowPage("Login");
+				if (savePassword)
+				{
+					run.Send("click chkSavePassword");
+				}
+				run.LogIn("alice", "Secret1!");
+				Assert.Contains("Welcome to the BelleFen test network", run.ShowPage("MessageOfTheDay"));
+				run.Send("click cmdContinue");
+				Assert.True(run.Exits());
+			}
+			Assert.Contains("*", CredentialKeys());
+		}
+
 		public void Dispose()
 		{
 			if (Server != null)
@@ -154,6 +175,17 @@ namespace Authenticator.Tests
 			m_process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (m_lines) { m_lines.Add("stderr: " + e.Data); } };
 			m_process.BeginOutputReadLine();
 			m_process.BeginErrorReadLine();
+		}
+
+		/// <summary>
+		/// Fills the Login page and clicks Log In.
+		/// </summary>
+		public void LogIn(string username, string password)
+		{
+			ShowPage("Login");
+			Send("type txtUsername " + username);
+			Send("type txtPassword " + password);
+			Send("click cmdLogin");
 		}
 
 		public string Output

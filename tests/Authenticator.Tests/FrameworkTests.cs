@@ -16,16 +16,7 @@ namespace Authenticator.Tests
 			using (var world = new TestWorld())
 			{
 				world.StartServer();
-				using (var run = world.Run())
-				{
-					run.ShowPage("Login");
-					run.Send("type txtUsername alice");
-					run.Send("type txtPassword Secret1!");
-					run.Send("click cmdLogin");
-					run.ShowPage("MessageOfTheDay");
-					run.Send("click cmdContinue");
-					Assert.True(run.Exits());
-				}
+				world.LogInAlice();
 				world.StopServer();
 
 				// Within the grace period: Continue goes on; without its server the session is logged off.
@@ -104,10 +95,7 @@ namespace Authenticator.Tests
 				world.SetSetting("NetLogon.RaiseExceptions", "bool", "true");
 				using (var run = world.Run())
 				{
-					run.ShowPage("Login");
-					run.Send("type txtUsername alice");
-					run.Send("type txtPassword Secret1!");
-					run.Send("click cmdLogin");
+					run.LogIn("alice", "Secret1!");
 					run.ShowUntil("Failed to execute NetLogon Script: Logon Script");
 					run.Send("click cmdClose");
 					run.ShowPage("Login");

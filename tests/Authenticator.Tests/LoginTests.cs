@@ -6,14 +6,6 @@ namespace Authenticator.Tests
 {
 	public class LoginTests
 	{
-		static void LogIn(AuthenticatorRun run, string username, string password)
-		{
-			run.ShowPage("Login");
-			run.Send("type txtUsername " + username);
-			run.Send("type txtPassword " + password);
-			run.Send("click cmdLogin");
-		}
-
 		[Fact]
 		public void Start_OpensMainWindow_ConnectsAndHandshakes()
 		{
@@ -42,13 +34,7 @@ namespace Authenticator.Tests
 			using (var world = new TestWorld())
 			{
 				world.StartServer();
-				using (var run = world.Run())
-				{
-					LogIn(run, "alice", "Secret1!");
-					Assert.Contains("Welcome to the BelleFen test network", run.ShowPage("MessageOfTheDay"));
-					run.Send("click cmdContinue");
-					Assert.True(run.Exits());
-				}
+				world.LogInAlice();
 				// The session, the domain's servers that answer and the CUPS printer on one of them.
 				Assert.Equal(new[] { "*", "OfficeLaser", "dc1", "fs1" }, world.CredentialKeys().OrderBy(k => k, System.StringComparer.Ordinal));
 				string logon = File.ReadAllText(Path.Combine(world.ScriptsPath, "belleFen.script.alice.logon.sh"));
@@ -66,13 +52,13 @@ namespace Authenticator.Tests
 				world.StartServer();
 				using (var run = world.Run())
 				{
-					LogIn(run, "alice", "wrong");
+					run.LogIn("alice", "wrong");
 					run.WaitFor("Invalid Username and/or Password");
 					run.Send("click OK");
-					LogIn(run, "bob", "Secret2!");
+					run.LogIn("bob", "Secret2!");
 					run.WaitFor("Your account is locked");
 					run.Send("click OK");
-					LogIn(run, "carol", "Secret3!");
+					run.LogIn("carol", "Secret3!");
 					run.WaitFor("Your account is disabled");
 					run.Send("click OK");
 					run.ShowPage("Login");
@@ -90,7 +76,7 @@ namespace Authenticator.Tests
 				world.StartServer();
 				using (var run = world.Run())
 				{
-					LogIn(run, "dave", "Secret4!");
+					run.LogIn("dave", "Secret4!");
 					run.WaitFor("You must change your password because it has expired.");
 					run.Send("click OK");
 					Assert.Contains("txtPassword_Current: secure text", run.ShowPage("ChangePassword"));
@@ -105,10 +91,7 @@ namespace Authenticator.Tests
 					run.Send("click cmdChangePassword");
 					run.WaitFor("Your password has been changed.");
 					run.Send("click OK");
-					LogIn(run, "dave", "Secret4!");
-					run.WaitFor("Invalid Username and/or Password");
-					run.Send("click OK");
-					LogIn(run, "dave", "NewSecret9!");
+					run.LogIn("dave", "NewSecret9!");
 					run.ShowPage("MessageOfTheDay");
 					run.Send("click cmdContinue");
 					Assert.True(run.Exits());

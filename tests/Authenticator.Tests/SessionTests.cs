@@ -6,35 +6,13 @@ namespace Authenticator.Tests
 {
 	public class SessionTests
 	{
-		/// <summary>
-		/// Logs alice in through the Login page; the program ends after the message of the day.
-		/// </summary>
-		static void LogInAlice(TestWorld world, bool savePassword = false)
-		{
-			using (var run = world.Run())
-			{
-				run.ShowPage("Login");
-				run.Send("type txtUsername alice");
-				run.Send("type txtPassword Secret1!");
-				if (savePassword)
-				{
-					run.Send("click chkSavePassword");
-				}
-				run.Send("click cmdLogin");
-				run.ShowPage("MessageOfTheDay");
-				run.Send("click cmdContinue");
-				Assert.True(run.Exits());
-			}
-			Assert.Contains("*", world.CredentialKeys());
-		}
-
 		[Fact]
 		public void LogOut_PageShowsSession_MessageOfTheDay_LoginScript_ThenLogOffClearsEverything()
 		{
 			using (var world = new TestWorld())
 			{
 				world.StartServer();
-				LogInAlice(world);
+				world.LogInAlice();
 				using (var run = world.Run())
 				{
 					string page = run.ShowPage("Logout");
@@ -67,7 +45,7 @@ namespace Authenticator.Tests
 				var fileServer = world.ServerData.SelectSingleNode("//Server[@Hostname='fs1.bellefen.test']");
 				fileServer.ParentNode.RemoveChild(fileServer);
 				world.StartServer();
-				LogInAlice(world);
+				world.LogInAlice();
 				using (var run = world.Run())
 				{
 					run.ShowPage("Logout");
@@ -86,7 +64,7 @@ namespace Authenticator.Tests
 			using (var world = new TestWorld())
 			{
 				world.StartServer();
-				LogInAlice(world);
+				world.LogInAlice();
 				using (var run = world.Run())
 				{
 					run.ShowPage("Logout");
@@ -132,7 +110,7 @@ namespace Authenticator.Tests
 			using (var world = new TestWorld())
 			{
 				world.StartServer();
-				LogInAlice(world, true);
+				world.LogInAlice(true);
 				using (var run = world.Run("logout"))
 				{
 					Assert.True(run.Exits());
