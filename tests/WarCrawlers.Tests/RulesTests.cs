@@ -19,11 +19,7 @@ namespace WarCrawlers.Tests
 			Harness.ResetSettings();
 			using (var h = new Harness())
 			{
-				h.Press(Keys.Enter);
-				h.Fade();
-				BuildZone zone = h.Game.BuildZoneScene.BuildZones[3];
-				h.Press(Keys.M);
-				h.Step(60);
+				BuildZone zone = ZoneTests.EnterBuildZone(h);
 				Grabber grabber = zone.Grabber;
 				Vector2 centre = zone.Crawler.WorldPosition;
 				System.Func<Vector2, bool> validAt = offset =>

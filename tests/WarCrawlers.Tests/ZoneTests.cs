@@ -38,7 +38,7 @@ namespace WarCrawlers.Tests
 			Assert.True(left.Length() < 24, "grabber stopped at " + zone.Grabber.Position + " for " + target);
 		}
 
-		static BuildZone EnterBuildZone(Harness h)
+		internal static BuildZone EnterBuildZone(Harness h)
 		{
 			h.Press(Keys.Enter);
 			h.Fade();
