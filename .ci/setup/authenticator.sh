@@ -11,7 +11,8 @@ command -v smbclient >/dev/null || need="$need smbclient"
 command -v cupsd >/dev/null || [ -x /usr/sbin/cupsd ] || need="$need cups"
 command -v lpstat >/dev/null || need="$need cups-client"
 command -v ping >/dev/null || need="$need iputils-ping"
-[ -z "$need" ] || apt-get install -y -qq $need >/dev/null
+# No recommends: avahi-daemon and cups-browsed would announce on the network.
+[ -z "$need" ] || apt-get install -y -qq --no-install-recommends $need >/dev/null
 
 grep -q "dc1.bellefen.test" /etc/hosts || echo "127.0.0.1 dc1.bellefen.test dc1 fs1.bellefen.test fs1" >> /etc/hosts
 
