@@ -31,6 +31,13 @@ namespace BelleFen.Application
 		/// </summary>
 		public const string c_serverVariable = "BELLEFEN_ZANDER_SERVER";
 
+		/// <summary>
+		/// The program needs its server: without a connection it goes on only within the grace
+		/// period, counted from the last connection.
+		/// </summary>
+		const bool c_connectionRequired = true;
+		const int c_gracePeriodDays = 7;
+
 		static ApplicationBase s_current;
 
 		readonly SortedList<string, string> m_arguments = new SortedList<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -232,7 +239,7 @@ namespace BelleFen.Application
 					progress.SetProgress("Connecting to Server ...");
 					m_connection = ConnectServer();
 
-					bool isRequired = m_settings["Connection.Required"].CastValue<bool>();
+					bool isRequired = c_connectionRequired;
 					var variables = GetVariables();
 					var result = CheckConnection(m_connection, variables);
 					if (!OnConnectCheck(progress, variables, result, true, isRequired))
@@ -376,7 +383,7 @@ namespace BelleFen.Application
 		ConnectCheckResults CheckConnection(Connection connection, SortedList<string, object> variables)
 		{
 			DateTime lastConnected = m_settings["Connection.LastConnected"].CastValue<DateTime>();
-			int graceDays = m_settings["Connection.GracePeriodDays"].CastValue<int>();
+			int graceDays = c_gracePeriodDays;
 			variables["Connection.GracePeriod.Days"] = graceDays;
 			variables["Connection.LastConnected"] = lastConnected == DateTime.MinValue ? "never" : lastConnected.ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
 
