@@ -40,6 +40,15 @@ namespace Gardalia.Tests
 			Program.Execute(_handler, CommandType.eStopUserSession);
 		}
 
+		/// <summary>
+		/// The host's recorded responses; the library adds to them from its own threads.
+		/// </summary>
+		private string[] Events()
+		{
+			lock (_app.Events)
+				return _app.Events.ToArray();
+		}
+
 		private string MakeFolder(string name)
 		{
 			string path = Path.Combine(_home, name);
@@ -61,11 +70,11 @@ namespace Gardalia.Tests
 			Program.Execute(_handler, CommandType.eBackupSetIncludePath, "filename", docs);
 			Program.Execute(_handler, CommandType.eBackupSetExcludePath, "filename", skip);
 			Program.Execute(_handler, CommandType.eBackupSetCommit);
-			Assert.True(SpinWait.SpinUntil(() => _app.Events.Any(e => e.StartsWith("eBackupComplete")), 10000));
+			Assert.True(SpinWait.SpinUntil(() => Events().Any(e => e.StartsWith("eBackupComplete")), 10000));
 
 			Program.Execute(_handler, CommandType.eStopUserSession);
 			Assert.Null(LanveVan.Startup.UserSession);
-			Assert.Contains(_app.Events, e => e.StartsWith("eShutdownFinished"));
+			Assert.Contains(Events(), e => e.StartsWith("eShutdownFinished"));
 
 			Program.Execute(_handler, CommandType.eStartUserSession);
 			Program.Execute(_handler, CommandType.eCreateBackupSetProxy);
@@ -90,9 +99,10 @@ namespace Gardalia.Tests
 				else
 					Program.Execute(_handler, CommandType.eBackupSetIncludePath, "filename", folder);
 			}
-			_app.Events.Clear();
+			lock (_app.Events)
+				_app.Events.Clear();
 			Program.Execute(_handler, CommandType.eBackupSetCommit);
-			Assert.True(SpinWait.SpinUntil(() => _app.Events.Contains("eBackupComplete val=1"), 10000));
+			Assert.True(SpinWait.SpinUntil(() => Events().Contains("eBackupComplete val=1"), 10000));
 		}
 
 		[Fact]
@@ -156,7 +166,7 @@ namespace Gardalia.Tests
 			Assert.True(SpinWait.SpinUntil(() => Stat("backupUploadCount") == 1, 60000));
 			Assert.Equal(1L, Stat("backupCount"));
 			Facade.StatusMonitorUpdate();
-			Assert.Contains(_app.Events, e => e.StartsWith("BackupSetStatusLabel"));
+			Assert.Contains(Events(), e => e.StartsWith("BackupSetStatusLabel"));
 			Assert.Equal(0, ServerFile("photo.raw").DataId);
 
 			Program.Execute(_handler, CommandType.ePauseResumeBackups);
