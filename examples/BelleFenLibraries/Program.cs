@@ -22,8 +22,26 @@ using OperatingSystem = BelleFen.SystemInformation.OperatingSystem;
 
 static class Program
 {
-	static void Main()
+	static void Main(string[] args)
 	{
+		// "discovery": a responder answers the client's broadcast; run it only inside an isolated network namespace.
+		if (args.Length > 0 && args[0] == "discovery")
+		{
+			using (var responder = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+			{
+				responder.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
+				responder.Bind(new IPEndPoint(IPAddress.Any, Discovery.c_discoveryPort));
+				responder.ReceiveTimeout = 5000;
+				new Thread(() =>
+				{
+					var buffer = new byte[8192];
+					while (!System.Text.Encoding.Unicode.GetString(buffer, 0, responder.Receive(buffer)).StartsWith(Discovery.c_packetPrefix_Client)) { }
+					Discovery.AnnounceServer();
+				}) { IsBackground = true }.Start();
+				Console.WriteLine("servers: " + string.Join(" ", Discovery.AutoDiscover()));
+			}
+			return;
+		}
 		// Bug reports go to a local port unless a URL is given.
 		if (Environment.GetEnvironmentVariable("BELLEFEN_BUGREPORT_URL") == null)
 			Environment.SetEnvironmentVariable("BELLEFEN_BUGREPORT_URL", "http://127.0.0.1:9/Submit");
