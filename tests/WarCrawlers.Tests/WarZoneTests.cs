@@ -85,6 +85,8 @@ namespace WarCrawlers.Tests
 				Assert.True(Fires(h, p4, Keys.N, typeof(Rocket)), "HomeWrecker");
 				Assert.True(Fires(h, p4, Keys.H, typeof(FusionRay)), "FusionCannon");
 				Assert.True(Fires(h, p4, Keys.J, typeof(CannonBall)), "ACannon");
+				for (int i = 0; i < 300 && p4.Body.Velocity.Length() > 1; i++)
+					h.Step();                    // the recoil dies down first
 				Vector2 velocity = p4.Body.Velocity;
 				h.Press(Keys.K);                 // the booster pushes the crawler
 				Assert.True(p4.Body.Velocity.Length() > velocity.Length() + 1);
