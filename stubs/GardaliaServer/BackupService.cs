@@ -57,7 +57,7 @@ namespace GardaliaServer
 			_transferPort = transferPort;
 			_dataListener = new TcpListener(address, 0);
 			_dataListener.Start();
-			new Thread(AcceptData) { IsBackground = true }.Start();
+			new Thread(() => DataListener.Accept(_dataListener, ReadData)) { IsBackground = true }.Start();
 		}
 
 		/// <summary>
@@ -288,40 +288,17 @@ namespace GardaliaServer
 
 		private Upload _current;
 
-		private void AcceptData()
-		{
-			while (true)
-			{
-				Socket socket;
-				try
-				{
-					socket = _dataListener.AcceptSocket();
-				}
-				catch (Exception)
-				{
-					return;
-				}
-				new Thread(() => ReadData(socket)) { IsBackground = true }.Start();
-			}
-		}
-
 		private void ReadData(Socket socket)
 		{
 			using (var stream = new NetworkStream(socket, true))
 			{
-				byte[] id = new byte[32];
-				int read = 0;
-				while (read < id.Length)
-				{
-					int n = stream.Read(id, read, id.Length - read);
-					if (n == 0)
-						return;
-					read += n;
-				}
+				string id = DataListener.ReadIdentifier(stream);
+				if (id == null)
+					return;
 				DataStream target;
 				lock (_lock)
 				{
-					if (!_streams.TryGetValue(Encoding.ASCII.GetString(id), out target))
+					if (!_streams.TryGetValue(id, out target))
 						return;
 				}
 				try

@@ -38,7 +38,7 @@ namespace GardaliaServer
 			_address = address.ToString();
 			_dataListener = new TcpListener(address, 0);
 			_dataListener.Start();
-			new Thread(AcceptData) { IsBackground = true }.Start();
+			new Thread(() => DataListener.Accept(_dataListener, WriteData)) { IsBackground = true }.Start();
 		}
 
 		public int DataPort
@@ -338,43 +338,19 @@ namespace GardaliaServer
 			return new Message(MessageCode.DataConnection, new ConnectionDetails(_address, DataPort, id));
 		}
 
-		private void AcceptData()
-		{
-			while (true)
-			{
-				Socket socket;
-				try
-				{
-					socket = _dataListener.AcceptSocket();
-				}
-				catch (Exception)
-				{
-					return;
-				}
-				new Thread(() => WriteData(socket)) { IsBackground = true }.Start();
-			}
-		}
-
 		private void WriteData(Socket socket)
 		{
 			using (var stream = new NetworkStream(socket, true))
 			{
-				byte[] id = new byte[32];
-				int read = 0;
-				while (read < id.Length)
-				{
-					int n = stream.Read(id, read, id.Length - read);
-					if (n == 0)
-						return;
-					read += n;
-				}
+				string id = DataListener.ReadIdentifier(stream);
+				if (id == null)
+					return;
 				byte[] data;
 				lock (_lock)
 				{
-					string key = Encoding.ASCII.GetString(id);
-					if (!_outgoing.TryGetValue(key, out data))
+					if (!_outgoing.TryGetValue(id, out data))
 						return;
-					_outgoing.Remove(key);
+					_outgoing.Remove(id);
 				}
 				try
 				{

@@ -44,7 +44,7 @@ namespace GardaliaServer
 			_backup.DataStored += OnDataStored;
 			_dataListener = new TcpListener(address, 0);
 			_dataListener.Start();
-			new Thread(AcceptData) { IsBackground = true }.Start();
+			new Thread(() => DataListener.Accept(_dataListener, SendData)) { IsBackground = true }.Start();
 		}
 
 		private IPEndPoint DataEndPoint
@@ -150,23 +150,6 @@ namespace GardaliaServer
 			return new Message(MessageCode.DataConnection, new ConnectionDetails(DataEndPoint.Address.ToString(), DataEndPoint.Port, id));
 		}
 
-		private void AcceptData()
-		{
-			while (true)
-			{
-				Socket socket;
-				try
-				{
-					socket = _dataListener.AcceptSocket();
-				}
-				catch (Exception)
-				{
-					return;
-				}
-				new Thread(() => SendData(socket)) { IsBackground = true }.Start();
-			}
-		}
-
 		/// <summary>
 		/// The client names the download, then starts TLS at once when its connection encrypts
 		/// transfers; the data follows and the stream is closed.
@@ -177,21 +160,15 @@ namespace GardaliaServer
 			{
 				using (var network = new NetworkStream(socket, true))
 				{
-					byte[] id = new byte[32];
-					int read = 0;
-					while (read < id.Length)
-					{
-						int n = network.Read(id, read, id.Length - read);
-						if (n == 0)
-							return;
-						read += n;
-					}
+					string id = DataListener.ReadIdentifier(network);
+					if (id == null)
+						return;
 					Download download;
 					lock (_lock)
 					{
-						if (!_downloads.TryGetValue(Encoding.ASCII.GetString(id), out download))
+						if (!_downloads.TryGetValue(id, out download))
 							return;
-						_downloads.Remove(Encoding.ASCII.GetString(id));
+						_downloads.Remove(id);
 					}
 					Stream stream = network;
 					if (socket.Poll(1000000, SelectMode.SelectRead) && socket.Available > 0)
