@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -282,6 +283,26 @@ namespace Gardalia.Tests
 		}
 	
 		[Fact]
+		public void A_download_is_aborted_by_command()
+		{
+			Gardalia.Objects.File big = _fixture.Server.Briefcase.AddItem(_account, _docs.Id, "big.bin", new byte[400000]);
+			PreSync();
+			// Slowed to ten seconds, so the abort comes while the data flows.
+			LanveVan.Startup.UserSession.Config.ThrottleBytesDown = 40000;
+			Program.Execute(_handler, CommandType.eUpdateBandwidth);
+
+			Assert.True(SpinWait.SpinUntil(() =>
+			{
+				Program.Execute(_handler, CommandType.eDoOpenFileOperation, "filename", "/Docs/big.bin", "options", (int)FileOpenOptions.OpenLocal, "alwaysuseselection", 0);
+				return SpinWait.SpinUntil(() => _app.Events.Any(e => e.StartsWith("eDownloadProgressStart")), 2000);
+			}, 30000));
+			Assert.True(SpinWait.SpinUntil(() => _app.Events.Any(e => e.StartsWith("eDownloadProgressUpdate")), 30000));
+			Program.Execute(_handler, CommandType.eAbortTransfer, "identifier", big.Id);
+			Assert.True(SpinWait.SpinUntil(() => _app.Events.Any(e => e.StartsWith("eDownloadProgressFinished") && e.Contains("didcomplete=0")), 20000));
+			Assert.Null(LocalCopy(big.Id));
+		}
+
+		[Fact]
 		public void Changes_made_on_the_server_come_down()
 		{
 			PreSync();
@@ -295,6 +316,62 @@ namespace Gardalia.Tests
 			Assert.Equal(0, Facade.MacFUSEGetFileAttributes("/Docs/later.txt", out created, out modified, out size, out isDirectory, out permissions));
 			Assert.Equal(15, size);
 			Assert.Equal(later.Id, LanveVan.Startup.UserSession.MetadataHandler.GetFileDataByPath("/Docs/later.txt").Id);
+		}
+
+		[Fact]
+		public void Peers_of_one_account_find_each_other_and_one_fetches_a_file_from_the_other()
+		{
+			// The account's other computer: the host program with LAN transfers on, which opens the
+			// file locally.
+			string peerHome = Path.Combine(_fixture.Folder, _account.Username + "-peer");
+			Directory.CreateDirectory(peerHome);
+			System.IO.File.WriteAllText(Path.Combine(peerHome, "settings.txt"), "4/" + _account.Username + "/EnableLanTransfer\tSystem.Int32\t1\n");
+			var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+			foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "GardaliaHost.dll"), "--user", _account.Username, "--password", "pw",
+				"--settings", Path.Combine(peerHome, "settings.txt"), "--machine", "peer-mac", "--cache", Path.Combine(peerHome, "cache") })
+				start.ArgumentList.Add(arg);
+			var started = new ManualResetEventSlim();
+			using (Process peer = Process.Start(start))
+			{
+				peer.OutputDataReceived += (sender, e) => { if (e.Data == "session started") started.Set(); };
+				peer.ErrorDataReceived += (sender, e) => { };
+				peer.BeginOutputReadLine();
+				peer.BeginErrorReadLine();
+				try
+				{
+					Assert.True(started.Wait(60000), "the peer's session did not start");
+					// Opened again while its downloads are still offline, as one does.
+					Func<bool> peerHasIt = () => Directory.EnumerateFiles(Path.Combine(peerHome, "cache"), "note.txt", SearchOption.AllDirectories).Any(f => { try { return System.IO.File.ReadAllText(f) == "from the server"; } catch (IOException) { return false; } });
+					Assert.True(SpinWait.SpinUntil(() =>
+					{
+						peer.StandardInput.WriteLine("eDoOpenFileOperation filename=/Docs/note.txt options={0} alwaysuseselection=0", (int)FileOpenOptions.OpenLocal);
+						return SpinWait.SpinUntil(peerHasIt, 5000);
+					}, 60000), "the peer has no local copy");
+
+					PreSync();
+					LanveVan.Startup.UserSession.Config.EnableP2P = true;
+					Program.Execute(_handler, CommandType.eUpdateP2PState);
+					PeerInfo[] peers = null;
+					Assert.True(SpinWait.SpinUntil(() => (peers = LanveVan.Startup.UserSession.SynchronisationHandler.GetPeerList()).Length == 1, 20000), "no peer seen");
+					Assert.NotEqual(LanveVan.Startup.UserSession.Config.ClientIdent, peers[0].ClientIdent);
+
+					// The server's copy is spoilt, so the file can only come whole from the peer.
+					Array.Clear(_fixture.Server.Briefcase.Data(_note.DataId));
+					Program.Execute(_handler, CommandType.eMakeFilesLocal, "identifier", 1, "filelist", new[] { "/Docs/note.txt" });
+					Assert.True(SpinWait.SpinUntil(() => LocalCopy(_note.Id) == "from the server", 30000), "not fetched from the peer");
+
+					Program.Execute(_handler, CommandType.eP2PChangePeerEnabledState, "clientIndent", peers[0].ClientIdent, "excluded", 1);
+					Program.Execute(_handler, CommandType.eMakeFilesOnline, "identifier", 2, "filelist", new[] { "/Docs/note.txt" });
+					Program.Execute(_handler, CommandType.eMakeFilesLocal, "identifier", 3, "filelist", new[] { "/Docs/note.txt" });
+					Assert.False(SpinWait.SpinUntil(() => LocalCopy(_note.Id) != null, 10000), "fetched from a disabled peer");
+				}
+				finally
+				{
+					peer.StandardInput.WriteLine("quit");
+					if (!peer.WaitForExit(30000))
+						peer.Kill();
+				}
+			}
 		}
 	}
 }

@@ -154,6 +154,7 @@ namespace Gardalia.Objects
         VerifyDataIds = 145,
         GetFileVersions = 146,
         FileVersions = 147,
+        PeerAnnounce = 148,
         SendLogsControl = 10001,
         SendMetadataControl = 10002,
         SendRegistryControl = 10003,

@@ -3,6 +3,7 @@ using System.IO;
 using Gardalia.Crypto;
 using Gardalia.Interfaces;
 using Gardalia.Objects;
+using Gardalia.P2P;
 using Gardalia.SocketClient;
 using File = Gardalia.Objects.File;
 
@@ -72,6 +73,8 @@ namespace Gardalia.Synchronisation.DataTransfer
 
 		private bool Download(File server)
 		{
+			if (!IsBackup && _usersession.Config.EnableP2P && FromPeer(server))
+				return true;
 			IDownloadHandler handler = _usersession.DownloadHandler;
 			string tmp = handler.GetTempDownloadPath(_filedata, server.DataId);
 			_totalsize = server.Size;
@@ -109,6 +112,20 @@ namespace Gardalia.Synchronisation.DataTransfer
 			handler.MoveFileToLive(_filedata, server.DataId);
 			_usersession.MetadataHandler.SetDownloadState(_filedata.Id, false, false, server.DataId);
 			OnFinished(true, TransferFailedReason.None);
+			return true;
+		}
+
+		/// <summary>
+		/// Hands the download to the LAN transfers when a peer answers that it holds the same data.
+		/// </summary>
+		private bool FromPeer(File server)
+		{
+			var details = new DownloadDetails { FileId = _filedata.Id, DataId = server.DataId, Hash = server.Hash, Size = server.Size };
+			P2PResponse answer = _synchronisationHandler.SendP2PToAll(MessageCode.RequestDataInfo, details);
+			if (answer == null || !_synchronisationHandler.QueueP2PTransfer(new P2PDownload(_usersession, answer.Peer, new DownloadDetails(answer.Data[0]), _filedata), false))
+				return false;
+			LogEvent("Download of {0} handed to {1}", _filedata.Id, answer.Peer.Label);
+			OnFinished(false, TransferFailedReason.TransferQueued);
 			return true;
 		}
 	}

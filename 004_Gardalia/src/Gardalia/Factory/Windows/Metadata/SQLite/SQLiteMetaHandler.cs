@@ -937,7 +937,7 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 				return 0;
 			var info = new FileInfo(fileData.FullDataPath);
 			if (!info.Exists)
-				return fileData.Size;
+				return resync ? 0 : fileData.Size;
 			if (resync && info.Length != fileData.Size)
 			{
 				fileData.Size = info.Length;
