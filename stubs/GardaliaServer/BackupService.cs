@@ -169,7 +169,7 @@ namespace GardaliaServer
 			}
 		}
 
-		private static bool SameId(string a, string b)
+		internal static bool SameId(string a, string b)
 		{
 			return string.Equals(a ?? "", b ?? "", StringComparison.OrdinalIgnoreCase);
 		}

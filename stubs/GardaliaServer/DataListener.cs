@@ -35,16 +35,8 @@ namespace GardaliaServer
 		/// </summary>
 		public static string ReadIdentifier(Stream stream)
 		{
-			byte[] id = new byte[32];
-			int read = 0;
-			while (read < id.Length)
-			{
-				int n = stream.Read(id, read, id.Length - read);
-				if (n == 0)
-					return null;
-				read += n;
-			}
-			return Encoding.ASCII.GetString(id);
+			byte[] id = Server.ReadExactly(stream, 32);
+			return id == null ? null : Encoding.ASCII.GetString(id);
 		}
 	}
 }

@@ -92,23 +92,18 @@ namespace GardaliaServer
 			}
 		}
 
-		private static bool SameId(string a, string b)
-		{
-			return string.Equals(a ?? "", b ?? "", StringComparison.OrdinalIgnoreCase);
-		}
-
 		/// <summary>
 		/// The computers of the account as folders, or the records below a folder.
 		/// </summary>
 		private IEnumerable<Gardalia.Objects.File> Children(AccountRecord account, string id, bool showDeleted)
 		{
-			if (SameId(id, ComputerList))
+			if (BackupService.SameId(id, ComputerList))
 			{
 				lock (account)
 					return account.Clients.Select(c => new Gardalia.Objects.File(c.UniqueId) { ParentId = ComputerList, Name = c.Label, Type = FileType.Folder, Backup = true, Uploaded = true }).ToList();
 			}
 			return _backup.Files(account.Username)
-				.Where(f => SameId(f.ParentId, id) && (showDeleted || f.DeletedDate == DateTime.MinValue))
+				.Where(f => BackupService.SameId(f.ParentId, id) && (showDeleted || f.DeletedDate == DateTime.MinValue))
 				.OrderBy(f => f.Name, StringComparer.Ordinal);
 		}
 
@@ -118,7 +113,7 @@ namespace GardaliaServer
 		/// </summary>
 		private List<Gardalia.Objects.File> Versions(AccountRecord account, string id)
 		{
-			Gardalia.Objects.File record = _backup.Files(account.Username).FirstOrDefault(f => SameId(f.Id, id));
+			Gardalia.Objects.File record = _backup.Files(account.Username).FirstOrDefault(f => BackupService.SameId(f.Id, id));
 			var result = new List<Gardalia.Objects.File>();
 			if (record == null)
 				return result;

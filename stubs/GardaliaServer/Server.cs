@@ -50,7 +50,7 @@ namespace GardaliaServer
 				// second server share the port): restarts are not held up by old connections.
 				listener.Server.SetRawSocketOption(1, 2, BitConverter.GetBytes(1));
 				listener.Start();
-				new Thread(() => Accept(listener, ssl)) { IsBackground = true }.Start();
+				new Thread(() => DataListener.Accept(listener, socket => Serve(socket, ssl))) { IsBackground = true }.Start();
 			}
 		}
 
@@ -82,27 +82,6 @@ namespace GardaliaServer
 			_backup.Dispose();
 			_restore.Dispose();
 			_briefcase.Dispose();
-		}
-
-		private void Accept(TcpListener listener, bool ssl)
-		{
-			while (_running)
-			{
-				Socket socket;
-				try
-				{
-					socket = listener.AcceptSocket();
-				}
-				catch (SocketException)
-				{
-					return;
-				}
-				catch (ObjectDisposedException)
-				{
-					return;
-				}
-				new Thread(() => Serve(socket, ssl)) { IsBackground = true }.Start();
-			}
 		}
 
 		private class Connection
@@ -201,7 +180,7 @@ namespace GardaliaServer
 			return head.Concat(rest).ToArray();
 		}
 
-		private static byte[] ReadExactly(Stream stream, int count)
+		internal static byte[] ReadExactly(Stream stream, int count)
 		{
 			var buffer = new byte[count];
 			int read = 0;

@@ -360,10 +360,10 @@ namespace Gardalia.P2P
 			try
 			{
 				var length = new byte[4];
-				ReadFully(stream, length);
+				stream.ReadExactly(length);
 				var frame = new byte[BitConverter.ToInt32(length, 0)];
 				Array.Copy(length, frame, 4);
-				ReadFully(stream, frame, 4);
+				stream.ReadExactly(frame, 4, frame.Length - 4);
 				var message = new Message(frame);
 				PeerInfo peer = Sender(message, (IPEndPoint)socket.RemoteEndPoint);
 				P2PMessageHandler handler;
@@ -381,17 +381,6 @@ namespace Gardalia.P2P
 			{
 				if (!keepOpen && stream != null)
 					stream.Close();
-			}
-		}
-
-		private static void ReadFully(Stream stream, byte[] buffer, int offset = 0)
-		{
-			while (offset < buffer.Length)
-			{
-				int read = stream.Read(buffer, offset, buffer.Length - offset);
-				if (read == 0)
-					throw new EndOfStreamException();
-				offset += read;
 			}
 		}
 	}
