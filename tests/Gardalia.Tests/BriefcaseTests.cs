@@ -373,5 +373,18 @@ namespace Gardalia.Tests
 				}
 			}
 		}
+
+		[Fact]
+		public void Online_files_are_fetched_when_the_file_calls_open_them()
+		{
+			_fixture.Server.Briefcase.AddItem(_account, _docs.Id, "other.txt", Encoding.UTF8.GetBytes("also from the server"));
+			PreSync();
+			Assert.True(SpinWait.SpinUntil(() => LanveVan.Startup.UserSession.SynchronisationHandler.DownloadsOnline, 30000));
+
+			Assert.Null(LocalCopy(_note.Id));
+			Assert.Equal("from the server", ReadAll("/Docs/note.txt"));
+			WriteAll("/Docs/other.txt", "ALSO");
+			Assert.Equal("ALSO from the server", ReadAll("/Docs/other.txt"));
+		}
 	}
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Gardalia.Interfaces;
 using Gardalia.Objects;
 
@@ -94,6 +95,10 @@ namespace LanveVan
 			GardaliaFileData fd = Find(path);
 			if (fd == null || fd.IsFolder)
 				return -2;
+			// An online file has no data in the cache until it is fetched.
+			int fetched = fd.Online ? MacFUSE_WriteOnlineFile(0, path, fd.Id) : 0;
+			if (fetched < 0)
+				return fetched;
 			bool write = (desiredAccess & 0x40000000) != 0;
 			FileStream fs = (FileStream)Metadata.OpenFile(fd, write, write);
 			lock (_handles)
@@ -148,9 +153,18 @@ namespace LanveVan
 			return (int)size;
 		}
 
+		/// <summary>
+		/// Fetches an online file into the cache as the open-file operation does (next in the
+		/// download queue, from a peer or the server) and waits until it is live: 0, or -5.
+		/// </summary>
 		public int MacFUSE_WriteOnlineFile(int handle, string path, string identifier)
 		{
-			return -1;
+			bool offline, failed = false;
+			IDataTransferObject download = new MacClient.MacWrappers.BriefcaseFileHelpers().OnOpenOnlineFile(StaticNormalizeFilename(path), FileOpenOptions.OpenLocal, false, _session, out offline);
+			if (download != null)
+				download.TransferFinished += (sender, didcomplete, reason) => failed = !didcomplete && reason != TransferFailedReason.TransferQueued;
+			Func<bool> live = () => !Metadata.LoadFileData(identifier).Online;
+			return live() || download != null && SpinWait.SpinUntil(() => failed || live(), FilesystemBase.FS_TIMEOUT) && !failed ? 0 : -5;
 		}
 
 		public void MacFUSE_CloseFile(string path, int handle)
