@@ -386,5 +386,13 @@ namespace Gardalia.Tests
 			WriteAll("/Docs/other.txt", "ALSO");
 			Assert.Equal("ALSO from the server", ReadAll("/Docs/other.txt"));
 		}
+
+		[Fact]
+		public void A_folder_that_is_not_there_is_not_listed()
+		{
+			PreSync();
+
+			Assert.Null(Facade.MacFUSEGetContentsOfDirectory("/NoSuchFolder"));
+		}
 	}
 }

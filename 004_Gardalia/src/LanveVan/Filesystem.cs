@@ -47,6 +47,9 @@ namespace LanveVan
 		{
 			path = StaticNormalizeFilename(path);
 			GardaliaFileData folder = Find(path);
+			// A folder that is not there has no listing (null), which is answered as not found.
+			if (folder == null && path != "/")
+				return null;
 			GardaliaFileData[] children = folder != null
 				? Metadata.GetChildItems(folder)
 				: Metadata.GetChildItems(new GardaliaFileData { Id = Metadata.RootId });
