@@ -30,6 +30,7 @@ namespace GardaliaServer
 		private long _nextShareId = 7000;
 		private readonly Dictionary<string, List<AddressBookEntry>> _addressBooks = new Dictionary<string, List<AddressBookEntry>>();
 		private readonly Dictionary<long, string> _shareNames = new Dictionary<long, string>();
+		private readonly Dictionary<long, AddressBookEntry[]> _shareUsers = new Dictionary<long, AddressBookEntry[]>();
 		private readonly Dictionary<string, long> _created = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
 
 		public BriefcaseService(IPAddress address, BackupService backup)
@@ -136,6 +137,11 @@ namespace GardaliaServer
 					return CreateShares(account, request.Data.Select(d => new ShareInfo(d)).ToArray());
 				case MessageCode.CreateBusinessShare:
 					return CreateBusinessShare(account, new ShareInfo(request.Data[0]), request.Data.Skip(1).Select(d => new AddressBookEntry(d)).ToArray());
+				case MessageCode.GetShareDetails:
+					lock (_lock)
+						return new Message(MessageCode.ShareDetails, request.Data.Select(d => Details(account, new SharedFile(d).FileID)).Where(d => d != null).ToArray());
+				case MessageCode.GetBusinessShareDetails:
+					return BusinessShareDetails(account, new SharedFile(request.Data[0]));
 				case MessageCode.DeleteShare:
 					return DeleteShares(account, request.Data.Select(d => new SharedFile(d)).ToArray());
 				case MessageCode.GetAddressBook:
@@ -231,6 +237,7 @@ namespace GardaliaServer
 					if (file.ShareId == 0)
 						file.ShareId = _nextShareId++;
 					file.ShareType = info.ShareType;
+					_shareUsers[file.ShareId] = (info.Addresses ?? new string[0]).Select(a => new AddressBookEntry(string.Empty, string.Empty, a)).ToArray();
 					if (info.StoreAddresses && info.Addresses != null)
 						Remember(account, info.Addresses.Select(a => new AddressBookEntry(string.Empty, string.Empty, a)));
 					shares.Add(new SharedFile { FileID = file.Id, ShareID = file.ShareId, ShareType = file.ShareType, DeletedDate = DateTime.MinValue });
@@ -257,6 +264,7 @@ namespace GardaliaServer
 					file.ShareId = _nextShareId++;
 					file.ShareType = info.ShareType;
 					_shareNames[file.ShareId] = info.ShareName;
+					_shareUsers[file.ShareId] = users;
 				}
 				Remember(account, users);
 				string name;
@@ -267,6 +275,44 @@ namespace GardaliaServer
 				var reply = new List<ITransmittable> { details };
 				reply.AddRange(users.Select(u => (ITransmittable)new Account { Username = u.EmailAddress, FirstName = u.FirstName, LastName = u.LastName }));
 				return new Message(MessageCode.ShareCreated, reply.ToArray());
+			}
+		}
+
+		/// <summary>
+		/// The share of an item: its id, type, name and addresses; an item that is not shared
+		/// itself but lies in a shared folder is shared by inheritance.
+		/// </summary>
+		private ShareDetails Details(AccountRecord account, string fileId)
+		{
+			Gardalia.Objects.File file = Record(account, fileId);
+			if (file == null)
+				return null;
+			string name;
+			AddressBookEntry[] users;
+			_shareNames.TryGetValue(file.ShareId, out name);
+			_shareUsers.TryGetValue(file.ShareId, out users);
+			var details = new ShareDetails(file.Id) { ShareID = file.ShareId, ShareType = file.ShareType, ShareName = name, Addresses = (users ?? new AddressBookEntry[0]).Select(u => u.EmailAddress).ToArray() };
+			for (Gardalia.Objects.File parent = Record(account, file.ParentId); details.ShareType == ShareType.None && parent != null; parent = Record(account, parent.ParentId))
+				if (parent.ShareId != 0)
+					details.ShareType = ShareType.Inherited;
+			return details;
+		}
+
+		/// <summary>
+		/// A business share's details followed by the accounts it is shared with.
+		/// </summary>
+		private Message BusinessShareDetails(AccountRecord account, SharedFile share)
+		{
+			lock (_lock)
+			{
+				ShareDetails details = Details(account, share.FileID);
+				if (details == null)
+					return new Message(MessageCode.Error);
+				AddressBookEntry[] users;
+				_shareUsers.TryGetValue(details.ShareID, out users);
+				var reply = new List<ITransmittable> { details };
+				reply.AddRange((users ?? new AddressBookEntry[0]).Select(u => (ITransmittable)new Account { Username = u.EmailAddress, FirstName = u.FirstName, LastName = u.LastName }));
+				return new Message(MessageCode.ShareDetails, reply.ToArray());
 			}
 		}
 

@@ -373,5 +373,21 @@ namespace Gardalia.Tests
 				}
 			}
 		}
+
+		[Fact]
+		public void Share_info_is_updated_from_the_server()
+		{
+			PreSync();
+
+			Program.Execute(_handler, CommandType.eShareFiles, "filelist", new[] { "/Docs/note.txt" }, "addresslist", new[] { "ann@mail.example" },
+				"sharetype", (int)ShareType.Private, "store", 0, "message", "see this");
+			Program.Execute(_handler, CommandType.eUpdateShareInfo, "filelist", new[] { "/Docs/note.txt" });
+			Assert.Contains(_app.Events, e => e.StartsWith("eUpdateShareInfoSuccess") && e.Contains("addresslist=[ann@mail.example]") && e.Contains("sharetype=2"));
+
+			Program.Execute(_handler, CommandType.eCreateBusinessShare, "filelist", new[] { "/Docs" }, "sharename", "team docs", "sharetype", (int)ShareType.Public,
+				"firstnames", new[] { "Bo" }, "lastnames", new[] { "Lind" }, "emails", new[] { "bo@mail.example" });
+			Program.Execute(_handler, CommandType.eUpdateBusinessShareInfo, "filelist", new[] { "/Docs" });
+			Assert.Contains(_app.Events, e => e.StartsWith("eUpdateShareInfoSuccess") && e.Contains("ShareName=team docs") && e.Contains("firstnames=[Bo]") && e.Contains("emails=[bo@mail.example]"));
+		}
 	}
 }
