@@ -389,5 +389,16 @@ namespace Gardalia.Tests
 			Program.Execute(_handler, CommandType.eUpdateBusinessShareInfo, "filelist", new[] { "/Docs" });
 			Assert.Contains(_app.Events, e => e.StartsWith("eUpdateShareInfoSuccess") && e.Contains("ShareName=team docs") && e.Contains("firstnames=[Bo]") && e.Contains("emails=[bo@mail.example]"));
 		}
+
+		[Fact]
+		public void A_disabled_peer_stays_disabled_after_a_restart()
+		{
+			PreSync();
+
+			Program.Execute(_handler, CommandType.eP2PChangePeerEnabledState, "clientIndent", "peer-ident", "excluded", 1);
+			Program.Execute(_handler, CommandType.eStopUserSession);
+			Program.Execute(_handler, CommandType.eStartUserSession);
+			Assert.Equal(new[] { "peer-ident" }, LanveVan.Startup.UserSession.MetadataHandler.GetExcludedPeers());
+		}
 	}
 }

@@ -3245,7 +3245,10 @@ namespace Gardalia.Synchronisation
 		public void ChangePeerEnabledState(string clientIdent, bool excluded)
 		{
 			if(_p2pHandler != null)
+			{
 				_p2pHandler.ChangePeerEnabledState(clientIdent, excluded);
+				_usersession.MetadataHandler.WriteExcludedPeerList((string[])_p2pHandler.ExcludedPeers.ToArray(typeof(string)));
+			}
 		}
 		#endregion
 
