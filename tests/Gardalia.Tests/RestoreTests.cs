@@ -350,5 +350,16 @@ namespace Gardalia.Tests
 			Assert.Equal("local", File.ReadAllText(Target("a.txt")));
 			Assert.False(File.Exists(Target(Path.Combine("sub", "b.bin"))));
 		}
+
+		[Fact]
+		public void Listings_and_versions_show_the_row_version_as_a_number()
+		{
+			Gardalia.Objects.File a = ServerFile("a.txt");
+			string[] newest = Versions(a.Id)[0].Split('\n');
+			Program.Execute(_handler, CommandType.eGetBackupComputerDirectoryListing, "identifier", DocsId);
+			string[] listed = Response(ResponseType.eRestoreDirectoryListing, "directoryList").Select(l => l.Split('\n')).Single(i => i[2] == "a.txt");
+			Assert.Equal(System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(a.RowVersion).ToString(), listed[5]);
+			Assert.Equal(listed[5], newest[5]);
+		}
 	}
 }

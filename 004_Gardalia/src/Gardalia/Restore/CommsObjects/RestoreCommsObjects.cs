@@ -65,7 +65,7 @@ namespace Gardalia.Restore.CommsObjects
 				Size = f.Size,
 				DataID = f.DataId,
 				TimeStamp = f.UpdateTime,
-				RowVersion = f.RowVersion,
+				RowVersion = System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(f.RowVersion),
 				Deleted = f.DeletedDate != DateTime.MinValue,
 				DeletedDate = f.DeletedDate,
 				Uploaded = f.Uploaded,

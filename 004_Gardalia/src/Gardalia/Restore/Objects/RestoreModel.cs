@@ -43,7 +43,7 @@ namespace Gardalia.Restore.Objects
 		public string Hash { get; set; }
 		public int VersionNumber { get; set; }
 		public DateTime TimeStamp { get; set; }
-		public byte[] RowVersion { get; set; }
+		public long RowVersion { get; set; }
 		public bool Deleted { get; set; }
 		public DateTime DeletedDate { get; set; }
 		public bool Uploaded { get; set; }
