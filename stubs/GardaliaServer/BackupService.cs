@@ -369,6 +369,7 @@ namespace GardaliaServer
 				{
 					_data[upload.DataId] = upload.Received;
 					file.DataId = upload.DataId;
+					file.UpdateTime = DateTime.UtcNow;
 					file.Size = upload.Size;
 					file.Hash = upload.Hash;
 					file.Uploaded = true;

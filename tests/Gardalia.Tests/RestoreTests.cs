@@ -361,5 +361,15 @@ namespace Gardalia.Tests
 			Assert.Equal(System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(a.RowVersion).ToString(), listed[5]);
 			Assert.Equal(listed[5], newest[5]);
 		}
+
+		[Fact]
+		public void Newer_restores_over_a_local_copy_older_than_the_latest_version()
+		{
+			// The local copy was last written when the second version was, before that was stored.
+			File.WriteAllText(Target("a.txt"), "local");
+			File.SetLastWriteTimeUtc(Target("a.txt"), File.GetLastWriteTimeUtc(Path.Combine(_docs, "a.txt")));
+			RestoreDocs(3);
+			AssertSame("a.txt", "a.txt");
+		}
 	}
 }
