@@ -350,5 +350,26 @@ namespace Gardalia.Tests
 			Assert.Equal("local", File.ReadAllText(Target("a.txt")));
 			Assert.False(File.Exists(Target(Path.Combine("sub", "b.bin"))));
 		}
+
+		[Fact]
+		public void Listings_and_versions_show_the_row_version_as_a_number()
+		{
+			Gardalia.Objects.File a = ServerFile("a.txt");
+			string[] newest = Versions(a.Id)[0].Split('\n');
+			Program.Execute(_handler, CommandType.eGetBackupComputerDirectoryListing, "identifier", DocsId);
+			string[] listed = Response(ResponseType.eRestoreDirectoryListing, "directoryList").Select(l => l.Split('\n')).Single(i => i[2] == "a.txt");
+			Assert.Equal(System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(a.RowVersion).ToString(), listed[5]);
+			Assert.Equal(listed[5], newest[5]);
+		}
+
+		[Fact]
+		public void Newer_restores_over_a_local_copy_older_than_the_latest_version()
+		{
+			// The local copy was last written when the second version was, before that was stored.
+			File.WriteAllText(Target("a.txt"), "local");
+			File.SetLastWriteTimeUtc(Target("a.txt"), File.GetLastWriteTimeUtc(Path.Combine(_docs, "a.txt")));
+			RestoreDocs(3);
+			AssertSame("a.txt", "a.txt");
+		}
 	}
 }
