@@ -37,7 +37,7 @@ namespace Mortis.src.GameStates
             {
                 IGraphicsDeviceService graphics = (IGraphicsDeviceService)ServiceProvider.GetService(typeof(IGraphicsDeviceService));
                 using (Stream stream = File.OpenRead(FullPath(assetName, ".png")))
-                    asset = Texture2D.FromStream(graphics.GraphicsDevice, stream);
+                    asset = Texture2D.FromStream(graphics.GraphicsDevice, stream, DefaultColorProcessors.PremultiplyAlpha);
             }
             else if (typeof(T) == typeof(SoundEffect) && File.Exists(FullPath(assetName, ".wav")))
             {
