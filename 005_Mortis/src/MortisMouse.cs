@@ -1,3 +1,5 @@
+using System.Linq;
+
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 
@@ -7,8 +9,9 @@ namespace Mortis.src
 {
     /// <summary>
     /// The mouse pointer in world coordinates (the system cursor is shown, so it draws nothing).
-    /// It is on an object when it lies inside the object's bounds; the player is never under it,
-    /// as Death cannot drain itself.
+    /// It is on an object when that is the topmost (the last drawn) of the level's objects whose
+    /// bounds it lies inside, so one click reaches one object; the player is never under it, as
+    /// Death cannot drain itself.
     /// </summary>
     public class MortisMouse : MortisObject
     {
@@ -30,7 +33,7 @@ namespace Mortis.src
 
         public bool IsOnObject(MortisObject obj)
         {
-            return obj != level.player && obj.BoundingRectangle.Contains(boundingRectangle.Location);
+            return obj != level.player && obj == level.Objects.LastOrDefault(o => o.BoundingRectangle.Contains(boundingRectangle.Location));
         }
 
         public override void DrawObject()

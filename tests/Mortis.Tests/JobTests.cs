@@ -72,6 +72,27 @@ namespace Mortis.Tests
         }
 
         [Fact]
+        public void OneClickOnTheNurseStandingOnThePatientTakesOneLife()
+        {
+            using (MortisGame game = GameRun.Start())
+            {
+                game.LevelManager.LoadLevel(4);
+                MortisLevel level = GameRun.Level(game);
+                InteractiveMortisObject patient = GameRun.Get<InteractiveMortisObject>(level, "patient");
+                InteractiveMortisObject nurse = GameRun.Get<InteractiveMortisObject>(level, "nurse");
+                patient.IsAlive = true;
+                level.player.Position = new Vector2(1100, 850);
+                GameRun.Step(game, 700);
+
+                GameRun.Click(game, Rectangle.Intersect(patient.BoundingRectangle, nurse.BoundingRectangle).Center.ToVector2());
+
+                Assert.True(patient.IsAlive);
+                Assert.False(nurse.IsAlive);
+                Assert.Equal(1, level.player.GetLifeForce());
+            }
+        }
+
+        [Fact]
         public void BehavioursMoveTheCatToTheFishWhichIsEatenOnceAndOpenTheDoor()
         {
             using (MortisGame game = GameRun.Start())
