@@ -389,6 +389,12 @@ namespace Mortis.src
             }
 
             base.Update(gameTime);
+            // The switch follows this frame's motion, so an object that stopped in this update (and
+            // an animation its behaviors started then) no longer counts as moving; frozen stays 0.
+            if (this.canMove)
+            {
+                speedSquared = this.velocity.LengthSquared();
+            }
 
             if (this.animationMap.ContainsKey("moving"))
             {
