@@ -85,6 +85,18 @@ namespace Tunnelizer.Tests
 		}
 
 		[Fact]
+		public void ARequestWithoutALocalPortIsTunnelledToPort80()
+		{
+			// The default port: the tests run as root, as .ci/run does.
+			localSite.Prefixes.Add("http://127.0.0.1:80/");
+			var request = Request(1, localPort, 2222);
+			request.Remove("local_port_number");
+			WriteSettings(request);
+			LogIn(Password);
+			Assert.Equal("tunnelled", Fetch(RemotePort()));
+		}
+
+		[Fact]
 		public void ADroppedRequestClosesItsTunnelAndAFailingProxyIsShown()
 		{
 			LogIn(Password);

@@ -38,7 +38,7 @@ namespace Tunnelizer.RestClientMobilizerService
 		public IEnumerable<TunnelRequest> GetTunnelRequests(string emailAddress, string password, int[] activeTunnelRequestIds)
 		{
 			var json = Send(HttpMethod.Get, "/api/tunnel_requests?active_ids=" + string.Join(",", activeTunnelRequestIds), emailAddress, password, null);
-			return JsonConvert.DeserializeObject<List<TunnelRequest>>(json);
+			return JsonConvert.DeserializeObject<List<TunnelRequest>>(json, new JsonSerializerSettings { ConstructorHandling = ConstructorHandling.AllowNonPublicDefaultConstructor });
 		}
 
 		public void FulfillTunnelRequest(string emailAddress, string password, ReverseTunnel tunnel)
