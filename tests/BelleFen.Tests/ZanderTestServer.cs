@@ -64,7 +64,7 @@ namespace BelleFen.Tests
 							}
 							if (packet.Command == "ProtocolSupport")
 							{
-								var answer = new Packet(packet.Identifier, "ProtocolSupport");
+								var answer = new Packet(packet.Identifier, true, "ProtocolSupport", null, null);
 								answer.Parameters["Version"] = m_version;
 								answer.Parameters["FrameworkID"] = "Microsoft";
 								answer.Parameters["FrameworkVersion"] = Environment.Version.ToString();

@@ -119,7 +119,7 @@ namespace BelleFen.Tests
 		{
 			return request =>
 			{
-				var reply = new Packet(request.Identifier, request.Command);
+				var reply = new Packet(request.Identifier, true, request.Command, null, null);
 				switch (request.Command)
 				{
 					case "FileTransfer_RequestFile":
@@ -175,6 +175,19 @@ namespace BelleFen.Tests
 				var error = Assert.Throws<Exception>(() => connection.DownloadFile("update.bin", local, null, null));
 				Assert.Equal("Not enough blocks were received.", error.Message);
 				Assert.False(File.Exists(local));
+			}
+		}
+
+		[Fact]
+		public void Protocol4SendsAServerExceptionAsAFailure()
+		{
+			var handler = ProtocolHandlerBase.GetDefaultProtocolHandler();
+			var frame = handler.EncodeException(null, new RemoteException(5, "Echo", new InvalidOperationException("no such share")));
+			var length = frame.Length;
+			using (var reply = handler.DecodePacket(null, ref frame, ref length))
+			{
+				Assert.False(reply.Success);
+				Assert.Equal("no such share", reply.Parameters["message"]);
 			}
 		}
 

@@ -16,15 +16,15 @@ namespace BelleFen.Application.Zander
 		/// A new request, with the next identifier.
 		/// </summary>
 		public Packet(string command)
-			: this((short)Interlocked.Increment(ref s_lastIdentifier), command)
+			: this((short)Interlocked.Increment(ref s_lastIdentifier), true, command, null, null)
 		{
 		}
 
 		/// <summary>
-		/// A packet answering (or carrying) the given identifier.
+		/// A failure reply answering the given identifier.
 		/// </summary>
 		public Packet(short identifier, string command)
-			: this(identifier, true, command, new SortedList<string, object>(), null)
+			: this(identifier, false, command, null, null)
 		{
 		}
 
