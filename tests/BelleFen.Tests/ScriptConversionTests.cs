@@ -41,5 +41,17 @@ namespace BelleFen.Tests
 			Assert.True(script.ExecuteScript(silent: true));
 			Assert.Equal("logon done", File.ReadAllText(output).Trim());
 		}
+
+		[Fact]
+		public void AMountWithThePasswordOfTheLogOnReachesTheShare()
+		{
+			var batch = Path.Combine(Directory.CreateTempSubdirectory().FullName, "logon.bat");
+			File.WriteAllLines(batch, new[] { "net use H: \\\\127.0.0.1\\home" });
+			var script = new Script(Platforms.WinNT, batch);
+			// The Samba account of .ci/setup/authenticator.sh: its password is percent-encoded in the smb:// form.
+			script.State["username"] = "erin";
+			script.State["password"] = "Se@cret:1";
+			Assert.True(script.ExecuteScript(silent: true));
+		}
 	}
 }

@@ -182,7 +182,8 @@ net_use()
    else
        echo ""Connecting Network Path: $localPath""
        auth=${remotePath#//}; auth=${auth%%@*}
-       smbclient ""$share"" -U ""${auth%%:*}%${auth#*:}"" -c ls
+       password=$(printf '%s' ""${auth#*:}"" | sed 's/%40/@/g; s/%2F/\//g; s/%5C/\\/g; s/%3A/:/g; s/%3B/;/g')
+       smbclient ""$share"" -U ""${auth%%:*}%$password"" -c ls
    fi
 }
 ");
