@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading;
 using BelleFen.Application;
 using BelleFen.Application.Zander;
+using BelleFen.Util.Compression;
 using BelleFen.Util.Cryptography;
 using BelleFen.Util.Types;
 using Xunit;
@@ -188,6 +189,21 @@ namespace BelleFen.Tests
 			{
 				Assert.False(reply.Success);
 				Assert.Equal("no such share", reply.Parameters["message"]);
+			}
+		}
+
+		[Fact]
+		public void DownloadFileKeepsAGZipFileAsItIs()
+		{
+			var data = new byte[10000];
+			new Random(9).NextBytes(data);
+			var file = GZip.Compress(data, 0, data.Length);
+			var local = Path.Combine(Directory.CreateTempSubdirectory().FullName, "update.gz");
+			using (var server = new ZanderTestServer(4, FileServer(file, 4096, false)))
+			using (var connection = Open(server))
+			{
+				Assert.True(connection.DownloadFile("update.gz", local, null, null));
+				Assert.Equal(file, File.ReadAllBytes(local));
 			}
 		}
 

@@ -47,7 +47,12 @@ namespace BelleFen.Util.Compression
 				return false;
 			}
 			try {
-				output = Decompress( data, offset, length );
+				// A stream cut before its trailer decompresses in part: the trailer's CRC-32 and size must match.
+				var decompressed = Decompress( data, offset, length );
+				if ( BitConverter.ToUInt32( data, offset + length - 8 ) != BelleFen.Util.Cryptography.Crc32.Compute( decompressed ) || BitConverter.ToUInt32( data, offset + length - 4 ) != (uint)decompressed.Length ) {
+					return false;
+				}
+				output = decompressed;
 				return true;
 			}
 			catch ( InvalidDataException ) {
