@@ -58,5 +58,24 @@ namespace BelleFen.Tests
 				LogManager.UnregisterFilter("test");
 			}
 		}
+
+		[Fact]
+		public void AnArgumentHoldingAPlaceholderIsLoggedAsItIs()
+		{
+			// The rolling file is chosen at the first line, whichever test writes it.
+			RollingFiles.RollingMode = RollingFiles.RollingModeTypes.ProcessId;
+			var filtered = new List<string>();
+			LogManager.RegisterFilter("template", item => filtered.Add(item.Text));
+			try
+			{
+				Log.WriteLine("Loaded template '{0}'", "Dear {0},");
+				Log.WaitForQueue();
+				Assert.Contains("Loaded template 'Dear {0},'", filtered);
+			}
+			finally
+			{
+				LogManager.UnregisterFilter("template");
+			}
+		}
 	}
 }

@@ -12,11 +12,16 @@ namespace BelleFen.Util.Extensions
 	{
 		/// <summary>
 		/// string.Format that never throws for a format with more placeholders than arguments:
-		/// the missing ones stay as they are written. Without arguments the text is returned as is.
+		/// the missing ones stay as they are written; trailing null arguments are missing ones.
+		/// Without arguments the text is returned as is.
 		/// </summary>
 		public static string FormatWithLimits( this string format, params object[] args )
 		{
-			if ( format == null || args == null || args.Length == 0 ) {
+			var count = args == null ? 0 : args.Length;
+			while ( count > 0 && args[count - 1] == null ) {
+				count--;
+			}
+			if ( format == null || count == 0 ) {
 				return format;
 			}
 			return Regex.Replace( format, @"\{\{|\}\}|\{(\d+)(,[-\d\s]+)?(:[^}]*)?\}", m => {
@@ -24,7 +29,7 @@ namespace BelleFen.Util.Extensions
 					return m.Value.Substring( 1 );
 				}
 				var index = int.Parse( m.Groups[1].Value, CultureInfo.InvariantCulture );
-				if ( index >= args.Length ) {
+				if ( index >= count ) {
 					return m.Value;
 				}
 				return string.Format( "{0" + m.Groups[2].Value + m.Groups[3].Value + "}", args[index] );
