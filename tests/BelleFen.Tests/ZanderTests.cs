@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading;
 using BelleFen.Application;
 using BelleFen.Application.Zander;
+using BelleFen.Util.Compression;
 using BelleFen.Util.Cryptography;
 using BelleFen.Util.Types;
 using Xunit;
@@ -119,7 +120,7 @@ namespace BelleFen.Tests
 		{
 			return request =>
 			{
-				var reply = new Packet(request.Identifier, request.Command);
+				var reply = new Packet(request.Identifier, true, request.Command, null, null);
 				switch (request.Command)
 				{
 					case "FileTransfer_RequestFile":
@@ -175,6 +176,34 @@ namespace BelleFen.Tests
 				var error = Assert.Throws<Exception>(() => connection.DownloadFile("update.bin", local, null, null));
 				Assert.Equal("Not enough blocks were received.", error.Message);
 				Assert.False(File.Exists(local));
+			}
+		}
+
+		[Fact]
+		public void Protocol4SendsAServerExceptionAsAFailure()
+		{
+			var handler = ProtocolHandlerBase.GetDefaultProtocolHandler();
+			var frame = handler.EncodeException(null, new RemoteException(5, "Echo", new InvalidOperationException("no such share")));
+			var length = frame.Length;
+			using (var reply = handler.DecodePacket(null, ref frame, ref length))
+			{
+				Assert.False(reply.Success);
+				Assert.Equal("no such share", reply.Parameters["message"]);
+			}
+		}
+
+		[Fact]
+		public void DownloadFileKeepsAGZipFileAsItIs()
+		{
+			var data = new byte[10000];
+			new Random(9).NextBytes(data);
+			var file = GZip.Compress(data, 0, data.Length);
+			var local = Path.Combine(Directory.CreateTempSubdirectory().FullName, "update.gz");
+			using (var server = new ZanderTestServer(4, FileServer(file, 4096, false)))
+			using (var connection = Open(server))
+			{
+				Assert.True(connection.DownloadFile("update.gz", local, null, null));
+				Assert.Equal(file, File.ReadAllBytes(local));
 			}
 		}
 
