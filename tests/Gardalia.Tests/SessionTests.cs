@@ -200,5 +200,30 @@ namespace Gardalia.Tests
 			Assert.True(SpinWait.SpinUntil(() => ServerFile("note.txt") != null && ServerFile("note.txt").DataId > 0, 90000));
 			Assert.Equal(System.IO.File.ReadAllBytes(note), _fixture.Server.Backup.Data(ServerFile("note.txt").DataId));
 		}
+
+		[Fact]
+		public void A_changed_file_is_uploaded_after_the_host_starts_again_on_the_same_cache()
+		{
+			Program.Execute(_handler, CommandType.eStartUserSession);
+			string letters = MakeFolder("restart-letters");
+			string letter = Path.Combine(letters, "letter.txt");
+			System.IO.File.WriteAllText(letter, "first letter");
+			BackUp(letters);
+			Program.Execute(_handler, CommandType.eBackupRunManualScan);
+			Assert.True(SpinWait.SpinUntil(() => ServerFile("letter.txt") != null && ServerFile("letter.txt").DataId > 0, 90000));
+			Program.Execute(_handler, CommandType.eStopUserSession);
+
+			// The host starts again: the welcome finds the cache and the session runs the integrity check.
+			Facade.MainStartAsync();
+			Assert.Equal((int)VerifyResult.Verified, Facade.VerifyUserAndPassword("alice", "alice-pw"));
+			Assert.Equal(1, Facade.StartupShouldRunIntegrityCheck());
+			Facade.StartupDidFinish();
+			Program.Execute(_handler, CommandType.eStartUserSession);
+			long first = ServerFile("letter.txt").DataId;
+			System.IO.File.WriteAllText(letter, "second, longer letter");
+			Program.Execute(_handler, CommandType.eBackupRunManualScan);
+			Assert.True(SpinWait.SpinUntil(() => ServerFile("letter.txt").DataId != first, 90000));
+			Assert.Equal(System.IO.File.ReadAllBytes(letter), _fixture.Server.Backup.Data(ServerFile("letter.txt").DataId));
+		}
 	}
 }

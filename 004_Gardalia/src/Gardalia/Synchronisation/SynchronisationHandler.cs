@@ -3287,17 +3287,14 @@ namespace Gardalia.Synchronisation
 			if(_backupuploadqueue != null && _backupuploadqueue.Running)
 			{
 				_backupuploadqueue.Stop();
-				_backupuploadqueue = null;
 			}
 			if(_backupdownloadqueue != null && _backupdownloadqueue.Running)
 			{
 				_backupdownloadqueue.Stop();
-				_backupdownloadqueue = null;
 			}
 			if(_infoqueue != null && _infoqueue.Running)
 			{
 				_infoqueue.Stop();
-				_infoqueue = null;
 			}
 			//Stop hash system if not already stopped.
 			if(_briefcasehashqueue != null && _briefcasehashqueue.Running)
@@ -3480,6 +3477,7 @@ namespace Gardalia.Synchronisation
 				_briefcasehashqueue.Start();
 			if(_backuphashqueue != null)
 				_backuphashqueue.Start();
+			UpdateRunningQueues();
 
 			//Restart proflesystem watcher
 			if(restartlivesync)

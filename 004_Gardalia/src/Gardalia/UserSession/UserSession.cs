@@ -228,7 +228,7 @@ namespace Gardalia.UserSession
 		public void RestartIntegrity()
 		{
 			if (SynchronisationHandler != null)
-				SynchronisationHandler.RunIntegrityCheck(null, true);
+				SynchronisationHandler.RunIntegrityCheck(LanveVan.Startup.UIController.GetIntegrityCheckDialog(false, this), true);
 		}
 
 		public void AddConflict(ConflictFile clientFile, ConflictFile serverFile, ConflictType type, Change[] changes)

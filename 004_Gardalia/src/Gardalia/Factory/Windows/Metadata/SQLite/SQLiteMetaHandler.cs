@@ -1108,7 +1108,7 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 
 		public bool CheckAndRepairInternals()
 		{
-			return false;
+			return true;
 		}
 
 		public void SetTeamFolderPermissions(List<TeamFolderMapping> mappings, bool fromPresync)
