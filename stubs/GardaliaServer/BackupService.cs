@@ -372,7 +372,6 @@ namespace GardaliaServer
 					file.Size = upload.Size;
 					file.Hash = upload.Hash;
 					file.Uploaded = true;
-					file.RowVersion = NextRowVersion();
 					_uploads.Remove(upload.DataId);
 					if (DataStored != null)
 						DataStored(file);

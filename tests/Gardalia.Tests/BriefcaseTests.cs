@@ -373,5 +373,20 @@ namespace Gardalia.Tests
 				}
 			}
 		}
+
+		[Fact]
+		public void A_removed_folder_with_a_file_made_here_is_deleted_on_the_server()
+		{
+			PreSync();
+			Assert.Equal(0, Facade.MacFUSECreateItemAtPath("/Trip", Write, (uint)FileAttributes.Directory, 0));
+			Assert.Equal(0, Facade.MacFUSECreateItemAtPath("/Trip/plan.txt", Write, 0, 0));
+			WriteAll("/Trip/plan.txt", "the plan");
+			Gardalia.Objects.File plan = OnServer(f => f.Name == "plan.txt" && f.Uploaded);
+			Gardalia.Objects.File trip = OnServer(f => f.Name == "Trip");
+
+			// The folder's delete sends its file's delete first, then waits in the retry queue.
+			Assert.Equal(0, Facade.MacFUSERemoveItemAtPath("/Trip"));
+			Assert.True(SpinWait.SpinUntil(() => _fixture.Server.Briefcase.Items(_account).All(f => f.Id != trip.Id && f.Id != plan.Id), 60000));
+		}
 	}
 }

@@ -4079,6 +4079,7 @@ namespace Gardalia.Synchronisation
 			_presyncevent.WaitOne();
 			_presyncevent.Close();
 			_presyncevent = null;
+			_commsqueue.IsPreSync = false;
 			// This is important. It ensures to legacyusers that they get teamfolder permissions on the first SECOND run.
 			UpdateTeamFolders(true);
 
