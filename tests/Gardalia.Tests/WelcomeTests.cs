@@ -225,5 +225,24 @@ namespace Gardalia.Tests
 			byte[] iv = new byte[16];
 			Assert.Equal(data, encryption.Decrypt(encryption.Encrypt(data, "passphrase-0123456", iv), "passphrase-0123456", iv));
 		}
+
+		[Fact]
+		public void Log_in_of_a_user_without_documents_keeps_the_branding_logo_in_the_home_folder()
+		{
+			string home = Path.Combine(_fixture.Folder, Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(home);
+			string before = Environment.GetEnvironmentVariable("HOME");
+			Environment.SetEnvironmentVariable("HOME", home);
+			try
+			{
+				short status, type;
+				Assert.Equal((int)VerifyResult.Verified, Facade.StartupConnectWithUsernameAndPassword("alice", "alice-pw", out status, out type));
+				Assert.True(System.IO.File.Exists(Path.Combine(home, "Library", "Application Support", "Gardalia", "logo-1.bmp")));
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("HOME", before);
+			}
+		}
 	}
 }

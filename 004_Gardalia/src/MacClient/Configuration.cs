@@ -1735,7 +1735,7 @@ namespace MacClient
 		{
 			get
 			{
-				return Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "/Library/Application Support/Gardalia";
+				return Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "/Library/Application Support/Gardalia";
 			}
 		}
 

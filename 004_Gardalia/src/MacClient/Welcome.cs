@@ -484,7 +484,7 @@ namespace MacClient
 
         public string GetBrandingPath()
         {
-            string brandingfolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal) +
+            string brandingfolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile) +
                 "/Library/Application Support/Gardalia";
 
             return brandingfolder;
