@@ -3290,17 +3290,14 @@ namespace Gardalia.Synchronisation
 			if(_backupuploadqueue != null && _backupuploadqueue.Running)
 			{
 				_backupuploadqueue.Stop();
-				_backupuploadqueue = null;
 			}
 			if(_backupdownloadqueue != null && _backupdownloadqueue.Running)
 			{
 				_backupdownloadqueue.Stop();
-				_backupdownloadqueue = null;
 			}
 			if(_infoqueue != null && _infoqueue.Running)
 			{
 				_infoqueue.Stop();
-				_infoqueue = null;
 			}
 			//Stop hash system if not already stopped.
 			if(_briefcasehashqueue != null && _briefcasehashqueue.Running)
@@ -3483,6 +3480,7 @@ namespace Gardalia.Synchronisation
 				_briefcasehashqueue.Start();
 			if(_backuphashqueue != null)
 				_backuphashqueue.Start();
+			UpdateRunningQueues();
 
 			//Restart proflesystem watcher
 			if(restartlivesync)
@@ -4084,6 +4082,7 @@ namespace Gardalia.Synchronisation
 			_presyncevent.WaitOne();
 			_presyncevent.Close();
 			_presyncevent = null;
+			_commsqueue.IsPreSync = false;
 			// This is important. It ensures to legacyusers that they get teamfolder permissions on the first SECOND run.
 			UpdateTeamFolders(true);
 
