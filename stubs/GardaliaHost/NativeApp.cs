@@ -2,6 +2,7 @@
 // the library's calls into native code (Gardalia.Mac.INativeHost), keeps the settings in a file,
 // logs to the console and answers the library's queries from this machine.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -9,6 +10,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Threading;
 using Gardalia.Mac;
 
 namespace GardaliaHost
@@ -46,6 +48,12 @@ namespace GardaliaHost
 		/// The responses the library sent that need no answer (dialogs, progress), in order.
 		/// </summary>
 		public List<string> Events { get; } = new List<string>();
+
+		/// <summary>
+		/// Set when the library asks a question (a restore conflict or error) that a later command
+		/// answers while the asking one waits.
+		/// </summary>
+		public AutoResetEvent Prompted { get; } = new AutoResetEvent(false);
 
 		public string ResourcesPath
 		{
@@ -104,6 +112,8 @@ namespace GardaliaHost
 				default:
 					lock (Events)
 						Events.Add(name);
+					if (Verbose)
+						Console.Error.WriteLine("[Call] {0} {1}", name, string.Join(", ", args.Select(Show)));
 					return null;
 			}
 		}
@@ -164,15 +174,23 @@ namespace GardaliaHost
 				default:
 					lock (Events)
 						Events.Add(response.Type + (response.Args.Count == 0 ? "" : " " + string.Join(", ", response.Args.Select(a => a.Key + "=" + Show(a.Value)))));
-					if (Verbose)
+					if (response.Type == ResponseType.eRestoreShowConflictGUI || response.Type == ResponseType.eRestoreShowErrorGUI)
+					{
+						Console.WriteLine("prompt: {0}", Events.Last());
+						Prompted.Set();
+					}
+					else if (Verbose)
 						Console.Error.WriteLine("[Response] {0}", Events.Last());
 					return null;
 			}
 		}
 
-		private static string Show(object value)
+		public static string Show(object value)
 		{
 			var list = value as string[];
+			var map = value as IDictionary;
+			if (map != null)
+				return "{" + string.Join(", ", map.Keys.Cast<object>().Select(k => k + "=" + Show(map[k]))) + "}";
 			return list != null ? "[" + string.Join("|", list) + "]" : Convert.ToString(value, CultureInfo.InvariantCulture);
 		}
 

@@ -344,7 +344,7 @@ namespace Gardalia.Tests
 					Func<bool> peerHasIt = () => Directory.EnumerateFiles(Path.Combine(peerHome, "cache"), "note.txt", SearchOption.AllDirectories).Any(f => { try { return System.IO.File.ReadAllText(f) == "from the server"; } catch (IOException) { return false; } });
 					Assert.True(SpinWait.SpinUntil(() =>
 					{
-						peer.StandardInput.WriteLine("eDoOpenFileOperation filename=/Docs/note.txt options={0} alwaysuseselection=0", (int)FileOpenOptions.OpenLocal);
+						peer.StandardInput.WriteLine("eDoOpenFileOperation filename=/Docs/note.txt options:int={0} alwaysuseselection:int=0", (int)FileOpenOptions.OpenLocal);
 						return SpinWait.SpinUntil(peerHasIt, 5000);
 					}, 60000), "the peer has no local copy");
 
