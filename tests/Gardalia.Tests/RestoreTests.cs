@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -264,6 +266,50 @@ namespace Gardalia.Tests
 			Gardalia.Objects.File b = ServerFile("b.bin");
 			Program.Execute(_handler, CommandType.eRestoreItem, "identifier", b.Id, "Name", "b.bin", "Path", "", "destination", _target, "dataid", "0", "Deleted", 0, "Uploaded", 1);
 			AssertSame(Path.Combine("sub", "b.bin"), "b.bin");
+		}
+
+		[Fact]
+		public void The_host_program_restores_a_version_answers_the_prompt_and_calls_the_facade_from_its_input()
+		{
+			Gardalia.Objects.File a = ServerFile("a.txt");
+			string first = Versions(a.Id).Select(l => l.Split('\n')).Single(v => v[11] == "1")[12];
+			string home = Path.Combine(_home, "host-" + Guid.NewGuid().ToString("N"));
+			var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+			foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "GardaliaHost.dll"), "--user", "alice", "--password", "alice-pw",
+				"--settings", Path.Combine(home, "settings.txt"), "--machine", "host-mac", "--cache", Path.Combine(home, "cache") })
+				start.ArgumentList.Add(arg);
+			var output = new ConcurrentQueue<string>();
+			Func<string, bool> printed = text => SpinWait.SpinUntil(() => output.Contains(text), 60000);
+			using (Process host = Process.Start(start))
+			{
+				host.OutputDataReceived += (sender, e) => { if (e.Data != null) output.Enqueue(e.Data); };
+				host.ErrorDataReceived += (sender, e) => { };
+				host.BeginOutputReadLine();
+				host.BeginErrorReadLine();
+				try
+				{
+					Assert.True(printed("session started"), string.Join("\n", output));
+					host.StandardInput.WriteLine("eRestoreCheckCredentials");
+					host.StandardInput.WriteLine("eRestoreItem identifier={0} Name=a.txt Path=x destination={1} dataid={2} Deleted:int=0 Uploaded:int=1", a.Id, _target, first);
+					Assert.True(printed("eRestoreItem: 0"));
+					Assert.Equal("first version of a", File.ReadAllText(Target("a.txt")));
+
+					host.StandardInput.WriteLine("eRestoreFolder identifier={0} Name={1} Path=x destination={2} conflictmode:int=0 prompterrors:int=0", DocsId, _docs, _target);
+					Assert.True(printed("prompt: eRestoreShowConflictGUI filename=" + Target("a.txt")));
+					host.StandardInput.WriteLine("eRestoreHandleFileConflict index:int=6");
+					Assert.True(printed("eRestoreFolder: 0"));
+					AssertSame("a.txt", "a.txt");
+
+					host.StandardInput.WriteLine("StartupWelcomeWebPortalUrl");
+					Assert.True(printed("StartupWelcomeWebPortalUrl: " + Facade.StartupWelcomeWebPortalUrl()), string.Join("\n", output));
+				}
+				finally
+				{
+					host.StandardInput.WriteLine("quit");
+					if (!host.WaitForExit(30000))
+						host.Kill();
+				}
+			}
 		}
 
 		[Fact]
