@@ -373,5 +373,25 @@ namespace Gardalia.Tests
 				}
 			}
 		}
+
+		[Fact]
+		public void A_rename_and_a_delete_from_another_client_move_and_remove_the_local_copy()
+		{
+			PreSync();
+			Program.Execute(_handler, CommandType.eMakeFilesLocal, "identifier", 1, "filelist", new[] { "/Docs/note.txt" });
+			Assert.True(SpinWait.SpinUntil(() => LocalCopy(_note.Id) == "from the server", 20000));
+
+			// The other client's rename and delete, as the server receives them.
+			var renamed = new Gardalia.Objects.File(_fixture.Server.Briefcase.Record(_account, _note.Id).Pack()) { Name = "moved.txt" };
+			_fixture.Server.Backup.Handle(_account, new Message(MessageCode.UpdateFileDetails, renamed));
+			Assert.True(SpinWait.SpinUntil(() => Facade.MacFUSEGetContentsOfDirectory("/Docs").SequenceEqual(new[] { "moved.txt" }), 90000));
+			GardaliaFileData local = LanveVan.Startup.UserSession.MetadataHandler.LoadFileData(_note.Id);
+			Assert.Equal("/Docs/moved.txt", local.Path);
+			Assert.Equal("from the server", System.IO.File.ReadAllText(LanveVan.Startup.UserSession.MetadataHandler.BasePath + "/Docs/moved.txt"));
+
+			_fixture.Server.Backup.Handle(_account, new Message(MessageCode.DeleteFile, renamed));
+			Assert.True(SpinWait.SpinUntil(() => Facade.MacFUSEGetContentsOfDirectory("/Docs").Length == 0, 90000));
+			Assert.False(System.IO.File.Exists(local.FullDataPath));
+		}
 	}
 }

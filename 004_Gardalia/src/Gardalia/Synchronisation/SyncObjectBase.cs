@@ -414,6 +414,7 @@ namespace Gardalia.Synchronisation
 			GardaliaFileData fileData = _usersession.MetadataHandler.LoadFileData(serverFile.Id);
 			if (fileData == null)
 				return;
+			string oldPath = fileData.FullDataPath;
 			fileData.ParentId = serverFile.ParentId;
 			fileData.FileName = serverFile.Name;
 			fileData.RowVersion = (byte[])serverFile.RowVersion.Clone();
@@ -423,6 +424,9 @@ namespace Gardalia.Synchronisation
 			fileData.ShareId = serverFile.ShareId;
 			fileData.ShareType = serverFile.ShareType;
 			_usersession.MetadataHandler.SaveFileData(fileData);
+			_usersession.MetadataHandler.PopulatePaths(fileData);
+			if (!fileData.Backup && oldPath != fileData.FullDataPath)
+				_usersession.MetadataHandler.MovePhysicalItem(oldPath, fileData.FullDataPath);
 		}
 
 		/// <summary>

@@ -277,7 +277,7 @@ namespace Gardalia.Synchronisation.DownSync
                 else
                 {
                     LogEvent("Deleting item being moved to invalid team folder");
-                    // Only the metadata is removed here, and no delete is queued. A path under a
+                    // The item is removed here, and no delete is queued. A path under a
                     // retained team folder is left untouched.
                     _usersession.MetadataHandler.DeleteFileMetaData(_clientfile.Id, true, true);
                 }

@@ -680,6 +680,7 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 				DeleteFileMetaData(child.Id, deleteitem, false);
 			if (deleteitem)
 			{
+				DeleteFilesystemItem(fd);
 				Execute("DELETE FROM Files WHERE Id = @p0", ToGuid(fd.Id));
 				Execute("DELETE FROM ChangeLogs WHERE FileId = @p0", ToGuid(fd.Id));
 				lock (_cache)
