@@ -393,5 +393,56 @@ namespace Gardalia.Tests
 			Assert.True(SpinWait.SpinUntil(() => Facade.MacFUSEGetContentsOfDirectory("/Docs").Length == 0, 90000));
 			Assert.False(System.IO.File.Exists(local.FullDataPath));
 		}
+
+		/// <summary>
+		/// The host, which runs an action on the library's thread when the library logs a line
+		/// holding the text given.
+		/// </summary>
+		private sealed class HostWatchingLog : INativeHost
+		{
+			private readonly INativeHost _host;
+			private readonly string _line;
+			private Action _action;
+
+			public HostWatchingLog(INativeHost host, string line, Action action)
+			{
+				_host = host;
+				_line = line;
+				_action = action;
+			}
+
+			public object Call(string name, object[] args)
+			{
+				if (name == "LogVerbose" && ((string)args[0]).Contains(_line))
+					Interlocked.Exchange(ref _action, null)?.Invoke();
+				return _host.Call(name, args);
+			}
+		}
+
+		[Fact]
+		public void A_rename_while_the_uploaded_file_comes_back_down_is_kept()
+		{
+			PreSync();
+			Assert.Equal(0, Facade.MacFUSECreateItemAtPath("/Docs/new.txt", Write, 0, 0));
+			WriteAll("/Docs/new.txt", "written here");
+			Gardalia.Objects.File uploaded = OnServer(f => f.Name == "new.txt" && f.Uploaded);
+			GardaliaFileData local = LanveVan.Startup.UserSession.MetadataHandler.LoadFileData(uploaded.Id);
+
+			// The next down-sync brings the uploaded file back. The user renames the file as that
+			// down-sync loads its local record, which goes on once the new name is in the record.
+			int renamed = 1;
+			var started = new ManualResetEventSlim();
+			NativeHost.Current = new HostWatchingLog(_app, "[DownSyncFileUpdateObject] FileDetails() _serverfile.Id = " + uploaded.Id, () =>
+			{
+				var rename = new Thread(() => renamed = Facade.MacFUSEMoveItemAtPath("/Docs/new.txt", "/Docs/renamed.txt"));
+				rename.Start();
+				SpinWait.SpinUntil(() => local.FileName == "renamed.txt" || !rename.IsAlive);
+				started.Set();
+			});
+			Assert.True(started.Wait(60000), "no down-sync of the uploaded file");
+			Assert.True(SpinWait.SpinUntil(() => renamed == 0 && !local.HasChanged, 20000));
+			Assert.Equal(new[] { "note.txt", "renamed.txt" }, Facade.MacFUSEGetContentsOfDirectory("/Docs").OrderBy(n => n).ToArray());
+			Assert.NotNull(OnServer(f => f.Id == uploaded.Id && f.Name == "renamed.txt"));
+		}
 	}
 }

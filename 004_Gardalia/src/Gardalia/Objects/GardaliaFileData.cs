@@ -97,7 +97,7 @@ namespace Gardalia.Objects
 			get
 			{
 				lock (_changes)
-					return _changes.Exists(c => c.IsStructural);
+					return _changes.Exists(c => c.IsStructural || c.Type == ChangeType.Move || c.Type == ChangeType.Rename);
 			}
 		}
 

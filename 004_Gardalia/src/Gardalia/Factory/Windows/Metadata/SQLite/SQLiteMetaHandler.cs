@@ -707,11 +707,10 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 			string oldPath = fileData.FullDataPath;
 			fileData.ParentId = newParent != null ? newParent.Id : fileData.ParentId;
 			fileData.FileName = newName;
-			SaveFileData(fileData);
+			LogChange(fileData, oldParent != fileData.ParentId ? ChangeType.Move : ChangeType.Rename, oldName, oldParent);
 			PopulatePaths(fileData);
 			if (!fileData.Backup)
 				MovePhysicalItem(oldPath, fileData.FullDataPath);
-			LogChange(fileData, oldParent != fileData.ParentId ? ChangeType.Move : ChangeType.Rename, oldName, oldParent);
 		}
 
 		public void MoveMultipleFiles(GardaliaFileData[] files, GardaliaFileData[] newParents, string[] newNames)
