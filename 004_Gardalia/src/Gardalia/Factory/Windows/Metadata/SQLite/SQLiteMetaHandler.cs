@@ -680,6 +680,7 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 				DeleteFileMetaData(child.Id, deleteitem, false);
 			if (deleteitem)
 			{
+				DeleteFilesystemItem(fd);
 				Execute("DELETE FROM Files WHERE Id = @p0", ToGuid(fd.Id));
 				Execute("DELETE FROM ChangeLogs WHERE FileId = @p0", ToGuid(fd.Id));
 				lock (_cache)
@@ -706,11 +707,10 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 			string oldPath = fileData.FullDataPath;
 			fileData.ParentId = newParent != null ? newParent.Id : fileData.ParentId;
 			fileData.FileName = newName;
-			SaveFileData(fileData);
+			LogChange(fileData, oldParent != fileData.ParentId ? ChangeType.Move : ChangeType.Rename, oldName, oldParent);
 			PopulatePaths(fileData);
 			if (!fileData.Backup)
 				MovePhysicalItem(oldPath, fileData.FullDataPath);
-			LogChange(fileData, oldParent != fileData.ParentId ? ChangeType.Move : ChangeType.Rename, oldName, oldParent);
 		}
 
 		public void MoveMultipleFiles(GardaliaFileData[] files, GardaliaFileData[] newParents, string[] newNames)
