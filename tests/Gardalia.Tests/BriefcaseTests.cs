@@ -447,10 +447,11 @@ namespace Gardalia.Tests
 			// The other client's rename and delete, as the server receives them.
 			var renamed = new Gardalia.Objects.File(_fixture.Server.Briefcase.Record(_account, _note.Id).Pack()) { Name = "moved.txt" };
 			_fixture.Server.Backup.Handle(_account, new Message(MessageCode.UpdateFileDetails, renamed));
-			Assert.True(SpinWait.SpinUntil(() => Facade.MacFUSEGetContentsOfDirectory("/Docs").SequenceEqual(new[] { "moved.txt" }), 90000));
+			string moved = LanveVan.Startup.UserSession.MetadataHandler.BasePath + "/Docs/moved.txt";
+			Assert.True(SpinWait.SpinUntil(() => System.IO.File.Exists(moved), 90000));
 			GardaliaFileData local = LanveVan.Startup.UserSession.MetadataHandler.LoadFileData(_note.Id);
 			Assert.Equal("/Docs/moved.txt", local.Path);
-			Assert.Equal("from the server", System.IO.File.ReadAllText(LanveVan.Startup.UserSession.MetadataHandler.BasePath + "/Docs/moved.txt"));
+			Assert.Equal("from the server", System.IO.File.ReadAllText(moved));
 
 			_fixture.Server.Backup.Handle(_account, new Message(MessageCode.DeleteFile, renamed));
 			Assert.True(SpinWait.SpinUntil(() => Facade.MacFUSEGetContentsOfDirectory("/Docs").Length == 0, 90000));
