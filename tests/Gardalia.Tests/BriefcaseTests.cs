@@ -262,7 +262,7 @@ namespace Gardalia.Tests
 			Assert.Null(LocalCopy(_note.Id));
 
 			Program.Execute(_handler, CommandType.eMakeFilesLocal, "identifier", 1, "filelist", new[] { "/Docs/note.txt" });
-			Assert.True(SpinWait.SpinUntil(() => LocalCopy(_note.Id) == "from the server", 20000));
+			Assert.True(SpinWait.SpinUntil(() => LocalCopy(_note.Id) == "from the server" && !LanveVan.Startup.UserSession.MetadataHandler.LoadFileData(_note.Id).Online, 20000));
 			Assert.Equal("from the server", ReadAll("/Docs/note.txt"));
 
 			Program.Execute(_handler, CommandType.eMakeFilesOnline, "identifier", 2, "filelist", new[] { "/Docs/note.txt" });

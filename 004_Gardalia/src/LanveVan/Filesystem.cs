@@ -162,10 +162,17 @@ namespace LanveVan
 		/// </summary>
 		public int MacFUSE_WriteOnlineFile(int handle, string path, string identifier)
 		{
-			bool offline, failed = false;
+			bool offline, failed = false, decided = false;
 			IDataTransferObject download = new MacClient.MacWrappers.BriefcaseFileHelpers().OnOpenOnlineFile(StaticNormalizeFilename(path), FileOpenOptions.OpenLocal, false, _session, out offline);
+			// The first end decides (the queue fails every transfer again when its pass ends; a
+			// transfer handed on to a peer goes on there).
 			if (download != null)
-				download.TransferFinished += (sender, didcomplete, reason) => failed = !didcomplete && reason != TransferFailedReason.TransferQueued;
+				download.TransferFinished += (sender, didcomplete, reason) =>
+				{
+					if (!decided)
+						failed = !didcomplete && reason != TransferFailedReason.TransferQueued;
+					decided = true;
+				};
 			Func<bool> live = () => !Metadata.LoadFileData(identifier).Online;
 			return live() || download != null && SpinWait.SpinUntil(() => failed || live(), FilesystemBase.FS_TIMEOUT) && !failed ? 0 : -5;
 		}

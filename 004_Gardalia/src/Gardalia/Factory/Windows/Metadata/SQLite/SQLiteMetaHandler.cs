@@ -228,6 +228,9 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 			var rows = new List<object[]>();
 			lock (_dblock)
 			{
+				// Stopped (a late rebuild of the change stack): nothing to read.
+				if (_conn == null)
+					return rows;
 				using (var cmd = Command(sql, args))
 				using (var reader = cmd.ExecuteReader())
 				{
