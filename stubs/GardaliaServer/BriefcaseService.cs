@@ -237,9 +237,10 @@ namespace GardaliaServer
 					if (file.ShareId == 0)
 						file.ShareId = _nextShareId++;
 					file.ShareType = info.ShareType;
-					_shareUsers[file.ShareId] = (info.Addresses ?? new string[0]).Select(a => new AddressBookEntry(string.Empty, string.Empty, a)).ToArray();
+					AddressBookEntry[] users = (info.Addresses ?? new string[0]).Select(a => new AddressBookEntry(string.Empty, string.Empty, a)).ToArray();
+					_shareUsers[file.ShareId] = users;
 					if (info.StoreAddresses && info.Addresses != null)
-						Remember(account, info.Addresses.Select(a => new AddressBookEntry(string.Empty, string.Empty, a)));
+						Remember(account, users);
 					shares.Add(new SharedFile { FileID = file.Id, ShareID = file.ShareId, ShareType = file.ShareType, DeletedDate = DateTime.MinValue });
 				}
 			}

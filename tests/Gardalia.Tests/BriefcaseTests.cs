@@ -326,17 +326,9 @@ namespace Gardalia.Tests
 			string peerHome = Path.Combine(_fixture.Folder, _account.Username + "-peer");
 			Directory.CreateDirectory(peerHome);
 			System.IO.File.WriteAllText(Path.Combine(peerHome, "settings.txt"), "4/" + _account.Username + "/EnableLanTransfer\tSystem.Int32\t1\n");
-			var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-			foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "GardaliaHost.dll"), "--user", _account.Username, "--password", "pw",
-				"--settings", Path.Combine(peerHome, "settings.txt"), "--machine", "peer-mac", "--cache", Path.Combine(peerHome, "cache") })
-				start.ArgumentList.Add(arg);
 			var started = new ManualResetEventSlim();
-			using (Process peer = Process.Start(start))
+			using (Process peer = HostProcess.Start(_account.Username, "pw", peerHome, "peer-mac", line => { if (line == "session started") started.Set(); }))
 			{
-				peer.OutputDataReceived += (sender, e) => { if (e.Data == "session started") started.Set(); };
-				peer.ErrorDataReceived += (sender, e) => { };
-				peer.BeginOutputReadLine();
-				peer.BeginErrorReadLine();
 				try
 				{
 					Assert.True(started.Wait(60000), "the peer's session did not start");
@@ -367,9 +359,7 @@ namespace Gardalia.Tests
 				}
 				finally
 				{
-					peer.StandardInput.WriteLine("quit");
-					if (!peer.WaitForExit(30000))
-						peer.Kill();
+					HostProcess.Quit(peer);
 				}
 			}
 		}

@@ -274,18 +274,10 @@ namespace Gardalia.Tests
 			Gardalia.Objects.File a = ServerFile("a.txt");
 			string first = Versions(a.Id).Select(l => l.Split('\n')).Single(v => v[11] == "1")[12];
 			string home = Path.Combine(_home, "host-" + Guid.NewGuid().ToString("N"));
-			var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-			foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "GardaliaHost.dll"), "--user", "alice", "--password", "alice-pw",
-				"--settings", Path.Combine(home, "settings.txt"), "--machine", "host-mac", "--cache", Path.Combine(home, "cache") })
-				start.ArgumentList.Add(arg);
 			var output = new ConcurrentQueue<string>();
 			Func<string, bool> printed = text => SpinWait.SpinUntil(() => output.Contains(text), 60000);
-			using (Process host = Process.Start(start))
+			using (Process host = HostProcess.Start("alice", "alice-pw", home, "host-mac", output.Enqueue))
 			{
-				host.OutputDataReceived += (sender, e) => { if (e.Data != null) output.Enqueue(e.Data); };
-				host.ErrorDataReceived += (sender, e) => { };
-				host.BeginOutputReadLine();
-				host.BeginErrorReadLine();
 				try
 				{
 					Assert.True(printed("session started"), string.Join("\n", output));
@@ -305,9 +297,7 @@ namespace Gardalia.Tests
 				}
 				finally
 				{
-					host.StandardInput.WriteLine("quit");
-					if (!host.WaitForExit(30000))
-						host.Kill();
+					HostProcess.Quit(host);
 				}
 			}
 		}
