@@ -187,11 +187,17 @@ namespace GardaliaHost
 
 		public static string Show(object value)
 		{
-			var list = value as string[];
+			var list = value as IEnumerable;
 			var map = value as IDictionary;
 			if (map != null)
 				return "{" + string.Join(", ", map.Keys.Cast<object>().Select(k => k + "=" + Show(map[k]))) + "}";
-			return list != null ? "[" + string.Join("|", list) + "]" : Convert.ToString(value, CultureInfo.InvariantCulture);
+			if (list != null && !(value is string))
+				return "[" + string.Join("|", list.Cast<object>().Select(Show)) + "]";
+			string text = Convert.ToString(value, CultureInfo.InvariantCulture);
+			// An object without a text of its own: its public properties.
+			if (value == null || text != value.GetType().ToString())
+				return text;
+			return "{" + string.Join(", ", value.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0).Select(p => p.Name + "=" + Show(p.GetValue(value)))) + "}";
 		}
 
 		private static string Key(int type, string username, string key)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -202,6 +203,27 @@ namespace Gardalia.Tests
 			Assert.Equal(1, Program.Execute(_handler, CommandType.eRemoveFileComment, "filename", "/Docs/note.txt", "commentId", comment.Id));
 			Assert.Empty((FileComment[])ExecuteObject(CommandType.eRetrieveFileComments, "filename", "/Docs/note.txt"));
 			Assert.Equal(0, Program.Execute(_handler, CommandType.eRemoveFileComment, "filename", "/Docs/note.txt", "commentId", comment.Id));
+		}
+
+		[Fact]
+		public void The_host_program_prints_a_files_comments_with_their_text()
+		{
+			string home = Path.Combine(_fixture.Folder, _account.Username + "-host");
+			var output = new ConcurrentQueue<string>();
+			using (Process host = HostProcess.Start(_account.Username, "pw", home, "host-mac", output.Enqueue))
+			{
+				try
+				{
+					Assert.True(SpinWait.SpinUntil(() => output.Contains("session started"), 60000), string.Join("\n", output));
+					host.StandardInput.WriteLine("eAddFileComment filename=/Docs/note.txt comment=Nice");
+					host.StandardInput.WriteLine("eRetrieveFileComments:object filename=/Docs/note.txt");
+					Assert.True(SpinWait.SpinUntil(() => output.Any(line => line.StartsWith("eRetrieveFileComments: [{") && line.Contains("Comment=Nice")), 30000), string.Join("\n", output));
+				}
+				finally
+				{
+					HostProcess.Quit(host);
+				}
+			}
 		}
 
 		[Fact]
