@@ -283,9 +283,10 @@ namespace BelleFen.Application
 			catch (ImmediateExitException)
 			{
 			}
-			catch (OperationCanceledException ex)
+			catch (Exception ex) when (ex is OperationCanceledException || (m_applicationCore != null && !m_connection.IsConnected))
 			{
-				// The core gives up when its server connection is gone: the program ends.
+				// The core gives up when its server connection is gone, or fails for the server data it never got
+				// (OnServerData runs only when connected): the program ends.
 				Log.WriteException(ex);
 			}
 			catch (Exception ex)

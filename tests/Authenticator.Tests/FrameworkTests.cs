@@ -41,6 +41,21 @@ namespace Authenticator.Tests
 		}
 
 		[Fact]
+		public void NoConnection_InGraceContinues_NobodyLoggedInExitsQuietly()
+		{
+			using (var world = new TestWorld())
+			{
+				world.SetSetting("Connection.LastConnected", "datetime", DateTime.UtcNow.AddDays(-1).ToString("o", CultureInfo.InvariantCulture));
+				using (var run = world.Run())
+				{
+					run.ShowPage("NoConnection");
+					run.Send("click cmdContinue");
+					Assert.True(run.Exits());
+				}
+			}
+		}
+
+		[Fact]
 		public void Registration_PagesRefuseEmptyEntries_ServerRefusesKeys_CancelStopsTheProgram()
 		{
 			using (var world = new TestWorld())

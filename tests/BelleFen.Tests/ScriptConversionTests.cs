@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using BelleFen.ScriptConversion;
 using Xunit;
 
@@ -30,7 +31,7 @@ namespace BelleFen.Tests
 			Assert.StartsWith("#!/bin/bash", unix);
 			Assert.Contains("net_use()", unix);
 			Assert.Contains("#Logon script for the office", unix);
-			Assert.Contains("SERVER=127.0.0.1", unix);
+			Assert.Contains("SERVER=\"127.0.0.1\"", unix);
 			Assert.Contains("net_use \"home on $SERVER\" \"//$SERVER/home\" False", unix);
 			Assert.Contains("# WinNT \"frobnicate /x\"", unix);
 
@@ -40,6 +41,28 @@ namespace BelleFen.Tests
 
 			Assert.True(script.ExecuteScript(silent: true));
 			Assert.Equal("logon done", File.ReadAllText(output).Trim());
+		}
+
+		static string RunAsShellScript(params string[] lines)
+		{
+			var folder = Directory.CreateTempSubdirectory().FullName;
+			var output = Path.Combine(folder, "out.txt");
+			File.WriteAllLines(Path.Combine(folder, "logon.bat"), lines.Select(l => string.Format(l, output)));
+			var script = new Script(Platforms.WinNT, Path.Combine(folder, "logon.bat"));
+			Assert.True(script.ExecuteScript(silent: true));
+			return File.ReadAllText(output).Trim();
+		}
+
+		[Fact]
+		public void AnEchoLineRunsUnderSh()
+		{
+			Assert.Equal("Connecting...", RunAsShellScript("ECHO Connecting... > {0}"));
+		}
+
+		[Fact]
+		public void ASetValueWithASpaceIsOneValueUnderSh()
+		{
+			Assert.Equal("Northwind Branch", RunAsShellScript("SET OFFICE=Northwind Branch", "echo %OFFICE% > {0}"));
 		}
 
 		[Fact]

@@ -192,10 +192,12 @@ namespace BelleFen.Tests
 			}
 		}
 
-		[Fact]
-		public void DownloadFileKeepsAGZipFileAsItIs()
+		[Theory]
+		[InlineData(10000)]
+		[InlineData(577)] // a 600-byte .gz file: one block, a whole GZip stream as the payload
+		public void DownloadFileKeepsAGZipFileAsItIs(int size)
 		{
-			var data = new byte[10000];
+			var data = new byte[size];
 			new Random(9).NextBytes(data);
 			var file = GZip.Compress(data, 0, data.Length);
 			var local = Path.Combine(Directory.CreateTempSubdirectory().FullName, "update.gz");

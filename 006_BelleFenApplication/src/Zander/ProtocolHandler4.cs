@@ -398,14 +398,15 @@ namespace BelleFen.Application.Zander
                 Byte[] commandBuffer = new Byte[0];
                 Array.Resize(ref commandBuffer, commandLength);
                 Array.Copy(buffer, c_offset_Payload, commandBuffer, 0, commandLength);
-                GZip.Decompress(commandBuffer, 0, commandLength, ref commandBuffer);
+                Boolean compressed = GZip.Decompress(commandBuffer, 0, commandLength, ref commandBuffer);
                 String command = Encoding.ASCII.GetString(commandBuffer);
 
                 // Read the XML.
                 Byte[] xmlBuffer = new Byte[0];
                 Array.Resize(ref xmlBuffer, xmlLength);
                 Array.Copy(buffer, c_offset_Payload + commandLength, xmlBuffer, 0, xmlLength);
-                GZip.Decompress(xmlBuffer, 0, xmlLength, ref xmlBuffer);
+                if (compressed)
+                    GZip.Decompress(xmlBuffer, 0, xmlLength, ref xmlBuffer);
                 String xml = Encoding.ASCII.GetString(xmlBuffer);
 
                 // Create our sorted list.
@@ -547,7 +548,8 @@ namespace BelleFen.Application.Zander
                 // Load the payload.
                 Byte[] payload = new Byte[payloadLength];
                 Array.Copy(buffer, c_offset_Payload + commandLength + xmlLength, payload, 0, (Int32)payloadLength);
-                GZip.Decompress(payload, 0, (Int32)payloadLength, ref payload);
+                if (compressed)
+                    GZip.Decompress(payload, 0, (Int32)payloadLength, ref payload);
 
                 // Create our packet.
                 return new Packet(identifier, success, command, parameters, payload);

@@ -3,7 +3,8 @@ using System;
 namespace BelleFen.ScriptConversion.Parsers
 {
     /// <summary>
-    /// Echo lines match on every platform and pass through untouched.
+    /// Echo lines match on every platform; converted for Unix or MacOSX the command word becomes
+    /// the shell's lower-case echo, otherwise they pass through untouched.
     /// </summary>
     internal class EchoLineParser : ParserBase
     {
@@ -23,6 +24,8 @@ namespace BelleFen.ScriptConversion.Parsers
 
         protected override string OnConvertToPlatform(Script script, Platforms platformFrom, Platforms platformTo, string lineString, bool reverse)
         {
+            if (platformTo == Platforms.Unix || platformTo == Platforms.MacOSX)
+                return "echo" + lineString.TrimStart().Substring(4);
             return lineString;
         }
     }

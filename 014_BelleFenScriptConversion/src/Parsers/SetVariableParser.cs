@@ -66,7 +66,7 @@ namespace BelleFen.ScriptConversion.Parsers
                     return String.Format("$set:{0}$ {1}", variableName, variableValue);
                 case Platforms.Unix:
                 case Platforms.MacOSX:
-                    return String.Format("{0}={1}", variableName, variableValue);
+                    return String.Format("{0}=\"{1}\"", variableName, variableValue);
                 case Platforms.WinNT:
                     return String.Format("SET {0}={1}", variableName, variableValue);
                 default:
