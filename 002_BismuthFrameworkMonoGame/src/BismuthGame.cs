@@ -50,6 +50,11 @@ namespace Bismuth.Framework
 
 		protected override void Draw(GameTime gameTime)
 		{
+			// The whole back buffer is cleared (the letterbox bars), then the scenes draw into the display viewport.
+			PresentationParameters parameters = this.GraphicsDevice.PresentationParameters;
+			this.GraphicsDevice.Viewport = new Viewport(0, 0, parameters.BackBufferWidth, parameters.BackBufferHeight);
+			this.GraphicsDevice.Clear(Color.Black);
+			this.GraphicsDevice.Viewport = this.ResolutionManager.DisplayViewport;
 			this.SceneManager.Draw(gameTime);
 			base.Draw(gameTime);
 		}

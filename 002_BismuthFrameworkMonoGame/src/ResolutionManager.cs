@@ -48,7 +48,8 @@ namespace Bismuth.Framework
 			int width = (int)(this._virtualWidth * scale);
 			int height = (int)(this._virtualHeight * scale);
 			this.DisplayViewport = new Viewport((this._width - width) / 2, (this._height - height) / 2, width, height);
-			this.TransformMatrix = Matrix.CreateScale(scale, scale, 1f) * Matrix.CreateTranslation(this.DisplayViewport.X, this.DisplayViewport.Y, 0);
+			// The letterbox offset is the viewport's (BismuthGame.Draw sets it); the matrix holds the scale alone.
+			this.TransformMatrix = Matrix.CreateScale(scale, scale, 1f);
 		}
 	}
 }

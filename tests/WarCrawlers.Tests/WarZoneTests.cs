@@ -128,6 +128,43 @@ namespace WarCrawlers.Tests
 			}
 		}
 
+		/// <summary>Issue 23: at a letterboxed 1024 x 768 the paused scene and its menu sit as at 1280 x 720, and the zone is whole after Resume.</summary>
+		[Fact]
+		public void PauseMenuAndZoneFillTheLetterboxedViewport()
+		{
+			Harness.ResetSettings();
+			Configuration configuration = Configuration.CreateDefault();
+			configuration.Video.Width = 1024;
+			configuration.Video.Height = 768;
+			Configuration.Save(configuration);
+			using (var h = new Harness(test: true))
+			{
+				var screen = new Color[1024 * 768];
+				h.Press(Keys.Escape);
+				h.Game.GraphicsDevice.GetBackBufferData(screen);
+				Assert.Equal(Color.White, screen[330 * 1024 + 512]);      // Resume: y 270-318 at 1280 x 720, 96 + 0.8 y here
+				h.Press(Keys.Enter);
+				h.Game.GraphicsDevice.GetBackBufferData(screen);
+				Assert.NotEqual(Color.Black, screen[100 * 1024 + 512]);   // the zone's top, below the 96 px bar
+			}
+		}
+
+		/// <summary>Issue 23: a MetalSpitter shot's fragments are drawn where their bodies fly.</summary>
+		[Fact]
+		public void MetalSpitFragmentsAreDrawnWhereTheyFly()
+		{
+			Harness.ResetSettings();
+			SavePreset(4, "MetalSpitter");
+			using (var h = new Harness(test: true))
+			{
+				Assert.True(Fires(h, h.Game.WarZoneScene.Crawlers[3], Keys.M, typeof(MetalSpit)));
+				h.Step(20);
+				List<MetalSpit> spits = h.Game.WarZoneScene.World.Actors.OfType<MetalSpit>().ToList();
+				Assert.NotEmpty(spits);
+				Assert.All(spits, s => Assert.True(Vector2.Distance(s.WorldPosition, s.Body.Position) < 40, s.WorldPosition + " for " + s.Body.Position));
+			}
+		}
+
 		[Fact]
 		public void ATeamWithoutWeaponsDiesAndTheLastTeamWins()
 		{
