@@ -243,15 +243,15 @@ namespace BelleFen.Tests
 		public void DiscoveryFindsAServerThatAnswersTheBroadcast()
 		{
 			// Discovery broadcasts on every interface, so the example runs it in a new network namespace holding only lo and
-			// a veth pair: nothing leaves it. IPv6 is off there, its addresses would be sent to 255.255.255.255, which has no route.
+			// a veth pair: nothing leaves it.
 			var start = new ProcessStartInfo("unshare", new[] { "-n", "sh", "-c",
-				"sysctl -qw net.ipv6.conf.all.disable_ipv6=1 && ip link set lo up && ip link add zd0 type veth peer name zd1 && ip addr add 192.0.2.1/24 dev zd0 && ip link set zd1 up && ip link set zd0 up && exec dotnet \"$0\" discovery",
+				"ip link set lo up && ip link add zd0 type veth peer name zd1 && ip addr add 192.0.2.1/24 dev zd0 && ip link set zd1 up && ip link set zd0 up && exec dotnet \"$0\" discovery",
 				Path.Combine(AppContext.BaseDirectory, "BelleFenLibraries.dll") }) { RedirectStandardOutput = true };
 			using (var child = Process.Start(start))
 			{
 				var output = child.StandardOutput.ReadToEnd();
 				child.WaitForExit();
-				Assert.Contains("servers: 192.0.2.1", output);
+				Assert.Equal("servers: 192.0.2.1", output.Trim());
 			}
 		}
 	}

@@ -174,7 +174,7 @@ namespace BelleFen.Application.Zander
                         IPInterfaceProperties ipProperties = networkInterface.GetIPProperties();
                         foreach (UnicastIPAddressInformation ipInfo in ipProperties.UnicastAddresses)
                         {
-                            if (ipInfo.Address != null && ipInfo.IPv4Mask != null)
+                            if (ipInfo.Address != null && ipInfo.Address.AddressFamily == AddressFamily.InterNetwork && ipInfo.IPv4Mask != null)
                             {
                                 IPAddress ipLocal = ipInfo.Address;
                                 IPAddress ipBroadcast = ipInfo.Address.GetIPv4Broadcast(ipInfo.IPv4Mask);

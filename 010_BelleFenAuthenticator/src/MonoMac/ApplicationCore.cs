@@ -27,10 +27,8 @@ namespace BelleFen.Authenticator.MonoMac
 
 		public ApplicationCore()
 		{
-			// Notification-center features are used only on 10.8 or later. The minor check ignores
-			// the major version, so a major above 10 with a minor below 8 is skipped.
-			if (BelleFen.SystemInformation.OperatingSystem.Version.Major >= 10 &&
-				BelleFen.SystemInformation.OperatingSystem.Version.Minor >= 8)
+			// Notification-center features are used only on 10.8 or later.
+			if (BelleFen.SystemInformation.OperatingSystem.Version >= new Version(10, 8))
 			{
 				global::BelleFen.Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
 				{
@@ -74,8 +72,7 @@ namespace BelleFen.Authenticator.MonoMac
 		/// </summary>
 		protected override void OnLoggedIn(UserInformation userInformation)
 		{
-			if (BelleFen.SystemInformation.OperatingSystem.Version.Major >= 10 &&
-				BelleFen.SystemInformation.OperatingSystem.Version.Minor >= 8)
+			if (BelleFen.SystemInformation.OperatingSystem.Version >= new Version(10, 8))
 			{
 				global::BelleFen.Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
 				{
@@ -104,8 +101,7 @@ namespace BelleFen.Authenticator.MonoMac
 
 		protected override void OnLoggedOut()
 		{
-			if (BelleFen.SystemInformation.OperatingSystem.Version.Major >= 10 &&
-				BelleFen.SystemInformation.OperatingSystem.Version.Minor >= 8)
+			if (BelleFen.SystemInformation.OperatingSystem.Version >= new Version(10, 8))
 			{
 				global::BelleFen.Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
 				{
@@ -134,8 +130,7 @@ namespace BelleFen.Authenticator.MonoMac
 
 		protected override void OnChangedPassword()
 		{
-			if (BelleFen.SystemInformation.OperatingSystem.Version.Major >= 10 &&
-				BelleFen.SystemInformation.OperatingSystem.Version.Minor >= 8)
+			if (BelleFen.SystemInformation.OperatingSystem.Version >= new Version(10, 8))
 			{
 				global::BelleFen.Application.UI.ApplicationBase.Current.InvokeOnUI(delegate()
 				{
