@@ -60,6 +60,20 @@ namespace BelleFen.Tests
 		}
 
 		[Fact]
+		public void LinesGoOnIntoTheNewFileWhenTheRollingModeChanges()
+		{
+			// Whichever mode is open, each switch closes that file and opens the other one.
+			RollingFiles.RollingMode = RollingFiles.RollingModeTypes.DateTimeRun;
+			Log.WriteLine("before the switch");
+			Log.WaitForQueue();
+			RollingFiles.RollingMode = RollingFiles.RollingModeTypes.ProcessId;
+			var marker = Guid.NewGuid().ToString("N");
+			Log.WriteLine("after the switch " + marker);
+			Log.WaitForQueue();
+			Assert.Contains("after the switch " + marker, ReadRollingFile(marker));
+		}
+
+		[Fact]
 		public void AnArgumentHoldingAPlaceholderIsLoggedAsItIs()
 		{
 			// The rolling file is chosen at the first line, whichever test writes it.

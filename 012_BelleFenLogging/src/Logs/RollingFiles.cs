@@ -285,7 +285,6 @@ namespace BelleFen.Logging.Logs
 
         if (m_fileStream != null)
         {
-          m_fileStream.Flush();
           m_fileStream.Close();
           m_fileStream.Dispose();
         }
@@ -352,7 +351,6 @@ namespace BelleFen.Logging.Logs
 
       if (m_fileStream != null)
       {
-        m_fileStream.Flush();
         m_fileStream.Close();
         m_fileStream.Dispose();
       }
