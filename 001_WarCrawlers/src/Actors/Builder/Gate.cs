@@ -57,6 +57,7 @@ namespace WarCrawlers.Actors.Builder
             if (OpenAnimation.State != AnimationState.Playing)
             {
                 MainGame.SoundManager.GetCue("DoorOpen").Play();
+                OpenAnimation.Direction = AnimationDirection.Forward;
                 OpenAnimation.Play();
                 DustEmitter.Emit();
             }
