@@ -32,6 +32,7 @@ namespace WarCrawlers.Actors.Builder.Layers
         private bool _isOpening;
         private bool _isSave;
         private StoreSlot _lastMouseOver;
+        private bool _loadFailed;
         #endregion
 
         #region Public Properties
@@ -104,6 +105,7 @@ namespace WarCrawlers.Actors.Builder.Layers
         {
             try
             {
+                this._loadFailed = false;
                 string fileName = GetFileName();
                 if (System.IO.File.Exists(fileName))
                 {
@@ -117,6 +119,7 @@ namespace WarCrawlers.Actors.Builder.Layers
             catch (System.Exception e)
             {
                 System.Console.WriteLine(e.Message);
+                this._loadFailed = true;
                 this._presets = new WarCrawlerPreset[4];
             }
             LoadSlots();
@@ -157,6 +160,11 @@ namespace WarCrawlers.Actors.Builder.Layers
 
         public void AutoSave()
         {
+            if (this._loadFailed)
+            {
+                return;
+            }
+
             this._presets[0] = CreatePreset();
             Save();
         }
@@ -171,6 +179,7 @@ namespace WarCrawlers.Actors.Builder.Layers
                 }
 
                 this._serializer.Save(GetFileName(), this._presets);
+                this._loadFailed = false;
             }
             catch (System.Exception e)
             {
