@@ -19,6 +19,11 @@ namespace WarCrawlers.Actors.Builder {
 					Vector2 position = WorldPosition;
 					position.X -= size.X;
 					Game.SpriteBatch.DrawString(Font,Text,position, Color*WorldOpacity,WorldRotation,Vector2.Zero,WorldScale,SpriteEffects.None,0.0f);
+				} else {
+					Vector2 size = Font.MeasureString(Text);
+					Vector2 position = WorldPosition;
+					position.X -= size.X / 2.0f;
+					Game.SpriteBatch.DrawString(Font,Text,position, Color*WorldOpacity,WorldRotation,Vector2.Zero,WorldScale,SpriteEffects.None,0.0f);
 				}
 			}
 		}
