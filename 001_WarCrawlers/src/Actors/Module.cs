@@ -284,7 +284,7 @@ namespace WarCrawlers.Actors
 			{
 				CirclePrimitive circle = Circles[x];
 				Vector2 circlePosition = circle.WorldPosition;
-				float dist = circle.Radius*circle.Radius + radius*radius;
+				float dist = (circle.Radius + radius)*(circle.Radius + radius);
 
 				if (Vector2.DistanceSquared(position, circlePosition) < dist)
 				{
