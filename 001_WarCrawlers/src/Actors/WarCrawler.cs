@@ -314,7 +314,7 @@ namespace WarCrawlers.Actors
                 var c = CoreCollision;
 
                 var pos = c.WorldPosition;
-                float r = c.Radius * c.Radius + proRad * proRad;
+                float r = (c.Radius + proRad) * (c.Radius + proRad);
 
                 if (Vector2.DistanceSquared(proPos, pos) < r)
                 {
@@ -363,7 +363,7 @@ namespace WarCrawlers.Actors
             SetDamage(amount);
             Body.ApplyForceAtWorldPoint(projectile.WorldPosition, projectile.ComputePunch());
 
-            if (HealthPoints < 0)
+            if (HealthPoints <= 0)
             {
                 HealthPoints = 0;
                 IsDestroyed = true;
