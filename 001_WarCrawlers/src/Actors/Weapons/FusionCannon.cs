@@ -111,7 +111,7 @@ namespace WarCrawlers.Actors.Weapons
 		private Vector2 GetHitPoint(Ray2 ray, out Actor hitTarget)
 		{
 			hitTarget = null;
-			Vector2 vector = ray.Direction * 3000f;
+			Vector2 vector = ray.Position + ray.Direction * 3000f;
 			float num = float.MaxValue;
 			List<Bismuth.Framework.Physics.PhysicsBody> fixedBodies = this.Game.WarZoneScene.CollisionManager.FixedBodies;
 			
