@@ -9,6 +9,7 @@ namespace WarCrawlers.SceneTransitions
         public float SceneChangeCounter;
         public float SceneChangeTime = 50.0f;
 
+        private static Texture2D _sharedPixelTexture;
         private Texture2D _pixelTexture;
         private Scene _currentScene;
         private Scene _nextScene;
@@ -20,8 +21,12 @@ namespace WarCrawlers.SceneTransitions
         public FadeSceneTransition(MainGame game)
         {
             Game = game;
-            _pixelTexture = new Texture2D(Game.GraphicsDevice, 1, 1);
-            _pixelTexture.SetData(new [] { Color.White });
+            if (_sharedPixelTexture == null || _sharedPixelTexture.IsDisposed || _sharedPixelTexture.GraphicsDevice != Game.GraphicsDevice)
+            {
+                _sharedPixelTexture = new Texture2D(Game.GraphicsDevice, 1, 1);
+                _sharedPixelTexture.SetData(new [] { Color.White });
+            }
+            _pixelTexture = _sharedPixelTexture;
             Color = Color.Black;
         }
 
