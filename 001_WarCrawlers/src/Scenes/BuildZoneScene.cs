@@ -33,6 +33,7 @@ namespace WarCrawlers.Scenes
         public bool IsAllReady = true;
         bool _isClosing;
         Animation _inAnimation;
+        RasterizerState _scissorState;
 
         public MainGame Game { get; private set; }
         public WarCrawler[] Crawlers { get { return _crawlers; } }
@@ -320,6 +321,10 @@ namespace WarCrawlers.Scenes
             newState.Tag = oldState.Tag;
 
             device.RasterizerState = newState;
+
+            if (_scissorState != null)
+                _scissorState.Dispose();
+            _scissorState = newState;
         }
     }
 }
