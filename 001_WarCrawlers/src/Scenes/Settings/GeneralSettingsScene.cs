@@ -94,6 +94,7 @@ namespace WarCrawlers.Scenes.Settings
                 this.Game.KeyboardSettingsScene.Reset();
                 this.Game.KeyboardSettingsScene.Load();
                 this.Game.SceneManager.ChangeScene("KeyboardSettingsScene");
+                return;
             }
             if (menuItem == Menu.ControllerSettings)
             {
