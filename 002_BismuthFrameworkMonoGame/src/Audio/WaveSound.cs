@@ -34,7 +34,12 @@ namespace Bismuth.Framework.MonoGame.Audio
 		{
 			if (this._tracks.Length > 1)
 			{
-				return new WaveMultiCue(this._tracks.Select(t => t.CreateSoundEffect()).ToArray());
+				return new WaveMultiCue(this._tracks.Select(t =>
+				{
+					var instance = t.CreateSoundEffect();
+					instance.IsLooped = this.IsLooping;
+					return instance;
+				}).ToArray());
 			}
 			else
 			{
