@@ -203,8 +203,11 @@ namespace Gardalia.Common
         /// <param name="arrayIndex"></param>
         public void CopyTo(T[] array, int arrayIndex)
         {
-            // Reads the list without taking the lock.
-            _values.CopyTo(array, arrayIndex);
+            // Reads the list under the lock.
+            lock (_syncRoot)
+            {
+                _values.CopyTo(array, arrayIndex);
+            }
         }
 
         /// <summary>
@@ -239,8 +242,10 @@ namespace Gardalia.Common
             lock (_syncRoot)
             {
                 // Every item from index onward moves up one, so their lookup entries are
-                // rewritten. Unlike Add, a duplicate is not checked, which breaks the one-to-one
-                // mapping.
+                // rewritten. As in Add, a duplicate throws before either structure changes.
+                if (_lookuptable.ContainsKey(item)) //Prevent duplicates
+                    throw new ArgumentException("Item already in collection");
+
                 _values.Insert(index, item);
                 for (int i = index; i < _values.Count; i++)
                 {
