@@ -40,11 +40,11 @@ namespace Gardalia.Common
         }
 
         /// <summary>
-        /// Indicates if path2 is inside the same path or a sub-path of path1
+        /// Indicates if path1 is inside the same path or a sub-path of path2
         /// </summary>
         public static bool IsWithinPath(string path1, string path2)
         {
-            // The argument order is swapped: path1 is the container and path2 the candidate.
+            // path1 is the candidate and path2 the container.
             return IsSubPathOrSelf(path2, path1);
         }
 
@@ -222,7 +222,7 @@ namespace Gardalia.Common
                     {
                         // Compares strings by value and case-sensitively, even though the
                         // collection itself ignores case.
-                        if (_paths[i] != other._paths[i])
+                        if (!string.Equals((string)_paths[i], (string)other._paths[i]))
                             return false;
                     }
                     return true;
@@ -234,9 +234,12 @@ namespace Gardalia.Common
 
         public override int GetHashCode()
         {
-            // Uses reference identity, so two collections that are Equals can have different hash
+            // Combines the stored strings, so two collections that are Equals have equal hash
             // codes.
-            return base.GetHashCode();
+            int hash = 17;
+            foreach (string path in _paths)
+                hash = unchecked(hash * 31 + path.GetHashCode());
+            return hash;
         }
     }
 
@@ -342,9 +345,9 @@ namespace Gardalia.Common
                 {
                     string folder = (string)_allPaths[i];
 
-                    // Throws on an empty stored path, which can occur when a root-only path was
-                    // added.
-                    if (char.ToLower(folder[0]) != firstChar)
+                    // An empty stored path, which can occur when a root-only path was added,
+                    // also ends the scan.
+                    if (folder.Length == 0 || char.ToLower(folder[0]) != firstChar)
                         break;
 
                     if (PathUtils.IsSubPathOrSelf(folder, _searchPath))
@@ -381,10 +384,10 @@ namespace Gardalia.Common
                     if (stopAtFirst)
                         break;
                 }
-                else
+                else if (!PathUtils.StartsWith(folder, _searchPath))
                 {
-                    // Sub-paths of the search path are contiguous after it in the sort order, so
-                    // the first non-match ends the scan.
+                    // Entries with the search path as a prefix are contiguous after it in the
+                    // sort order, so the first entry without that prefix ends the scan.
                     break;
                 }
             }
