@@ -203,7 +203,7 @@ public class BackupSet : IBackupSet
 	{
 		if (!string.IsNullOrEmpty(path))
 		{					
-			if (_backupRoots.ContainsKey(path))
+			if (_backupRoots.ContainsKey(path.TrimEnd(_slash)))
 			{
 				return (BackupRoot)_backupRoots[path.TrimEnd(_slash)];
 			}
@@ -223,7 +223,7 @@ public class BackupSet : IBackupSet
         // counts.
         foreach(BackupRoot root in _backupRoots.Values)
         {                     
-            if(root.Path.Contains(info.FullName))
+            if(root.Path.IndexOf(info.FullName, StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return true;
             }
@@ -331,7 +331,10 @@ public class BackupSet : IBackupSet
 	public BackupRoot AddMergedBackupRoot(GardaliaFileData fileData, BackupRoot mergeRoot)
 	{
         BackupRoot backupRoot = AddBackupRoot(fileData);
-        backupRoot.Merge(mergeRoot, true);
+        if (null != backupRoot)
+        {
+            backupRoot.Merge(mergeRoot, true);
+        }
         return backupRoot;
 	}
 
