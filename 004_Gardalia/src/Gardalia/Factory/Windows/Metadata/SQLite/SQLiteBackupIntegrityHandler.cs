@@ -228,12 +228,12 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
                 UpdateProgress(((_pos += 1)/_mapcount) * 100); // This isn't exact but wildly approximate
 
                 string path = _pathTools.CombinePaths(datapath, data.Name);  //Create full local FS path
-                // Database rows whose file is no longer on disk are still put in the table here,
-                // so they are reached again by the create loop below; Remove at the end of this
-                // loop takes them out again, leaving only entries found on disk with no row.
+                // Database rows whose file is no longer on disk are skipped here, so they stay in
+                // _maptable; Remove at the end of this loop takes matched entries out, leaving
+                // only entries found on disk with no row.
                 if (!filetable.ContainsKey(path))  //if not on client anymore
                 {
-                    filetable.Add(path, null);
+                    continue;
                 }
 
                 if (data.Deleted)  // is deleted now = deleted on client since last scan
