@@ -114,8 +114,8 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
                     }
                 }
 
-                // Success is set only after every step has committed, and it is never reset, so a
-                // later Start that fails after an earlier success still reports true.
+                // Success is set only after every step has committed. Start clears it before each
+                // run, so a later failed run reports false.
                 Success = true;
             }
             catch (Exception ex)
@@ -552,6 +552,7 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
         public void Start()
         {
             Running = true;
+            Success = false;
             // Start runs the whole update on the calling thread. The event stays reset until it
             // returns, so Stop on another thread can wait for it to finish.
             _finished.Reset();
