@@ -131,6 +131,10 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
                     else
                     {
                         p.Output.WriteLine("/****** ERROR: {0} ******/", TidyErrorMessage(e.Message));
+                        if (e.ResultCode != SQLiteErrorCode.Corrupt)
+                        {
+                            p.Error = true;
+                        }
                     }
                 }
             }
