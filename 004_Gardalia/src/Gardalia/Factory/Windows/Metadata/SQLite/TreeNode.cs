@@ -35,8 +35,11 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 			if (string.IsNullOrEmpty (name))
 				return null;
 
-			int childIndex = GetChildIndex (name, ignoreCase);
-			return childIndex == -1 ? null : Children [childIndex];
+			lock (Children)
+			{
+				int childIndex = GetChildIndex (name, ignoreCase);
+				return childIndex == -1 ? null : Children [childIndex];
+			}
 		}
 
 		public void RemoveChild(string name, bool ignoreCase)
@@ -44,10 +47,13 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 			if (string.IsNullOrEmpty (name))
 			    return;
 
-			int childIndex = GetChildIndex (name, ignoreCase);
-			if(childIndex != -1)
+			lock (Children)
 			{
-				Children.RemoveAt (childIndex);
+				int childIndex = GetChildIndex (name, ignoreCase);
+				if(childIndex != -1)
+				{
+					Children.RemoveAt (childIndex);
+				}
 			}
 		}
 
@@ -67,6 +73,14 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 
 				if (Children.Count == 1)
 					return 0;
+
+				// The list is in ordinal order, so a case-insensitive match is found by scanning,
+				// preferring an exact match.
+				if (ignoreCase)
+				{
+					int exact = Children.FindIndex (c => string.Equals (c.Name, name, StringComparison.Ordinal));
+					return exact != -1 ? exact : Children.FindIndex (c => string.Equals (c.Name, name, StringComparison.OrdinalIgnoreCase));
+				}
 
 				// So we have two or more items in the range, which we'll do a binary search
 				// in which we start out looking in the middle.
