@@ -69,10 +69,9 @@ namespace Gardalia.Mac {
 
                 List<string> addressBookList = new List<string>();
                 foreach (AddressBookEntry entry in addressBook) {
-                    // Each entry becomes one string, first name + "aa\t" + last name + "bb\t" +
-                    // email. A reader splitting on tabs gets the first two fields with the "aa"
-                    // and "bb" suffixes still attached.
-                    addressBookList.Add(entry.FirstName + "aa\t" + entry.LastName + "bb\t" +
+                    // Each entry becomes one string, first name + "\t" + last name + "\t" +
+                    // email. A reader splitting on tabs gets the three fields.
+                    addressBookList.Add(entry.FirstName + "\t" + entry.LastName + "\t" +
                         entry.EmailAddress);
                 }
 
