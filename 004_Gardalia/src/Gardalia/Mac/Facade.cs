@@ -133,7 +133,7 @@ namespace Gardalia.Mac
 			catch(Exception e)
 			{
 				Logging.LogError(
-					"Facade.MacFUSEGetFileAttributes(Path {1}, CreationUnixTimestamp {2}, ModificationUnixTimestamp, Size {3}, IsDirectory {4}, PosixPermissions {5}) -> {6}\r\n{7}",
+					"Facade.MacFUSEGetFileAttributes(Path {0}, CreationUnixTimestamp {1}, ModificationUnixTimestamp {2}, Size {3}, IsDirectory {4}, PosixPermissions {5}) -> {6}\r\n{7}",
 					path, creationUnixTimestamp, modificationUnixTimestamp, size, isDirectory, posixPermissions, result, e);
 			}
 
