@@ -112,7 +112,15 @@ namespace Gardalia.Mac.Factory
 			var ssl = new SslStream(new NetworkStream(socket, true), false, new RemoteCertificateValidationCallback(RemoteValidationCallback), null);
                         
        		// Blocks until the handshake finishes and throws if it fails or validation is refused.
-       		ssl.AuthenticateAsClient(certName);
+			try
+			{
+				ssl.AuthenticateAsClient(certName);
+			}
+			catch
+			{
+				ssl.Dispose();
+				throw;
+			}
 			return ssl;	
 		}
 		
