@@ -533,19 +533,19 @@ namespace Gardalia.Mac
             IMetaDataHandler handler = LanveVan.Startup.UserSession.MetadataHandler;
             GardaliaFileData fileData = handler.GetFileDataByPath(handler.GetRelativePath(filename));
             
-            // Each later check overwrites the earlier status, so the last matching branch decides
+            // The checks are exclusive, so the first matching branch decides
             // the result.
             BackupStatus status = BackupStatus.NotBackedUp;
             if(fileData != null) {
                 if(fileData.DontTransfer)
                         status = BackupStatus.Excluded;
-                if(fileData.HasChanged)
+                else if(fileData.HasChanged)
                     status = BackupStatus.BackingUp;
-                
-                status = BackupStatus.BackedUp;
+                else
+                    status = BackupStatus.BackedUp;
             }
             
-            if(handler.BackupSet.IsIncludedForBackup(filename, false))
+            else if(handler.BackupSet.IsIncludedForBackup(filename, false))
                 status = BackupStatus.BackingUp;
             
             // Convert backup status to enum "Message" for native mac code to use
