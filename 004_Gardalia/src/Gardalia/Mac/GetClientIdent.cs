@@ -89,7 +89,7 @@ namespace Gardalia.Mac {
 
             int pos = 0;
             foreach (Client client in clients) {
-                returnStrings[pos] = client.Label;
+                returnStrings[pos] = client != null ? client.Label : string.Empty;
 
                 ++pos;
             }
