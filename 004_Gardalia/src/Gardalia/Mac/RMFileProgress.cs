@@ -132,11 +132,22 @@ namespace Gardalia.Mac
 			{
 				try
 				{
-					// Close errors are swallowed so the result is still logged and reported.
+					// A close error is logged here and the file is reported as not completed.
 					Stream.Close();
 				}
-				catch (Exception)
+				catch (Exception e)
 				{
+					if (IsWritable)
+					{
+						Reporter.AddLogEntry(
+							EventArgs.File.ID,
+							EventArgs.File.FullName,
+							RestoreUI.Localisation.LocalisationManager.GetString("Common_FileNotRestored"),
+							RestoreManager.ReadableExceptionMessage(e),
+							0
+							);
+					}
+					IsWritable = false;
 				}
 			}
 			Stream = null;
@@ -181,6 +192,8 @@ namespace Gardalia.Mac
 
 			ResponseHandler.ResponseExecute();
 			ResponseHandler.ResponseExecuteCompleted();
+
+			IsWritable = true;
 		}
 
 		public void OnFileDownloadChunk(object sender, FileDownloadChunkEventArgs EventArgs)
