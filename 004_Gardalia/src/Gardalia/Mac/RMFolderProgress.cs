@@ -558,8 +558,8 @@ namespace Gardalia.Mac
 						switch (this.ErrorResult)
 						{
 							case DialogResult.Retry:
-								// With IsWritable cleared below, the retry still runs, because the
-								// loop does not check the flag.
+								// IsWritable stays set on Retry, so a successful retry keeps the
+								// file's later chunks.
 								mkdir = true;
 								break;
 							case DialogResult.Abort:
@@ -589,9 +589,12 @@ namespace Gardalia.Mac
 						  RestoreUI.Localisation.LocalisationManager.GetString("Common_FileNotRestored"), RestoreManager.ReadableExceptionMessage(e), 0);
 
 					}
-					// After any outcome this file's remaining chunks are skipped. A successful
-					// retry never reaches this line, because the catch is not entered.
-					IsWritable = false;
+					// After any outcome other than Retry this file's remaining chunks are skipped.
+					// A successful retry never reaches this line, because the catch is not entered.
+					if (!mkdir)
+					{
+						IsWritable = false;
+					}
 
 				}
 			}
@@ -615,29 +618,35 @@ namespace Gardalia.Mac
 		/// <param name="EventArgs">Information on the event.</param>
 		public void OnFileDownloadComplete(object sender, FileDownloadCompleteEventArgs EventArgs)
 		{
-			// Close failures are swallowed so that the outcome is still logged and the counters
-			// still advance.
+			// Close failures are caught so that the file is logged as not restored and the
+			// counters still advance.
+			string closeError = null;
 			if (Stream != null)
 			{
 				try
 				{
 					Stream.Close();
 				}
-				catch (Exception)
+				catch (Exception e)
 				{
-
+					closeError = RestoreManager.ReadableExceptionMessage(e);
 				}
 			}
 			Stream = null;
 
-			if (EventArgs.IsError)
+			if (!IsWritable)
 			{
-				Logging.LogError("RMFolderProgress Session_FileDownloadComplete {0} {1}", EventArgs.Message, IsWritable);
+				// A failed write was logged as not restored when it happened.
+				Logging.LogDetail("RMFolderProgress RestoreUI.Common.FILE_NOT_RESTORED");
+			}
+			else if (EventArgs.IsError || closeError != null)
+			{
+				Logging.LogError("RMFolderProgress Session_FileDownloadComplete {0} {1}", closeError ?? EventArgs.Message, IsWritable);
 
 				Gardalia.Restore.Utilities.Reporter.AddLogEntry(
 				  EventArgs.File.ID,
 				  EventArgs.File.FullName,
-				  RestoreUI.Localisation.LocalisationManager.GetString("Common_FileNotRestored"), EventArgs.Message, 0);
+				  RestoreUI.Localisation.LocalisationManager.GetString("Common_FileNotRestored"), closeError ?? EventArgs.Message, 0);
 
 				Logging.LogDetail("RMFolderProgress RestoreUI.Common.FILE_NOT_RESTORED");
 			}
@@ -653,9 +662,8 @@ namespace Gardalia.Mac
 				Logging.LogDetail("RMFolderProgress RestoreUI.Common.FILE_RESTORED");
 			}
 
-			// Resets the skip state for the next file. A failed download leaves chunks skipped
-			// until a later completion succeeds.
-			IsWritable = !EventArgs.IsError;
+			// Resets the skip state for the next file.
+			IsWritable = true;
 
 			// Advances even for failed files, so the "N of M" count keeps moving.
 			CurrentFile++;
