@@ -46,7 +46,7 @@ namespace Gardalia.Mac
 		/// </summary>
 		private readonly string[] _downloadFormat = new string[]
 		{
-			"{0:###,###} bytes",
+			"{0:###,##0} bytes",
 			"{0:###,###} KB",
 			"{0:###,###,###.00} MB",
 			"{0:###,###,###.00} GB",
@@ -869,6 +869,10 @@ namespace Gardalia.Mac
             }
             catch (Exception e)
             {
+                ResponseHandler.ResponseStart(ResponseType.eSharedFilesFailed, 0);
+                ResponseHandler.ResponseExecute();
+                ResponseHandler.ResponseExecuteCompleted();
+
                 Logging.LogNormal("ShareFiles failed exception {0}", e.ToString());
             }
 		}
@@ -941,8 +945,8 @@ namespace Gardalia.Mac
 
 
 		/// <summary>
-		/// The response carries val = 1 when RemoveShare succeeds and 0 otherwise. Paths are not
-		/// stripped of ".ld" here.
+		/// The response carries val = 1 when RemoveShare succeeds and 0 otherwise. A trailing
+		/// ".ld" is stripped from each path, as in the other share commands.
 		/// </summary>
 		public void StopSharingFiles()
 		{
@@ -953,8 +957,13 @@ namespace Gardalia.Mac
 	        {
 	            string[] files = (string[])parameters["filelist"];
 				ArrayList list = new ArrayList();
-				foreach(string path in files)
+				foreach(string filepath in files)
 	            {
+					string path = filepath;
+					if (path.EndsWith(".ld"))
+					{
+						path = path.Substring(0, path.Length - ".ld".Length);
+					}
 					GardaliaFileData fileToShare = LanveVan.Startup.UserSession.MetadataHandler.GetFileDataByPath(path);
 					if (fileToShare != null)
 	                {
@@ -1108,8 +1117,8 @@ namespace Gardalia.Mac
 					
 					break;
 				}
-				// The first non-None type is taken. Any later type would fail with
-				// Error_BadShareType, but the loop stops after the first element.
+				// The first non-None type is taken. Any later different type fails with
+				// Error_BadShareType.
 				if (type == ShareType.None && detail.ShareType != ShareType.None)
 				{
 					type = detail.ShareType;
@@ -1126,14 +1135,17 @@ namespace Gardalia.Mac
 					break;
 				}
 
+                if (!object.ReferenceEquals(detail, shareInfo[shareInfo.Length - 1]))
+                    continue;
+
                 ResponseHandler.ResponseStart(ResponseType.eUpdateShareInfoSuccess, 0);
 				
-				if (detail.Addresses.Length > 0)
+				if (shareInfo[0].Addresses.Length > 0)
 				{
-                    string[] list4 = new string[detail.Addresses.Length];
+                    string[] list4 = new string[shareInfo[0].Addresses.Length];
 						
                     int cnt1 = 0;
-					foreach(string s in detail.Addresses)
+					foreach(string s in shareInfo[0].Addresses)
 					{
                         list4[cnt1++] = s;
 					}
@@ -1141,8 +1153,8 @@ namespace Gardalia.Mac
                     ResponseHandler.ResponseSetStringArrayArgument("addresslist", list4);
 				}
 
-                // The type sent is the one accumulated here, which stays None when the first
-                // detail has no share type.
+                // The type sent is the one accumulated here, which stays None when no
+                // detail has a share type.
                 ResponseHandler.ResponseSetIntArgument("sharetype", (short)type);
 
                 ResponseHandler.ResponseExecute();
