@@ -695,19 +695,19 @@ namespace Gardalia.Mac {
 		}
 
 		/// <summary>
-		/// Only the sign is checked, so zero and every positive code, including all the constants
-		/// above, count as success.
+		/// Only zero counts as success; every other code, including all the failure constants
+		/// above, does not.
 		/// </summary>
 		public static bool Succeeded(int result) {
-			bool returnValue = result >= 0;
+			bool returnValue = result == SUCCESS;
 			return returnValue;
 		}
 
 		/// <summary>
-		/// This is the exact opposite of Succeeded: only negative results count as failed.
+		/// This is the exact opposite of Succeeded: every nonzero result counts as failed.
 		/// </summary>
 		public static bool Failed(int result) {
-			bool returnValue = result < 0;
+			bool returnValue = result != SUCCESS;
 			return returnValue;
 		}
 	}
