@@ -148,9 +148,11 @@ namespace Gardalia.Objects
 						return;
 					}
 
-					CompareString = CompareString.Replace(token, envVar.ToLower());
+					string value = envVar.ToLower();
+					CompareString = CompareString.Replace(token, value);
 
-					startIndex = endIndex < CompareString.Length - 1 ? CompareString.IndexOf('%', endIndex + 1) : -1;
+					int resumeIndex = startIndex + value.Length;
+					startIndex = resumeIndex < CompareString.Length ? CompareString.IndexOf('%', resumeIndex) : -1;
 				} else
 					startIndex = -1;
 			}
