@@ -89,15 +89,17 @@ namespace Gardalia.Objects
 
     private void CommitInBackground()
     {
+      bool committed = false;
       try
       {
         this.Commit(_progressDlg);
+        committed = true;
         if (_callback != null)
           _callback(BackupResult.AllSucceeded);
       }
       catch (Exception)
       {
-        if (_callback != null)
+        if (!committed && _callback != null)
           _callback(BackupResult.SomeFailed);
       }
     }
