@@ -263,15 +263,22 @@ namespace Gardalia.Objects
 				return false;
 
 			return (_serverfile == null && ((Conflict)obj).ServerFile == null) ?
-			  _clientfile.Id == ((Conflict)obj).ClientFile.Id :
-			  (_clientfile.Id == ((Conflict)obj).ClientFile.Id && _serverfile.Id == ((Conflict)obj).ServerFile.Id ||
-			  _clientfile.Id == ((Conflict)obj).ServerFile.Id && _serverfile.Id == ((Conflict)obj).ClientFile.Id);
+			  object.Equals(FileId(_clientfile), FileId(((Conflict)obj).ClientFile)) :
+			  (object.Equals(FileId(_clientfile), FileId(((Conflict)obj).ClientFile)) && object.Equals(FileId(_serverfile), FileId(((Conflict)obj).ServerFile)) ||
+			  object.Equals(FileId(_clientfile), FileId(((Conflict)obj).ServerFile)) && object.Equals(FileId(_serverfile), FileId(((Conflict)obj).ClientFile)));
 
 		}
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			object c = FileId(_clientfile);
+			object s = FileId(_serverfile);
+			return (c == null ? 0 : c.GetHashCode()) ^ (s == null ? 0 : s.GetHashCode());
+		}
+
+		private static object FileId(ConflictFile file)
+		{
+			return file == null ? null : (object)file.Id;
 		}
 	}
 }
