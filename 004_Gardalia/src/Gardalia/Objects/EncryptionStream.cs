@@ -7,7 +7,7 @@ namespace Gardalia.Objects
 	{
 		private IEncryption _encryption;
 		private Stream _stream;
-		private MemoryStream _ms = null;
+		private MemoryStream _ms = new MemoryStream();
 
 		public EncryptionStream(Stream baseStream, IEncryption encryption, int blockSize)
 		{
@@ -25,10 +25,12 @@ namespace Gardalia.Objects
 				byte[] data = new byte[length];
 				int size = _stream.Read(data, 0, length);
 				read += size;
+				_ms.Write(data, 0, size);
 
-				if (!_ms.CanRead)
+				if (size == 0)
 				{
-					actual = read;
+					actual = (int)_ms.Length;
+					break;
 				}
 			}
 
