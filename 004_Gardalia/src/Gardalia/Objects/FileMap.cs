@@ -98,11 +98,14 @@ namespace Gardalia.Objects
         /// </summary>
         public void FinaliseChunk(string guid)
         {
-            if (InProcessChunks.ContainsKey(guid))
+            lock (RemainingChunks.SyncRoot)
             {
-                MapNode node = (MapNode)InProcessChunks[guid];
-                InProcessChunks.Remove(guid);
-                _currentsize += node.Length;
+                if (InProcessChunks.ContainsKey(guid))
+                {
+                    MapNode node = (MapNode)InProcessChunks[guid];
+                    InProcessChunks.Remove(guid);
+                    _currentsize += node.Length;
+                }
             }
         }
 
@@ -112,13 +115,16 @@ namespace Gardalia.Objects
         /// </summary>
         public void AdvanceChunk(string guid, long length)
         {
-            if (InProcessChunks.ContainsKey(guid))
+            lock (RemainingChunks.SyncRoot)
             {
-                MapNode node = (MapNode)InProcessChunks[guid];
-                node.Length -= length;
-                node.Offset += length;
-                InProcessChunks[guid] = node;
-                _currentsize += length;
+                if (InProcessChunks.ContainsKey(guid))
+                {
+                    MapNode node = (MapNode)InProcessChunks[guid];
+                    node.Length -= length;
+                    node.Offset += length;
+                    InProcessChunks[guid] = node;
+                    _currentsize += length;
+                }
             }
         }
 
