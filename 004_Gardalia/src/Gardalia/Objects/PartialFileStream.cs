@@ -69,10 +69,10 @@ namespace Gardalia.Objects {
                 if (position >= checkposition && position <= (checkposition + item.Size)) {
                     _currenthashindex = checkindex;
 
-                    // Example: with a first-item size of 4096, position 5000 gives offset 904 and
-                    // position 4096 keeps offset 4096. The offset is added to the matched item's
-                    // Offset.
-                    long offset = (position == _hashlist[0].Size) ? _hashlist[0].Size : position % _hashlist[0].Size;
+                    // Example: with items of 4096 and 1000 bytes, position 5000 gives offset 904
+                    // in the second item, and position 4096 gives offset 4096 in the first. The
+                    // offset is added to the matched item's Offset.
+                    long offset = position - checkposition;
                     res = item.Offset + offset;
                     return res;
                 }
@@ -97,7 +97,7 @@ namespace Gardalia.Objects {
                 long res = _position;
                 return res;
             }
-            set { _position = value; }
+            set { Seek(value, SeekOrigin.Begin); }
         }
 
         public override bool CanRead {
@@ -174,13 +174,15 @@ namespace Gardalia.Objects {
                     break;
 
                 case SeekOrigin.End:
-                    newpos = _length - offset;
+                    newpos = _length + offset;
                     break;
             }
 
             // CalcPhysicalPosition also sets _currenthashindex. If it throws, _position stays
             // unchanged.
             _physicalposition = CalcPhysicalPosition(newpos);
+            SwitchHash(_currenthashindex);
+            _currenthashoffset = _physicalposition - _currenthashitem.Offset;
             _fs.Position = _physicalposition;
             _position = newpos;
             long res = _position;
