@@ -137,7 +137,7 @@ namespace Gardalia.Objects.Security
 			}
 
 			byte[] pass = new byte[16];
-			Encoding.UTF8.GetBytes(passphrase, 0, 16, pass, 0);
+			Buffer.BlockCopy(Encoding.UTF8.GetBytes(passphrase), 0, pass, 0, 16);
 
 			RijndaelManaged rijn = new RijndaelManaged();
 			rijn.Mode = CipherMode.CBC;
@@ -155,7 +155,7 @@ namespace Gardalia.Objects.Security
 			}
 
 			byte[] pass = new byte[16];
-			Encoding.UTF8.GetBytes(passphrase, 0, 16, pass, 0);
+			Buffer.BlockCopy(Encoding.UTF8.GetBytes(passphrase), 0, pass, 0, 16);
 			RijndaelManaged rijn = new RijndaelManaged();
 			rijn.Mode = CipherMode.CBC;
 			ICryptoTransform t = rijn.CreateDecryptor(pass, iv);
