@@ -75,12 +75,11 @@ namespace Gardalia.Objects
 
 
 		/// <summary>
-		/// This hash is case-sensitive while Equals ignores case, so ids differing only in case are
-		/// equal yet may hash apart.
+		/// This hash ignores case as Equals does, so ids differing only in case hash alike.
 		/// </summary>
 		public override int GetHashCode()
 		{
-			return (this.FileId.GetHashCode());
+			return (StringComparer.OrdinalIgnoreCase.GetHashCode(this.FileId));
 		}
 
 
