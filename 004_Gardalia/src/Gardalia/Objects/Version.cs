@@ -162,7 +162,7 @@ namespace Gardalia.Objects
                 if(RawFileIdBytes!=null)
                     writer.WriteGuid(RawFileIdBytes);
                 else
-                    writer.Write(_fileid);
+                    writer.Write(_fileid ?? String.Empty);
                 writer.Write(_dataid);
                 writer.Write(_versionnumber);
                 // MinValue is sent as 0 because ToFileTimeUtc throws for dates before 1601. Unpack
