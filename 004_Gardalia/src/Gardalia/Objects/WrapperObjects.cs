@@ -767,7 +767,7 @@ namespace Gardalia.Objects
 
         public override int GetHashCode()
         {
-            int result = this.ClientIdent.GetHashCode();
+            int result = StringComparer.CurrentCultureIgnoreCase.GetHashCode(this.ClientIdent);
             return result;
         }
 
