@@ -179,8 +179,10 @@ namespace Gardalia.Restore.Utilities
             {
                 _logger.LogError("GardaliaRawConnector:CheckCredentials: Exception! {0}", e);
             }
-            // If Authenticate or Send throws before ts is assigned, ts is null here and this line
-            // throws. The admin flag and result come from fields that Send fills in on the object.
+            // If Authenticate throws before ts is assigned, ts is null here and the check fails.
+            // The admin flag and result come from fields that Send fills in on the object.
+            if (ts == null)
+                return false;
             isAdminUser = ts.IsAdminUser;
             _logger.LogVerbose("GardaliaRawConnector:CheckCredentials: End (IsAuthenticatede = {0})", ts.IsAuthenticated);
             return ts.IsAuthenticated;
@@ -324,6 +326,8 @@ namespace Gardalia.Restore.Utilities
                     return;
                 }
 
+                if (DataSocket != null)
+                    DataSocket.Close();
                 DataSocket = EstablishSocketConnection(transfertoken.Server.Server, transfertoken.Server.Port);
                 if (DataSocket != null)
                 {
@@ -549,7 +553,7 @@ namespace Gardalia.Restore.Utilities
             // This is reached after an abort, after the outer retries run out, or from the break
             // on a good hash. Only an exact byte count reports success. Any other result lets the
             // callback discard the partial file first.
-            if (TotalDownloaded == download.Length) 
+            if (download != null && TotalDownloaded == download.Length) 
             {
                 state.OnFileDownloadComplete(this, new FileDownloadCompleteEventArgs()
                 {
@@ -681,8 +685,11 @@ namespace Gardalia.Restore.Utilities
                 return;
             }
 
-            // If every attempt ran without exception but none reported Success, IsDamaged is false
-            // and the last unsuccessful list is still walked.
+            // If every attempt ran without exception but none reported Success, the node is left
+            // without children.
+            if (!list.Success)
+                return;
+
             foreach (File file in list.Files.Children)
             {
                 file.ParentID = Root.File.ID;
@@ -760,8 +767,7 @@ namespace Gardalia.Restore.Utilities
 
         /// <summary>
         /// Each attempt gets its own transfer server and opens a separate data socket, so the
-        /// shared DataSocket is never touched. If all attempts fail, response is null and the File
-        /// assignment throws.
+        /// shared DataSocket is never touched. If all attempts fail, a damaged node is returned.
         /// </summary>
         private void GetAllVersions(string ID, ref File File) {
             VersionObject response = null;
@@ -769,11 +775,12 @@ namespace Gardalia.Restore.Utilities
 
             for (int i = 0; i < MAX_RETRYS; i++) {
                 damaged = false;
+                SocketClient.SocketClient dataSocket = null;
                 try {
                     TransferObject transfertoken = new TransferObject();
                     CommsSocket.Send(transfertoken);
 
-                    SocketClient.SocketClient dataSocket = new SocketClient.SocketClient(transfertoken.Server.Server, transfertoken.Server.Port, _systemTools);
+                    dataSocket = new SocketClient.SocketClient(transfertoken.Server.Server, transfertoken.Server.Port, _systemTools);
                     dataSocket.Encryption = new Encryption();
                     dataSocket.EncryptTransfers = true;
                     dataSocket.OnAuthenticationRequired += CommsOnAuthenticationRequired;
@@ -787,10 +794,18 @@ namespace Gardalia.Restore.Utilities
                     damaged = true;
                     this._logger.LogError(e);
                 }
+                finally {
+                    if (dataSocket != null)
+                        dataSocket.Close();
+                }
 
                 Thread.Sleep(250);
             }
 
+            if (response == null) {
+                File = new File(_systemTools.UnicodePathTools) { ID = ID, IsDamaged = true };
+                return;
+            }
             File = response.File;
             File.IsDamaged = damaged;
         }
