@@ -38,7 +38,7 @@ namespace Gardalia.SocketClient
             };
 
         /// <summary>
-        /// Connects to the proxy over IPv4 and sends a SOCKS4 CONNECT for destAddress. It returns
+        /// Connects to the proxy and sends a SOCKS4 CONNECT for destAddress. It returns
         /// the open socket only when the proxy grants the request.
         /// </summary>
         public static Socket ConnectToSocks4Proxy(string proxyAdress, ushort proxyPort, IPAddress destAddress, ushort destPort, string userName, string password, int transfertimeout, int connecttimeout)
@@ -63,7 +63,7 @@ namespace Gardalia.SocketClient
 
             IPEndPoint ProxyEndPoint = new IPEndPoint(_proxyAddress, proxyPort);
 
-            Socket _socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            Socket _socket = new Socket(_proxyAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 
             // Timeouts of 0 or less keep the socket's default blocking behaviour.
             if (transfertimeout > 0)
@@ -79,7 +79,11 @@ namespace Gardalia.SocketClient
                 // Waits at most connecttimeout milliseconds for the connect to finish.
                 // SocketConnected completes it on the callback thread.
                 IAsyncResult con_result = _socket.BeginConnect(ProxyEndPoint, new AsyncCallback(SocketConnected), _socket);
-                con_result.AsyncWaitHandle.WaitOne(connecttimeout, false);
+                if (!con_result.AsyncWaitHandle.WaitOne(connecttimeout, false))
+                {
+                    _socket.Close();
+                    throw new ConnectionException("Connection to proxy server timed out.");
+                }
             }
             else
                 _socket.Connect(ProxyEndPoint);
@@ -120,7 +124,7 @@ namespace Gardalia.SocketClient
             // read of 0 means the proxy closed the connection.
             while (reslength < requestLength)
             {
-                rec = _socket.Receive(recvBuffer, reslength, recvBuffer.Length - reslength, SocketFlags.None);
+                rec = _socket.Receive(recvBuffer, reslength, requestLength - reslength, SocketFlags.None);
                 if (rec == 0 && reslength < requestLength)
                     throw new ConnectionException("Invalid response from proxy server"); ;
 
@@ -159,7 +163,7 @@ namespace Gardalia.SocketClient
 
             IPEndPoint ProxyEndPoint = new IPEndPoint(_proxyAddress, proxyPort);
 
-            Socket _socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            Socket _socket = new Socket(_proxyAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 
             if (transfertimeout > 0)
             {
@@ -172,7 +176,11 @@ namespace Gardalia.SocketClient
             if (connecttimeout > 0)
             {
                 IAsyncResult con_result = _socket.BeginConnect(ProxyEndPoint, new AsyncCallback(SocketConnected), _socket);
-                con_result.AsyncWaitHandle.WaitOne(connecttimeout, false);
+                if (!con_result.AsyncWaitHandle.WaitOne(connecttimeout, false))
+                {
+                    _socket.Close();
+                    throw new ConnectionException("Connection to proxy server timed out.");
+                }
             }
             else
                 _socket.Connect(ProxyEndPoint);
@@ -298,7 +306,7 @@ namespace Gardalia.SocketClient
             int rec = 0;
             while (resultlength < requestLength)
             {
-                rec = _socket.Receive(recvBuffer, resultlength, recvBuffer.Length - resultlength, SocketFlags.None);
+                rec = _socket.Receive(recvBuffer, resultlength, requestLength - resultlength, SocketFlags.None);
                 if (rec == 0 && resultlength < requestLength)
                     throw new ConnectionException("Invalid response from proxy server"); ;
 
@@ -307,7 +315,7 @@ namespace Gardalia.SocketClient
 
             // Reply code 0 means success. Other codes pick their message from errorMsgs.
             if (recvBuffer[1] != 0x00)
-                throw new ConnectionException(SocksProxy.errorMsgs[recvBuffer[1]]);
+                throw new ConnectionException(recvBuffer[1] < SocksProxy.errorMsgs.Length ? SocksProxy.errorMsgs[recvBuffer[1]] : SocksProxy.errorMsgs[SocksProxy.errorMsgs.Length - 1]);
 
             return _socket;
 
