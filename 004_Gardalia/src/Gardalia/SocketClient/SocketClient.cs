@@ -1152,7 +1152,15 @@ namespace Gardalia.SocketClient
 				else
 				{
 					Trace.WriteLineIf(LDTraceSwitches.GlobalSwitch.TraceInfo, "SocketClient.ConnectSocket Performing sync connect");
-					socket.Connect(ep);
+					try
+					{
+						socket.Connect(ep);
+					}
+					catch
+					{
+						socket.Close();
+						throw;
+					}
 				}
 			}
 
@@ -1250,8 +1258,16 @@ namespace Gardalia.SocketClient
 				{
 					try
 					{
-						_clientSocket = ConnectSocket();
-						_secureSocket = null;
+						lock (_syncRoot)
+						{
+							if (_clientSocket != null && !_clientSocket.Connected)
+							{
+								_clientSocket.Close();
+								_clientSocket = null;
+							}
+							_clientSocket = ConnectSocket();
+							_secureSocket = null;
+						}
 
 						if (_clientSocket != null && _clientSocket.Connected)
 						{
@@ -1269,11 +1285,14 @@ namespace Gardalia.SocketClient
 					{
 						if (ex.ErrorCode != 10061 /* Connection Refused */&& ex.ErrorCode != 10060 /*Operation Timed Out*/)
 						{
-							if (_clientSocket != null)
+							lock (_syncRoot)
 							{
-								_clientSocket.Close();
-								_clientSocket.Dispose();
-								_clientSocket = null;
+								if (_clientSocket != null)
+								{
+									_clientSocket.Close();
+									_clientSocket.Dispose();
+									_clientSocket = null;
+								}
 							}
 						}
 						Thread.Sleep(_reconnectBackoffWaitMillisecs);
@@ -1284,11 +1303,14 @@ namespace Gardalia.SocketClient
 					}
 					catch
 					{
-						if (_clientSocket != null)
+						lock (_syncRoot)
 						{
-							_clientSocket.Close();
-							_clientSocket.Dispose();
-							_clientSocket = null;
+							if (_clientSocket != null)
+							{
+								_clientSocket.Close();
+								_clientSocket.Dispose();
+								_clientSocket = null;
+							}
 						}
 						Thread.Sleep(_reconnectBackoffWaitMillisecs);
 						if (_reconnectBackoffWaitMillisecs < 60000)
@@ -1524,7 +1546,7 @@ namespace Gardalia.SocketClient
 			{
 				details = _loginoverride;
 			}
-			var message = checkIdent || !_forcenoidentcheck ? new Message(MessageCode.LoginNoIdent, new ITransmittable[] { details }) : new Message(MessageCode.Login, new ITransmittable[] { details });
+			var message = !checkIdent || _forcenoidentcheck ? new Message(MessageCode.LoginNoIdent, new ITransmittable[] { details }) : new Message(MessageCode.Login, new ITransmittable[] { details });
 
 			//Ensure we have encryption to work with
 			if (_encryption != null && (_iv == null || _passphrase == null))
@@ -1908,6 +1930,10 @@ namespace Gardalia.SocketClient
 					received = _clientSocket.Receive(buffer);
 				}
 
+				if (received == 0)
+				{
+					throw new TransmissionAbortedException();
+				}
 				sr.Write(buffer, 0, received);
 				if (received >= 4 && expectedsize == -1)
 				{
