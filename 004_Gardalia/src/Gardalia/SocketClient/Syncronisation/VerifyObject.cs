@@ -277,6 +277,8 @@ namespace Gardalia.SocketClient.Syncronisation
                             // Free accounts get default settings and an empty picture so that both
                             // properties are set.
                             _img = new ThumbnailData(0, new byte[] { }, null, null);
+                            _message = new Message(MessageCode.GetBriefcaseRoot);
+                            ret = false;
                         }
                         //If the request is for a root directory, then the client has logged in
                         //with a 32 digit number only. This probably means the username of the
