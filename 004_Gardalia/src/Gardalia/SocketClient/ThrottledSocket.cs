@@ -61,9 +61,8 @@ namespace Gardalia.SocketClient
 		{
 			get
       {
-        // TickCount is an int of milliseconds that wraps around after about 24.9 days; widening it
-        // to long does not undo the wrap.
-        long l = System.Environment.TickCount;
+        // Milliseconds from the high-resolution monotonic timer, held as a long so it does not wrap.
+        long l = (long)(System.Diagnostics.Stopwatch.GetTimestamp() * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
         return l;
       }
 		}
@@ -78,6 +77,7 @@ public long MaxBytesPerSecond
 	set
 	{
 		this.maxBytesPerSecond = value;
+		SetMaxBPS(value);
 	}
 }
 
@@ -163,7 +163,7 @@ public long Available
 		{
 			int toReturn = 0;
 			
-			if (Percentage >= 1)
+			if (Percentage >= 1 || RequiredBytesPerMilli <= 0)
 			{
 				toReturn = CurrentSize;
 			}
@@ -235,9 +235,12 @@ public long Available
 		/// </summary>
 		public void ResetCounters()
 		{
-			this.TotalTransfered = 0;
-			this.StartTransferTime = CurrentMilliseconds;
-			this.LastCheck = CurrentMilliseconds;
+			lock (lockobj)
+			{
+				this.TotalTransfered = 0;
+				this.StartTransferTime = CurrentMilliseconds;
+				this.LastCheck = CurrentMilliseconds;
+			}
 
 		}
 		
