@@ -290,7 +290,7 @@ public Stream stream
 			int toReturn = 0;
 			
 			
-			if (Percentage >= 1)
+			if (Percentage >= 1 || RequiredBytesPerMilli <= 0)
 			{
 				toReturn = currentSize;
 				return toReturn;
@@ -403,9 +403,12 @@ public Stream stream
 		
 		public void ResetCounters()
 		{
-			this.TotalTransfered = 0;
-			this.StartTransferTime = CurrentMilliseconds;
-			this.LastCheck = CurrentMilliseconds;
+			lock (lockobj)
+			{
+				this.TotalTransfered = 0;
+				this.StartTransferTime = CurrentMilliseconds;
+				this.LastCheck = CurrentMilliseconds;
+			}
 		}
 		
 		public void SetMaxBPS(long MaxBPS)
