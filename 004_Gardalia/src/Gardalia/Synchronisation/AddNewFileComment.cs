@@ -121,8 +121,8 @@ namespace Gardalia.Synchronisation
 					return Error(msg);
 			}
 			
-			// Replies other than Success and Error never call Complete, so an untimed wait keeps
-			// blocking.
+			// Replies other than Success and Error also call Complete, leaving Success false.
+			Complete();
 			return true;
         }
 		
