@@ -66,8 +66,8 @@ namespace Gardalia.Synchronisation.DataTransfer
         {
             get
             {
-                // _sent stops the resolution from running again on later reads of Message; every
-                // branch of the handlers returns true, so after one read it is normally set.
+                // _sent stops the resolution from running again on later reads of Message; the
+                // handlers return true once the resolution is done, so after one read it is normally set.
                 // Unlisted resolution types leave it false.
                 if (_sent)
                 {
@@ -143,7 +143,7 @@ namespace Gardalia.Synchronisation.DataTransfer
                 }
                 ResetSendCount();
                 ReQueue();
-                return true;
+                return false;
             }
 
             //update metadata
@@ -209,7 +209,7 @@ namespace Gardalia.Synchronisation.DataTransfer
                 }
                 ResetSendCount();
                 ReQueue();
-                return true;
+                return false;
             }
 
             //updated Id
