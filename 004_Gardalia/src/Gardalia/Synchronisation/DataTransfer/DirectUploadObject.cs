@@ -141,10 +141,9 @@ namespace Gardalia.Synchronisation.DataTransfer {
                                     _size = fileinfo.Length;
                                     _path = change.OldName;
                                     _uploaddetails = new UploadDetails(ld.DataId, _size, _size, ld.Hash, ld.Id, ld.FullChecksum, ld.Backup);
-                                    Gardalia.Objects.PartialUploadRule rule;
                                     // A forced full upload, which is set after a server Error,
                                     // skips the partial path.
-                                    if (!_forceFullUpload && _usersession.MetadataHandler.ShouldAttemptPartialUpload(_filedata, out rule)) {
+                                    if (!_forceFullUpload && _usersession.MetadataHandler.ShouldAttemptPartialUpload(_filedata, out _rule)) {
                                         _message = new Message(MessageCode.PerformPartialUpload, new FileId(_filedata.Id, ld.Backup));
                                     } else {
                                         _message = new Message(MessageCode.GetUploadDetails, _uploaddetails);
@@ -302,6 +301,7 @@ namespace Gardalia.Synchronisation.DataTransfer {
             // The first item in the list is always the FileId, followed by one hash item for each
             // block in file order.
             _message = new Message(MessageCode.FileCompareHashList, messages.ToArray());
+            _partialhashes = messages.GetRange(1, messages.Count - 1).ConvertAll(m => (FileHashItem)m).ToArray();
             var retVal = false;
             return retVal;
         }
@@ -592,6 +592,7 @@ namespace Gardalia.Synchronisation.DataTransfer {
             uint currentcrc = Crc32Calc.ChecksumStart();
             var change = _filedata.FindFirstChangeType(ChangeType.Upload);
             var path = change.OldName;
+            try {
             using (var source = _usersession.MetadataHandler.OpenFile(path, false, false, false)) {
                 while ((position < datasize) && (!Aborted)) {
                     var totalread = (int)(((datasize - position) < buffer.Buffer.Length) ? datasize - position : buffer.Buffer.Length);
@@ -607,7 +608,9 @@ namespace Gardalia.Synchronisation.DataTransfer {
                 }
                 source.Close();
             }
-            buffer.Dispose();
+            } finally {
+                buffer.Dispose();
+            }
             // If aborted part way, the signature list is incomplete and is not sent.
             if (Aborted) {
                 return true;
@@ -730,7 +733,7 @@ namespace Gardalia.Synchronisation.DataTransfer {
                 ClearCachedFile(_uploaddetails);
                 _completed = true;
             }
-            if (TransferFinished != null) {
+            if (!_completed && (TransferFinished != null)) {
                 TransferFinished(this, false, TransferFailedReason.Unknown);
             }
             LogEvent("Exiting from bottom of DataFinalized");
@@ -751,6 +754,13 @@ namespace Gardalia.Synchronisation.DataTransfer {
             if ((fileofwhichiamthinking != null) && (!fileofwhichiamthinking.Deleted)) {
                 fileofwhichiamthinking.Checksum = (ulong)_uploaddetails.PartialChecksum;
                 _usersession.MetadataHandler.SaveFileData(fileofwhichiamthinking);
+            }
+            if (fileofwhichiamthinking == null) {
+                if (TransferFinished != null) {
+                    TransferFinished(this, false, TransferFailedReason.FileDeleted);
+                }
+                LogEvent("Exiting because the filedata is null");
+                return true;
             }
             if (!finishFile) {
                 // This dereferences the reloaded record, so it relies on that record still
@@ -904,7 +914,7 @@ namespace Gardalia.Synchronisation.DataTransfer {
                             }
                             _oldchecksum = _checksum;
                             _checksum = Crc32Calc.GetCrcValue(_checksum, 0, origbuffer.Buffer, (uint)totalread);
-                            var isrunning = !_synchronisationHandler.UploadPaused.IsSet;
+                            var isrunning = IsBackup ? (!_synchronisationHandler.BackupUploadsPaused.IsSet) : (!_synchronisationHandler.UploadPaused.IsSet);
                             if (isrunning) {
                                 _updatetimer.Change(-1, -1);
                             }
@@ -944,6 +954,7 @@ namespace Gardalia.Synchronisation.DataTransfer {
                         evt.Close();
                     }
                     _updatetimer.Change(-1, -1);
+                    _updatetimer.Dispose();
                     CloseDataPort();
                 }
                 _usersession.LogEvent(this, string.Format("Uploaded from {0} To {1} in {2} Seconds", datasize, _currentposition, (DateTime.Now - timestart).TotalSeconds));
@@ -1226,9 +1237,13 @@ namespace Gardalia.Synchronisation.DataTransfer {
                         // If uploads are paused, the pause event is briefly set so the upload loop
                         // can leave its pause wait and see the abort. The paused state is restored
                         // afterwards.
-                        if (!_synchronisationHandler.UploadPaused.IsSet) {
+                        if (IsBackup ? !_synchronisationHandler.BackupUploadsPaused.IsSet : !_synchronisationHandler.UploadPaused.IsSet) {
                             paused = true;
-                            _synchronisationHandler.UploadPaused.Set();
+                            if (IsBackup) {
+                                _synchronisationHandler.BackupUploadsPaused.Set();
+                            } else {
+                                _synchronisationHandler.UploadPaused.Set();
+                            }
                             Thread.Sleep(0);
                         }
                         if (_resetevent != null) {
@@ -1237,7 +1252,11 @@ namespace Gardalia.Synchronisation.DataTransfer {
                             _resetevent.WaitOne();
                         }
                         if (paused) {
-                            _synchronisationHandler.UploadPaused.Reset();
+                            if (IsBackup) {
+                                _synchronisationHandler.BackupUploadsPaused.Reset();
+                            } else {
+                                _synchronisationHandler.UploadPaused.Reset();
+                            }
                         }
                     }
                 } catch (ObjectDisposedException) {
@@ -1342,9 +1361,9 @@ namespace Gardalia.Synchronisation.DataTransfer {
                 if (result == 0) {
                     throw new TransmissionAbortedException();
                 }
-                // The send callbacks from all streams add to this running total without
+                // The send callbacks from all streams add to this running total with
                 // Interlocked.
-                _currentposition += result;
+                Interlocked.Add(ref _currentposition, result);
                 state.Offset += result;
                 state.Remaining -= result;
                 if ((state.Remaining > 0) && (!HardAborted)) {
