@@ -357,9 +357,9 @@ namespace Gardalia.Synchronisation.DataTransfer
 		    {
                 try
                 {
-                    // Blocks are hashed until _totalsize is reached. This assumes _totalsize has
-                    // already been set from an earlier upload details reply, because a value of 0
-                    // yields an empty list holding only the FileId.
+                    // Blocks are hashed until _totalsize is reached. _totalsize is taken from the
+                    // local file size, as no upload details reply may have arrived yet.
+                    _totalsize = _size;
                     while (readStream.Position < _totalsize)
                     {
                         long bytesum = 0;
@@ -373,6 +373,10 @@ namespace Gardalia.Synchronisation.DataTransfer
                             // Determine block size based on percentage of file size
                             blocksize = Math.Min((long)(_rule.BlockSize / 100.0d * _totalsize), _totalsize - readStream.Position);
                         }
+                        // A size below one byte would never move on, so such a block takes one
+                        // read chunk.
+                        if (blocksize < 1)
+                            blocksize = Math.Min(READ_BUFFER, _totalsize - readStream.Position);
 
                         SHA256 hasher = new SHA256Managed();
                         byte[] buff = new byte[READ_BUFFER];
@@ -381,14 +385,13 @@ namespace Gardalia.Synchronisation.DataTransfer
                         {
 
                             int read = 0;
-                            read = readStream.Read(readbuf, 0, readbuf.Length);
+                            read = readStream.Read(readbuf, 0, (int)Math.Min(readbuf.Length, blocksize - bytesum));
 
                             bytesum += read;
 
-                            // The block is hashed in READ_BUFFER chunks. The chunk that reaches or
-                            // passes blocksize closes the hash, so the recorded Size can be
-                            // smaller than the bytes actually hashed, and the next block starts
-                            // after them.
+                            // The block is hashed in READ_BUFFER chunks, and the last chunk is
+                            // cut short so that exactly blocksize bytes are hashed. The chunk that
+                            // reaches blocksize closes the hash.
                             if (bytesum < blocksize)
                             {
                                 hasher.TransformBlock(readbuf, 0, read, buff, 0);
@@ -902,12 +905,16 @@ namespace Gardalia.Synchronisation.DataTransfer
 			long read = 0;
 			uint checksum = Crc32Calc.ChecksumStart();
 			
+			try
+			{
 			using (Stream readStream = _usersession.MetadataHandler.OpenFile(_filedata, false, false))
 			{
 				while (read < start && !Aborted)
 				{
 					int readsize = (int)((start - read < mb.Buffer.Length) ? start - read : mb.Buffer.Length);
 					int readb = readStream.Read(mb.Buffer, 0, readsize);
+					if (readb == 0)
+						break;
 					checksum = Crc32Calc.GetCrcValue(checksum, 0, mb.Buffer, (uint)readb);
 					read += readb;
 					// A signature is recorded at every block boundary and at the end of the range.
@@ -920,7 +927,11 @@ namespace Gardalia.Synchronisation.DataTransfer
 				}
 				readStream.Close();
 			}
-			mb.Dispose();
+			}
+			finally
+			{
+				mb.Dispose();
+			}
 			if (Aborted)
 			{
 				return true;
@@ -1125,12 +1136,12 @@ namespace Gardalia.Synchronisation.DataTransfer
 						ClearCachedFile();
 					}
 				}
+				return true;
 				
 			}
 
 			
-			// This is reached after a successful finalize too, so TransferFinished can fire a
-			// second time with failure after the success above.
+			// This is reached only when none of the cases above has returned.
 			if (TransferFinished != null)
 				TransferFinished(this, false, TransferFailedReason.Unknown);
 			LogEvent("Exiting from bottom of DataFinalized");
@@ -1944,7 +1955,8 @@ namespace Gardalia.Synchronisation.DataTransfer
 					}
 					
 					//wait till thread has finished to continue
-					if (_resetevent != null && !_resetevent.WaitOne(30000, false))
+					ManualResetEvent resetevent = _resetevent;
+					if (resetevent != null && !resetevent.WaitOne(30000, false))
 						throw new Exception("Failed to abort after 30 seconds");
 					
                     if (ispaused && IsBackup)
@@ -2074,9 +2086,8 @@ namespace Gardalia.Synchronisation.DataTransfer
 					throw new TransmissionAbortedException();
 				}
 				
-				// This add is not atomic, while several stream callbacks can run at once and
-				// readers use Interlocked.Read.
-				_currentposition += written;
+				// Several stream callbacks can run at once, so the add is atomic.
+				Interlocked.Add(ref _currentposition, written);
 				
 				state.Offset += written;
 				state.Remaining -= written;
