@@ -207,7 +207,14 @@ namespace Gardalia.Synchronisation.DataTransfer
                             // at 8, and the second header goes at 524,288.
                             int bufferOffset = 8; //Set write data offset in buffer AFTER crc area
 
-                            s.Read(buffer.Buffer, 8, toread);
+                            int totalread = 0;
+                            while (totalread < toread)
+                            {
+                                int n = s.Read(buffer.Buffer, 8 + totalread, toread - totalread);
+                                if (n <= 0)
+                                    throw new EndOfStreamException();
+                                totalread += n;
+                            }
 
 
                             while (progress < toread && !Aborted)
@@ -282,13 +289,13 @@ namespace Gardalia.Synchronisation.DataTransfer
                 LogEvent("Uploaded to {0} of {1}. Aborted {2}", _position, _totalsize, Aborted);
 
                 // A clean exit counts as success only when every byte up to Size was sent. A soft
-                // or hard abort in the middle is reported as Unknown.
+                // or hard abort in the middle is reported with the recorded abort reason.
                 if (TransferFinished != null)
                 {
                     if (_position == _totalsize)
                         TransferFinished(this, true, TransferFailedReason.None);
                     else
-                        TransferFinished(this, false, TransferFailedReason.Unknown);
+                        TransferFinished(this, false, Aborted ? AbortReason : TransferFailedReason.Unknown);
                 }
 
             }
