@@ -278,6 +278,8 @@ namespace Gardalia.Synchronisation.DataTransfer
             long i = 0;
             var calculated = Crc32Calc.ChecksumStart();
 
+            try
+            {
             using (Stream inputFileStream = _usersession.MetadataHandler.OpenFile(_filedata))
             {
                 while (i < size && !Aborted)
@@ -303,10 +305,13 @@ namespace Gardalia.Synchronisation.DataTransfer
 
                 inputFileStream.Close();
             }
-
-            // The buffer goes back to the pool before the abort check, so an abort does not keep
-            // it.
-            francium.Dispose();
+            }
+            finally
+            {
+                // The buffer goes back to the pool before the abort check, so an abort does not keep
+                // it.
+                francium.Dispose();
+            }
 
             if (Aborted)
             {
@@ -511,6 +516,18 @@ namespace Gardalia.Synchronisation.DataTransfer
             _message = new Message(MessageCode.UploadComplete);
 
             _filedata = _usersession.MetadataHandler.LoadFileData(_fileid);
+
+            if (_filedata == null)
+            {
+                if (TransferFinished != null)
+                    TransferFinished(this, false, TransferFailedReason.FileDeleted);
+
+                _message = null;
+
+                LogEvent("Exiting because the filedata is null");
+
+                return true;
+            }
 
             // The server's hash must match the local one. Otherwise the server holds data for a
             // different version and the transfer ends as changed.
@@ -1075,7 +1092,9 @@ namespace Gardalia.Synchronisation.DataTransfer
             {
                 // Uploads blocked on the pause event would never see the abort. The event is
                 // opened briefly, and closed again afterwards only if this call opened it.
-                if (_resetevent != null)
+                var resetevent = _resetevent;
+
+                if (resetevent != null)
                 {
                     var set = false;
 
@@ -1095,10 +1114,14 @@ namespace Gardalia.Synchronisation.DataTransfer
                         Thread.Sleep(0);
                     }
 
-                    if (_resetevent != null)
+                    try
                     {
                         // This waits until the upload loop has left and released this event.
-                        _resetevent.WaitOne();
+                        resetevent.WaitOne();
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        // The upload loop has already left and closed the event.
                     }
 
                     if (set && IsBackup)
@@ -1253,7 +1276,7 @@ namespace Gardalia.Synchronisation.DataTransfer
                     throw new TransmissionAbortedException();
                 }
 
-                _currentposition += written;
+                Interlocked.Add(ref _currentposition, written);
 
                 state.Offset += written;
 
