@@ -232,6 +232,7 @@ namespace Gardalia.Synchronisation.DataTransfer
 
                     if (sock == null)
                     {
+                        _inprogress = false;
                         if (this.TransferFinished != null)
                             TransferFinished(this, false, TransferFailedReason.Connection);
                         QueueTransfer(new FileDownloadObject(_usersession, _fileData));
@@ -293,7 +294,7 @@ namespace Gardalia.Synchronisation.DataTransfer
                                 }
 
                                 // last validity chceck on this chunk
-                                checksum = Crc32Calc.GetCrcValue(checksum, 8, ci.Buffer.Buffer, (uint)ci.ChunkSize);
+                                checksum = Crc32Calc.GetCrcValue(checksum, (uint)(ci.Offset - ci.ChunkSize), ci.Buffer.Buffer, (uint)ci.ChunkSize);
 
                                 _position += ci.ChunkSize;
 
