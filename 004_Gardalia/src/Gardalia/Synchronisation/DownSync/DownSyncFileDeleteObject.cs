@@ -205,8 +205,9 @@ namespace Gardalia.Synchronisation.DownSync
 					return true;
 				}
 			}
-			catch
+			catch(Exception ex)
 			{
+				LogEvent("Delete failed, trying again\r\n" + ex.Message);
 				ReQueue();
 			}
 			return true;
@@ -267,7 +268,7 @@ namespace Gardalia.Synchronisation.DownSync
 				if (!matchingClientFile.ChangeLogContains(ChangeType.Create))
 				{
 					Message m = GetAdditionalData(new Message(MessageCode.GetFileDetails, new FileId(matchingClientFile.Id, matchingClientFile.Backup)));
-					if (m.Code != MessageCode.FileDetails)
+					if (m != null && m.Code != MessageCode.FileDetails)
 						matchingClientFile.LogChange(new Change(ChangeType.Create));
 				}
 				//If the client file isnt a create, family force the created file to be deleted and ignore any schenanigans on its parent
@@ -313,7 +314,7 @@ namespace Gardalia.Synchronisation.DownSync
 					return true;
 				}
 				//If the client file exists and has changed - new file gets the priority
-				if (_clientdata.HasChanged && (_clientdata.HasChanged || !_clientdata.ChangeLogContains(ChangeType.Duplicate)) || _clientdata.Type == FileType.Folder && _usersession.MetadataHandler.HaveChildrenChanged(_clientdata))
+				if (_clientdata.HasChanged && !_clientdata.ChangeLogContains(ChangeType.Duplicate) || _clientdata.Type == FileType.Folder && _usersession.MetadataHandler.HaveChildrenChanged(_clientdata))
 				{
 					LogEvent("The file has changed on the client");
 					//If the client file is in the same place as the server file then there is no need to further look into
@@ -379,7 +380,7 @@ namespace Gardalia.Synchronisation.DownSync
 						}
 						else
 						{
-							LogEvent("Unexpected response " + response.Code + ", retrieving file details");
+							LogEvent("Unexpected response " + (response != null ? response.Code.ToString() : "null") + ", retrieving file details");
 							ReQueue();
 							return true;
 						}
