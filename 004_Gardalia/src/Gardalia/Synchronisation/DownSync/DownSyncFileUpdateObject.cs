@@ -686,6 +686,7 @@ namespace Gardalia.Synchronisation.DownSync
                         SyncObject downSyncFile = serverFile.Type == FileType.File ? new SyncItem(new DownSyncFileUpdateObject(_usersession,new FileId(serverFile.Id, serverFile.Backup))) : new SyncItem(new DownSyncFolderUpdateObject(_usersession, new FileId(serverFile.Id, serverFile.Backup)));
                         ReQueue();
                         Transmit(downSyncFile, false);
+                        return true;
                     }
 
                     Gardalia.Objects.File newComposite = serverFile;
