@@ -334,8 +334,11 @@ namespace Gardalia.Synchronisation.DownSync
 			{
 				//if the parent exists in the download list, the create that
 				//and try again
-				if(_folders.ContainsKey(f.ParentId))
-					CreateFile(_folders[f.ParentId]);
+				File parentFolder;
+				bool knownFolder;
+				lock(_toprocess) { knownFolder = _folders.TryGetValue(f.ParentId, out parentFolder); }
+				if(knownFolder)
+					CreateFile(parentFolder);
 				else
 				{
 					//Otherwise put it in the failed list and we'll retry it later
