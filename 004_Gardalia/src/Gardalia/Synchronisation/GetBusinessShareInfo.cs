@@ -51,8 +51,8 @@ namespace Gardalia.Synchronisation {
 
         #region New methods
         /// <summary>
-        /// Codes other than ShareDetails or Error return true without calling Complete, so a caller
-        /// waiting with no timeout would block.
+        /// Codes other than ShareDetails or Error return true and call Complete, so a caller
+        /// waiting with no timeout is released.
         /// </summary>
         public override bool TransmissionComplete(Message msg) {
             base.TransmissionComplete(msg);
@@ -63,6 +63,7 @@ namespace Gardalia.Synchronisation {
                 case MessageCode.Error:
                     return Error(msg);
             }
+            Complete();
             return true;
         }
 
