@@ -46,8 +46,8 @@ namespace Gardalia.Synchronisation {
         }
 
         /// <summary>
-        /// Complete is never called in this class, so WaitForFinish only returns through its
-        /// timeout.
+        /// Complete is called once the transfer server arrives, so WaitForFinish returns then or
+        /// through its timeout.
         /// </summary>
         public override bool TransmissionComplete(Message msg) {
             base.TransmissionComplete(msg);
@@ -55,6 +55,7 @@ namespace Gardalia.Synchronisation {
             switch (msg.Code) {
                 case MessageCode.TransferServer:
                     GotTransferServer(msg);
+                    Complete();
                     break;
 
                 // Unavailable is a final answer: Server becomes null and Port zero, and callers
@@ -84,6 +85,8 @@ namespace Gardalia.Synchronisation {
             TransferServer xfer = new TransferServer(msg.Data[0]);
             _port = xfer.Port;
             _server = xfer.Server;
+            if (OnGotTransferServer != null)
+                OnGotTransferServer(_server, _port);
         }
 
         public void Complete() {
