@@ -276,7 +276,7 @@ namespace Gardalia.Synchronisation.LiveSync
         /// </summary>
         private void DeleteFile()
         {
-            GardaliaFileData fileData = _usersession.MetadataHandler.LoadFileData(_id); // load from new id
+            GardaliaFileData fileData = _usersession.MetadataHandler.LoadFileData(_filedata.Id); // load from new id
 
             if ((fileData == null) || (fileData.Deleted))
                 return;
