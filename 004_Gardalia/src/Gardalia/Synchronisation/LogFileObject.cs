@@ -133,10 +133,10 @@ namespace Gardalia.Synchronisation {
                                 long oldend = _currentposition;
                                 long bytesdone = oldend - oldpos;
                                 // TickCount has millisecond resolution, so a fast write can
-                                // measure zero seconds and the rate then comes from dividing by
-                                // zero.
+                                // measure zero seconds; the previous rate is then kept.
                                 double xfertime = (double)((double)xferend - (double)xferstart) / (double)1000.0;
-                                _bps = (long)(bytesdone / xfertime);
+                                if (xfertime > 0)
+                                    _bps = (long)(bytesdone / xfertime);
 
                                 if (this.ProgressChanged != null)
                                     this.ProgressChanged(this);
