@@ -260,7 +260,7 @@ namespace Gardalia.Synchronisation
 					}
 				}
 				
-				_success = true;
+				_success = !_aborted;
 
 				return true;
 			}
@@ -315,7 +315,7 @@ namespace Gardalia.Synchronisation
             {
                 LogEvent("Fatal error presyncing - " + ex.ToString());
                 // A worker exception sets _aborted, which also stops the reader loop and skips the
-                // retry pass; _success is still set to true.
+                // retry pass; _success is then left false.
                 Abort();
             }
 	        finally{ evt.Set(); }
@@ -342,8 +342,11 @@ namespace Gardalia.Synchronisation
 			{
 				//if the parent exists in the download list, the create that
 				//and try again
-				if(_folders.ContainsKey(f.ParentId))
-					CreateFile(_folders[f.ParentId]);
+				File pf;
+				bool found;
+				lock(_toprocess) { found = _folders.TryGetValue(f.ParentId, out pf); }
+				if(found)
+					CreateFile(pf);
 				else
 				{
 					//Otherwise put it in the failed list and we'll retry it later
