@@ -291,8 +291,10 @@ namespace Gardalia.Synchronisation.Queues
                     lock (_priorityQueueSyncLock)
                         _priorityqueue.Push(obj);
 
-                // Raises a count change per added item, but the worker is never signalled, so
-                // items wait for its next 15 second wake.
+                // Raises a count change per added item and wakes the worker.
+                if (_resetEvent != null)
+                    _resetEvent.Set();
+
                 if (OnQueueCountChanged != null)
                     OnQueueCountChanged(this);
             }
@@ -309,6 +311,9 @@ namespace Gardalia.Synchronisation.Queues
             lock (_priorityQueueSyncLock)
                 for (int i = objs.Length - 1; i >= 0; i--)
                     _priorityqueue.Push(objs[i]);
+
+            if (_resetEvent != null)
+                _resetEvent.Set();
             
             if (OnQueueCountChanged != null)
                 OnQueueCountChanged(this);
@@ -761,6 +766,9 @@ namespace Gardalia.Synchronisation.Queues
             {
 
                 if (_running) return;
+
+                if (_commsThread != null)
+                    _commsThread.Join();
 
                 // The wait object must exist before the thread starts, because ThreadProc uses it
                 // at once.
