@@ -127,21 +127,23 @@ namespace Gardalia.Synchronisation.Queues {
                         (_inprocesssmall.Id == id || (path != null && PathUtils.IsWithinPath(_inprocesssmall.Path, path)))) {
                         _inprocesssmall.Abort();
                     }
-                    else if (_inprocesslarge != null &&
+                    if (_inprocesslarge != null &&
                         (_inprocesslarge.Id == id || (path != null && PathUtils.IsWithinPath(_inprocesslarge.Path, path)))) {
                         _inprocesslarge.Abort();
                     }
                 
-                    if (_smallqueue.Contains(id)) {
-                        if (!_smallretry.Contains(id)) {
-                            _smallretry.Add(_smallqueue[_smallqueue.IndexOf(id)]);
+                    HashQueueItem smallitem = FindById(_smallqueue, id);
+                    HashQueueItem largeitem = FindById(_largequeue, id);
+                    if (smallitem != null) {
+                        if (!_smallretry.Contains(smallitem)) {
+                            _smallretry.Add(smallitem);
                         }
-                        _smallqueue.Remove(id);
-                    } else if (_largequeue.Contains(id)) {
-                        if (!_largeretry.Contains(id)) {
-                            _largeretry.Add(_largequeue[_largequeue.IndexOf(id)]);
+                        _smallqueue.Remove(smallitem);
+                    } else if (largeitem != null) {
+                        if (!_largeretry.Contains(largeitem)) {
+                            _largeretry.Add(largeitem);
                         }
-                        _largequeue.Remove(id);
+                        _largequeue.Remove(largeitem);
                     }
                 }
             }
@@ -150,6 +152,16 @@ namespace Gardalia.Synchronisation.Queues {
             }
         }
         
+        private static HashQueueItem FindById(ArrayList list, string id) {
+            for (int i = 0; i < list.Count; i++) {
+                HashQueueItem qitem = list[i] as HashQueueItem;
+                if (qitem != null && qitem.Id == id) {
+                    return qitem;
+                }
+            }
+            return null;
+        }
+
         void ThreadProcLarge() {
             _usersession.SystemTools.SetThreadName("Hash Processor (L)");
 
@@ -450,6 +462,20 @@ namespace Gardalia.Synchronisation.Queues {
                                     Monitor.PulseAll(snupdate);
                                     Monitor.Exit(snupdate);
                                 }
+                            }
+                        }
+
+                        foreach (object o in _largeretry) {
+                            HashQueueItem qitem = o as HashQueueItem;
+                            if (qitem != null) {
+                                idsunprocessed.Add(qitem.Id);
+                            }
+                        }
+
+                        foreach (object o in _smallretry) {
+                            HashQueueItem qitem = o as HashQueueItem;
+                            if (qitem != null) {
+                                idsunprocessed.Add(qitem.Id);
                             }
                         }
 
