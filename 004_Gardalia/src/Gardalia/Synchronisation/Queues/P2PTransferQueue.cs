@@ -453,6 +453,17 @@ namespace Gardalia.Synchronisation.Queues
                 {
                     // Each pending item is completed and its id is collected, so DumpDirtyIds can
                     // record what still needs transferring for next time.
+                    while (_priority.Count > 0)
+                    {
+                        ICompletable pobj = _priority[0] as ICompletable;
+
+                        if (_priority[0] is ICommunicationObject)
+                            list.Add(((ICommunicationObject)_priority[0]).UniqueIdentifier);
+
+                        if (pobj != null)
+                            pobj.Complete();
+                        _priority.RemoveAt(0);
+                    }
                     while (_queue.Count > 0)
                     {
                         ICompletable obj = _queue[0] as ICompletable;
