@@ -138,14 +138,18 @@ namespace Gardalia.Synchronisation
             }
 
             // The local item is renamed to the server's name before the map checks below, which
-            // still compare against the old _name.
+            // then compare against the new name.
             if (!StringsMatch(latest.Name, _name))
             {
                 LogEvent("Filename has changed on the server from {0} to {1}", latest.Name, _name);
                 GardaliaFileData _parent = _usersession.MetadataHandler.LoadFileData(_parentid);
-                string from = _usersession.SystemTools.UnicodePathTools.CombinePaths(_parent.Path, _name);
-                string to = _usersession.SystemTools.UnicodePathTools.CombinePaths(_parent.Path, latest.Name);
-                _usersession.MetadataHandler.MovePhysicalItem(from, to);
+                if (_parent != null)
+                {
+                    string from = _usersession.SystemTools.UnicodePathTools.CombinePaths(_parent.Path, _name);
+                    string to = _usersession.SystemTools.UnicodePathTools.CombinePaths(_parent.Path, latest.Name);
+                    _usersession.MetadataHandler.MovePhysicalItem(from, to);
+                    _name = latest.Name;
+                }
             }
             GardaliaFileData _mapdata = null;
             // A failed map lookup is swallowed and treated as no map entry.
