@@ -105,11 +105,10 @@ namespace Gardalia.Synchronisation {
 
                     _size = _usersession.MetadataHandler.GetFileSize(filedata);
                     // The size is passed twice, as both the total and the current length.
-                    // FullChecksum is read from the constructor's _filedata, not from the freshly
-                    // loaded copy.
+                    // FullChecksum is read from the freshly loaded copy, like the hash.
                     _uploaddetails = new UploadDetails(filedata.DataId, _size, _size,
                                                        filedata.Hash, filedata.Id,
-                                                       (decimal)_filedata.FullChecksum, filedata.Backup);
+                                                       (decimal)filedata.FullChecksum, filedata.Backup);
                     _message = new Message(MessageCode.SetHash,
                                            new ITransmittable[] {_uploaddetails}
                     );
