@@ -587,7 +587,7 @@ namespace Gardalia.Synchronisation
 
         public override Message Message
         {
-            get { return _message; }
+            get { _sent = true; return _message; }
         }
 
         public override SyncDirection Direction
@@ -602,6 +602,7 @@ namespace Gardalia.Synchronisation
                 case MessageCode.GetTeamFolderPermissions:
                     return (GetTeamFolderPermissions(msg));
                 default:
+                    Complete();
                     break;
             }
 
@@ -618,7 +619,13 @@ namespace Gardalia.Synchronisation
             // FromPresync is passed on with the full mapping list. An empty reply hands over an
             // empty list.
             _usersession.MetadataHandler.SetTeamFolderPermissions(mappings, FromPresync);
+            Complete();
             return true;
+        }
+
+        public override void TransmissionFail(FailureReason reason, string message, bool ThrowException)
+        {
+            Complete();
         }
 
         public void Abort()
@@ -1160,6 +1167,8 @@ namespace Gardalia.Synchronisation
                 Exclusions.Add(new BackupExclusion(data));
             }
 
+            _success = true;
+            Complete();
             return true;
         }
 
