@@ -440,13 +440,15 @@ namespace Gardalia.Synchronisation
 			bool commsqueue = _commsqueue != null && _commsqueue.Running && !_commsqueue.IsOffline;
 			bool backupqueue = _backupcommsqueue != null && _backupcommsqueue.Running && !_backupcommsqueue.IsOffline;
 
-			if(!Running || MaintenanceMode || (!commsqueue && !backupqueue))
+			if(!Running)
 				return;
 
 			try
 			{
 				if(_usageTimer != null)
 					_usageTimer.Enabled = false;
+				if(MaintenanceMode || (!commsqueue && !backupqueue))
+					return;
 
 				var accountUsage = new GetAccountUsage(_usersession);
 				QueueSyncItem(accountUsage, true, !commsqueue);
@@ -1351,12 +1353,15 @@ namespace Gardalia.Synchronisation
 				return;
 
 			// If the list is too big then trim some off
-			if(_lastCommsOperations.Count > 300)
+			lock(_lastCommsOperations)
 			{
-				int sizeToRemove = _lastCommsOperations.Count - 300;
-				_lastCommsOperations.RemoveRange(300, sizeToRemove);
+				if(_lastCommsOperations.Count > 300)
+				{
+					int sizeToRemove = _lastCommsOperations.Count - 300;
+					_lastCommsOperations.RemoveRange(300, sizeToRemove);
+				}
+				_lastCommsOperations.Insert(0, string.Format("{0:dd/MM/yyyy HH:mm:ss} {1}", DateTime.Now, commobject.DisplayName));
 			}
-			_lastCommsOperations.Insert(0, string.Format("{0:dd/MM/yyyy HH:mm:ss} {1}", DateTime.Now, commobject.DisplayName));
 			_presyncpanel?.CompleteItem(sender.ItemCount);
 
 			if(_alertonempty && sender.ItemCount == 0)
@@ -1471,7 +1476,10 @@ namespace Gardalia.Synchronisation
 				_synctimer.Start();
 
 			if(_wasOffline)
+			{
 				_usersession.NotificationManager.ShowNotification(_usersession.GetResourceString("GardaliaOnline"), ToolTipIcon.Info);
+				_wasOffline = false;
+			}
 
 			_syncstate = SyncState.InSync;
 
@@ -1731,12 +1739,15 @@ namespace Gardalia.Synchronisation
 			if((commobject.Direction != SyncDirection.Up && commobject.Direction != SyncDirection.Down) || string.IsNullOrEmpty(commobject.DisplayName))
 				return;
 
-			if(_lastBackupOperations.Count > 300)
+			lock(_lastBackupOperations)
 			{
-				int sizeToRemove = _lastBackupOperations.Count - 300;
-				_lastBackupOperations.RemoveRange(300, sizeToRemove);
+				if(_lastBackupOperations.Count > 300)
+				{
+					int sizeToRemove = _lastBackupOperations.Count - 300;
+					_lastBackupOperations.RemoveRange(300, sizeToRemove);
+				}
+				_lastBackupOperations.Insert(0, string.Format("{0:dd/MM/yyyy HH:mm:ss} {1}", DateTime.Now, commobject.DisplayName));
 			}
-			_lastBackupOperations.Insert(0, string.Format("{0:dd/MM/yyyy HH:mm:ss} {1}", DateTime.Now, commobject.DisplayName));
 
 			if(_alertonempty && sender.ItemCount == 0)
 			{
@@ -2037,7 +2048,10 @@ namespace Gardalia.Synchronisation
 			else
 				state = SyncState.InSync;
 			count = _commsqueue == null ? 0 : _commsqueue.ItemCount;
-			return _lastCommsOperations.ToArray();
+			lock(_lastCommsOperations)
+			{
+				return _lastCommsOperations.ToArray();
+			}
 		}
 
 		private string[] StatusGetLastBackupOperations(out SyncState state, out int count)
@@ -2049,7 +2063,10 @@ namespace Gardalia.Synchronisation
 			else
 				state = SyncState.InSync;
 			count = _backupcommsqueue == null ? 0 : _backupcommsqueue.ItemCount;
-			return _lastBackupOperations.ToArray();
+			lock(_lastBackupOperations)
+			{
+				return _lastBackupOperations.ToArray();
+			}
 		}
 
 		private static List<IDataTransferObject> GetTransfers(SyncObject[] syncObjects, int count, ref int total)
@@ -2697,7 +2714,8 @@ namespace Gardalia.Synchronisation
 				return true;
 
 			// If it's already queued we can still return the object
-			download = _downloadqueue.FindItem(newDownload);
+			var queue = fileData.Backup ? _backupdownloadqueue : _downloadqueue;
+			download = queue == null ? null : queue.FindItem(newDownload);
 			return download != null;
 		}
 
@@ -3874,15 +3892,35 @@ namespace Gardalia.Synchronisation
 			if(_backupuploadqueue != null)
 			{
 				_backupuploadqueue.OnItemAddedToQueue -= statusMonitor.ItemAddedToBackupUploadQueue;
+				_backupuploadqueue.OnQueueCountChanged -= statusMonitor.BackupUploadQueueCountChanged;
 			}
 			if(_uploadqueue != null)
 			{
 				_uploadqueue.OnItemAddedToQueue -= statusMonitor.ItemAddedToBriefcaseUploadQueue;
+				_uploadqueue.OnQueueCountChanged -= statusMonitor.BriefcaseUploadQueueCountChanged;
 			}
 			if(_downloadqueue != null)
 			{
 				_downloadqueue.OnItemAddedToQueue -= statusMonitor.ItemAddedToBriefcaseDownloadQueue;
+				_downloadqueue.OnQueueCountChanged -= statusMonitor.BriefcaseDownloadQueueCountChanged;
 			}
+			if(_p2pqueue != null)
+			{
+				_p2pqueue.OnQueueCountChanged -= statusMonitor.LanTransferQueueCountChanged;
+			}
+			statusMonitor.GetBackupUploadPosition -= GetBackupUploadPosition;
+			statusMonitor.GetBriefcaseDownloadPosition -= GetBriefcaseDownloadPosition;
+			statusMonitor.GetBriefcaseUploadPosition -= GetBriefcaseUploadPosition;
+			statusMonitor.DeferBackupUpload -= DeferBackupUpload;
+			statusMonitor.CancelBackupUpload -= CancelBackupUpload;
+			statusMonitor.DeferBriefcaseDownload -= DeferBriefcaseDownload;
+			statusMonitor.CancelBriefcaseDownload -= CancelBriefcaseDownload;
+			statusMonitor.DeferBriefcaseUpload -= DeferBriefcaseUpload;
+			statusMonitor.CancelBriefcaseUpload -= CancelBriefcaseUpload;
+			statusMonitor.GetBackupUploadQueueItemAt -= GetBackupUploadQueueItemAt;
+			statusMonitor.GetBriefcaseDownloadQueueItemAt -= GetBriefcaseDownloadQueueItemAt;
+			statusMonitor.GetBriefcaseUploadQueueItemAt -= GetBriefcaseUploadQueueItemAt;
+			statusMonitor.GetLanTransferQueueItemAt -= GetLanTransferQueueItemAt;
 			statusMonitor.GetLastBriefcaseOperations -= StatusGetLastCommOperations;
 			statusMonitor.GetLastBackupOperations -= StatusGetLastBackupOperations;
 			statusMonitor.GetTopUploadObjects -= StatusGetTopUploads;
