@@ -80,6 +80,8 @@ namespace Gardalia.Synchronisation
                 case MessageCode.Error:
                     return Error(msg);
                 default:
+                    _success = false;
+                    Complete();
                     return true;
             }
         }
