@@ -34,18 +34,18 @@ namespace Gardalia.UserSession.BackupFilter
             if (_isRunning)
                 return;
 
+            if (_workerThread != null && _workerThread.IsAlive)
+            {
+                // Waits for a worker from an earlier Stop that did not exit, so two workers
+                // never take items from the same queue.
+                _workerThread.Join();
+            }
+
             _isRunning = true;
 
             if (_isRunning)
             {
                 _usersession.LogEvent(this, "Starting BackupFolderScanQueue");
-
-                if (_workerThread != null && _workerThread.IsAlive)
-                {
-                    // Waits for a worker from an earlier Stop that did not exit, so two workers
-                    // never take items from the same queue.
-                    _workerThread.Join(5000);
-                }
 
                 // Background and lowest priority so scanning yields to interactive work and never
                 // keeps the process alive.
@@ -72,9 +72,10 @@ namespace Gardalia.UserSession.BackupFilter
 
                 // Interrupting the active scan lets the worker leave SyncScan so the Join below
                 // can finish within its 5 second limit.
-                if (_currentFolderScanContext != null && _currentFolderScanContext.PathLock != null)
+                var stopContext = _currentFolderScanContext;
+                if (stopContext != null && stopContext.PathLock != null)
                 {
-                    _currentFolderScanContext.PathLock.Interrupt();
+                    stopContext.PathLock.Interrupt();
                 }
 
                 if (_workerThread != null)
@@ -89,7 +90,8 @@ namespace Gardalia.UserSession.BackupFilter
                     }
                     catch { }
 
-                    _workerThread = null;
+                    if (!_workerThread.IsAlive)
+                        _workerThread = null;
                 }
 
                 _currentFolderScanContext = null;
@@ -107,9 +109,10 @@ namespace Gardalia.UserSession.BackupFilter
         {
             // Prefix match: the running scan is interrupted when its path lies at or under the
             // given path, compared without case.
-            if (_currentFolderScanContext != null && _currentFolderScanContext.PathLock.Path.StartsWith(path, StringComparison.OrdinalIgnoreCase))
+            var abortContext = _currentFolderScanContext;
+            if (abortContext != null && abortContext.PathLock.Path.StartsWith(path, StringComparison.OrdinalIgnoreCase))
             {
-                _currentFolderScanContext.PathLock.Interrupt();
+                abortContext.PathLock.Interrupt();
             }
         }
 
@@ -125,7 +128,7 @@ namespace Gardalia.UserSession.BackupFilter
                 // would only scan it twice.
                 if (_backupScanQueue.Contains(scanToAdd))
                 {
-                    if (_backupScanQueue[0] == scanToAdd)
+                    if (_backupScanQueue[0] == scanToAdd && _isRunning)
                     {
                         if (_isRunning && _currentFolderScanContext != null)
                         {
@@ -134,8 +137,7 @@ namespace Gardalia.UserSession.BackupFilter
 
                         // Releases the lock and blocks until the worker removes the current head
                         // and pulses, so the folder is appended again and rescanned from the start
-                        // instead of resuming the interrupted scan. If the queue is not running
-                        // this wait never returns.
+                        // instead of resuming the interrupted scan.
                         Monitor.Wait(_syncLock);
                         _backupScanQueue.Add(scanToAdd);
                     }
@@ -155,7 +157,7 @@ namespace Gardalia.UserSession.BackupFilter
             {
                 if (_backupScanQueue.Contains(scanToRemove))
                 {
-                    if (_backupScanQueue[0] == scanToRemove)
+                    if (_backupScanQueue[0] == scanToRemove && _isRunning)
                     {
                         if (_isRunning && _currentFolderScanContext != null)
                         {
@@ -205,14 +207,15 @@ namespace Gardalia.UserSession.BackupFilter
                     {
                         currentBackupFolder = _backupScanQueue[0];
                     }
-                    else
-                    {
-                        // The wait happens while holding _syncLock, so Add is blocked for up to 5
-                        // seconds per idle cycle; afterwards the loop polls again.
-                        _waitHandle.WaitOne(5000, false);
-                        _usersession.ScanCurrentFolderPath = string.Empty;
-                        continue;
-                    }
+                }
+
+                if (currentBackupFolder == null)
+                {
+                    // The wait happens outside _syncLock, so Add is not blocked and can signal the
+                    // worker; after a signal or 5 seconds the loop polls again.
+                    _waitHandle.WaitOne(5000, false);
+                    _usersession.ScanCurrentFolderPath = string.Empty;
+                    continue;
                 }
 
                 try
