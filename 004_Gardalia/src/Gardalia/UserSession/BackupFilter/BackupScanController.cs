@@ -93,9 +93,9 @@ namespace Gardalia.UserSession.BackupFilter
 				return;
 			}
 
-			// The running root is matched by prefix, so aborting "C:\Data" also interrupts a scan
-			// of "C:\Data2".
-			if (_foldercontext.PathLock.Path.StartsWith(path, StringComparison.OrdinalIgnoreCase))
+			// The running root is matched when it is the path itself or lies beneath it, so aborting
+			// "C:\Data" does not interrupt a scan of "C:\Data2".
+			if (_foldercontext.PathLock.Path.Equals(path, StringComparison.OrdinalIgnoreCase) || _foldercontext.PathLock.Path.StartsWith(path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
 			{
 				_foldercontext.PathLock.Interrupt();
 			}
@@ -218,7 +218,10 @@ namespace Gardalia.UserSession.BackupFilter
 
 			finally
 			{
-				_waitTimer.Change(60000, Timeout.Infinite);
+				if (Running)
+				{
+					_waitTimer.Change(60000, Timeout.Infinite);
+				}
 			}
 		}
 
@@ -229,7 +232,7 @@ namespace Gardalia.UserSession.BackupFilter
 				_nextscan = lastScan.AddMilliseconds(_userSession.Config.BackupScanPeriod);
 			}
 
-			else if (_lastScan.TimeOfDay > _userSession.Config.BackupScanStart.TimeOfDay)
+			else if (lastScan.TimeOfDay > _userSession.Config.BackupScanStart.TimeOfDay)
 			{
 				_nextscan = lastScan.Date.AddDays(1).Add(_userSession.Config.BackupScanStart.TimeOfDay);
 			}
