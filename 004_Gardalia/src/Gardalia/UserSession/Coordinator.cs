@@ -95,6 +95,8 @@ namespace Gardalia.UserSession
 		{
 			var readerPathLock = null as ReaderPathLock;
 
+			lock (_inUsePaths.SyncRoot)
+			{
 			var pathMatch = WhereIsPathInUse(path);
 
 			if (pathMatch.matchType != PathMatch.MatchType.None)
@@ -126,6 +128,7 @@ namespace Gardalia.UserSession
 				readerPathLock = new ReaderPathLock(this, path);
 
 				_inUsePaths.Add(path, readerPathLock);
+			}
 			}
 
 			readerPathLock.Begin();
@@ -224,6 +227,8 @@ namespace Gardalia.UserSession
 
 			// Only the first overlap in table order is returned, so with several overlapping locks
 			// the one chosen is not fixed.
+			lock (_inUsePaths.SyncRoot)
+			{
 			foreach (DictionaryEntry pathLockObj in _inUsePaths)
 			{
 				var testPath = pathLockObj.Key.ToString();
@@ -243,6 +248,7 @@ namespace Gardalia.UserSession
 					match.pathLock = (IPathLock)pathLockObj.Value;
 					break;
 				}
+			}
 			}
 
 			return match;
@@ -296,7 +302,7 @@ namespace Gardalia.UserSession
             {
                 if (readerPathLock.InterruptBlocking())
                 {
-                    _inUsePaths.Remove(path);
+                    _inUsePaths.Remove(readerPathLock.Path);
                     return true;
                 }
             }
