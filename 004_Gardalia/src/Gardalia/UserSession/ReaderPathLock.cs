@@ -136,15 +136,15 @@ namespace Gardalia.UserSession
                 // there is assumed lock only by one thread (between use of Begin() and End())
                 this._activeCount -= 1;
                 // Only the End that brings the count to zero hands the lock back to the
-                // coordinator and wakes a waiter. Monitor.Pulse wakes one waiting thread, not all
-                // of them.
+                // coordinator and wakes the waiters. Monitor.PulseAll wakes every waiting thread,
+                // not just one of them.
                 if (this._activeCount == 0)
                 {
                     // remove the lock
                     this._coordinator.RemovePathLock(this);
 
                     // pulse for any waiting threads, notifying the last activity ending
-                    Monitor.Pulse(this._lockObj);
+                    Monitor.PulseAll(this._lockObj);
                 }
 
                 // With two Begin calls, the first End returns true and the second returns false.
