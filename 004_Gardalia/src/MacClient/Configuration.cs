@@ -1081,9 +1081,9 @@ namespace MacClient
 				{ "LastDownSyncShares", LastDownSyncShares.Length < 8 ? new byte[8] : LastDownSyncShares },
 				{ LASTDOWNLOAD_VAL, LastDownload.Length < 8 ? new byte[8] : LastDownload },
 				{ CONNECTIONSPEEDUP_VAL, Get(CONNECTIONSPEEDUP_VAL, 64L) },
-				{ UPLOADBANDWIDTH_VAL, Get(UPLOADBANDWIDTH_VAL, 100L) },
+				{ UPLOADBANDWIDTH_VAL, (long)Get(UPLOADBANDWIDTH_VAL, 100) },
 				{ CONNECTIONSPEEDDOWN_VAL, Get(CONNECTIONSPEEDDOWN_VAL, 512L) },
-				{ DOWNLOADBANDWIDTH_VAL, Get(DOWNLOADBANDWIDTH_VAL, 100L) },
+				{ DOWNLOADBANDWIDTH_VAL, (long)Get(DOWNLOADBANDWIDTH_VAL, 100) },
 				{ "OpenOnlineFilePreference", OpenOnlineFilePreference },
 				{ ONLINEEXT_VAL, OnlineExcludedExts },
 				{ LOCALEXT_VAL, LocalExcludedExts },
@@ -1748,6 +1748,10 @@ namespace MacClient
 					return null;
 				}
 				var path = System.IO.Path.Combine(BrandingPath, "logo-" +BrandID + ".bmp");
+				if (!System.IO.File.Exists(path))
+				{
+					return null;
+				}
 				var data = System.IO.File.ReadAllBytes(path);
 				return new Gardalia.Objects.ThumbnailData(BrandID, data, null, null);
 			}
