@@ -276,6 +276,13 @@ namespace MacClient.UI
         
         public void SetP2PDownload(IDataTransferObject download, int itemcount)
         {
+            if (_currentLanTransferDownload != null)
+            {
+                _currentLanTransferDownload.TransferFinished -= new TransferFinishedDelegate(lanTransferDownload_TransferFinished);
+                _currentLanTransferDownload.ProgressChanged -= new ProgressChangedDelegate(lanTransfer_ProgressChanged);
+                _currentLanTransferDownload = null;
+            }
+            
             // Each ResponseHandler message follows the same order: Start, then the arguments, then
             // Execute, then ExecuteCompleted. The arguments must be set between Start and Execute.
             ResponseHandler.ResponseStart(ResponseType.eSetCurrentLanTransferDownload, 0);
