@@ -614,7 +614,7 @@ namespace MacClient
 
         public string MaintenanceURL()
         {
-            string accountURL = string.Format("https://{0}.{1}/alogin/{2}", verifiedAccount.SubDomain, accountSettings == null ? "cloudfiles.example" : accountSettings.Domain, verifiedAccount.AutoLogin);
+            string accountURL = verifiedAccount == null ? "" : string.Format("https://{0}.{1}/alogin/{2}", verifiedAccount.SubDomain, accountSettings == null ? "cloudfiles.example" : accountSettings.Domain, verifiedAccount.AutoLogin);
             return accountURL;
         }
 
