@@ -144,18 +144,23 @@ namespace System.IO
         {
             // Publishes the run loop of this thread so that later streams and CFRunLoopStop can
             // target it. The field is volatile because other threads read it.
-            runloop = CFRunLoopGetCurrent();
+            IntPtr loop = CFRunLoopGetCurrent();
+            runloop = loop;
 
             IntPtr fseventstream = (IntPtr)state;
-            FSEventStreamScheduleWithRunLoop(fseventstream, runloop, kCFRunLoopDefaultMode);
+            FSEventStreamScheduleWithRunLoop(fseventstream, loop, kCFRunLoopDefaultMode);
             FSEventStreamStart(fseventstream);
 
             // Blocks until CFRunLoopStop is called. The statics are then reset, so the next
             // StartOnRunLoop creates a fresh thread.
             CFRunLoopRun();
 
-            runloop = IntPtr.Zero;
-            runthread = null;
+            lock (lockobj) {
+                if (runthread == Thread.CurrentThread) {
+                    runloop = IntPtr.Zero;
+                    runthread = null;
+                }
+            }
         }
 
         private static void StartOnRunLoop(IntPtr fseventstream)
@@ -165,6 +170,8 @@ namespace System.IO
                     runthread = new Thread(new ParameterizedThreadStart(RunLoop));
                     runthread.IsBackground = true;
                     runthread.Start(fseventstream);
+                    while (runloop == IntPtr.Zero)
+                        Thread.Sleep(1);
                 }
                 else {
                     FSEventStreamScheduleWithRunLoop(fseventstream, runloop, kCFRunLoopDefaultMode);
@@ -179,6 +186,8 @@ namespace System.IO
                 // The shared run loop is stopped only once no stream remains registered.
                 if (runthread != null && watchers.Count == 0) {
                     CFRunLoopStop(runloop);
+                    runthread = null;
+                    runloop = IntPtr.Zero;
                 }
             }
         }
@@ -208,14 +217,14 @@ namespace System.IO
         {
             parent = fsw;
 
-            IntPtr path = CFStringCreateWithCString (IntPtr.Zero, fsw.Path, 0);
+            IntPtr path = CFStringCreateWithCString (IntPtr.Zero, fsw.Path, 0x08000100);
             IntPtr paths_to_watch = CFArrayCreate (IntPtr.Zero, new IntPtr[] { path }, 1, IntPtr.Zero);
 
             // Sinces "now", so only changes after creation are reported. A latency of 2.0 seconds
             // lets the service batch events, and WatchRoot also reports changes to the watched
             // root path itself.
             fseventstream = FSEventStreamCreate (IntPtr.Zero, callback, IntPtr.Zero, paths_to_watch, 
-                                                 FSEventStreamEventIdSinceNow, 2.0, FSEventStreamCreateFlags.WatchRoot);
+                                                 FSEventStreamEventIdSinceNow, 2.0, FSEventStreamCreateFlags.WatchRoot | FSEventStreamCreateFlags.FileEvents);
             // The stream holds its own reference to the path array, so both CF objects are
             // released here once the stream is created.
             CFRelease (paths_to_watch);
@@ -264,6 +273,7 @@ namespace System.IO
         {
             // Events can still arrive after StopDispatching has cleared parent, and those events
             // are dropped here.
+            LDFileSystemWatcher parent = this.parent;
             if (parent == null)
                 return;
 
@@ -278,8 +288,7 @@ namespace System.IO
                 IntPtr itempath = Marshal.ReadIntPtr(eventPaths, i * intPtrSize);
                 paths[i] = Marshal.PtrToStringAnsi(itempath);
 
-                IntPtr itemflag = Marshal.ReadIntPtr(eventFlags, i * intPtrSize);
-                event_flags[i] = (uint)itemflag.ToInt32();
+                event_flags[i] = (uint)Marshal.ReadInt32(eventFlags, i * sizeof(uint));
 
                 IntPtr itemid = Marshal.ReadIntPtr(eventIds, i * intPtrSize);
                 event_ids[i] = (ulong)itemid.ToInt64();
