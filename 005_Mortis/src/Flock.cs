@@ -107,13 +107,14 @@ namespace Mortis.src
          */
         public void RemoveLife(Vector2 position)
         {
-            // Removal starts only when the flock holds at least as many boids as the life force,
-            // and always takes the oldest boid first.
-            if (LifeNumber > 0 && LifeNumber >= level.player.GetLifeForce())
+            // Removal starts only when the flock holds at least as many unmarked boids as the life
+            // force, and always takes the oldest unmarked boid first.
+            int alive = lifes.Count(l => !((Boid)l).Deleted);
+            if (alive > 0 && alive >= level.player.GetLifeForce())
             {
                 // The boid is only marked here; it stays in the list and flies toward the target
                 // until UpdateBoids removes it within 30 units of it.
-                Boid boid = (Boid)lifes[0];
+                Boid boid = (Boid)lifes.First(l => !((Boid)l).Deleted);
                 boid.Deleted = true;
                 // A deleted boid keeps this target, because UpdateBoids stops overwriting
                 // LeaderPosition for deleted boids.
@@ -169,10 +170,10 @@ namespace Mortis.src
                     if (!other.Equals(b))
                     {
                         Vector2 difference;
-                        // Two boids at exactly the same position give a zero difference, and
-                        // dividing by its zero length gives NaN.
+                        // Two boids at exactly the same position give a zero difference with no
+                        // direction, so such a neighbour is skipped rather than divided by zero.
                         Vector2 differenceValue = difference = b.Position - other.Position;
-                        if (differenceValue.Length() < SeparatingRadius)
+                        if (differenceValue.Length() < SeparatingRadius && differenceValue.Length() > 0.001)
                         {
                             // Each close neighbour adds a unit vector pointing away from it, so a
                             // near one pushes no harder than a far one.
