@@ -66,10 +66,9 @@ namespace Mortis.src
             this.silentAnimation.EndFrame = 6;
             this.silentAnimation.Stop();
 
-            // Scale is applied here and again below, so the bounding rectangle ends up scaled by
-            // Scale squared.
-            this.boundingDimensions = new Vector2(this.workingAnimation.BoundingRectangle.Width * Scale,
-                this.workingAnimation.BoundingRectangle.Height * Scale);
+            // The dimensions stay unscaled, as UpdateSize keeps them; Scale is applied once below.
+            this.boundingDimensions = new Vector2(this.workingAnimation.BoundingRectangle.Width,
+                this.workingAnimation.BoundingRectangle.Height);
             boundingRectangle.Height = (int) (this.boundingDimensions.Y * Scale);
             boundingRectangle.Width = (int) (this.boundingDimensions.X * Scale);
         }
