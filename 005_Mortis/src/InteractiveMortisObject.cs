@@ -494,9 +494,8 @@ namespace Mortis.src
         // special rendering changes because we need to draw power animations
         public override void DrawObject()
         {
-            // stateInfoTransition is read without a null check, so this line needs a configured
-            // transition whenever one plays.
-            if (this.transitionAnimation.Playing && this.stateInfoTransition.overrideTransition)
+            // Without a configured transition the default one is drawn as an overlay below.
+            if (this.transitionAnimation.Playing && this.stateInfoTransition != null && this.stateInfoTransition.overrideTransition)
             {
                 this.level.spriteBatch.Draw(this.transitionAnimation.AnimatedTexture, level.camera.WorldToCamera(this.Position),
                     this.transitionAnimation.FrameRectangle, this.color, 0.0f,
@@ -539,7 +538,7 @@ namespace Mortis.src
                     // Puts the bottom of the effect 10 units below the object, centered
                     // horizontally on it.
                     origin.Y = this.BoundingRectangle.Bottom + 10 - ((float)rect.Value.Height) * factor;
-                    origin.X = this.BoundingRectangle.Center.X - ((float)rect.Value.Width) / 2 * factor * level.camera.Zoom;
+                    origin.X = this.BoundingRectangle.Center.X - ((float)rect.Value.Width) / 2 * factor;
                     this.level.spriteBatch.Draw(source, level.camera.WorldToCamera(origin),
                         rect, this.color, 0.0f,
                             Vector2.Zero, factor * level.camera.Zoom, this.Effects, 0.0f
