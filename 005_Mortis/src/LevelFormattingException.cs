@@ -19,6 +19,6 @@ namespace Mortis.src
 
         protected LevelFormattingException(System.Runtime.Serialization.SerializationInfo info,
             System.Runtime.Serialization.StreamingContext context)
-        { }
+            : base(info, context) { }
     }
 }
