@@ -56,7 +56,8 @@ namespace Mortis.src
             List<MortisObject> platforms = new List<MortisObject>();
 
             // This replaces the shared reader field.
-            reader = System.Xml.XmlReader.Create(levelPath);
+            using (reader = System.Xml.XmlReader.Create(levelPath))
+            {
             reader.ReadToFollowing("platforms");
 
             // This depends on whitespace between elements. ReadElementContentAs* leaves the reader
@@ -107,6 +108,7 @@ namespace Mortis.src
             }
 
             return platforms;
+            }
         }
 
         /// <summary>
@@ -134,7 +136,7 @@ namespace Mortis.src
                                                Convert.ToBoolean(reader["triggerOnAlive"]));
                     case "ObjectCloseTrigger":
                         return new ObjectCloseTrigger(reader["targetObjectName"],
-                                                      (float)Convert.ToDouble(reader["triggerDistance"]));
+                                                      (float)Convert.ToDouble(reader["triggerDistance"], System.Globalization.CultureInfo.InvariantCulture));
                     case "XGreaterThanTrigger":
                         return new XGreaterThanTrigger(Convert.ToInt32(reader["x"]));
                     default:
@@ -164,7 +166,7 @@ namespace Mortis.src
                         bool? xOnly = xOnlyString == null ?
                             (bool?)null : Convert.ToBoolean(xOnlyString);
                         float? speed = speedString == null ?
-                            (float?)null : (float?)Convert.ToDouble(speedString);
+                            (float?)null : (float?)Convert.ToDouble(speedString, System.Globalization.CultureInfo.InvariantCulture);
                         bool? endOnClose = endOnCloseString == null ?
                             (bool?)null : Convert.ToBoolean(endOnCloseString);
 
@@ -582,7 +584,8 @@ namespace Mortis.src
 
             Vector2 position = new Vector2();
             float scale = 1f;
-            reader = System.Xml.XmlReader.Create(levelPath);
+            using (reader = System.Xml.XmlReader.Create(levelPath))
+            {
             reader.ReadToFollowing("player");
             //Stops reader at first line
             while (reader.Read())
@@ -619,6 +622,7 @@ namespace Mortis.src
             loadedPlayer = new Player(level, position);
             loadedPlayer.Scale = scale;
             return loadedPlayer;
+            }
         }
 
         /// <summary>
@@ -628,7 +632,8 @@ namespace Mortis.src
         /// </summary>
         public HeartMonitor GetHeartMonitor()
         {
-            reader = System.Xml.XmlReader.Create(levelPath);
+            using (reader = System.Xml.XmlReader.Create(levelPath))
+            {
             Vector2 position = new Vector2();
             float scale = 0.8f;
             string texture = "";
@@ -690,6 +695,7 @@ namespace Mortis.src
                 return heartMonitor;
             }
             return null;
+            }
         }
 
         /// <summary>
@@ -698,7 +704,8 @@ namespace Mortis.src
         /// </summary>
         public Door GetDoor()
         {
-            reader = System.Xml.XmlReader.Create(levelPath);
+            using (reader = System.Xml.XmlReader.Create(levelPath))
+            {
             Vector2 position = new Vector2();
             float scale = 0.8f;
             Boolean open = false;
@@ -756,13 +763,15 @@ namespace Mortis.src
             Door defaultDoor = new Door(level, position, open, key);
             defaultDoor.Scale = scale;
             return defaultDoor;
+            }
         }
 
         public Camera GetCamera()
         {
             Vector2 position = new Vector2();
             float zoom = 1f;
-            reader = System.Xml.XmlReader.Create(levelPath);
+            using (reader = System.Xml.XmlReader.Create(levelPath))
+            {
             reader.ReadToFollowing("camera");
             while (reader.Read())
             {
@@ -794,23 +803,27 @@ namespace Mortis.src
                 }
             }
             return new Camera(level, GetPlayer(), false, zoom, position);
+            }
         }
 
         public string GetMusic()
         {
             // This is used when the file has no music element.
             string music = "Assets/SFX_Music/Droning";
-            reader = System.Xml.XmlReader.Create(new System.IO.StreamReader(System.IO.File.OpenRead(this.levelPath)));
+            using (reader = System.Xml.XmlReader.Create(new System.IO.StreamReader(System.IO.File.OpenRead(this.levelPath)), new XmlReaderSettings { CloseInput = true }))
+            {
             if (reader.ReadToFollowing("music"))
             {
                 music = reader.ReadElementContentAsString();
             }
             return music;
+            }
         }
 
         public MortisEffect GetEffect()
         {
-            reader = System.Xml.XmlReader.Create(levelPath);
+            using (reader = System.Xml.XmlReader.Create(levelPath))
+            {
             reader.ReadToFollowing("effect");
 
             string name = string.Empty;
@@ -880,12 +893,14 @@ namespace Mortis.src
             }
 
             return effect;
+            }
         }
 
         public string GetBackgroundTexture()
         {
             string texture = "";
-            reader = System.Xml.XmlReader.Create(new System.IO.StreamReader(System.IO.File.OpenRead(this.levelPath)));
+            using (reader = System.Xml.XmlReader.Create(new System.IO.StreamReader(System.IO.File.OpenRead(this.levelPath)), new XmlReaderSettings { CloseInput = true }))
+            {
             if (reader.ReadToFollowing("background"))
             {
                 // The search is not limited to the background element. If background has no
@@ -907,6 +922,7 @@ namespace Mortis.src
                 }
             }
             return texture;
+            }
         }
     }
 }
