@@ -138,15 +138,23 @@ namespace Mortis.src
                     fixes[3] = -fixes[2];
                 }
                 Vector2 cPos = Position;
-                for (int i = 0; i < 1; i++)
+                int fix = 0;
+                for (int i = 0; i < fixes.Length; i++)
                 {
                     // Each attempt starts from the original position so that earlier fixes do not
-                    // add up.
+                    // add up. A fix longer than the object itself would carry it past the far end
+                    // of a wide platform, so it is not taken.
                     Position = cPos;
                     Position += fixes[i];
-                    if (level.CollisionChecker.CheckCollision(this) == null)
+                    if (level.CollisionChecker.CheckCollision(this) == null
+                        && Math.Abs(fixes[i].X) <= boundingRectangle.Width && Math.Abs(fixes[i].Y) <= boundingRectangle.Height)
+                    {
+                        fix = i;
                         break;
+                    }
                 }
+                // Without a fix that clears, the preferred one stays and the next frame goes on.
+                Position = cPos + fixes[fix];
 
             }
             #endregion
