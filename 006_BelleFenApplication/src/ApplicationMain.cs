@@ -28,8 +28,8 @@ namespace BelleFen.Application
             }
             catch (Exception ex)
             {
-                // Walks the inner-exception chain and counts its depth. Nothing is rethrown, so
-                // any start-up failure ends here silently.
+                // Walks the inner-exception chain and counts its depth, then rethrows so the
+                // start-up failure is reported to the caller.
                 int i = 0;
                 Exception tmp = ex;
                 while (tmp != null)
@@ -37,6 +37,7 @@ namespace BelleFen.Application
                     tmp = tmp.InnerException;
                     i++;
                 }
+                throw;
             }
             finally
             {
