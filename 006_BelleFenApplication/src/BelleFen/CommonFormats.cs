@@ -23,15 +23,15 @@ namespace BelleFen
     public const String DateWithTimeWithSecondsFormat = "(yyyy-MM-dd) hh:mm:ss tt";
 
     /// <summary>Format string used to display a short timespan.</summary>
-    public const String TimeSpanFormat = "dd.hh:mm:ss";
+    public const String TimeSpanFormat = @"dd\.hh\:mm\:ss";
 
     /// <summary>Format string used to display a short timespan with milliseconds.</summary>
     public const String TimeSpanWithMsFormat = "hh:mm:ss.fff";
 
     /// <summary>Format string used to display a long timespan.</summary>
-    public const String TimeSpanWithDaysFormat = "hh:mm:ss";
+    public const String TimeSpanWithDaysFormat = @"hh\:mm\:ss";
 
     /// <summary>Format string used to display a long timespan with milliseconds.</summary>
-    public const String TimeSpanWithDaysAndMsFormat = "hh:mm:ss.fff";
+    public const String TimeSpanWithDaysAndMsFormat = @"hh\:mm\:ss\.fff";
   }
 }
