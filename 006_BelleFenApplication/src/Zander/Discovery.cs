@@ -100,11 +100,11 @@ namespace BelleFen.Application.Zander
                         if (packet.StartsWith(c_packetPrefix_Server))
                             ipAddressList.Add(GetRemoteAddress(packet));
                         else if (!packet.StartsWith(c_packetPrefix_Client))
-                            break;
+                            continue;
                     }
                 }
             }
-            catch (SocketException) { } // A receive timeout ends the discovery.
+            catch (SocketException) when (socket.IsBound) { } // A receive timeout ends the discovery.
             finally
             {
                 socket.Close();
