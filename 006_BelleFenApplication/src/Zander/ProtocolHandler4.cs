@@ -315,7 +315,7 @@ namespace BelleFen.Application.Zander
             xmlWriter.Close();
 
             // Convert to byte array.
-            Byte[] xmlBytes = Encoding.ASCII.GetBytes(stringWriter.ToString());
+            Byte[] xmlBytes = Encoding.UTF8.GetBytes(stringWriter.ToString());
 
             // Check for compression.
             if (CompressionEnabled)
@@ -407,7 +407,7 @@ namespace BelleFen.Application.Zander
                 Array.Copy(buffer, c_offset_Payload + commandLength, xmlBuffer, 0, xmlLength);
                 if (compressed)
                     GZip.Decompress(xmlBuffer, 0, xmlLength, ref xmlBuffer);
-                String xml = Encoding.ASCII.GetString(xmlBuffer);
+                String xml = Encoding.UTF8.GetString(xmlBuffer);
 
                 // Create our sorted list.
                 SortedList<String, Object> parameters = new();
@@ -778,7 +778,7 @@ namespace BelleFen.Application.Zander
                 case "int64":
                     return Int64.Parse(xmlValue.InnerText);
                 case "double":
-                    return Double.Parse(xmlValue.InnerText);
+                    return XmlConvert.ToDouble(xmlValue.InnerText);
                 case "bool":
                     return Boolean.Parse(xmlValue.InnerText);
                 case "datetime":
