@@ -81,7 +81,7 @@ namespace BelleFen.Application.Zander
           else
           {
             Type type = parameter.Value.GetType();
-            if (type.IsPrimitive || type.IsValueType || type.IsSerializable)
+            if (type.IsPrimitive || type.Assembly == typeof(Object).Assembly)
               writer.WriteAttributeString("type", type.FullName);
             else
               writer.WriteAttributeString("type", type.AssemblyQualifiedName);
@@ -257,14 +257,20 @@ namespace BelleFen.Application.Zander
           Type propertyType = property.PropertyType;
           try
           {
+            StringBuilder valueBuffer = new StringBuilder();
+            XmlWriterSettings valueSettings = new XmlWriterSettings();
+            valueSettings.OmitXmlDeclaration = true;
+            using (XmlWriter valueWriter = XmlWriter.Create(valueBuffer, valueSettings))
+              XmlSerialization.Serialize(propertyType, value, valueWriter);
+
             if (propertyType.IsPrimitive)
               xmlWriter.WriteAttributeString("type", propertyType.FullName);
             else
               xmlWriter.WriteAttributeString("type", propertyType.AssemblyQualifiedName);
 
-            XmlSerialization.Serialize(propertyType, value, xmlWriter);
+            xmlWriter.WriteRaw(valueBuffer.ToString());
           }
-          catch (SerializationException)
+          catch (Exception ex) when (ex is SerializationException || ex is InvalidOperationException)
           {
             xmlWriter.WriteAttributeString("type", typeof(String).FullName);
             xmlWriter.WriteCData(value.ToString());
