@@ -24,11 +24,11 @@ namespace BelleFen
 		/// <summary>
 		/// Custom TimeSpan format; e.g. 1 day 2 h 3 min 4 s gives 01.02:03:04.
 		/// </summary>
-		public const string TimeSpanFormat = "dd.hh:mm:ss";
+		public const string TimeSpanFormat = @"dd\.hh\:mm\:ss";
 
 		public const string TimeSpanWithMsFormat = "hh:mm:ss.fff";
 
-		public const string TimeSpanWithDaysFormat = "hh:mm:ss";
+		public const string TimeSpanWithDaysFormat = @"hh\:mm\:ss";
 
 		public const string TimeSpanWithDaysAndMsFormat = "hh:mm:ss.fff";
 
