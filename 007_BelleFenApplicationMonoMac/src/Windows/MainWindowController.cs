@@ -232,16 +232,16 @@ namespace BelleFen.Application.MonoMac.Windows
 			m_sideBarEnabled = enabled;
 			
 			if (this.cmdWebsite != null) {
-				this.cmdWebsite.Enabled = enabled;
+				this.cmdWebsite.Enabled = enabled && !ApplicationBase.Current.Settings["SideBar.Website.Enabled"].CastValue<bool>();
 			}
 			if (this.cmdFacebook != null) {
-				this.cmdFacebook.Enabled = enabled;
+				this.cmdFacebook.Enabled = enabled && !ApplicationBase.Current.Settings["SideBar.Facebook.Enabled"].CastValue<bool>();
 			}
 			if (this.cmdTwitter != null) {
-				this.cmdTwitter.Enabled = enabled;
+				this.cmdTwitter.Enabled = enabled && !ApplicationBase.Current.Settings["SideBar.Twitter.Enabled"].CastValue<bool>();
 			}
 			if (this.cmdSupport != null) {
-				this.cmdSupport.Enabled = enabled;
+				this.cmdSupport.Enabled = enabled && !ApplicationBase.Current.Settings["SideBar.Support.Enabled"].CastValue<bool>();
 			}
 		}
 
