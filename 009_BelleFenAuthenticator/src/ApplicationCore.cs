@@ -858,6 +858,7 @@ namespace BelleFen.Authenticator
 					Session.ClearSessionCredential();
 
 					Settings["Session.Servers"].Value = String.Empty;
+					Settings["Session.Printers"].Value = String.Empty;
 
 					Settings["Session.Logon.UserScript.Remote"].Value = String.Empty;
 					Settings["Session.Logon.UserScript.Local"].Value = String.Empty;
@@ -1011,11 +1012,14 @@ namespace BelleFen.Authenticator
 			}
 
 			var printers = PrinterConfigurationProviderBase.Current;
-			foreach (var printer in printers)
+			if (printers != null)
 			{
-				if (!printer.IsLocal && servers.ContainsIgnoreCase(printer.Server))
+				foreach (var printer in printers)
 				{
-					servers.Add(printer.Name);
+					if (!printer.IsLocal && servers.ContainsIgnoreCase(printer.Server))
+					{
+						servers.Add(printer.Name);
+					}
 				}
 			}
 
@@ -1197,6 +1201,9 @@ namespace BelleFen.Authenticator
 						Settings["Session.Logoff.CommonScript.Local"].Value = pathLogoffCommon;
 					}
 					catch (System.IO.FileNotFoundException)
+					{
+					}
+					catch (ArgumentNullException)
 					{
 					}
 
