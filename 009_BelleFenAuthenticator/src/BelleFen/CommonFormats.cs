@@ -20,12 +20,12 @@ namespace BelleFen
         /// Days come first, for example "01.02:03:04" for one day, two hours, three minutes and
         /// four seconds.
         /// </summary>
-        public const string TimeSpanFormat = "dd.hh:mm:ss";
-        public const string TimeSpanWithMsFormat = "hh:mm:ss.fff";
+        public const string TimeSpanFormat = "dd\\.hh\\:mm\\:ss";
+        public const string TimeSpanWithMsFormat = "hh\\:mm\\:ss\\.fff";
         /// <summary>
         /// Despite the name, this pattern has no days field, so days are not shown.
         /// </summary>
-        public const string TimeSpanWithDaysFormat = "hh:mm:ss";
-        public const string TimeSpanWithDaysAndMsFormat = "hh:mm:ss.fff";
+        public const string TimeSpanWithDaysFormat = "hh\\:mm\\:ss";
+        public const string TimeSpanWithDaysAndMsFormat = "hh\\:mm\\:ss\\.fff";
     }
 }
