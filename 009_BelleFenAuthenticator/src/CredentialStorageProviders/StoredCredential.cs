@@ -76,8 +76,8 @@ namespace BelleFen.Authenticator.CredentialStorageProviders
 
         public override bool Equals(object obj)
         {
-            // Throws instead of returning false for a null or non-credential argument.
-            if ((obj is StoredCredential) == false) throw new ArgumentException("obj must be a StoredCredential");
+            // Returns false for a null or non-credential argument.
+            if ((obj is StoredCredential) == false) return false;
 
             var cred = (StoredCredential)obj;
 
