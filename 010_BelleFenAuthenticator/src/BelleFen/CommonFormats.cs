@@ -12,11 +12,11 @@ namespace BelleFen
 		public const string DateWithTimeFormat = "(yyyy-MM-dd) hh:mm tt";
 		public const string DateWithTimeWithSecondsFormat = "(yyyy-MM-dd) hh:mm:ss tt";
 		/// <summary>
-		/// For TimeSpan, "dd.hh:mm:ss" shows 1 day 3 h 4 min 5 s as 01.03:04:05.
+		/// For TimeSpan, "dd\.hh\:mm\:ss" shows 1 day 3 h 4 min 5 s as 01.03:04:05.
 		/// </summary>
-		public const string TimeSpanFormat = "dd.hh:mm:ss";
-		public const string TimeSpanWithMsFormat = "hh:mm:ss.fff";
-		public const string TimeSpanWithDaysFormat = "hh:mm:ss";
-		public const string TimeSpanWithDaysAndMsFormat = "hh:mm:ss.fff";
+		public const string TimeSpanFormat = @"dd\.hh\:mm\:ss";
+		public const string TimeSpanWithMsFormat = @"hh\:mm\:ss\.fff";
+		public const string TimeSpanWithDaysFormat = @"hh\:mm\:ss";
+		public const string TimeSpanWithDaysAndMsFormat = @"hh\:mm\:ss\.fff";
 	}
 }
