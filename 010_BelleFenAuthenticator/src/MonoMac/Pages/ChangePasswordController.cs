@@ -66,6 +66,7 @@ namespace BelleFen.Authenticator.MonoMac.Pages
 					txtPassword_Current.StringValue = passwordOldValue;
 					txtPassword_Current.Enabled = false;
 				} else {
+					txtPassword_Current.StringValue = String.Empty;
 					txtPassword_Current.Enabled = true;
 				}
 
