@@ -15,9 +15,9 @@ namespace BelleFen
         /// "hh" in a TimeSpan format is the hours component, 0 to 23. Whole days appear only in
         /// formats that include "dd".
         /// </summary>
-        public const string TimeSpanFormat = "dd.hh:mm:ss";
-        public const string TimeSpanWithMsFormat = "hh:mm:ss.fff";
-        public const string TimeSpanWithDaysFormat = "hh:mm:ss";
-        public const string TimeSpanWithDaysAndMsFormat = "hh:mm:ss.fff";
+        public const string TimeSpanFormat = "dd\\.hh\\:mm\\:ss";
+        public const string TimeSpanWithMsFormat = "hh\\:mm\\:ss\\.fff";
+        public const string TimeSpanWithDaysFormat = "hh\\:mm\\:ss";
+        public const string TimeSpanWithDaysAndMsFormat = "hh\\:mm\\:ss\\.fff";
     }
 }
