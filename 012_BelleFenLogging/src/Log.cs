@@ -47,28 +47,30 @@ namespace BelleFen.Logging
 
             private void DoWork(object state)
             {
-                try
+                while (!m_stopProcessor)
                 {
-                    while (!m_stopProcessor)
+                    try
                     {
-                        // The event is only set on shutdown, so a timeout means "tick elapsed,
-                        // process now"; a signal ends the wait early and the loop then sees the
-                        // stop flag.
-                        if (!m_manualResetEventStartStop.WaitOne(m_queueTickRate))
+                        while (!m_stopProcessor)
                         {
-                            if (!m_stopProcessor) ProcessQueue();
+                            // The event is only set on shutdown, so a timeout means "tick elapsed,
+                            // process now"; a signal ends the wait early and the loop then sees the
+                            // stop flag.
+                            if (!m_manualResetEventStartStop.WaitOne(m_queueTickRate))
+                            {
+                                if (!m_stopProcessor) ProcessQueue();
+                            }
                         }
                     }
-                }
-                catch (ThreadAbortException)
-                {
-                    // Nothing to do.
-                }
-                catch
-                {
-                    // Any other exception restarts the loop by recursion, so a persistently
-                    // throwing queue deepens the stack on each failure.
-                    if (!m_stopProcessor) DoWork(state);
+                    catch (ThreadAbortException)
+                    {
+                        // Nothing to do.
+                    }
+                    catch
+                    {
+                        // Any other exception resumes the outer loop, which waits for the next
+                        // tick before processing again.
+                    }
                 }
             }
 
@@ -193,22 +195,29 @@ namespace BelleFen.Logging
             try
             {
                 // ReSharper disable CoVariantArrayConversion
-                var formattedText = string.Format(text, arg0, arg1, arg2, arg3, arg4);
+                var formattedText = string.Format(text ?? string.Empty, arg0, arg1, arg2, arg3, arg4);
                 // ReSharper restore CoVariantArrayConversion
                 temp = formattedText.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
             }
             catch (FormatException)
             {
-                // A malformed format string falls back to the raw text; a null text throws
-                // NullReferenceException here.
+                // A malformed format string falls back to the raw text.
                 temp = text.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
             }
 
-            // Only one number is reserved for the whole call. With lines ["a","b","c"] and next
-            // number 10, they are written as 10, 11, 12 and the counter ends at 12.
-            lineNumber = lineNumber ?? GetNextLineNumber();
+            // One number per line is reserved for the whole call. With lines ["a","b","c"] and
+            // next number 10, they are written as 10, 11, 12 and the counter ends at 12.
             var texts = temp;
             var textsLength = texts.Length;
+            var reserveLineNumbers = lineNumber == null;
+            if (reserveLineNumbers)
+            {
+                using (new LockWrite(m_readerWriterLock))
+                {
+                    lineNumber = GetNextLineNumber();
+                    if (textsLength > 1) SetCurrentLineNumber(lineNumber + textsLength - 1);
+                }
+            }
             for (var textIndex = 0; textIndex < textsLength; textIndex++)
             {
                 var subtext = texts[textIndex];
@@ -222,7 +231,7 @@ namespace BelleFen.Logging
                 // Text is already formatted, so passing null args makes WriteLine's own formatting
                 // leave it unchanged apart from indenting.
                 WriteLine(subgroup, sublogLevel, sublogType, offsetLineSum, indent, subtext, null, null, null, null, null);
-                SetCurrentLineNumber(lineNumber + textIndex);
+                if (!reserveLineNumbers) SetCurrentLineNumber(lineNumber + textIndex);
             }
 
             return lineNumber.Value;
@@ -298,7 +307,7 @@ namespace BelleFen.Logging
                 // delivers its lines together before items from other groups.
                 using (var randomLogGroup = new LogGroup())
                 {
-                    Write(group ?? randomLogGroup, logLevel, LogTypes.Exception, null, indent, text);
+                    Write(group ?? randomLogGroup, logLevel, LogTypes.Exception, null, indent, "{0}", text);
                 }
             }
         }
@@ -332,9 +341,11 @@ namespace BelleFen.Logging
                 else if (logItem is LogItemAddGroup)
                 {
                     m_logGroupCurrent = (logItem as LogItemAddGroup).Group;
+                    BeginLogGroupToLogs(m_logGroupCurrent);
                 }
                 else if (logItem is LogItemRemoveGroup)
                 {
+                    EndLogGroupToLogs(logItem.Group);
                     m_logGroupCurrent = null;
                 }
             }
@@ -389,7 +400,17 @@ namespace BelleFen.Logging
         {
             // Filters run before output selection and receive every line, whatever the outputs'
             // levels and types.
-            foreach (var filter in LogManager.LogFilterHandlers) filter(logItem);
+            foreach (var filter in LogManager.LogFilterHandlers)
+            {
+                try
+                {
+                    filter(logItem);
+                }
+                catch
+                {
+                    // A throwing filter is skipped so the line still reaches the outputs.
+                }
+            }
 
             var logs = LogManager.Logs
                 .Where(l => l.IsEnabled)
