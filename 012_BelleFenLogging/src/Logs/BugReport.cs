@@ -106,11 +106,16 @@ namespace BelleFen.Logging.Logs
 			{
 				try
 				{
-					lock (m_exceptions)
+					while (true)
 					{
-						while (m_exceptions.Any())
+						Exception ex;
+						lock (m_exceptions)
 						{
-							var ex = m_exceptions.Dequeue();
+							if (!m_exceptions.Any())
+								break;
+							ex = m_exceptions.Dequeue();
+						}
+						{
 							try
 							{
 								var success = ReportException(ex);
@@ -368,7 +373,7 @@ namespace BelleFen.Logging.Logs
 									}
 									{
 										xmlWtr.WriteStartElement("winsServers");
-										foreach (var ip in i.DnsServers)
+										foreach (var ip in i.WinsServers)
 											xmlWtr.WriteElementString("winsServer", ip.ToString());
 										xmlWtr.WriteEndElement(); // winsServers
 									}
