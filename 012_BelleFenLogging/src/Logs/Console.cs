@@ -116,7 +116,8 @@ namespace BelleFen.Logging.Logs
 					m_lineNumbers = new Int64[bh];
 				else if (bh != m_lineNumbers.Length)
 				{
-					Array.Copy(m_lineNumbers, m_lineNumbers.Length - bh, m_lineNumbers, 0, bh);
+					if (bh < m_lineNumbers.Length)
+						Array.Copy(m_lineNumbers, m_lineNumbers.Length - bh, m_lineNumbers, 0, bh);
 					Array.Resize(ref m_lineNumbers, bh);
 				}
 
