@@ -30,6 +30,7 @@ namespace BelleFen.Logging.Logs
 				catch
 				{
 					// No Event Log Integration
+					m_isEnabled = false;
 				}
 			}
 			LogLevel =
