@@ -146,7 +146,7 @@ namespace BelleFen.Logging
         readDescriptionLen = main.Length;
 
       var
-        freeSpace = c_mainLength - (indentSpacing + readDescriptionLen + 2 + 2);
+        freeSpace = Math.Max(0, c_mainLength - (indentSpacing + readDescriptionLen + 2 + 2));
 
       var
         mainDescriptionFormat = String.Format(c_mainFormatString, freeSpace);
