@@ -30,17 +30,14 @@ namespace BelleFen.MonoMac.Util {
         /// </summary>
         DialogPageResult m_result = DialogPageResult.Cancel;
         int m_resultCode;
+        NSWindow m_mainWindow;
 
         public DialogPageState(NSViewController viewController) {
             m_viewController = viewController;
 
-            if(NSApplication.SharedApplication != null)
-                NSApplication.SharedApplication.WillTerminate += Application_WillTerminate;
-
             // Only the main window at construction time is hooked; a window that becomes main
             // later is not watched.
-            if(NSApplication.SharedApplication.MainWindow != null)
-                NSApplication.SharedApplication.MainWindow.WillClose += Window_WillClose;
+            m_mainWindow = NSApplication.SharedApplication.MainWindow;
         }
 
         public DialogPageResult Result {
@@ -69,11 +66,19 @@ namespace BelleFen.MonoMac.Util {
         public bool Wait() {
             try {
                 this.IsWaiting = true;
+                if(NSApplication.SharedApplication != null)
+                    NSApplication.SharedApplication.WillTerminate += Application_WillTerminate;
+                if(m_mainWindow != null)
+                    m_mainWindow.WillClose += Window_WillClose;
                 // Blocks the calling thread with no timeout; if called on the main thread,
                 // Continue must come from another thread or this never returns.
                 return m_autoResetEvent.WaitOne();
             } finally {
                 this.IsWaiting = false;
+                if(NSApplication.SharedApplication != null)
+                    NSApplication.SharedApplication.WillTerminate -= Application_WillTerminate;
+                if(m_mainWindow != null)
+                    m_mainWindow.WillClose -= Window_WillClose;
             }
         }
 
