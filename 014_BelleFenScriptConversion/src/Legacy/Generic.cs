@@ -56,9 +56,9 @@ namespace BelleFen.ScriptConversion.Legacy
                 if (lineGeneric.StartsWith("set ", comparisonType))
                     lineGeneric = lineGeneric.ReplaceLength(0, 4, "#set_variable# ");
 
-                // This also matches a line that a "set " rule above has already rewritten, so one
-                // assignment can carry the marker twice.
-                if (lineGeneric.Count('=') == 1)
+                // A line that a rule above has already rewritten to start with '#' is skipped, so
+                // one assignment carries the marker once.
+                if (!lineGeneric.StartsWith("#") && lineGeneric.Count('=') == 1)
                     lineGeneric = lineGeneric.Insert(0, "#set_variable# ");
 
                 // Checks run in order on the same string, so a line can take several rewrites; a
@@ -88,9 +88,9 @@ namespace BelleFen.ScriptConversion.Legacy
                 // references.
                 if (lineGeneric.Count('%')%2 == 0)
                 {
-                    // The greedy group spans from the first '%' to the last, so "%A% and %B%" is
-                    // one match with the group "A% and %B".
-                    var regex = new Regex("%(.*)%", RegexOptions.Compiled);
+                    // The lazy group stops at the next '%', so "%A% and %B%" gives two matches
+                    // with the groups "A" and "B".
+                    var regex = new Regex("%(.*?)%", RegexOptions.Compiled);
                     var matches = regex.Matches(lineGeneric);
                     foreach (Match match in matches)
                     {
