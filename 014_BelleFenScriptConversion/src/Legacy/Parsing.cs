@@ -18,8 +18,8 @@ namespace BelleFen.ScriptConversion.Legacy
                     return "\r\n";
                 case Platforms.MacOSX:
                 case Platforms.Unix:
-                    // Mac and Unix content is split on a lone carriage return here.
-                    return "\r";
+                    // Mac and Unix content is split on a lone line feed here.
+                    return "\n";
                 default:
                     return Environment.NewLine;
             }
@@ -28,9 +28,8 @@ namespace BelleFen.ScriptConversion.Legacy
         public static string[] GetLines(Script script)
         {
             var newLine = GetNewLine(script.Platform);
-            // Split works per character, so CRLF input gives an empty entry between every pair of
-            // lines.
-            return script.Content.Split(newLine.ToCharArray());
+            // Split on the whole newline sequence, so CRLF input yields one entry per line.
+            return script.Content.Split(new[] { newLine }, StringSplitOptions.None);
         }
 
         public static string GetCommand(string line)
