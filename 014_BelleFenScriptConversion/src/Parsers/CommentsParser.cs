@@ -46,9 +46,10 @@ namespace BelleFen.ScriptConversion.Parsers
                         case Platforms.MacOSX:
                             return lineString;
                         case Platforms.WinNT:
-                            // Every '#' in the line becomes "REM ", including any inside the
-                            // comment text.
-                            lineString = lineString.Replace("#", "REM ");
+                            // The first '#' in the line becomes "REM "; any inside the comment
+                            // text are kept.
+                            int hashIndex = lineString.IndexOf('#');
+                            if (hashIndex >= 0) lineString = lineString.Remove(hashIndex, 1).Insert(hashIndex, "REM ");
                             break;
                         default:
                             throw new NotImplementedException();
