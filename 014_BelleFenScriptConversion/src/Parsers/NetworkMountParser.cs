@@ -89,10 +89,9 @@ namespace BelleFen.ScriptConversion.Parsers
                     {
                         var username = (string)script.State["username"];
                         var password = (string)script.State["password"];
-                        // These characters are percent-encoded so the password cannot break the
-                        // user:password@host part of the URL.
-                        var encodedPassword = password.Replace("@", "%40").Replace("/", "%2F").Replace("\\", "%5C").Replace(":", "%3A").Replace(";", "%3B");
-                        var encodedAuthentication = string.Format("{0}:{1}", username, encodedPassword);
+                        // The user name and password are percent-encoded so they cannot break the
+                        // user:password@host part of the URL or the quoted shell argument.
+                        var encodedAuthentication = string.Format("{0}:{1}", EncodeCredential(username), EncodeCredential(password));
                         path = path.Replace("//", "//" + encodedAuthentication + "@");
                     }
                     return String.Format("net_use \"{0}\" \"{1}\" {2}", drive, path, delete);
@@ -107,6 +106,16 @@ namespace BelleFen.ScriptConversion.Parsers
             }
 
             throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Percent-encodes the characters that would end the user:password part of the URL or the
+        /// double-quoted shell argument; the Unix net_use function decodes the same set.
+        /// </summary>
+        private static string EncodeCredential(string credential)
+        {
+            return credential.Replace("%", "%25").Replace("@", "%40").Replace("/", "%2F").Replace("\\", "%5C").Replace(":", "%3A").Replace(";", "%3B")
+                .Replace("#", "%23").Replace(" ", "%20").Replace("\"", "%22").Replace("$", "%24").Replace("`", "%60").Replace("?", "%3F");
         }
 
         /// <summary>
@@ -182,8 +191,10 @@ net_use()
    else
        echo ""Connecting Network Path: $localPath""
        auth=${remotePath#//}; auth=${auth%%@*}
-       password=$(printf '%s' ""${auth#*:}"" | sed 's/%40/@/g; s/%2F/\//g; s/%5C/\\/g; s/%3A/:/g; s/%3B/;/g')
-       smbclient ""$share"" -U ""${auth%%:*}%$password"" -c ls
+       decode='s/%40/@/g; s/%2F/\//g; s/%5C/\\/g; s/%3A/:/g; s/%3B/;/g; s/%23/#/g; s/%20/ /g; s/%22/""/g; s/%24/$/g; s/%60/`/g; s/%3F/?/g; s/%25/%/g'
+       user=$(printf '%s' ""${auth%%:*}"" | sed ""$decode"")
+       password=$(printf '%s' ""${auth#*:}"" | sed ""$decode"")
+       smbclient ""$share"" -U ""$user%$password"" -c ls
    fi
 }
 ");
