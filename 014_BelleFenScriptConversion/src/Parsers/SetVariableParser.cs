@@ -18,8 +18,8 @@ namespace BelleFen.ScriptConversion.Parsers
                     return lineString.StartsWith("$set:", StringComparison.OrdinalIgnoreCase);
                 case Platforms.Unix:
                 case Platforms.MacOSX:
-                    // Any shell line with exactly one '=' counts as an assignment.
-                    return lineString.Count('=') == 1;
+                    // A shell line with exactly one '=' that starts with a bare NAME= counts as an assignment.
+                    return lineString.Count('=') == 1 && Regex.IsMatch(lineString, @"^\s*[A-Za-z_][A-Za-z0-9_]*=");
                 case Platforms.WinNT:
                     return lineString.StartsWith("SET ", StringComparison.OrdinalIgnoreCase);
                 default:
@@ -34,8 +34,8 @@ namespace BelleFen.ScriptConversion.Parsers
             switch (platformFrom)
             {
                 case Platforms.Generic:
-                    // NAME is greedy, so it runs to the last "$" that is followed by whitespace.
-                    var matchSetGeneric = Regex.Match(lineString, @"(?i)\s*\$set:(?<NAME>.*)\$\s(?<VALUE>.*)", RegexOptions.Compiled);
+                    // NAME is lazy, so it runs to the first "$" that is followed by whitespace.
+                    var matchSetGeneric = Regex.Match(lineString, @"(?i)\s*\$set:(?<NAME>.*?)\$\s(?<VALUE>.*)", RegexOptions.Compiled);
                     variableName = matchSetGeneric.Groups["NAME"].Value;
                     variableValue = matchSetGeneric.Groups["VALUE"].Value;
                     break;
