@@ -53,10 +53,10 @@ namespace BelleFen.ScriptConversion
         }
 
         /// <summary>
-        /// The reader opened here is never closed by this class.
+        /// The file is read whole and closed before the lines are parsed.
         /// </summary>
         public Script(Platforms platform, string filename, bool throwOnUnknownLines = false)
-            : this(platform, new StreamReader(filename), throwOnUnknownLines)
+            : this(platform, new StringReader(File.ReadAllText(filename)), throwOnUnknownLines)
         {
         }
 
@@ -125,9 +125,9 @@ namespace BelleFen.ScriptConversion
         {
             if (platformFrom != platformTo)
             {
-                // Names are replaced in list order, so a shorter name that prefixes a longer one,
-                // like $P and $PATH, can rewrite part of it.
-                foreach (var variable in m_variables)
+                // Longer names are replaced first, so a shorter name that prefixes a longer one,
+                // like $P and $PATH, does not rewrite part of it.
+                foreach (var variable in m_variables.OrderByDescending(v => v.Length))
                 {
                     var oldVariable = variable;
                     switch (platformFrom)
