@@ -61,8 +61,13 @@ namespace BelleFen.SystemInformation {
                                     m_installations.Add(new Installation(FrameworkType.Full, regSubjectSubKey));
                                     break;
                             }
+                            if (regSubjectSubKey != null) {
+                                regSubjectSubKey.Close();
+                            }
                         }
+                        regKeySubject.Close();
                     }
+                    regBaseKeyNDP.Close();
                     break;
                 case PlatformID.MacOSX:
                     // Each version directory name is parsed as a Version. "Current" is skipped so
@@ -142,10 +147,9 @@ namespace BelleFen.SystemInformation {
         public static Installation Earliest {
             get {
                 lock (m_installations) {
-                    // The sort key is the concatenated text of version, service pack and type, not
-                    // the Version value. For example, 4.0.30319, SP 0, Full gives
-                    // "4.0.303190Full".
-                    return m_installations.OrderBy((Installation inst) => { return string.Format("{0}{1}{2}", inst.Version, inst.ServicePack, inst.FrameworkType); }).First();
+                    // The sort order is the Version value, then the service pack, then the type
+                    // name.
+                    return m_installations.OrderBy((Installation inst) => inst.Version).ThenBy((Installation inst) => inst.ServicePack).ThenBy((Installation inst) => inst.FrameworkType.ToString()).First();
                 }
             }
         }
@@ -179,9 +183,9 @@ namespace BelleFen.SystemInformation {
         public static Installation Latest {
             get {
                 lock (m_installations) {
-                    // Uses the same text sort key as Earliest and takes the other end of the
+                    // Uses the same sort order as Earliest and takes the other end of the
                     // order.
-                    return m_installations.OrderBy((Installation inst) => { return string.Format("{0}{1}{2}", inst.Version, inst.ServicePack, inst.FrameworkType); }).Last();
+                    return m_installations.OrderBy((Installation inst) => inst.Version).ThenBy((Installation inst) => inst.ServicePack).ThenBy((Installation inst) => inst.FrameworkType.ToString()).Last();
                 }
             }
         }
@@ -216,7 +220,7 @@ namespace BelleFen.SystemInformation {
         /// <summary>Returns whether or not a .NET/Mono Framework installation exists with at least the specified framework, version, and service pack.</summary>
         public static bool HasAtLeastVersion(FrameworkID frameworkID, int major, int? minor = null, int? build = null, int? servicePack = null) {
             // A higher major on a matching framework is enough by itself. Within the same major,
-            // each given component is checked with >= on its own. So 3.6 with build 0 does not
+            // the given components are compared in order. So 3.6 with build 0 does
             // satisfy a request for 3.5 build 30729.
             lock (m_installations) {
                 foreach (var inst in m_installations) {
@@ -225,7 +229,13 @@ namespace BelleFen.SystemInformation {
                             return true;
                         } else if (inst.Version.Major == major) {
                             if ((minor == null) || (inst.Version.Minor >= minor.Value)) {
+                                if ((minor != null) && (inst.Version.Minor > minor.Value)) {
+                                    return true;
+                                }
                                 if ((build == null) || (inst.Version.Build >= build.Value)) {
+                                    if ((build != null) && (inst.Version.Build > build.Value)) {
+                                        return true;
+                                    }
                                     if ((servicePack == null) || (inst.ServicePack >= servicePack.Value)) {
                                         return true;
                                     }
