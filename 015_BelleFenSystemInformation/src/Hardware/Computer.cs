@@ -88,8 +88,11 @@ namespace BelleFen.SystemInformation.Hardware {
                         using (var results = searcher.Get()) {
                             foreach (ManagementObject item in results) {
                                 // Each processor's ID is added in query order.
-                                string processorId = item["ProcessorID"].ToString();
-                                hashObjects.Add(processorId);
+                                var processorIdValue = item["ProcessorID"];
+                                if (processorIdValue != null) {
+                                    string processorId = processorIdValue.ToString();
+                                    hashObjects.Add(processorId);
+                                }
                             }
                         }
                     }
