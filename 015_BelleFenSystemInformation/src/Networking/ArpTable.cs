@@ -81,15 +81,19 @@ namespace BelleFen.SystemInformation.Networking
             }
 
             const int ERROR_INSUFFICIENT_BUFFER = 122;
+            const int ERROR_NO_DATA = 232;
 
             public static IEnumerable<ArpEntry> GetIpNetTable()
             {
                 var bytesNeeded = 0;
 
                 // A null buffer with size 0 asks only for the required size, which comes back
-                // through bytesNeeded. Any result other than ERROR_INSUFFICIENT_BUFFER, success
-                // included, throws.
+                // through bytesNeeded. ERROR_NO_DATA means an empty table; any other result than
+                // ERROR_INSUFFICIENT_BUFFER, success included, throws.
                 var result = GetIpNetTable(IntPtr.Zero, ref bytesNeeded, false);
+
+                if (result == ERROR_NO_DATA)
+                    return new List<ArpEntry>();
 
                 if (result != ERROR_INSUFFICIENT_BUFFER)
                     throw new Win32Exception(result);
