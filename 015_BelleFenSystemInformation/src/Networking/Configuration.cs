@@ -237,7 +237,7 @@ namespace BelleFen.SystemInformation.Networking
             var v6Properties = OperatingSystem.PlatformID != PlatformID.WinNT ? null : properties.GetIPv6Properties();
 
             m_supportsDynamicDNS = properties.IsDynamicDnsEnabled;
-            m_supportsIPv6 = true;
+            m_supportsIPv6 = v6Properties != null;
             m_dnsSuffix = properties.DnsSuffix;
 
             var addresses = properties.UnicastAddresses;
