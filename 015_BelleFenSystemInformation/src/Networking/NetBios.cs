@@ -27,9 +27,8 @@ namespace BelleFen.SystemInformation.Networking
             var sessions = new NetBiosSessionCollection(server);
             var disconnectedSessions = 0;
 
-            // Disconnect throws on access denied, invalid parameter or low memory. That ends the
-            // loop with earlier sessions already closed and the count lost. Other failure codes
-            // are not raised, so those sessions are still counted.
+            // Disconnect throws on any failure. That ends the loop with earlier sessions already
+            // closed and the count lost.
             foreach (var session in sessions)
             {
                 session.Disconnect();

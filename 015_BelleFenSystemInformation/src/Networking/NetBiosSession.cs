@@ -121,20 +121,19 @@ namespace BelleFen.SystemInformation.Networking
             // If the function fails, throw the possible exceptions.
             if (result != (int)NetBiosSessionCollection.NERR.NERR_Success)
             {
-                // Only three codes are turned into exceptions. Any other failure, such as
-                // ERROR_BAD_NETPATH or NERR_ClientNameNotFound, returns normally.
+                // Three codes are turned into specific exceptions. Any other failure, such as
+                // ERROR_BAD_NETPATH or NERR_ClientNameNotFound, throws a Win32Exception.
                 switch ((NetBiosSessionCollection.NERR)result)
                 {
                     case NetBiosSessionCollection.NERR.ERROR_ACCESS_DENIED:
-                        // Access denied surfaces as AccessViolationException, so callers must
-                        // catch that type to handle it.
-                        throw new AccessViolationException();
+                        // Access denied surfaces as UnauthorizedAccessException.
+                        throw new UnauthorizedAccessException();
                     case NetBiosSessionCollection.NERR.ERROR_INVALID_PARAMETER:
                         throw new ArgumentException();
                     case NetBiosSessionCollection.NERR.ERROR_NOT_ENOUGH_MEMORY:
                         throw new InsufficientMemoryException();
                     default:
-                        break;
+                        throw new System.ComponentModel.Win32Exception(result);
                 }
             }
         }
