@@ -31,6 +31,7 @@ namespace BelleFen.SystemInformation.Networking
             // The value only seeds the variable. The do-while makes the call before the loop
             // condition reads it.
             var result = (int)NERR.NERR_BASE;
+            int resumeHandle = 0;
 
             do
             {
@@ -39,7 +40,7 @@ namespace BelleFen.SystemInformation.Networking
                 IntPtr buffer = IntPtr.Zero;
                 // A resume handle of zero starts the enumeration at the first session. A
                 // prefmaxlen of -1 asks the API to return as much data as it can in one buffer.
-                int entriesRead = 0, totalEntries = 0, resumeHandle = 0;
+                int entriesRead = 0, totalEntries = 0;
 
                 // Retrieves network sessions using NetSessionEnum.
                 result = NetSessionEnum(
