@@ -145,7 +145,7 @@ namespace BelleFen.SystemInformation.Software
         // Only an eight-digit year, month and day string parses. Any other form leaves InstallDate
         // null instead of failing. The starting value of dt is always overwritten by
         // TryParseExact.
-        if (DateTime.TryParseExact(installDate, "yyyyMMdd", CultureInfo.CurrentCulture.DateTimeFormat, DateTimeStyles.AssumeLocal, out dt))
+        if (DateTime.TryParseExact(installDate, "yyyyMMdd", CultureInfo.InvariantCulture.DateTimeFormat, DateTimeStyles.AssumeLocal, out dt))
         {
           m_installDate = dt;
         }
@@ -163,8 +163,8 @@ namespace BelleFen.SystemInformation.Software
       {
         // This must follow the WindowsInstaller read, because IsWindowsInstaller returns that
         // field. A silent string is built only when UninstallString is set and
-        // QuietUninstallString is not; for example, "X" becomes "X /silent".
-        m_uninstallSilentString = string.Format("{0} /silent", m_uninstallString);
+        // QuietUninstallString is not; for example, "X" becomes "X /qn".
+        m_uninstallSilentString = string.Format("{0} /qn", m_uninstallString);
       }
 
       // These flags are set after the silent fallback so CanUninstallSilently includes it. Only
@@ -410,7 +410,7 @@ namespace BelleFen.SystemInformation.Software
       if (!string.IsNullOrEmpty(installDate))
       {
         DateTime dt = DateTime.Now;
-        if (DateTime.TryParseExact(installDate, "yyyyMMdd", CultureInfo.CurrentCulture.DateTimeFormat, DateTimeStyles.AssumeLocal, out dt))
+        if (DateTime.TryParseExact(installDate, "yyyyMMdd", CultureInfo.InvariantCulture.DateTimeFormat, DateTimeStyles.AssumeLocal, out dt))
         {
           m_installDate = dt;
         }
