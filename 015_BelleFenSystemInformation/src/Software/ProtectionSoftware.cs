@@ -115,8 +115,10 @@ namespace BelleFen.SystemInformation.Software
         {
           using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, objectQuery))
           {
-            foreach (ManagementObject software in searcher.Get())
+            using (ManagementObjectCollection results = searcher.Get())
+            foreach (ManagementObject software in results)
             {
+              using (software)
               try
               {
                 // ArgumentException comes from the nameless-product check in ProtectionSoftware.
@@ -254,8 +256,11 @@ namespace BelleFen.SystemInformation.Software
           integerValue = Convert.ToString((long)(uint)software.GetPropertyValue("productState"), 16);
           if (integerValue.Length < 6)
           {
-            integerValue += new string('0', 6 - integerValue.Length);
+            integerValue = new string('0', 6 - integerValue.Length) + integerValue;
           }
+          string scanState = integerValue.Substring(integerValue.Length - 4, 2);
+          m_isEnabled = scanState == "10" || scanState == "11";
+          m_isUpToDate = integerValue.Substring(integerValue.Length - 2, 2) == "00";
         }
         catch (InvalidCastException)
         {
