@@ -33,21 +33,21 @@ namespace BelleFen
 		/// <summary>
 		/// The shortform timespan format.
 		/// </summary>
-		public const string TimeSpanFormat = @"dd.hh:mm:ss";
+		public const string TimeSpanFormat = @"dd\.hh\:mm\:ss";
 
 		/// <summary>
 		/// The timespan with milliseconds format.
 		/// </summary>
-		public const string TimeSpanWithMsFormat = @"hh:mm:ss.fff";
+		public const string TimeSpanWithMsFormat = @"hh\:mm\:ss\.fff";
 
 		/// <summary>
 		/// The timespan with days format.
 		/// </summary>
-		public const string TimeSpanWithDaysFormat = @"hh:mm:ss";
+		public const string TimeSpanWithDaysFormat = @"hh\:mm\:ss";
 
 		/// <summary>
 		/// The timespan with days and ms format.
 		/// </summary>
-		public const string TimeSpanWithDaysAndMsFormat = @"hh:mm:ss.fff";
+		public const string TimeSpanWithDaysAndMsFormat = @"hh\:mm\:ss\.fff";
 	}
 }
