@@ -235,7 +235,7 @@ namespace BelleFen.Util.Dynamic
 					foreach ( var typeDefinition in module.Types ) {
 						if ( typeDefinition.IsPublic && // Only public classes
 							!typeDefinition.Attributes.HasFlag( Mono.Cecil.TypeAttributes.Abstract ) && // Can't instance an abstract class.
-							typeDefinition.BaseType != null && typeDefinition.BaseType.FullName == tstr && // Is of the type we are looking for.
+							DerivesFrom( typeDefinition, tstr ) && // Is of the type we are looking for.
 							!instances.Any( ti => ti.GetType().FullName == typeDefinition.FullName ) // Not already loaded
 						) {
 							try {
@@ -261,6 +261,29 @@ namespace BelleFen.Util.Dynamic
 					}
 				}
 			}
+		}
+
+		private static bool DerivesFrom( TypeDefinition typeDefinition, string fullName )
+		{
+			var current = typeDefinition;
+			while ( current != null ) {
+				if ( current.HasInterfaces && current.Interfaces.Any( it => it.InterfaceType.FullName == fullName ) ) {
+					return true;
+				}
+				if ( current.BaseType == null ) {
+					return false;
+				}
+				if ( current.BaseType.FullName == fullName ) {
+					return true;
+				}
+				try {
+					current = current.BaseType.Resolve();
+				}
+				catch ( AssemblyResolutionException ) {
+					return false;
+				}
+			}
+			return false;
 		}
 	}
 }
