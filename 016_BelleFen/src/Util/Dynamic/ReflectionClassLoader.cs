@@ -120,7 +120,13 @@ namespace BelleFen.Util.Dynamic
 			List<T> instances, bool throwTypeLoadException )
 		{
 			try {
-				var types = assembly.GetTypes();
+				Type[] types;
+				try {
+					types = assembly.GetTypes();
+				}
+				catch ( System.Reflection.ReflectionTypeLoadException ex ) {
+					types = ex.Types.Where( t => t != null ).ToArray();
+				}
 				var tstr = typeof( T ).FullName;
 				T classInstance;
 				foreach ( var type in types ) {
@@ -130,14 +136,19 @@ namespace BelleFen.Util.Dynamic
 						!instances.Any( i => ( i.GetType().FullName == type.FullName ) )	// Not already loaded
 						) {
 						try {
-							// Only TypeLoadException and ReflectionTypeLoadException from creation
-							// are handled here; other constructor failures escape to the caller,
-							// where they are not caught.
+							// A class whose constructor fails or that has no public parameterless
+							// constructor is skipped and the scan continues.
 							classInstance = (T)assembly.CreateInstance( type.FullName );
 							instances.Add( classInstance );
 						}
 						catch ( System.Reflection.ReflectionTypeLoadException ) {
 							// Seems assemblies are being loaded twice. Not sure why... but they are.
+						}
+						catch ( System.Reflection.TargetInvocationException ) {
+							/* Constructor failed; continue to next potential derived class... */
+						}
+						catch ( MissingMethodException ) {
+							/* No public parameterless constructor; continue to next potential derived class... */
 						}
 						catch ( TypeLoadException ) {
 							// When false, a class whose type cannot be loaded is dropped and the
