@@ -20,7 +20,7 @@ namespace Tunnelizer.Core.Logging
 
 		public void Error(Exception exception, string format, params object[] args)
 		{
-			listView.AddItem(string.Format("ERROR: {0} - {1}", format, exception != null ? exception.Message : string.Empty));
+			listView.AddItem(string.Format("ERROR: {0} - {1}", string.Format(format, args), exception != null ? exception.Message : string.Empty));
 			listView.ScrollToBottom();
 		}
 	}
