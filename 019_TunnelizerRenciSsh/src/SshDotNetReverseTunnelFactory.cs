@@ -26,12 +26,20 @@ namespace Tunnelizer.RenciSsh
             var port = new ForwardedPortRemote(boundHostAddress, boundPortNumber, localIPAddress, (uint)localPortNumber);
 
             var client = new SshClient(connectionInfo);
-            client.Connect();
-            client.AddForwardedPort(port);
+            try
+            {
+                client.Connect();
+                client.AddForwardedPort(port);
 
-            port.Exception += (sender, e) => { };
-            port.RequestReceived += (sender, e) => { };
-            port.Start();
+                port.Exception += (sender, e) => { };
+                port.RequestReceived += (sender, e) => { };
+                port.Start();
+            }
+            catch
+            {
+                client.Dispose();
+                throw;
+            }
 
             uint boundPort = port.BoundPort;
 
