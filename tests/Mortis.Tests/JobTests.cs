@@ -46,6 +46,28 @@ namespace Mortis.Tests
         }
 
         [Fact]
+        public void APlayerLandingInTheGapOrAgainstTheCatComesClearNearby()
+        {
+            using (MortisGame game = GameRun.Start())
+            {
+                MortisLevel level = GameRun.Level(game);
+                Player player = level.player;
+                Rectangle cat = GameRun.Get<InteractiveMortisObject>(level, "cat").BoundingRectangle;
+                int height = player.BoundingRectangle.Height;
+
+                player.Position = new Vector2(cat.Left - 70, 1005 - height);    // between the ledge and the cat
+                GameRun.Step(game, 5);
+                Assert.Null(level.CollisionChecker.CheckCollision(player));
+                Assert.InRange(player.BoundingRectangle.X, cat.Left - 120, cat.Right);
+
+                player.Position = new Vector2(cat.Right - 10, 1005 - height);   // against the cat
+                GameRun.Step(game, 5);
+                Assert.Null(level.CollisionChecker.CheckCollision(player));
+                Assert.InRange(player.BoundingRectangle.X, cat.Right, cat.Right + 20);
+            }
+        }
+
+        [Fact]
         public void TakingLifeFeedsTheFlockAndGivingItBackRevives()
         {
             using (MortisGame game = GameRun.Start())
@@ -68,6 +90,27 @@ namespace Mortis.Tests
                 Assert.True(fish.giveLifeTo());
                 Assert.True(fish.IsAlive);
                 Assert.Equal(0, player.GetLifeForce());
+            }
+        }
+
+        [Fact]
+        public void TwoLivesTakenAtOneSpotFlyApartAndBothGoWhenGivenBack()
+        {
+            using (MortisGame game = GameRun.Start())
+            {
+                Player player = GameRun.Level(game).player;
+                Vector2 spot = player.BoundingRectangle.Center.ToVector2();
+                player.TakeLife(spot);
+                player.TakeLife(spot);
+                GameRun.Step(game, 60);
+
+                Assert.All(player.Flock.Boids, b => Assert.False(float.IsNaN(b.Velocity.X)));
+                Assert.NotEqual(player.Flock.Boids[0].Position, player.Flock.Boids[1].Position);
+
+                Assert.True(player.tryGiveLife(new Vector2(150, 900)));
+                Assert.True(player.tryGiveLife(new Vector2(150, 900)));
+                GameRun.Step(game, 600);
+                Assert.Equal(0, player.Flock.LifeNumber);
             }
         }
 
