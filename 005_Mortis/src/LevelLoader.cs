@@ -39,7 +39,6 @@ namespace Mortis.src
 
             //Unfortunate hack that suggests a better way to use XML.Reader exists...
             levelPath = test.Replace("%20", " ");
-            reader = System.Xml.XmlReader.Create(levelPath);
             this.level = level;
         }
 
