@@ -94,5 +94,28 @@ namespace WarCrawlers.Tests
 				Assert.False(target.Collide(Shot(10, core, shooter)));          // a wreck takes no more hits
 			}
 		}
+
+		[Fact]
+		public void AShotGrazingTheCoreHitsAndDamageToExactlyZeroDestroysTheCrawler()
+		{
+			Harness.ResetSettings();
+			using (var h = new Harness(test: true))
+			{
+				var crawlers = h.Game.WarZoneScene.Crawlers;
+				WarCrawler target = crawlers[0];
+				var bullet = h.Game.ContentManager.Load<Bullet>("Composites/Projectiles/Bullet", true);
+				bullet.Game = h.Game;
+				bullet.Owner = crawlers[1];
+				bullet.Damage = target.HealthPoints;
+				// 20 from the centre: inside the touching distance 18 + 3, outside sqrt(18^2 + 3^2).
+				bullet.Body.Position = target.CoreCollision.WorldPosition + new Vector2(target.CoreCollision.Radius + bullet.Radius - 1, 0);
+				h.Game.WarZoneScene.World.Add(bullet);
+				h.Game.WarZoneScene.World.AddRemoveActors();
+
+				Assert.True(target.Collide(bullet));
+				Assert.Equal(0, target.HealthPoints);
+				Assert.True(target.IsDestroyed);
+			}
+		}
 	}
 }
