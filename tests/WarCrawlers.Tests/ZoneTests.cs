@@ -129,5 +129,23 @@ namespace WarCrawlers.Tests
 				Assert.Same(crawler, Assert.Single(h.Game.WarZoneScene.Crawlers));
 			}
 		}
+
+		[Fact]
+		public void AnUnreadableSaveFileIsNotOverwrittenWhenTheGatesClose()
+		{
+			Harness.ResetSettings();
+			Directory.CreateDirectory("Saves");
+			string save = Path.Combine("Saves", "Player4");
+			File.WriteAllText(save, "not a save");
+			using (var h = new Harness())
+			{
+				BuildZone zone = EnterBuildZone(h);
+				MoveTo(h, zone, zone.ReadyMenuItem.WorldPosition);
+				h.Press(Action1);
+				h.Step(120);                    // the gates close: the autosave runs
+				Assert.True(zone.IsClosing);
+				Assert.Equal("not a save", File.ReadAllText(save));
+			}
+		}
 	}
 }
