@@ -88,6 +88,7 @@ public long MaxBytesPerSecond
 	set
 	{
 		this.maxBytesPerSecond = value;
+		SetMaxBPS(value);
 	}
 }
 
