@@ -274,14 +274,18 @@ namespace Gardalia.Synchronisation.DataTransfer {
                         if (_rule.BlockSizeType == PartialUploadRule.BlockSizeTypes.InPercentage) {
                             blocksize = Math.Min((long)((_rule.BlockSize / 100d) * source.Length), source.Length - source.Position);
                         }
+                        // A size below one byte would never move on, so such a block takes one
+                        // read chunk.
+                        if (blocksize < 1) {
+                            blocksize = Math.Min(READ_BUFFER, source.Length - source.Position);
+                        }
                         var sha256 = new System.Security.Cryptography.SHA256Managed();
                         var dummy = new byte[READ_BUFFER];
                         // This reads in 1 KiB chunks until the block length is reached. The last
-                        // chunk may run past the block size, so a block's hash and the next
-                        // block's offset can include up to 1023 extra bytes.
+                        // chunk is cut short, so a block's hash covers exactly its size.
                         while (source.Position < source.Length) {
                             var read = 0;
-                            read = source.Read(buffer, 0, buffer.Length);
+                            read = source.Read(buffer, 0, (int)Math.Min(buffer.Length, blocksize - currentposition));
                             currentposition += read;
                             if (currentposition < blocksize) {
                                 sha256.TransformBlock(buffer, 0, read, dummy, 0);
