@@ -1236,7 +1236,8 @@ namespace Gardalia.Synchronisation.DataTransfer {
             ResetSendCount();
             if (wait) {
                 try {
-                    if (_resetevent != null) {
+                    var resetevent = _resetevent;
+                    if (resetevent != null) {
                         var paused = false;
                         // If uploads are paused, the pause event is briefly set so the upload loop
                         // can leave its pause wait and see the abort. The paused state is restored
@@ -1250,10 +1251,12 @@ namespace Gardalia.Synchronisation.DataTransfer {
                             }
                             Thread.Sleep(0);
                         }
-                        if (_resetevent != null) {
+                        try {
                             // This blocks until the upload method's finally block signals the
                             // reset event, meaning the transfer loop has fully stopped.
-                            _resetevent.WaitOne();
+                            resetevent.WaitOne();
+                        } catch (ObjectDisposedException) {
+                            // The upload loop has already left and closed the event.
                         }
                         if (paused) {
                             if (IsBackup) {

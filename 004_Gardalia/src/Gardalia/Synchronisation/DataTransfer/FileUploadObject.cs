@@ -1956,8 +1956,15 @@ namespace Gardalia.Synchronisation.DataTransfer
 					
 					//wait till thread has finished to continue
 					ManualResetEvent resetevent = _resetevent;
-					if (resetevent != null && !resetevent.WaitOne(30000, false))
-						throw new Exception("Failed to abort after 30 seconds");
+					try
+					{
+						if (resetevent != null && !resetevent.WaitOne(30000, false))
+							throw new Exception("Failed to abort after 30 seconds");
+					}
+					catch (ObjectDisposedException)
+					{
+						// The upload thread has already left and closed the event.
+					}
 					
                     if (ispaused && IsBackup)
                     {
