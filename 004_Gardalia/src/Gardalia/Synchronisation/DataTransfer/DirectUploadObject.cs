@@ -601,6 +601,9 @@ namespace Gardalia.Synchronisation.DataTransfer {
                 while ((position < datasize) && (!Aborted)) {
                     var totalread = (int)(((datasize - position) < buffer.Buffer.Length) ? datasize - position : buffer.Buffer.Length);
                     var read = source.Read(buffer.Buffer, 0, totalread);
+                    if (read == 0) {
+                        break;
+                    }
                     currentcrc = Crc32Calc.GetCrcValue(currentcrc, 0, buffer.Buffer, (uint)read);
                     position += read;
                     // A signature is recorded at each block boundary and at the end of the

@@ -290,6 +290,9 @@ namespace Gardalia.Synchronisation.DataTransfer
 
                     var read = inputFileStream.Read(francium.Buffer, 0, tomax);
 
+                    if (read == 0)
+                        break;
+
                     calculated = Crc32Calc.GetCrcValue(calculated, 0, francium.Buffer, (uint)read);
 
                     i += read;
