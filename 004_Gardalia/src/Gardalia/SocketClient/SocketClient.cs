@@ -1122,7 +1122,7 @@ namespace Gardalia.SocketClient
 			}
 			else
 			{
-				socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
+				socket = new Socket(SocketType.Stream, ProtocolType.IP);
 				if (_transfertimeout)
 				{
 					socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, _transfertimeouts);
