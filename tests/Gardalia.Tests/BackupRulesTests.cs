@@ -54,5 +54,22 @@ namespace Gardalia.Tests
 			Assert.False(data.HasStructureChanged);
 			Assert.False(data.IsSynced);
 		}
+
+		[Fact]
+		public void A_partial_upload_resumes_reading_its_blocks_where_the_server_stopped()
+		{
+			var bytes = new byte[30];
+			for (int i = 0; i < bytes.Length; i++)
+				bytes[i] = (byte)i;
+			var file = new System.IO.MemoryStream(bytes);
+			var blocks = new[] { new FileHashItem { Offset = 0, Size = 4 }, new FileHashItem { Offset = 20, Size = 6 } };
+			using (var stream = new PartialFileStream(file, blocks))
+			{
+				var read = new byte[3];
+				stream.Seek(5, System.IO.SeekOrigin.Begin);
+				Assert.Equal(3, stream.Read(read, 0, 3));
+				Assert.Equal(new byte[] { 21, 22, 23 }, read);
+			}
+		}
 	}
 }
