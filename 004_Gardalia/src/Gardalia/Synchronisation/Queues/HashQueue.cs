@@ -374,6 +374,13 @@ namespace Gardalia.Synchronisation.Queues {
             lock (_startLock) {
                 if (_running) return;
 
+                if (_largethread != null) {
+                    _largethread.Join();
+                }
+                if (_smallthread != null) {
+                    _smallthread.Join();
+                }
+
                 ThreadStart entrysmall = ThreadProcSmall;
                 ThreadStart entrylarge = ThreadProcLarge;
 

@@ -917,6 +917,8 @@ namespace Gardalia.Synchronisation.Queues
             lock(_startLock)
             {
                 if (Running) return;
+                if (_commsThread != null)
+                    _commsThread.Join();
                 _running = true;
                 // A new wait object is made on every start because the worker closes and clears
                 // _event when it exits.
@@ -1050,7 +1052,8 @@ namespace Gardalia.Synchronisation.Queues
                 {
                     // The join is limited to 3 seconds, so Stop returns even if a send is stuck.
                     _commsThread.Join(3000);
-                    _commsThread = null;
+                    if (!_commsThread.IsAlive)
+                        _commsThread = null;
                 }
                 LogEvent("Transfer queue stopped");
                 Debug.WriteLine("Transfer thread stopped");
