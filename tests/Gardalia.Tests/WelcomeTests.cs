@@ -109,6 +109,17 @@ namespace Gardalia.Tests
 		}
 
 		[Fact]
+		public void The_maintenance_url_is_empty_until_a_log_in_succeeds()
+		{
+			Assert.Equal("", Facade.StartupMaintenanceDetailsUrl());
+			Assert.Equal((int)VerifyResult.Failed, Facade.VerifyUserAndPassword("alice", "wrong"));
+			Assert.Equal("", Facade.StartupMaintenanceDetailsUrl());
+
+			Assert.Equal((int)VerifyResult.Verified, Facade.VerifyUserAndPassword("alice", "alice-pw"));
+			Assert.Equal("https://alice.cloudfiles.example/alogin/alice-auto", Facade.StartupMaintenanceDetailsUrl());
+		}
+
+		[Fact]
 		public void Log_in_with_a_wrong_password_is_refused_and_stores_nothing()
 		{
 			short status, type;
