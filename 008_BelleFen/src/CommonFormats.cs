@@ -13,9 +13,9 @@ namespace BelleFen
         public const string DateFormat = "yyyy-MM-dd";
         public const string DateWithTimeFormat = "(yyyy-MM-dd) hh:mm tt";
         public const string DateWithTimeWithSecondsFormat = "(yyyy-MM-dd) hh:mm:ss tt";
-        public const string TimeSpanFormat = "dd.hh:mm:ss";
-        public const string TimeSpanWithMsFormat = "hh:mm:ss.fff";
-        public const string TimeSpanWithDaysFormat = "hh:mm:ss";
-        public const string TimeSpanWithDaysAndMsFormat = "hh:mm:ss.fff";
+        public const string TimeSpanFormat = @"dd\.hh\:mm\:ss";
+        public const string TimeSpanWithMsFormat = @"hh\:mm\:ss\.fff";
+        public const string TimeSpanWithDaysFormat = @"hh\:mm\:ss";
+        public const string TimeSpanWithDaysAndMsFormat = @"hh\:mm\:ss\.fff";
     }
 }

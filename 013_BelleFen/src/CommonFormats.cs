@@ -11,9 +11,9 @@ namespace BelleFen {
         /// </summary>
         public const string DateWithTimeFormat = "(" + CommonFormats.DateFormat + ") " + CommonFormats.TimeFormat;
         public const string DateWithTimeWithSecondsFormat = "(" + CommonFormats.DateFormat + ") " + CommonFormats.TimeWithSecondsFormat;
-        public const string TimeSpanFormat = "dd.hh:mm:ss";
-        public const string TimeSpanWithMsFormat = "hh:mm:ss.fff";
-        public const string TimeSpanWithDaysFormat = "hh:mm:ss";
-        public const string TimeSpanWithDaysAndMsFormat = "hh:mm:ss.fff";
+        public const string TimeSpanFormat = @"dd\.hh\:mm\:ss";
+        public const string TimeSpanWithMsFormat = @"hh\:mm\:ss\.fff";
+        public const string TimeSpanWithDaysFormat = @"hh\:mm\:ss";
+        public const string TimeSpanWithDaysAndMsFormat = @"hh\:mm\:ss\.fff";
     }
 }

@@ -26,7 +26,7 @@ namespace BelleFen
     public const String TimeSpanFormat = @"dd\.hh\:mm\:ss";
 
     /// <summary>Format string used to display a short timespan with milliseconds.</summary>
-    public const String TimeSpanWithMsFormat = "hh:mm:ss.fff";
+    public const String TimeSpanWithMsFormat = @"hh\:mm\:ss\.fff";
 
     /// <summary>Format string used to display a long timespan.</summary>
     public const String TimeSpanWithDaysFormat = @"hh\:mm\:ss";

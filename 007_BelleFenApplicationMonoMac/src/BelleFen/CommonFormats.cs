@@ -26,11 +26,11 @@ namespace BelleFen
 		/// </summary>
 		public const string TimeSpanFormat = @"dd\.hh\:mm\:ss";
 
-		public const string TimeSpanWithMsFormat = "hh:mm:ss.fff";
+		public const string TimeSpanWithMsFormat = @"hh\:mm\:ss\.fff";
 
 		public const string TimeSpanWithDaysFormat = @"hh\:mm\:ss";
 
-		public const string TimeSpanWithDaysAndMsFormat = "hh:mm:ss.fff";
+		public const string TimeSpanWithDaysAndMsFormat = @"hh\:mm\:ss\.fff";
 
 		#endregion
 	}

@@ -11,9 +11,9 @@ namespace BelleFen
       DateFormat = "yyyy-MM-dd",
       DateWithTimeFormat = "(yyyy-MM-dd) hh:mm tt",
       DateWithTimeWithSecondsFormat = "(yyyy-MM-dd) hh:mm:ss tt",
-      TimeSpanFormat = "dd.hh:mm:ss",
-      TimeSpanWithMsFormat = "hh:mm:ss.fff",
-      TimeSpanWithDaysFormat = "hh:mm:ss",
-      TimeSpanWithDaysAndMsFormat = "hh:mm:ss.fff";
+      TimeSpanFormat = @"dd\.hh\:mm\:ss",
+      TimeSpanWithMsFormat = @"hh\:mm\:ss\.fff",
+      TimeSpanWithDaysFormat = @"hh\:mm\:ss",
+      TimeSpanWithDaysAndMsFormat = @"hh\:mm\:ss\.fff";
   }
 }
