@@ -83,7 +83,7 @@ namespace BelleFen.Logging
       // The two 2s are the ": " after module and a two-column gap; e.g. indent 1 with a 6-letter
       // module leaves 88 - (2 + 6 + 4) = 76 columns.
       var
-        freeSpace = c_mainLength - (indentSpacing + readDescriptionLen + 2 + 2);
+        freeSpace = Math.Max(0, c_mainLength - (indentSpacing + readDescriptionLen + 2 + 2));
 
       var
         mainDescriptionFormat = String.Format(c_mainDescriptionFormatString, freeSpace);
