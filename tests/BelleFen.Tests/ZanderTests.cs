@@ -89,6 +89,21 @@ namespace BelleFen.Tests
 		}
 
 		[Fact]
+		public void Protocol4KeepsAccentedLettersInAString()
+		{
+			using (var server = new ZanderTestServer(4, Echo))
+			using (var connection = Open(server))
+			using (var request = new Packet("Echo"))
+			{
+				request.Parameters["name"] = "Zoë Müller";
+				using (var reply = connection.Send(request))
+				{
+					Assert.Equal("Zoë Müller", reply.Parameters["name"]);
+				}
+			}
+		}
+
+		[Fact]
 		public void Protocol6NegotiatesCompressionAndKeysThenRoundTrips()
 		{
 			using (var server = new ZanderTestServer(6, Echo))
