@@ -91,5 +91,23 @@ namespace BelleFen.Tests
 				LogManager.UnregisterFilter("template");
 			}
 		}
+
+		[Fact]
+		public void AnExceptionMessageHoldingBracesIsLoggedAsItIs()
+		{
+			RollingFiles.RollingMode = RollingFiles.RollingModeTypes.ProcessId;
+			var filtered = new List<string>();
+			LogManager.RegisterFilter("exception", item => filtered.Add(item.Text));
+			try
+			{
+				Log.WriteException(new InvalidOperationException("No share named {0} on {1}"));
+				Log.WaitForQueue();
+				Assert.Contains("System.InvalidOperationException: No share named {0} on {1}", filtered);
+			}
+			finally
+			{
+				LogManager.UnregisterFilter("exception");
+			}
+		}
 	}
 }
