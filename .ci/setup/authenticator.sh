@@ -47,6 +47,9 @@ CFG
 # A Samba account (not mapped to guest) whose password holds characters that the smb:// form percent-encodes.
 id erin >/dev/null 2>&1 || useradd -M -s /usr/sbin/nologin erin
 printf 'Se@cret:1\nSe@cret:1\n' | smbpasswd -c /etc/bellefen/smb.conf -s -a erin >/dev/null
+# One whose password holds characters that end a URL's user part or a double-quoted shell word.
+id frank >/dev/null 2>&1 || useradd -M -s /usr/sbin/nologin frank
+printf '%s\n' 'Fr%nk #"$1?' 'Fr%nk #"$1?' | smbpasswd -c /etc/bellefen/smb.conf -s -a frank >/dev/null
 printf '@ECHO OFF\r\nECHO Logon script of the BelleFen test network\r\nNET USE H: \\\\fs1.bellefen.test\\home\r\n' > /srv/bellefen/netlogon/logon.bat
 printf '@ECHO OFF\r\nECHO Common logon script\r\n' > /srv/bellefen/netlogon/common.bat
 echo "Files of the BelleFen test network" > /srv/bellefen/home/readme.txt

@@ -76,5 +76,17 @@ namespace BelleFen.Tests
 			script.State["password"] = "Se@cret:1";
 			Assert.True(script.ExecuteScript(silent: true));
 		}
+
+		[Fact]
+		public void AMountWithAPasswordOfShellCharactersReachesTheShare()
+		{
+			var batch = Path.Combine(Directory.CreateTempSubdirectory().FullName, "logon.bat");
+			File.WriteAllLines(batch, new[] { "net use H: \\\\127.0.0.1\\home" });
+			var script = new Script(Platforms.WinNT, batch);
+			// The second Samba account of .ci/setup/authenticator.sh.
+			script.State["username"] = "frank";
+			script.State["password"] = "Fr%nk #\"$1?";
+			Assert.True(script.ExecuteScript(silent: true));
+		}
 	}
 }
