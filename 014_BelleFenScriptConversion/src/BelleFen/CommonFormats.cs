@@ -51,7 +51,7 @@ namespace BelleFen
         /// <remarks>
         /// Example: 21.23:04:10
         /// </remarks>
-        public const string TimeSpanFormat = "dd.hh:mm:ss";
+        public const string TimeSpanFormat = "dd\\.hh\\:mm\\:ss";
 
         /// <summary>
         /// ISO 8601 format staggered time span format with millisenconds.
@@ -59,7 +59,7 @@ namespace BelleFen
         /// <remarks>
         /// Example: 23:04:10.476
         /// </remarks>
-        public const string TimeSpanWithMsFormat = "hh:mm:ss.fff";
+        public const string TimeSpanWithMsFormat = "hh\\:mm\\:ss\\.fff";
 
         /// <summary>
         /// ISO 8601 format staggered time span with days format.
@@ -67,7 +67,7 @@ namespace BelleFen
         /// <remarks>
         /// Example: 1440:04:10
         /// </remarks>
-        public const string TimeSpanWithDaysFormat = "hh:mm:ss";
+        public const string TimeSpanWithDaysFormat = "hh\\:mm\\:ss";
 
         /// <summary>
         /// ISO 8601 format staggered time span with days and millisenconds format.
@@ -75,6 +75,6 @@ namespace BelleFen
         /// <remarks>
         /// Example: 34560:04:10.476
         /// </remarks>
-        public const string TimeSpanWithDaysAndMsFormat = "hh:mm:ss.fff";
+        public const string TimeSpanWithDaysAndMsFormat = "hh\\:mm\\:ss\\.fff";
     }
 }
