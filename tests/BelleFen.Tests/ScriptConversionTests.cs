@@ -66,6 +66,12 @@ namespace BelleFen.Tests
 		}
 
 		[Fact]
+		public void ASetValueThatUsesAnotherVariableKeepsItsNameUnderSh()
+		{
+			Assert.Equal("Northwind Branch office", RunAsShellScript("SET OFFICE=Northwind", "SET SITE=%OFFICE% Branch office", "echo %SITE% > {0}"));
+		}
+
+		[Fact]
 		public void AMountWithThePasswordOfTheLogOnReachesTheShare()
 		{
 			var batch = Path.Combine(Directory.CreateTempSubdirectory().FullName, "logon.bat");
