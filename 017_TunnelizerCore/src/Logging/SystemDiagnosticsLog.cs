@@ -20,7 +20,7 @@ namespace Tunnelizer.Core.Logging
 
 		public void Error(Exception exception, string format, params object[] args)
 		{
-			WriteLine("ERROR: {0}", format);
+			WriteLine("ERROR: {0}", string.Format(format, args));
 
 			if (exception != null)
 			{
