@@ -364,6 +364,14 @@ namespace Gardalia.Tests
 			AssertSame("a.txt", "a.txt");
 		}
 
+		[Fact]
+		public void A_file_that_cannot_be_written_counts_only_as_not_restored()
+		{
+			Directory.CreateDirectory(Target("a.txt"));
+			AssertCounts("2", "1", RestoreDocs(1));
+			AssertSame(Path.Combine("sub", "b.bin"), Path.Combine("sub", "b.bin"));
+		}
+
 		private int Conflicts()
 		{
 			lock (_app.Events)
