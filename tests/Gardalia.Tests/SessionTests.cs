@@ -225,5 +225,29 @@ namespace Gardalia.Tests
 			Assert.True(SpinWait.SpinUntil(() => ServerFile("letter.txt").DataId != first, 90000));
 			Assert.Equal(System.IO.File.ReadAllBytes(letter), _fixture.Server.Backup.Data(ServerFile("letter.txt").DataId));
 		}
+
+		[Fact]
+		public void A_file_removed_while_the_host_was_stopped_is_deleted_on_the_server_at_the_next_start()
+		{
+			Program.Execute(_handler, CommandType.eStartUserSession);
+			string papers = MakeFolder("restart-papers");
+			string kept = Path.Combine(papers, "kept.txt");
+			string gone = Path.Combine(papers, "gone.txt");
+			System.IO.File.WriteAllText(kept, "stays on disk");
+			System.IO.File.WriteAllText(gone, "removed while stopped");
+			BackUp(papers);
+			Program.Execute(_handler, CommandType.eBackupRunManualScan);
+			Assert.True(SpinWait.SpinUntil(() => ServerFile("gone.txt") != null && ServerFile("gone.txt").DataId > 0 && ServerFile("kept.txt") != null && ServerFile("kept.txt").DataId > 0, 90000));
+			Program.Execute(_handler, CommandType.eStopUserSession);
+			System.IO.File.Delete(gone);
+
+			Facade.MainStartAsync();
+			Assert.Equal((int)VerifyResult.Verified, Facade.VerifyUserAndPassword("alice", "alice-pw"));
+			Assert.Equal(1, Facade.StartupShouldRunIntegrityCheck());
+			Facade.StartupDidFinish();
+			Program.Execute(_handler, CommandType.eStartUserSession);
+			Assert.True(SpinWait.SpinUntil(() => ServerFile("gone.txt").DeletedDate != DateTime.MinValue, 60000));
+			Assert.Equal(DateTime.MinValue, ServerFile("kept.txt").DeletedDate);
+		}
 	}
 }
