@@ -107,10 +107,10 @@ namespace Gardalia.UserSession.BackupFilter
 
         public void AbortScanAtPath(string path)
         {
-            // Prefix match: the running scan is interrupted when its path lies at or under the
-            // given path, compared without case.
+            // The running scan is interrupted when its path is the given path or lies under it,
+            // compared without case, so aborting "C:\Data" does not interrupt "C:\Data2".
             var abortContext = _currentFolderScanContext;
-            if (abortContext != null && abortContext.PathLock.Path.StartsWith(path, StringComparison.OrdinalIgnoreCase))
+            if (abortContext != null && (abortContext.PathLock.Path.Equals(path, StringComparison.OrdinalIgnoreCase) || abortContext.PathLock.Path.StartsWith(path.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
             {
                 abortContext.PathLock.Interrupt();
             }
