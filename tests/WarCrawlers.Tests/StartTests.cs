@@ -8,7 +8,7 @@ using Xunit;
 
 namespace WarCrawlers.Tests
 {
-	/// <summary>Issue 5: the game starts; title, credits and the settings scenes.</summary>
+	/// <summary>The game starts; title, credits and the settings scenes.</summary>
 	public class StartTests
 	{
 		static string Selected(TitleScene title)

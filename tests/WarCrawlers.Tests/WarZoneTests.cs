@@ -14,7 +14,7 @@ using Xunit;
 
 namespace WarCrawlers.Tests
 {
-	/// <summary>Issue 6: test mode, the war zone's crawlers and modules, the pause menu, victory.</summary>
+	/// <summary>Test mode, the war zone's crawlers and modules, the pause menu, victory.</summary>
 	public class WarZoneTests
 	{
 		/// <summary>Writes player N's slot 1 (the preset test mode loads): modules in a ring, action i.</summary>
@@ -128,7 +128,7 @@ namespace WarCrawlers.Tests
 			}
 		}
 
-		/// <summary>Issue 23: at a letterboxed 1024 x 768 the paused scene and its menu sit as at 1280 x 720, and the zone is whole after Resume.</summary>
+		/// <summary>At a letterboxed 1024 x 768 the paused scene and its menu sit as at 1280 x 720, and the zone is whole after Resume.</summary>
 		[Fact]
 		public void PauseMenuAndZoneFillTheLetterboxedViewport()
 		{
@@ -149,7 +149,7 @@ namespace WarCrawlers.Tests
 			}
 		}
 
-		/// <summary>Issue 23: a MetalSpitter shot's fragments are drawn where their bodies fly.</summary>
+		/// <summary>A MetalSpitter shot's fragments are drawn where their bodies fly.</summary>
 		[Fact]
 		public void MetalSpitFragmentsAreDrawnWhereTheyFly()
 		{

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace WarCrawlers.Tests
 {
-	/// <summary>Issue 6: build zone, war zone, pause menu and test mode. Player 4 plays on the keyboard.</summary>
+	/// <summary>Build zone, war zone, pause menu and test mode. Player 4 plays on the keyboard.</summary>
 	public class ZoneTests
 	{
 		const Keys Action1 = Keys.M, Action2 = Keys.N;
