@@ -67,7 +67,7 @@ namespace WarCrawlers.Actors.Weapons
 			this.Bullet = contentManager.Load<Bullet>("Composites/Projectiles/Bullet", true);
 			this.Bullet.IsVisibleTimer = 100f;
 			Bismuth.Framework.Particles.ParticleEmitterTree.Bind(this.Bullet, Game.WarZoneScene.ParticleSystems);
-			this._ammoCounter = NodeTree.Find<AmmoCounter>(this) as AmmoCounter;
+			this._ammoCounter = NodeTree.Find<AmmoCounter>(this);
 			this._ammoCounter.Initialize();
 			this._ammoCounter.Max = 50;
 			this._ammoCounter.Count = 50;

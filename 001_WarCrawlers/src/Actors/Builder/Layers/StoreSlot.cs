@@ -129,7 +129,7 @@ namespace WarCrawlers.Actors.Builder.Layers
             {
                 foreach (var data in preset.Weapons)
                 {
-                    Module mod = (Module)factories[data.Type].Create();
+                    Module mod = factories[data.Type].Create();
                     mod.Position = data.Position;
                     mod.Rotation = data.Rotation;
                     _host.Children.Add(mod);
