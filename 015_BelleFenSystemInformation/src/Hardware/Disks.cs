@@ -330,10 +330,10 @@ namespace BelleFen.SystemInformation.Hardware
 				m_name = (string)logicalDiskObject["Caption"];
 				m_driveType = (LogicalDriveType)logicalDiskObject["DriveType"];
 				m_fileSystem = logicalDiskObject["FileSystem"] != null ? (string)logicalDiskObject["FileSystem"] : "(unknown)";
-				m_free = (UInt64)(logicalDiskObject["FreeSpace"] != null ? (UInt64)logicalDiskObject["FreeSpace"] : 0);
-				m_mediaType = (MediaType)(logicalDiskObject["MediaType"] != null ? (MediaType)logicalDiskObject["MediaType"] : 0);
+				m_free = logicalDiskObject["FreeSpace"] != null ? (UInt64)logicalDiskObject["FreeSpace"] : 0;
+				m_mediaType = logicalDiskObject["MediaType"] != null ? (MediaType)logicalDiskObject["MediaType"] : 0;
 				m_purpose = (string)logicalDiskObject["Purpose"];
-				m_capacity = (UInt64)(logicalDiskObject["Size"] != null ? (UInt64)logicalDiskObject["Size"] : 0);
+				m_capacity = logicalDiskObject["Size"] != null ? (UInt64)logicalDiskObject["Size"] : 0;
 				m_status = (string)logicalDiskObject["Status"];
 				m_supportsDiskQuotas = logicalDiskObject["SupportsDiskQuotas"] != null ? (bool)logicalDiskObject["SupportsDiskQuotas"] : false;
 				m_supportsFileBasedCompression = logicalDiskObject["SupportsFileBasedCompression"] != null ? (bool)logicalDiskObject["SupportsFileBasedCompression"] : false;

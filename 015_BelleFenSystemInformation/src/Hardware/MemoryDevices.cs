@@ -118,7 +118,7 @@ namespace BelleFen.SystemInformation.Hardware
 				m_type = (MemoryType)managementObject["MemoryType"];
 
 				// A missing Speed becomes 0 and is shown as "(unknown)".
-				uint speed = (uint)(managementObject["Speed"] != null ? (uint)managementObject["Speed"] : 0);
+				uint speed = managementObject["Speed"] != null ? (uint)managementObject["Speed"] : 0;
 
 				// Values of 66 and up are read as MHz, smaller ones as an access time in ns. So
 				// 1333 gives "1,333 Mhz" and 60 gives "60 ns".
