@@ -69,15 +69,15 @@ namespace WarCrawlers.Actors.Weapons
                 this._plasmaExplosionEmitter.Position = Vector2.Transform(hitPoint, Matrix.Invert(this.WorldTransform));
 				NodeTree.UpdateWorldValues(this._plasmaExplosionEmitter);
 				this._plasmaExplosionEmitter.Emit();
-				float num = Vector2.Distance(worldPosition, hitPoint);
-				float num2 = 60f;
+				float hitDistance = Vector2.Distance(worldPosition, hitPoint);
+				float rayStart = 60f;
 
-                if (num > num2)
+                if (hitDistance > rayStart)
 				{
 					FusionRay fusionRay = NodeTree.Clone<FusionRay>(this.FusionRay);
-					fusionRay.Position = worldPosition + ray.Direction * num2;
+					fusionRay.Position = worldPosition + ray.Direction * rayStart;
 					fusionRay.Rotation = worldRotation + MathHelper.PiOver2;
-					fusionRay.ScaleY = (num - num2) / 10f;
+					fusionRay.ScaleY = (hitDistance - rayStart) / 10f;
 					fusionRay.Body.Position = (fusionRay.Body.PreviousPosition = fusionRay.Position);
 					fusionRay.Disappear = base.Game.ContentManager.Load<Animation>("Animations/Projectiles/FusionRay#Disappear", true);
 					fusionRay.Disappear.Bind(fusionRay);
@@ -111,8 +111,8 @@ namespace WarCrawlers.Actors.Weapons
 		private Vector2 GetHitPoint(Ray2 ray, out Actor hitTarget)
 		{
 			hitTarget = null;
-			Vector2 vector = ray.Position + ray.Direction * 3000f;
-			float num = float.MaxValue;
+			Vector2 hitPoint = ray.Position + ray.Direction * 3000f;
+			float nearestDistance = float.MaxValue;
 			List<Bismuth.Framework.Physics.PhysicsBody> fixedBodies = this.Game.WarZoneScene.CollisionManager.FixedBodies;
 			
             for (int i = 0; i < fixedBodies.Count; i++)
@@ -123,15 +123,15 @@ namespace WarCrawlers.Actors.Weapons
                 if (circleShape != null)
 				{
 					BoundingCircle boundingCircle = new BoundingCircle(physicsBody.Position, circleShape.Radius);
-					float num2 = Vector2.DistanceSquared(boundingCircle.Center, ray.Position) - boundingCircle.Radius * boundingCircle.Radius;
+					float bodyDistance = Vector2.DistanceSquared(boundingCircle.Center, ray.Position) - boundingCircle.Radius * boundingCircle.Radius;
 					
-                    if (num2 < num)
+                    if (bodyDistance < nearestDistance)
 					{
-						float? num3 = ray.Intersects(boundingCircle);
-						if (num3.HasValue && num3.Value > 0f)
+						float? bodyHit = ray.Intersects(boundingCircle);
+						if (bodyHit.HasValue && bodyHit.Value > 0f)
 						{
-							vector = ray.Position + ray.Direction * num3.Value;
-							num = num2;
+							hitPoint = ray.Position + ray.Direction * bodyHit.Value;
+							nearestDistance = bodyDistance;
 						}
 					}
 				}
@@ -153,17 +153,17 @@ namespace WarCrawlers.Actors.Weapons
 							{
 								CirclePrimitive circlePrimitive = module.Circles[k];
 								BoundingCircle boundingCircle2 = new BoundingCircle(circlePrimitive.WorldPosition, circlePrimitive.Radius);
-								float num4 = Vector2.DistanceSquared(boundingCircle2.Center, ray.Position) - boundingCircle2.Radius * boundingCircle2.Radius;
+								float circleDistance = Vector2.DistanceSquared(boundingCircle2.Center, ray.Position) - boundingCircle2.Radius * boundingCircle2.Radius;
 								
-                                if (num4 < num)
+                                if (circleDistance < nearestDistance)
 								{
-									float? num5 = ray.Intersects(boundingCircle2);
+									float? circleHit = ray.Intersects(boundingCircle2);
 									
-                                    if (num5.HasValue && num5.Value > 0f)
+                                    if (circleHit.HasValue && circleHit.Value > 0f)
 									{
-										vector = ray.Position + ray.Direction * num5.Value;
+										hitPoint = ray.Position + ray.Direction * circleHit.Value;
 										hitTarget = module;
-										num = num4;
+										nearestDistance = circleDistance;
 									}
 								}
 							}
@@ -171,23 +171,23 @@ namespace WarCrawlers.Actors.Weapons
 					}
 
                     BoundingCircle boundingCircle3 = new BoundingCircle(warCrawler.CoreCollision.WorldPosition, warCrawler.CoreCollision.Radius);
-					float num6 = Vector2.DistanceSquared(boundingCircle3.Center, ray.Position) - boundingCircle3.Radius * boundingCircle3.Radius;
+					float coreDistance = Vector2.DistanceSquared(boundingCircle3.Center, ray.Position) - boundingCircle3.Radius * boundingCircle3.Radius;
 
-					if (num6 < num)
+					if (coreDistance < nearestDistance)
 					{
-						float? num7 = ray.Intersects(boundingCircle3);
+						float? coreHit = ray.Intersects(boundingCircle3);
 						
-                        if (num7.HasValue && num7.Value > 0f)
+                        if (coreHit.HasValue && coreHit.Value > 0f)
 						{
-							vector = ray.Position + ray.Direction * num7.Value;
+							hitPoint = ray.Position + ray.Direction * coreHit.Value;
 							hitTarget = warCrawler;
-							num = num6;
+							nearestDistance = coreDistance;
 						}
 					}
 				}
 			}
 
-            return vector;
+            return hitPoint;
 		}
     }
 }
