@@ -31,15 +31,15 @@ namespace WarCrawlers.Actors.LegBehaviors
 
 		public void Update(GameTime gameTime)
 		{
-			Vector2 vector = MathUtil.Skew(this._leg.Crawler.Body.Velocity);
-			bool flag = MathUtil.Cross(vector, this._leg.Crawler.WorldPosition - this._leg.WorldPosition) < 0f;
-			bool flag2 = MathUtil.Cross(vector, this._leg.WorldPosition - this._leg.FootPosition) < 0f;
+			Vector2 velocityNormal = MathUtil.Skew(this._leg.Crawler.Body.Velocity);
+			bool legBehindCrawler = MathUtil.Cross(velocityNormal, this._leg.Crawler.WorldPosition - this._leg.WorldPosition) < 0f;
+			bool footBehindLeg = MathUtil.Cross(velocityNormal, this._leg.WorldPosition - this._leg.FootPosition) < 0f;
         
-            if (!flag && this._leg.PrevLeg.IsHolding && this._leg.NextLeg.IsHolding)
+            if (!legBehindCrawler && this._leg.PrevLeg.IsHolding && this._leg.NextLeg.IsHolding)
 			{
 				Matrix invert = Matrix.Invert(this._leg.WorldTransform);
-				Vector2 vector2 = Vector2.Transform(this._leg.FootPosition, invert);
-				Polar2 polar = Polar2.CreateFromVector(vector2);
+				Vector2 localFootPosition = Vector2.Transform(this._leg.FootPosition, invert);
+				Polar2 polar = Polar2.CreateFromVector(localFootPosition);
 				
                 if (polar.Theta < this._minAngle)
 				{
@@ -54,18 +54,18 @@ namespace WarCrawlers.Actors.LegBehaviors
 				}
 			}
 			
-            if (flag2)
+            if (footBehindLeg)
 			{
-				float num = Vector2.DistanceSquared(this._leg.WorldPosition, this._leg.FootPosition);
+				float footDistanceSquared = Vector2.DistanceSquared(this._leg.WorldPosition, this._leg.FootPosition);
 				
-                if (num > this._outerRadius * this._outerRadius + 1f && this._leg.PrevLeg.IsHolding && this._leg.NextLeg.IsHolding)
+                if (footDistanceSquared > this._outerRadius * this._outerRadius + 1f && this._leg.PrevLeg.IsHolding && this._leg.NextLeg.IsHolding)
 				{
 					this.IsFinished = true;
 					this._leg.IsHolding = false;
 					return;
 				}
 				
-                if (num > this._outerRadiusMax * this._outerRadiusMax)
+                if (footDistanceSquared > this._outerRadiusMax * this._outerRadiusMax)
 				{
 					this.IsFinished = true;
 					this._leg.IsHolding = false;
