@@ -8,45 +8,45 @@ namespace WarCrawlers
     {
         public static float Lerp(float value1, float value2, float amount)
         {
-            float num = value2 - value1;
+            float difference = value2 - value1;
 
-            if (Math.Abs(num) > MathHelper.Pi)
+            if (Math.Abs(difference) > MathHelper.Pi)
             {
-                if (num < 0.0f)
+                if (difference < 0.0f)
                 {
-                    num += MathHelper.TwoPi;
+                    difference += MathHelper.TwoPi;
                 }
                 else
                 {
-                    num -= MathHelper.TwoPi;
+                    difference -= MathHelper.TwoPi;
                 }
             }
 
-            return MathHelper.WrapAngle(value1 + num * amount);
+            return MathHelper.WrapAngle(value1 + difference * amount);
         }
 
         public static float Towards(float value, float target, float step)
         {
-            float num = target - value;
+            float difference = target - value;
 
-            if (Math.Abs(num) > MathHelper.Pi)
+            if (Math.Abs(difference) > MathHelper.Pi)
             {
-                if (num < 0.0f)
+                if (difference < 0.0f)
                 {
-                    num += MathHelper.TwoPi;
+                    difference += MathHelper.TwoPi;
                 }
                 else
                 {
-                    num -= MathHelper.TwoPi;
+                    difference -= MathHelper.TwoPi;
                 }
             }
 
-            if (Math.Abs(num) < step)
+            if (Math.Abs(difference) < step)
             {
                 return target;
             }
 
-            if (num < 0.0f)
+            if (difference < 0.0f)
             {
                 value -= step;
             }
