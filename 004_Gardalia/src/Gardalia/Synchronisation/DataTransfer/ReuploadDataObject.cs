@@ -257,19 +257,19 @@ namespace Gardalia.Synchronisation.DataTransfer
 
             ResetTimeouts();
 
-            var francium = _synchronisationHandler.Bufferpool.GetNextFreeBuffer();
+            var buffer = _synchronisationHandler.Bufferpool.GetNextFreeBuffer();
 
             // The block size is at least one pooled buffer long and otherwise a hundredth of the
             // file, rounded down to a whole number of buffers. With a 1 MiB buffer and a 250 MiB
             // file, 2.5 MiB becomes 2 MiB. Reads always advance by a whole buffer until the last
             // one, so the boundary test below can only hit block edges.
-            var blockSize = Math.Max(francium.Buffer.Length, size / 100);
+            var blockSize = Math.Max(buffer.Buffer.Length, size / 100);
 
-            if (blockSize % francium.Buffer.Length != 0)
+            if (blockSize % buffer.Buffer.Length != 0)
             {
-                var blocks = (int)(blockSize / francium.Buffer.Length);
+                var blocks = (int)(blockSize / buffer.Buffer.Length);
 
-                blockSize = blocks * francium.Buffer.Length;
+                blockSize = blocks * buffer.Buffer.Length;
             }
 
             LogEvent("Checksum does not match, generating signatures");
@@ -286,14 +286,14 @@ namespace Gardalia.Synchronisation.DataTransfer
                 {
                     // The last read is cut to the bytes left, so nothing past the server's size is
                     // hashed.
-                    var tomax = (i + francium.Buffer.Length) < size ? francium.Buffer.Length : (int)(size - i);
+                    var tomax = (i + buffer.Buffer.Length) < size ? buffer.Buffer.Length : (int)(size - i);
 
-                    var read = inputFileStream.Read(francium.Buffer, 0, tomax);
+                    var read = inputFileStream.Read(buffer.Buffer, 0, tomax);
 
                     if (read == 0)
                         break;
 
-                    calculated = Crc32Calc.GetCrcValue(calculated, 0, francium.Buffer, (uint)read);
+                    calculated = Crc32Calc.GetCrcValue(calculated, 0, buffer.Buffer, (uint)read);
 
                     i += read;
 
@@ -313,7 +313,7 @@ namespace Gardalia.Synchronisation.DataTransfer
             {
                 // The buffer goes back to the pool before the abort check, so an abort does not keep
                 // it.
-                francium.Dispose();
+                buffer.Dispose();
             }
 
             if (Aborted)
@@ -1015,7 +1015,7 @@ namespace Gardalia.Synchronisation.DataTransfer
                     return 0;
                 }
 
-                long fuckingwindows = 0;
+                long sum = 0;
                 short count = 0;
                 // Only slots holding a sample (not -1) are averaged, so a part-filled ring is not
                 // pulled down.
@@ -1023,12 +1023,12 @@ namespace Gardalia.Synchronisation.DataTransfer
                 {
                     if (rollingBps[i] >= 0)
                     {
-                        fuckingwindows += rollingBps[i];
+                        sum += rollingBps[i];
                         count++;
                     }
                 }
 
-                var calc = count == 0 ? 0 : (fuckingwindows / count);
+                var calc = count == 0 ? 0 : (sum / count);
 
                 return calc < 0 ? 0 : calc;
             }
