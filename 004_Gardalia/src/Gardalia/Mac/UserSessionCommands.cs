@@ -557,9 +557,9 @@ namespace Gardalia.Mac
 				GetDisplayBytes(sender.CurrentPosition),
 				GetDisplayBytes(sender.TotalSize));
 
-			GardaliaFileData lele = LanveVan.Startup.UserSession.MetadataHandler.GetFileDataByPath(sender.Path);
+			GardaliaFileData fileData = LanveVan.Startup.UserSession.MetadataHandler.GetFileDataByPath(sender.Path);
 			ResponseHandler.ResponseStart(ResponseType.eDownloadProgressUpdate, 0);
-			ResponseHandler.ResponseSetArgument("identifier", lele.Id);
+			ResponseHandler.ResponseSetArgument("identifier", fileData.Id);
 			ResponseHandler.ResponseSetIntArgument("percent", sender.PercentComplete);
 			ResponseHandler.ResponseSetArgument("speed", string.Format ("{0:###,###,###,##0.00} %@", (double)sender.CurrentBps/1024.0));
 			ResponseHandler.ResponseSetArgument("position", display);
@@ -577,19 +577,19 @@ namespace Gardalia.Mac
 		{
                 Logging.LogVerbose("DownloadTransferFinished (path = \"{0}\", didcomplete = {1}, reason = {2})", sender.Path, didcomplete, reason);
 
-			GardaliaFileData lele = LanveVan.Startup.UserSession.MetadataHandler.GetFileDataByPath(sender.Path);
+			GardaliaFileData fileData = LanveVan.Startup.UserSession.MetadataHandler.GetFileDataByPath(sender.Path);
 
 			sender.TransferFinished -= DownloadTransferFinished;
 			sender.ProgressChanged -= DownloadProgressChanged;
 
 			ResponseHandler.ResponseStart(ResponseType.eDownloadProgressFinished, 0);
-			ResponseHandler.ResponseSetArgument("identifier", lele.Id);
+			ResponseHandler.ResponseSetArgument("identifier", fileData.Id);
 			ResponseHandler.ResponseSetIntArgument("didcomplete", didcomplete ? 1 : 0);
 			ResponseHandler.ResponseSetIntArgument("reason", (int)reason);
 			ResponseHandler.ResponseExecute();
             ResponseHandler.ResponseExecuteCompleted();
 
-			_transferList.Remove (lele.Id);
+			_transferList.Remove (fileData.Id);
 
 			if (didcomplete)
 			{
@@ -597,12 +597,12 @@ namespace Gardalia.Mac
                 // The file data is loaded again by Id after completion. The file may have been
                 // deleted or moved during the download, and an open request is sent only for a
                 // file that still exists, using its current path.
-                GardaliaFileData leleFinal = LanveVan.Startup.UserSession.MetadataHandler.LoadFileData(lele.Id);
+                GardaliaFileData currentFileData = LanveVan.Startup.UserSession.MetadataHandler.LoadFileData(fileData.Id);
 
-                if (leleFinal != null && !leleFinal.Deleted)
+                if (currentFileData != null && !currentFileData.Deleted)
                 {
                     ResponseHandler.ResponseStart(ResponseType.eOpenFile, 0);
-                    ResponseHandler.ResponseSetArgument("filename", leleFinal.Path);
+                    ResponseHandler.ResponseSetArgument("filename", currentFileData.Path);
                     ResponseHandler.ResponseExecute();
                     ResponseHandler.ResponseExecuteCompleted();
                 }    
@@ -615,9 +615,9 @@ namespace Gardalia.Mac
 				GetDisplayBytes(sender.CurrentPosition),
 				GetDisplayBytes(sender.TotalSize));
 
-			GardaliaFileData lele = LanveVan.Startup.UserSession.MetadataHandler.GetFileDataByPath(sender.Path);
+			GardaliaFileData fileData = LanveVan.Startup.UserSession.MetadataHandler.GetFileDataByPath(sender.Path);
 			ResponseHandler.ResponseStart(ResponseType.eUploadProgressUpdate, 0);
-			ResponseHandler.ResponseSetArgument("identifier", lele.Id);
+			ResponseHandler.ResponseSetArgument("identifier", fileData.Id);
 			ResponseHandler.ResponseSetIntArgument("percent", sender.PercentComplete);
 			ResponseHandler.ResponseSetArgument("speed", string.Format ("{0:###,###,###,##0.00} %@", (double)sender.CurrentBps/1024.0));
 			ResponseHandler.ResponseSetArgument("position", display);
@@ -631,19 +631,19 @@ namespace Gardalia.Mac
 		/// </summary>
 		private void UploadTransferFinished (IDataTransferObject sender, bool didcomplete, TransferFailedReason reason)
 		{
-			GardaliaFileData lele = LanveVan.Startup.UserSession.MetadataHandler.GetFileDataByPath(sender.Path);
+			GardaliaFileData fileData = LanveVan.Startup.UserSession.MetadataHandler.GetFileDataByPath(sender.Path);
 
 			sender.TransferFinished -= UploadTransferFinished;
 			sender.ProgressChanged -= UploadProgressChanged;
 
 			ResponseHandler.ResponseStart(ResponseType.eUploadProgressFinished, 0);
-			ResponseHandler.ResponseSetArgument("identifier", lele.Id);
+			ResponseHandler.ResponseSetArgument("identifier", fileData.Id);
 			ResponseHandler.ResponseSetIntArgument("didcomplete", didcomplete ? 1 : 0);
 			ResponseHandler.ResponseSetIntArgument("reason", (int)reason);
 			ResponseHandler.ResponseExecute();
             ResponseHandler.ResponseExecuteCompleted();
 
-			_transferList.Remove (lele.Id);
+			_transferList.Remove (fileData.Id);
 		}
 
 		/// <summary>
