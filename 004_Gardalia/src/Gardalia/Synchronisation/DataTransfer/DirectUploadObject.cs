@@ -757,12 +757,12 @@ namespace Gardalia.Synchronisation.DataTransfer {
             if ((_uploaddetails.Checksum != (long)(ulong)_checksum) && (_uploaddetails.Checksum != (long)(ulong)_oldchecksum)) {
                 return HandleChecksumMismatch(_uploaddetails);
             }
-            var fileofwhichiamthinking = _usersession.MetadataHandler.LoadFileData(_fileid);
-            if ((fileofwhichiamthinking != null) && (!fileofwhichiamthinking.Deleted)) {
-                fileofwhichiamthinking.Checksum = (ulong)_uploaddetails.PartialChecksum;
-                _usersession.MetadataHandler.SaveFileData(fileofwhichiamthinking);
+            var filedata = _usersession.MetadataHandler.LoadFileData(_fileid);
+            if ((filedata != null) && (!filedata.Deleted)) {
+                filedata.Checksum = (ulong)_uploaddetails.PartialChecksum;
+                _usersession.MetadataHandler.SaveFileData(filedata);
             }
-            if (fileofwhichiamthinking == null) {
+            if (filedata == null) {
                 if (TransferFinished != null) {
                     TransferFinished(this, false, TransferFailedReason.FileDeleted);
                 }
@@ -772,10 +772,10 @@ namespace Gardalia.Synchronisation.DataTransfer {
             if (!finishFile) {
                 // This dereferences the reloaded record, so it relies on that record still
                 // existing at this point.
-                var finalisefile = new DataFinalizer(_uploaddetails.DataId, _uploadcomplete, true, fileofwhichiamthinking.Id, fileofwhichiamthinking.Backup);
+                var finalisefile = new DataFinalizer(_uploaddetails.DataId, _uploadcomplete, true, filedata.Id, filedata.Backup);
                 _message = new Message(MessageCode.FinalizeFileData, finalisefile);
             } else {
-                var finalisefile = new DataFinalizer(_uploaddetails.DataId, _uploadcomplete, true, fileofwhichiamthinking.Id, fileofwhichiamthinking.Backup);
+                var finalisefile = new DataFinalizer(_uploaddetails.DataId, _uploadcomplete, true, filedata.Id, filedata.Backup);
                 var transmittables = new List<ITransmittable>();
                 transmittables.Add(finalisefile);
                 transmittables.Add(_pud);
@@ -977,8 +977,8 @@ namespace Gardalia.Synchronisation.DataTransfer {
             }
         }
         private bool FileDeleted() {
-            var fileofwhichiamthinking = _usersession.MetadataHandler.LoadFileData(_fileid);
-            if ((fileofwhichiamthinking == null) || fileofwhichiamthinking.Deleted) {
+            var filedata = _usersession.MetadataHandler.LoadFileData(_fileid);
+            if ((filedata == null) || filedata.Deleted) {
                 if (TransferFinished != null) {
                     TransferFinished(this, false, TransferFailedReason.FileDeleted);
                 }
@@ -988,7 +988,7 @@ namespace Gardalia.Synchronisation.DataTransfer {
                     TransferFinished(this, false, TransferFailedReason.FileChanged);
                 }
                 LogEvent("Queuing DownSyncDelete to resolve this");
-                Transmit(new SyncItem(new DownSyncFileDeleteObject(_usersession, new FileId(_fileid, fileofwhichiamthinking.Backup))), true);
+                Transmit(new SyncItem(new DownSyncFileDeleteObject(_usersession, new FileId(_fileid, filedata.Backup))), true);
                 _message = null;
                 ReQueue();
             }
@@ -1053,11 +1053,11 @@ namespace Gardalia.Synchronisation.DataTransfer {
             return true;
         }
         private void UpdateDataId(long dataid) {
-            var fileofwhichiamthinking = _usersession.MetadataHandler.LoadFileData(_fileid);
-            if (fileofwhichiamthinking != null) {
-                fileofwhichiamthinking.DataId = dataid;
-                fileofwhichiamthinking.Checksum = 0;
-                _usersession.MetadataHandler.SaveFileData(fileofwhichiamthinking);
+            var filedata = _usersession.MetadataHandler.LoadFileData(_fileid);
+            if (filedata != null) {
+                filedata.DataId = dataid;
+                filedata.Checksum = 0;
+                _usersession.MetadataHandler.SaveFileData(filedata);
             }
         }
         private void ClearCachedFile(UploadDetails details) {
@@ -1114,13 +1114,13 @@ namespace Gardalia.Synchronisation.DataTransfer {
                     }
                 }
             }
-            var fileofwhichiamthinking = _usersession.MetadataHandler.LoadFileData(_fileid);
-            if ((fileofwhichiamthinking != null) && (!fileofwhichiamthinking.Deleted)) {
-                fileofwhichiamthinking.Checksum = 0;
+            var filedata = _usersession.MetadataHandler.LoadFileData(_fileid);
+            if ((filedata != null) && (!filedata.Deleted)) {
+                filedata.Checksum = 0;
                 // Once the cache is handled, the upload change entries and the checksum are
                 // removed, so this file is not picked up for upload again.
-                fileofwhichiamthinking.RemoveAllChangeTypes(ChangeType.Upload);
-                _usersession.MetadataHandler.SaveFileData(fileofwhichiamthinking);
+                filedata.RemoveAllChangeTypes(ChangeType.Upload);
+                _usersession.MetadataHandler.SaveFileData(filedata);
             }
         }
         public bool IsPartialTransfer {
