@@ -156,35 +156,35 @@ namespace Gardalia.Synchronisation.Queues
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private bool gu;
+        private bool _enableTimeFilter;
         public bool EnableTimeFilter
         {
-            get { return gu; }
-            set { gu = value; }
+            get { return _enableTimeFilter; }
+            set { _enableTimeFilter = value; }
         }
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private bool gv;
+        private bool _paused;
         public bool Paused
         {
-            get { return gv; }
-            set { gv = value; }
+            get { return _paused; }
+            set { _paused = value; }
         }
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private bool gw;
+        private bool _canIdle;
         public bool CanIdle
         {
-            get { return gw; }
-            set { gw = value; }
+            get { return _canIdle; }
+            set { _canIdle = value; }
         }
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private bool gx;
+        private bool _reorderQueue;
         /// <summary>
         /// true if we are to reorder queue based on new entries
         /// </summary>
         public bool ReorderQueue
         {
-            get { return gx; }
-            set { gx = value; }
+            get { return _reorderQueue; }
+            set { _reorderQueue = value; }
         }
 
         private SynchronisationHandler SynchronisationHandler
@@ -370,18 +370,18 @@ namespace Gardalia.Synchronisation.Queues
 
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private long gy = 0;
+        private long _totalSize = 0;
         public long TotalSize 
         {
-            get { return gy; }
-            private set { gy = value; }
+            get { return _totalSize; }
+            private set { _totalSize = value; }
         }
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private long gz = 0;
+        private long _totalTransfered = 0;
         public long TotalTransfered
         {
-            get { return gz; }
-            private set { gz = value; }
+            get { return _totalTransfered; }
+            private set { _totalTransfered = value; }
         }
 
         /// <summary>
