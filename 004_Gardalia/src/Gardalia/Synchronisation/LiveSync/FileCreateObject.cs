@@ -199,11 +199,11 @@ namespace Gardalia.Synchronisation.LiveSync
             // seems to turn this object into the downsync in place, and it is queued separately
             // only if that fails.
             var serverfile = new File(msg.Data[0]);
-            SyncObject sme = serverfile.Type == FileType.File ? (SyncObject)new DownSyncFileUpdateObject(_usersession, new FileId(serverfile.Id, serverfile.Backup)) : 
+            SyncObject update = serverfile.Type == FileType.File ? (SyncObject)new DownSyncFileUpdateObject(_usersession, new FileId(serverfile.Id, serverfile.Backup)) : 
                                                                 new DownSyncFolderUpdateObject(_usersession, new FileId(serverfile.Id, serverfile.Backup));
 
-            if (!Morph(sme, new Message(MessageCode.FileDetails, serverfile)))
-                Transmit(new SyncItem(sme), true);
+            if (!Morph(update, new Message(MessageCode.FileDetails, serverfile)))
+                Transmit(new SyncItem(update), true);
 
             return true;
         }
@@ -258,10 +258,10 @@ namespace Gardalia.Synchronisation.LiveSync
                     // be merged, so the local item moves to a new id.
                     if (local.Type == files[0].Type)
                     {
-                        SyncObject sme = local.Type == FileType.File ?    (SyncObject)new DownSyncFileUpdateObject(_usersession, new FileId(_file.Id, _file.Backup)) :
+                        SyncObject update = local.Type == FileType.File ?    (SyncObject)new DownSyncFileUpdateObject(_usersession, new FileId(_file.Id, _file.Backup)) :
                                                                         (SyncObject)new DownSyncFolderUpdateObject(_usersession, new FileId(_file.Id, this._file.Backup));
-                        if (!Morph(sme, new Message(MessageCode.FileDetails, files[0])))
-                            Transmit(new SyncItem(sme));
+                        if (!Morph(update, new Message(MessageCode.FileDetails, files[0])))
+                            Transmit(new SyncItem(update));
                     }
                     else
                         ChangeId(local);
@@ -286,20 +286,20 @@ namespace Gardalia.Synchronisation.LiveSync
                         else
                         {
                             LogEvent("Downsyncing to resolve conflict");
-                            SyncObject sme = files[0].Type == FileType.File ?    (SyncObject)new DownSyncFileUpdateObject(_usersession, new FileId(files[0].Id, files[0].Backup)) :
+                            SyncObject update = files[0].Type == FileType.File ?    (SyncObject)new DownSyncFileUpdateObject(_usersession, new FileId(files[0].Id, files[0].Backup)) :
                                                                                 (SyncObject)new DownSyncFolderUpdateObject(_usersession, new FileId(files[0].Id, files[0].Backup));
-                            if (!Morph(sme, new Message(MessageCode.FileDetails, files[0])))
-                                Transmit(new SyncItem(sme));
+                            if (!Morph(update, new Message(MessageCode.FileDetails, files[0])))
+                                Transmit(new SyncItem(update));
                         }
                     }
                     else
                     {
                         LogEvent("Forcing a downsync");
 
-                        SyncObject sme = files[0].Type == FileType.File ?     (SyncObject)new DownSyncFileUpdateObject(_usersession, new FileId(files[0].Id, files[0].Backup)) :
+                        SyncObject update = files[0].Type == FileType.File ?     (SyncObject)new DownSyncFileUpdateObject(_usersession, new FileId(files[0].Id, files[0].Backup)) :
                                                                               (SyncObject)new DownSyncFolderUpdateObject(_usersession, new FileId(files[0].Id, files[0].Backup));
-                        if (!Morph(sme, new Message(MessageCode.FileDetails, files[0])))
-                            Transmit(new SyncItem(sme));
+                        if (!Morph(update, new Message(MessageCode.FileDetails, files[0])))
+                            Transmit(new SyncItem(update));
 
                         // The other local item still owns the server id, so this create is retried
                         // later from rebuilt metadata.
@@ -318,10 +318,10 @@ namespace Gardalia.Synchronisation.LiveSync
                 {
                     if (StringsMatch(file.Id, _file.Id))
                     {
-                        SyncObject sme = file.Type == FileType.File ?     (SyncObject)new DownSyncFileUpdateObject(_usersession, new FileId(file.Id, file.Backup)) :
+                        SyncObject update = file.Type == FileType.File ?     (SyncObject)new DownSyncFileUpdateObject(_usersession, new FileId(file.Id, file.Backup)) :
                                                                           (SyncObject)new DownSyncFolderUpdateObject(_usersession, new FileId(file.Id, file.Backup));
-                        if (!Morph(sme, new Message(MessageCode.FileDetails, file)))
-                            Transmit(new SyncItem(sme));
+                        if (!Morph(update, new Message(MessageCode.FileDetails, file)))
+                            Transmit(new SyncItem(update));
 
                         return true;
                     }
@@ -334,10 +334,10 @@ namespace Gardalia.Synchronisation.LiveSync
                 {
                     LogEvent("clashFile != null");
 
-                    SyncObject sme = serverFile.Type == FileType.File ?   (SyncObject)new DownSyncFileUpdateObject(_usersession, new FileId(serverFile.Id, serverFile.Backup)) :
+                    SyncObject update = serverFile.Type == FileType.File ?   (SyncObject)new DownSyncFileUpdateObject(_usersession, new FileId(serverFile.Id, serverFile.Backup)) :
                                                                           (SyncObject)new DownSyncFolderUpdateObject(_usersession, new FileId(serverFile.Id, serverFile.Backup));
-                    if (!Morph(sme, new Message(MessageCode.FileDetails, serverFile)))
-                        Transmit(new SyncItem(sme));
+                    if (!Morph(update, new Message(MessageCode.FileDetails, serverFile)))
+                        Transmit(new SyncItem(update));
 
                     _message = null;
 
@@ -376,10 +376,10 @@ namespace Gardalia.Synchronisation.LiveSync
                 {
                     if (local.Type == mergeWith.Type)
                     {
-                        SyncObject sme = _file.Type == FileType.File ? (SyncObject)new DownSyncFileUpdateObject(_usersession, new FileId(_file.Id, _file.Backup)) :
+                        SyncObject update = _file.Type == FileType.File ? (SyncObject)new DownSyncFileUpdateObject(_usersession, new FileId(_file.Id, _file.Backup)) :
                                                                        (SyncObject)new DownSyncFolderUpdateObject(_usersession, new FileId(_file.Id, _file.Backup));
-                        if (!Morph(sme, new Message(MessageCode.FileDetails, mergeWith)))
-                            Transmit(new SyncItem(sme));
+                        if (!Morph(update, new Message(MessageCode.FileDetails, mergeWith)))
+                            Transmit(new SyncItem(update));
                     }
                     else
                         ChangeId(local);
@@ -544,10 +544,10 @@ namespace Gardalia.Synchronisation.LiveSync
             {
                 LogEvent("Cannot create a duplicate when a file already exists");
 
-                SyncObject sme = serverFile.Type == FileType.File ?   (SyncObject)new DownSyncFileUpdateObject(_usersession, new FileId(serverFile.Id, serverFile.Backup)) :
+                SyncObject update = serverFile.Type == FileType.File ?   (SyncObject)new DownSyncFileUpdateObject(_usersession, new FileId(serverFile.Id, serverFile.Backup)) :
                                                                       (SyncObject)new DownSyncFolderUpdateObject(_usersession, new FileId(serverFile.Id, serverFile.Backup));
-                if (!Morph(sme, new Message(MessageCode.FileDetails, serverFile)))
-                    Transmit(new SyncItem(sme), true);
+                if (!Morph(update, new Message(MessageCode.FileDetails, serverFile)))
+                    Transmit(new SyncItem(update), true);
 
                 return true;
             }
