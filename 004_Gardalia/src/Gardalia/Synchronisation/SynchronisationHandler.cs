@@ -3524,11 +3524,11 @@ namespace Gardalia.Synchronisation
 			{
 				for(int i = 0; i < items.Length; i++)
 				{
-					var soj = items[i] as SyncObject;
-					if(soj == null)
+					var syncObject = items[i] as SyncObject;
+					if(syncObject == null)
 						continue;
-					soj.SetUserSession(_usersession);
-					syncObjects.Add(soj);
+					syncObject.SetUserSession(_usersession);
+					syncObjects.Add(syncObject);
 				}
 				_usersession.Config.SyncStart = _usersession.Config.PreSyncTime;
 				_commsqueue.AddItemBatch(syncObjects.ToArray());
