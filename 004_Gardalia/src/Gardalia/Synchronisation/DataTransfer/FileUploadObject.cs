@@ -1303,8 +1303,8 @@ namespace Gardalia.Synchronisation.DataTransfer
 			// the server record.
 			if (msg.Data.Length > 1)
 			{
-				File issue = new File(msg.Data[1]);
-				_filedata.RowVersion = (byte[])issue.RowVersion.Clone();
+				File serverFile = new File(msg.Data[1]);
+				_filedata.RowVersion = (byte[])serverFile.RowVersion.Clone();
 				_usersession.MetadataHandler.SaveFileDataReal(_filedata);
 			}
 			
