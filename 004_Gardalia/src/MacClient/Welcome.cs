@@ -553,7 +553,7 @@ namespace MacClient
         {
             ResponseHandler.ResponseStart(ResponseType.eUserKeyExists);
             ResponseHandler.ResponseSetArgument("Username", username);
-            var response = (int)ResponseHandler.ResponseExecuteInt();
+            var response = ResponseHandler.ResponseExecuteInt();
             ResponseHandler.ResponseExecuteCompleted();
             return (response == 1);
         }

@@ -578,24 +578,24 @@ namespace Gardalia.Mac
 		{
 			// Flags are returned as 1 or 0 because native code reads ints. These calls need
 			// Welcome to be set.
-			return LanveVan.Startup.Welcome.Dialog_NeedsClientIdent ? (int)1 : (int)0;
+			return LanveVan.Startup.Welcome.Dialog_NeedsClientIdent ? 1 : 0;
 		}
 
 		public static int StartupShouldRunIntegrityCheck()
 		{
-			return LanveVan.Startup.Welcome.Integrity ? (int)1 : (int)0;
+			return LanveVan.Startup.Welcome.Integrity ? 1 : 0;
 		}
 
 		public static int StartupShouldShowWelcomeOptions()
 		{
-			return LanveVan.Startup.Welcome.Dialog_ShowOptions ? (int)1 : (int)0;
+			return LanveVan.Startup.Welcome.Dialog_ShowOptions ? 1 : 0;
 		}
 
 		public static int StartupShouldRunPresync()
 		{
 			// The flag is inverted: 1 means run the pre-sync, which is the case when
 			// Dialog_NoPreSync is false.
-			return LanveVan.Startup.Welcome.Dialog_NoPreSync ? (int)0 : (int)1;
+			return LanveVan.Startup.Welcome.Dialog_NoPreSync ? 0 : 1;
 		}
 
 		public static string StartupVerifyAccountUpgradeUrl()

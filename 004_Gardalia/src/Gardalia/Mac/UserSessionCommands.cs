@@ -678,7 +678,7 @@ namespace Gardalia.Mac
 
 				if (_transferList.ContainsKey (filePath))
 				{
-					IDataTransferObject dto = _transferList[filePath] as IDataTransferObject;
+					IDataTransferObject dto = _transferList[filePath];
 				
 					if (dto != null)
 					{

@@ -59,9 +59,9 @@ namespace Gardalia.Objects {
             if(this.ApplyType == ApplyTypes.Briefcase && fileData.Backup == true)
                 return false;
 
-            if(this.MinSizeInBytes > 0 && (long)fileData.Size <= this.MinSizeInBytes)
+            if(this.MinSizeInBytes > 0 && fileData.Size <= this.MinSizeInBytes)
                 return false;
-            else if(this.MaxSizeInBytes > 0 && (long)fileData.Size >= this.MaxSizeInBytes)
+            else if(this.MaxSizeInBytes > 0 && fileData.Size >= this.MaxSizeInBytes)
                 return false;
 
             // Any exception from the pattern, including a null Regex, counts as no match instead

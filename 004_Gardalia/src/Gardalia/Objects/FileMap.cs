@@ -26,7 +26,7 @@ namespace Gardalia.Objects
             // The file is split evenly across the connections, but never into chunks smaller than
             // CHUNK_SIZE. For example, 10 MiB over 4 connections gives 2.5 MiB chunks, and 1 MiB
             // over 4 gives 512 KiB. A connections value of 0 throws on the integer division.
-            CHUNKLENGTH = Math.Max(CHUNK_SIZE, (long) filesize/connections);
+            CHUNKLENGTH = Math.Max(CHUNK_SIZE, filesize/connections);
             _position = 0;
             _currentsize = 0;
             _filesize = filesize;

@@ -134,7 +134,7 @@ namespace Gardalia.Synchronisation {
                                 long bytesdone = oldend - oldpos;
                                 // TickCount has millisecond resolution, so a fast write can
                                 // measure zero seconds; the previous rate is then kept.
-                                double xfertime = (double)((double)xferend - (double)xferstart) / (double)1000.0;
+                                double xfertime = ((double)xferend - (double)xferstart) / 1000.0;
                                 if (xfertime > 0)
                                     _bps = (long)(bytesdone / xfertime);
 

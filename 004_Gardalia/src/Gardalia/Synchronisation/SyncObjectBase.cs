@@ -156,7 +156,7 @@ namespace Gardalia.Synchronisation
 			_usersession = newsession;
 			if (newsession != null)
 			{
-				_synchronisationHandler = newsession.SynchronisationHandler as ISynchronisationHandlerInternal;
+				_synchronisationHandler = newsession.SynchronisationHandler;
 				_notificationManager = newsession.NotificationManager;
 			}
 		}

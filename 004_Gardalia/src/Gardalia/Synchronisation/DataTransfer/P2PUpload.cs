@@ -221,7 +221,7 @@ namespace Gardalia.Synchronisation.DataTransfer
                             {
                                 // Each read is split into sub-chunks of at most 512 KiB, and each
                                 // sub-chunk gets its own length and CRC header.
-                                int chunklength = toread - progress < 512 * 1024 ? (int)(toread - progress) : 512 * 1024;
+                                int chunklength = toread - progress < 512 * 1024 ? toread - progress : 512 * 1024;
 
                                 uint localChecksum = Crc32Calc.GetCrcValue(Crc32Calc.ChecksumStart(), (uint)bufferOffset, buffer.Buffer, (uint)chunklength);
 
@@ -345,7 +345,7 @@ namespace Gardalia.Synchronisation.DataTransfer
                 {
                     // The next write starts where the previous one ended and is never larger than
                     // TCP_WINDOW_MAX.
-                    int toSend = conn.Remaining > TCP_WINDOW_MAX ? TCP_WINDOW_MAX : (int)conn.Remaining;
+                    int toSend = conn.Remaining > TCP_WINDOW_MAX ? TCP_WINDOW_MAX : conn.Remaining;
                     conn.ChunkSize = toSend;
                     IAsyncResult read = conn.Output.BeginWrite(conn.Buffer.Buffer, conn.Offset, toSend, _callback, conn);
                     if (!read.AsyncWaitHandle.WaitOne(60000, false))

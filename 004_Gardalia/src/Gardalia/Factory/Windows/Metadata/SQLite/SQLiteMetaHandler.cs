@@ -1122,7 +1122,7 @@ namespace Gardalia.Factory.Windows.Metadata.SQLite
 				_teamFolders.Clear();
 				foreach (TeamFolderMapping m in mappings)
 				{
-					_teamFolders[NormaliseId(m.FileId)] = (TeamFolderPermissions)m.Permission;
+					_teamFolders[NormaliseId(m.FileId)] = m.Permission;
 					Execute("INSERT INTO TeamFolderMappings (FileId, Permission) VALUES (@p0, @p1)", ToGuid(m.FileId), (short)m.Permission);
 				}
 			}
