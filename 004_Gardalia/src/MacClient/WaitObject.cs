@@ -69,20 +69,17 @@ namespace MacClient
 
         public bool WaitOne()
         {
-            bool b = _event.WaitOne();
-            return b;
+            return _event.WaitOne();
         }
 
         public bool WaitOne(int wait)
         {
-            bool b = _event.WaitOne(wait);
-            return b;
+            return _event.WaitOne(wait);
         }
 
         public bool WaitOne(int wait, bool exitContext)
         {
-            bool b = _event.WaitOne(wait, exitContext);
-            return b;
+            return _event.WaitOne(wait, exitContext);
         }
 
 

@@ -21,15 +21,11 @@ namespace Gardalia.Mac {
         /// Returns 0 for every command type.
         /// </summary>
         public override int Execute() {
-            int returnValue = 0;
-
-            return returnValue;
+            return 0;
         }
 
         public override string ExecuteStringResponse() {
-            string returnValue = "Unimplemented";
-
-            return returnValue;
+            return "Unimplemented";
         }
 
         /// <summary>
@@ -43,9 +39,7 @@ namespace Gardalia.Mac {
                     break;
             }
 
-            string[] returnValue = null;
-
-            return returnValue;
+            return null;
         }
 
         /// <summary>

@@ -27,9 +27,7 @@ namespace Gardalia.Mac {
         }
 
         public override string ExecuteStringResponse() {
-            string returnValue = "Unimplemented";
-
-            return returnValue;
+            return "Unimplemented";
         }
 
         /// <summary>

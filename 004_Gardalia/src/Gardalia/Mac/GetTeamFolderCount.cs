@@ -8,9 +8,7 @@ namespace Gardalia.Mac {
         }
 
         public override int Execute() {
-            int returnValue = LanveVan.Startup.welcome_GetTeamFolderCount();
-
-            return returnValue;
+            return LanveVan.Startup.welcome_GetTeamFolderCount();
         }
     }
 }

@@ -699,16 +699,14 @@ namespace Gardalia.Mac {
 		/// above, does not.
 		/// </summary>
 		public static bool Succeeded(int result) {
-			bool returnValue = result == SUCCESS;
-			return returnValue;
+			return result == SUCCESS;
 		}
 
 		/// <summary>
 		/// This is the exact opposite of Succeeded: every nonzero result counts as failed.
 		/// </summary>
 		public static bool Failed(int result) {
-			bool returnValue = result != SUCCESS;
-			return returnValue;
+			return result != SUCCESS;
 		}
 	}
 }

@@ -53,9 +53,7 @@ namespace Gardalia.Objects {
         }
 
         private int internalphysicalread(long offset, int len) {
-            int res = 0;
-
-            return res;
+            return 0;
         }
 
         private long CalcPhysicalPosition(long position) {
@@ -87,37 +85,32 @@ namespace Gardalia.Objects {
 
         public override long Length {
             get {
-                long res = _length;
-                return res;
+                return _length;
             }
         }
 
         public override long Position {
             get {
-                long res = _position;
-                return res;
+                return _position;
             }
             set { Seek(value, SeekOrigin.Begin); }
         }
 
         public override bool CanRead {
             get {
-                bool res = true;
-                return res;
+                return true;
             }
         }
 
         public override bool CanSeek {
             get {
-                bool res = true;
-                return res;
+                return true;
             }
         }
 
         public override bool CanWrite {
             get {
-                bool res = false;
-                return res;
+                return false;
             }
         }
 
@@ -185,8 +178,7 @@ namespace Gardalia.Objects {
             _currenthashoffset = _physicalposition - _currenthashitem.Offset;
             _fs.Position = _physicalposition;
             _position = newpos;
-            long res = _position;
-            return res;
+            return _position;
         }
 
         public override void SetLength(long value) {

@@ -71,8 +71,7 @@ public long MaxBytesPerSecond
 {
 	get
 	{
-		long l = this.maxBytesPerSecond;
-		return l;
+		return this.maxBytesPerSecond;
 	}
 	set
 	{
@@ -85,8 +84,7 @@ public Socket socket
 {
 	get
 	{
-		Socket l = this._socket;
-		return l;
+		return this._socket;
 	}
 }
 
@@ -94,8 +92,7 @@ public long Available
 {
 	get
 	{
-		long l = this._socket.Available;
-		return l;
+		return this._socket.Available;
 	}
 }
 		~ThrottledSocket()
@@ -289,8 +286,7 @@ public long Available
       }
       // Asks for the smaller of count and the allowed size. Bytes are counted in EndReceive, once
       // known.
-      IAsyncResult a = _socket.BeginReceive(buffer, offset, count < iSize ? count : iSize, flags, callback, state);
-      return a;
+      return _socket.BeginReceive(buffer, offset, count < iSize ? count : iSize, flags, callback, state);
     }
     public int EndReceive(IAsyncResult asyncResult)
     {
@@ -308,8 +304,7 @@ public long Available
       {
         iSize = Throttle(count);
       }
-      IAsyncResult a = _socket.BeginSend(buffer, offset, count < iSize ? count : iSize, flags, callback, state);
-      return a;
+      return _socket.BeginSend(buffer, offset, count < iSize ? count : iSize, flags, callback, state);
     }
     public int EndSend(IAsyncResult asyncResult)
     {

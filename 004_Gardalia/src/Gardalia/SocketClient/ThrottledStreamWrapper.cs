@@ -82,8 +82,7 @@ public long MaxBytesPerSecond
 {
 	get
 	{
-		long l = this.maxBytesPerSecond;
-		return l;
+		return this.maxBytesPerSecond;
 	}
 	set
 	{
@@ -97,8 +96,7 @@ public Stream stream
 {
 	get
 	{
-		Stream l = this._innerstream;
-		return l;
+		return this._innerstream;
 	}
 }
 
@@ -120,9 +118,7 @@ public Stream stream
 			{
 				bufLenth = Throttle(count);
 			}
-			IAsyncResult res = _innerstream.BeginRead(buffer, offset, count < bufLenth ? count : bufLenth, callback, state);
-			
-			return res;
+			return _innerstream.BeginRead(buffer, offset, count < bufLenth ? count : bufLenth, callback, state);
 
 
 		}

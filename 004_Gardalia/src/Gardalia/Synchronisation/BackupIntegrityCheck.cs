@@ -261,9 +261,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                bool returnBool = false;
-
-                return returnBool;
+                return false;
             }
         }
 
@@ -271,9 +269,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                Message returnMessage = this._message;
-
-                return returnMessage;
+                return this._message;
             }
         }
 
@@ -281,9 +277,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                string returnString = this.GetResourceString("IntegrityCheck_DisplayName");
-
-                return returnString;
+                return this.GetResourceString("IntegrityCheck_DisplayName");
             }
         }
 
@@ -291,9 +285,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                SyncDirection returnSyncDirection = SyncDirection.Down;
-
-                return returnSyncDirection;
+                return SyncDirection.Down;
             }
         }
 
@@ -347,18 +339,14 @@ namespace Gardalia.Synchronisation
         /// </summary>
         private bool SubItems(Message msg)
         {
-            bool returnBool = true;
-
-            return returnBool;
+            return true;
         }
 
         public bool Aborted
         {
             get
             {
-                bool returnBool = this._integrityHandler.Aborted;
-
-                return returnBool;
+                return this._integrityHandler.Aborted;
             }
         }
 
@@ -374,9 +362,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                bool returnBool = this._success && !this.Aborted;
-
-                return returnBool;
+                return this._success && !this.Aborted;
             }
         }
 
@@ -400,9 +386,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                bool returnBool = this._timedout;
-
-                return returnBool;
+                return this._timedout;
             }
         }
 
@@ -425,9 +409,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                string returnString = LOGNAME;
-
-                return returnString;
+                return LOGNAME;
             }
         }
     }

@@ -34,8 +34,7 @@ namespace Gardalia.Synchronisation
                     this._message = new Message(MessageCode.GetFileDetails, new FileId(this._fileid, this.IsBackup));
                 }
 
-                Message returnMessage = this._message;
-                return returnMessage;
+                return this._message;
             }
         }
 
@@ -43,8 +42,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                string returnString = LOGNAME;
-                return returnString;
+                return LOGNAME;
             }
         }
 
@@ -54,12 +52,10 @@ namespace Gardalia.Synchronisation
             switch (msg.Code)
             {
                 case MessageCode.FileDetails:
-                    bool value = this.FileDetails(msg);
-                    return value;
+                    return this.FileDetails(msg);
 
                 case MessageCode.SubItems:
-                    bool returnBool = this.SubItems(msg);
-                    return returnBool;
+                    return this.SubItems(msg);
 
                 // A failure to delete the local metadata is ignored; the server delete has already
                 // succeeded.
@@ -85,9 +81,7 @@ namespace Gardalia.Synchronisation
             get
             {
                 // Null until the file details have arrived.
-                string returnString = this._file == null ? null : string.Format(this.GetResourceString("Sync_DeletingFile"), this._file.Name);
-
-                return returnString;
+                return this._file == null ? null : string.Format(this.GetResourceString("Sync_DeletingFile"), this._file.Name);
             }
         }
 
@@ -95,9 +89,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                SyncDirection returnSyncDirection = SyncDirection.Up;
-
-                return returnSyncDirection;
+                return SyncDirection.Up;
             }
         }
 

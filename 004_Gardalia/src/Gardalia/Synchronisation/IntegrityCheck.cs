@@ -56,8 +56,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                bool returnBool = false;
-                return returnBool;
+                return false;
             }
         }
 
@@ -65,8 +64,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                IWaitObject returnIWaitObject = this._event;
-                return returnIWaitObject;
+                return this._event;
             }
         }
 
@@ -74,8 +72,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                List<IntegrityFix> returnListIntegrityFix = this._integrityHandler.Fixes;
-                return returnListIntegrityFix;
+                return this._integrityHandler.Fixes;
             }
         }
 
@@ -83,8 +80,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                List<string> returnListString = this._integrityHandler.LostFiles;
-                return returnListString;
+                return this._integrityHandler.LostFiles;
             }
         }
 
@@ -92,8 +88,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                bool returnBool = this._checksuccess;
-                return returnBool;
+                return this._checksuccess;
             }
         }
 
@@ -101,8 +96,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                Message returnMessage = this._message;
-                return returnMessage;
+                return this._message;
             }
         }
 
@@ -110,9 +104,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                string returnString = this.GetResourceString("IntegrityCheck_DisplayName");
-
-                return returnString;
+                return this.GetResourceString("IntegrityCheck_DisplayName");
             }
         }
 
@@ -120,9 +112,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                SyncDirection returnSyncDirection = SyncDirection.Down;
-
-                return returnSyncDirection;
+                return SyncDirection.Down;
             }
         }
 
@@ -334,8 +324,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                bool returnBool = this._success;
-                return returnBool;
+                return this._success;
             }
         }
 
@@ -385,8 +374,7 @@ namespace Gardalia.Synchronisation
         {
             get
             {
-                string returnString = LOGNAME;
-                return returnString;
+                return LOGNAME;
             }
         }
     }

@@ -47,8 +47,7 @@ namespace Gardalia.SocketClient.Syncronisation
         {
 					get
 					{
-						Client[] _toret = _clients;
-						return _toret;
+						return _clients;
 					}
         }
 
@@ -56,8 +55,7 @@ namespace Gardalia.SocketClient.Syncronisation
         {
 					get
 					{
-						bool _toret =  _toomanyclients;
-						return _toret;
+						return _toomanyclients;
 					}
         }
 
@@ -65,8 +63,7 @@ namespace Gardalia.SocketClient.Syncronisation
         {
 					get
 					{
-						IWaitObject _toret = _event; 
-						return _toret;
+						return _event;
 					}
         }
 
@@ -74,8 +71,7 @@ namespace Gardalia.SocketClient.Syncronisation
         {
 					get
 					{
-						Client _toret = _client;
-						return _toret;
+						return _client;
 					}
         }
 
@@ -83,8 +79,7 @@ namespace Gardalia.SocketClient.Syncronisation
         {
 					get
 					{
-						bool _toret = _error;
-						return _toret;
+						return _error;
 					}
         }
 
@@ -157,8 +152,7 @@ namespace Gardalia.SocketClient.Syncronisation
         {
 					get
 					{
-						SyncDirection _toret = SyncDirection.Information;
-						return _toret;
+						return SyncDirection.Information;
 					}
         }
 
@@ -166,8 +160,7 @@ namespace Gardalia.SocketClient.Syncronisation
         {
 					get
 					{
-						string _toret = null;
-						return _toret;
+						return null;
 					}
         }
 
@@ -192,8 +185,7 @@ namespace Gardalia.SocketClient.Syncronisation
         {
 					get
 					{
-						string _toret = "";
-						return _toret;
+						return "";
 					}
         }
 
@@ -215,8 +207,7 @@ namespace Gardalia.SocketClient.Syncronisation
         {
 					get
 					{
-						string _toret = LOGNAME;
-						return _toret;
+						return LOGNAME;
 					}
         }
 

@@ -69,19 +69,16 @@ namespace Gardalia.Synchronisation.DataTransfer {
             }
         }
         public bool Equals(IDataTransferObject other) {
-            var result = base.Equals(other);
-            return result;
+            return base.Equals(other);
         }
         public override string DisplayName {
             get {
-                var result = _displayname;
-                return result;
+                return _displayname;
             }
         }
         public override SyncDirection Direction {
             get {
-                var result = SyncDirection.Up;
-                return result;
+                return SyncDirection.Up;
             }
         }
         public override Message Message {
@@ -1125,14 +1122,12 @@ namespace Gardalia.Synchronisation.DataTransfer {
         }
         public bool IsPartialTransfer {
             get {
-                var result = _isPartial && _rule != null && !_forceFullUpload;
-                return result;
+                return _isPartial && _rule != null && !_forceFullUpload;
             }
         }
         public bool InProcess {
             get {
-                var result = _inprocess;
-                return result;
+                return _inprocess;
             }
         }
         public int PercentComplete {
@@ -1186,26 +1181,22 @@ namespace Gardalia.Synchronisation.DataTransfer {
         }
         public long TotalSize {
             get {
-                var result = _totalsize;
-                return result;
+                return _totalsize;
             }
         }
         public long CurrentPosition {
             get {
-                var result = _currentposition;
-                return result;
+                return _currentposition;
             }
         }
         public long Size {
             get {
-                var result = _size;
-                return result;
+                return _size;
             }
         }
         public bool Aborted {
             get {
-                var result = (HardAborted || SoftAborted);
-                return result;
+                return (HardAborted || SoftAborted);
             }
         }
         public bool HardAborted {
@@ -1218,8 +1209,7 @@ namespace Gardalia.Synchronisation.DataTransfer {
         }
         public string Path {
             get {
-                var result = _path;
-                return result;
+                return _path;
             }
         }
         public void HardAbort(bool fromFilesystem) {
@@ -1305,8 +1295,7 @@ namespace Gardalia.Synchronisation.DataTransfer {
         }
         public bool Success {
             get {
-                var result = _success;
-                return result;
+                return _success;
             }
         }
         private class UploadStateInfo {
@@ -1325,8 +1314,7 @@ namespace Gardalia.Synchronisation.DataTransfer {
         }
         public override string LogName {
             get {
-                var result = LOGNAME;
-                return result;
+                return LOGNAME;
             }
         }
         private void UpdateCallback(object state) {
