@@ -1231,7 +1231,7 @@ namespace Gardalia.Synchronisation.DataTransfer
 
                 // A speed sample is taken on the first moving tick and then at most once every 10
                 // seconds, into a ring of 30 slots.
-                if (rollingBps.Length == 0 || (DateTime.Now - _starttime).TotalSeconds > 10)
+                if (rollingBps.Length == 0 || (DateTime.Now - _starttime).TotalSeconds > UPDATESPEEDWINDOW)
                 {
                     if (rollingBps.Length == 0)
                     {
