@@ -120,17 +120,17 @@ namespace Gardalia.Synchronisation
 
         private bool FileCommentsRetrieved(Message msg)
         {
-            List<FileComment> _x = new List<FileComment>();
+            List<FileComment> commentList = new List<FileComment>();
             for (int i = 0; i < msg.Data.Length; i++)
             {
-                FileComment _com = new FileComment();
-                _com.Unpack(msg.Data[i]);
-                _x.Add(_com);
+                FileComment comment = new FileComment();
+                comment.Unpack(msg.Data[i]);
+                commentList.Add(comment);
             }
 
             // Each reply gives a fresh array, so an earlier result is never mixed into the new
             // one.
-            comments = _x.ToArray();
+            comments = commentList.ToArray();
 
             _failedcount = 0;
             _success = true;
