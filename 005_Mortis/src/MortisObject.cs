@@ -146,8 +146,8 @@ namespace Mortis.src
                     // of a wide platform, so it is not taken.
                     Position = cPos;
                     Position += fixes[i];
-                    if (level.CollisionChecker.CheckCollision(this) == null
-                        && Math.Abs(fixes[i].X) <= boundingRectangle.Width && Math.Abs(fixes[i].Y) <= boundingRectangle.Height)
+                    if (Math.Abs(fixes[i].X) <= boundingRectangle.Width && Math.Abs(fixes[i].Y) <= boundingRectangle.Height
+                        && level.CollisionChecker.CheckCollision(this) == null)
                     {
                         fix = i;
                         break;
