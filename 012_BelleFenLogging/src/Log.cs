@@ -51,15 +51,12 @@ namespace BelleFen.Logging
                 {
                     try
                     {
-                        while (!m_stopProcessor)
+                        // The event is only set on shutdown, so a timeout means "tick elapsed,
+                        // process now"; a signal ends the wait early and the loop then sees the
+                        // stop flag.
+                        if (!m_manualResetEventStartStop.WaitOne(m_queueTickRate))
                         {
-                            // The event is only set on shutdown, so a timeout means "tick elapsed,
-                            // process now"; a signal ends the wait early and the loop then sees the
-                            // stop flag.
-                            if (!m_manualResetEventStartStop.WaitOne(m_queueTickRate))
-                            {
-                                if (!m_stopProcessor) ProcessQueue();
-                            }
+                            if (!m_stopProcessor) ProcessQueue();
                         }
                     }
                     catch (ThreadAbortException)
@@ -68,8 +65,8 @@ namespace BelleFen.Logging
                     }
                     catch
                     {
-                        // Any other exception resumes the outer loop, which waits for the next
-                        // tick before processing again.
+                        // Any other exception is dropped, and the loop waits for the next tick
+                        // before processing again.
                     }
                 }
             }
