@@ -62,8 +62,7 @@ namespace Gardalia.SocketClient
 			get
       {
         // Milliseconds from the high-resolution monotonic timer, held as a long so it does not wrap.
-        long l = (long)(System.Diagnostics.Stopwatch.GetTimestamp() * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
-        return l;
+        return (long)(System.Diagnostics.Stopwatch.GetTimestamp() * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
       }
 		}
 
