@@ -86,13 +86,7 @@ namespace BelleFen.Util.Dynamic
 		private static void LoadDynamicClasses<T>( System.Reflection.Assembly assembly, List<T> instances, bool throwTypeLoadException )
 		{
 			try {
-				Type[] types;
-				try {
-					types = assembly.GetTypes();
-				}
-				catch ( System.Reflection.ReflectionTypeLoadException ex ) {
-					types = ex.Types.Where( t => t != null ).ToArray();
-				}
+				var types = ReflectionClassLoader.GetLoadableTypes( assembly );
 				var tstr = typeof( T ).FullName;
 				T classInstance;
 				foreach ( var type in types ) {

@@ -120,13 +120,7 @@ namespace BelleFen.Util.Dynamic
 			List<T> instances, bool throwTypeLoadException )
 		{
 			try {
-				Type[] types;
-				try {
-					types = assembly.GetTypes();
-				}
-				catch ( System.Reflection.ReflectionTypeLoadException ex ) {
-					types = ex.Types.Where( t => t != null ).ToArray();
-				}
+				var types = GetLoadableTypes( assembly );
 				var tstr = typeof( T ).FullName;
 				T classInstance;
 				foreach ( var type in types ) {
@@ -162,6 +156,19 @@ namespace BelleFen.Util.Dynamic
 			}
 			catch ( System.Reflection.ReflectionTypeLoadException ) {
 				/* Continue to next potential derived class... */
+			}
+		}
+
+		/// <summary>
+		/// The types of the assembly; when some of them fail to load, the ones that did load.
+		/// </summary>
+		internal static Type[] GetLoadableTypes( System.Reflection.Assembly assembly )
+		{
+			try {
+				return assembly.GetTypes();
+			}
+			catch ( System.Reflection.ReflectionTypeLoadException ex ) {
+				return ex.Types.Where( t => t != null ).ToArray();
 			}
 		}
 	}
