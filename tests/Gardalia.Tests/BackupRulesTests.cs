@@ -32,6 +32,16 @@ namespace Gardalia.Tests
 		}
 
 		[Fact]
+		public void A_server_regex_exclusion_keeps_its_escape_classes_and_ignores_case()
+		{
+			// As the server sends it: packed, then read back.
+			var rule = new BackupExclusion(new BackupExclusion(BackupExclusionType.Regex, @"/Cache/\D+$", FileType.Unknown).Pack());
+			Assert.True(rule.Compare("/home/u/cache/tmp", true, true));
+			Assert.True(rule.Compare("/home/u/Cache/tmp", false, true));
+			Assert.False(rule.Compare("/home/u/cache/123", true, true));
+		}
+
+		[Fact]
 		public void Uploaded_contents_changes_leave_the_log_and_later_ones_stay()
 		{
 			var data = new GardaliaFileData("/home/u/docs/a.txt", "0123456789abcdef0123456789abcdef");

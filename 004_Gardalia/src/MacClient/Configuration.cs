@@ -567,9 +567,7 @@ namespace MacClient
 
 		static byte[] GenerateNewKey(int accountid)
 		{
-			var aes = System.Text.Encoding.ASCII.GetBytes("GardaliaEnc-" + accountid);
-			var sha = System.Security.Cryptography.SHA256.Create();
-			return sha.ComputeHash(aes);
+			return System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
 		}
 
 		public bool EncryptNewFiles

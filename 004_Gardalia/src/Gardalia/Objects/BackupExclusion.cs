@@ -31,8 +31,9 @@ namespace Gardalia.Objects
 		{
 			this.ExclusionType = exclusionType;
 			// The lowercased pattern only matches paths of any case when Compare is called with
-			// ignoreCase true.
-			this.CompareString = compareString.ToLower();
+			// ignoreCase true. A Regex pattern keeps its case, since \D or \S lowercased means the
+			// opposite; it matches ignoring case instead.
+			this.CompareString = exclusionType == BackupExclusionType.Regex ? compareString : compareString.ToLower();
 			this.FileType = type;
 			this.Setup();
 		}
@@ -116,7 +117,9 @@ namespace Gardalia.Objects
 			{
 				ExclusionType = (BackupExclusionType)br.ReadInt16();
 				FileType = (FileType)br.ReadInt16();
-				CompareString = br.ReadString().ToLower();
+				CompareString = br.ReadString();
+				if (ExclusionType != BackupExclusionType.Regex)
+					CompareString = CompareString.ToLower();
 				
 				Setup();
 			}
@@ -161,7 +164,7 @@ namespace Gardalia.Objects
 			{
 				// Only Regex rules build a pattern; other types leave tocheck null and never reach
 				// it in Compare.
-				tocheck = new Regex(CompareString, RegexOptions.Compiled);
+				tocheck = new Regex(CompareString, RegexOptions.Compiled | RegexOptions.IgnoreCase);
 			}
 
 			this.IsValid = true;

@@ -7,10 +7,10 @@ namespace Gardalia.Objects.Security
 {
 	public class Encryption : IEncryption
 	{
-		private const int SALT_LENGTH = 10;
+		private const int SALT_LENGTH = 16;
 		private const int KEY_SIZE = 256;
 		private const string ALGORITHM = "SHA256";
-		private const int MAX_ITERATIONS = 5;
+		private const int MAX_ITERATIONS = 100;
 		private const int MAX_SALT_LENGTH = 10;
 
 		private Random _random;
@@ -33,14 +33,15 @@ namespace Gardalia.Objects.Security
 
 			using (RijndaelManaged rijn = new RijndaelManaged())
 			{
-				int saltlength = _random.Next(3, MAX_SALT_LENGTH);
+				int saltlength = SALT_LENGTH;
 				byte[] salt = new byte[saltlength];
 				using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
 				{
 					rng.GetBytes(salt);
 				}
 
-				int iterations = _random.Next(2, MAX_ITERATIONS);
+				// The most iterations that Decrypt takes.
+				int iterations = MAX_ITERATIONS;
 
 				PasswordDeriveBytes pdb = new PasswordDeriveBytes(passphrase, salt, algorithm, iterations);
 				byte[] key = pdb.GetBytes(keysize / 8);

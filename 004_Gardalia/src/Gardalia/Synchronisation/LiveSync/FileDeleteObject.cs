@@ -156,8 +156,8 @@ namespace Gardalia.Synchronisation.LiveSync
         {
             get
             {
-                // Deletes in backup mode are reported as BackupDown, and all other deletes as Up.
-                return IsBackup ? SyncDirection.BackupDown : SyncDirection.Up;
+                // Deletes in backup mode are reported as Backup, and all other deletes as Up.
+                return IsBackup ? SyncDirection.Backup : SyncDirection.Up;
             }
         }
 

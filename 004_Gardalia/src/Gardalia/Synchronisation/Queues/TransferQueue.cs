@@ -142,16 +142,16 @@ namespace Gardalia.Synchronisation.Queues
 
         public double AverageBps(out int samplecount)
         {
-            // This counts samples up to the first zero slot, so only filled samples are averaged
-            // while the ring is still filling.
+            // This counts samples up to the first zero slot (the last slot is never written), so
+            // only filled samples are averaged; with none the average is 0.
             int i = 0;
             for (; i < (_speedSamples.Length - 1); i++)
             {
                 if (_speedSamples[i] == 0) break;
             }
 
-            samplecount = i + 1;
-            double d = _speedSamples.Take(i + 1).Average();
+            samplecount = i;
+            double d = _speedSamples.Take(i).DefaultIfEmpty().Average();
             return d;
         }
 
@@ -500,7 +500,7 @@ namespace Gardalia.Synchronisation.Queues
                 // though it is never sent.
                 var completable = removeitem as ICompletable;
                 if (completable != null) completable.Complete();
-                _queue.Remove(removeitem);
+                lock (_syncroot) _queue.Remove(removeitem);
                 var obj = removeitem as IDataTransferObject;
                 if ((obj != null) && (OnItemRemovedFromQueue != null))
                 {
@@ -527,7 +527,7 @@ namespace Gardalia.Synchronisation.Queues
             {
                 var completable = removeitem as ICompletable;
                 if (completable != null) completable.Complete();
-                _requeue.Remove(removeitem);
+                lock (_syncroot) _requeue.Remove(removeitem);
                 var obj = removeitem as IDataTransferObject;
                 if ((obj != null) && (OnItemRemovedFromQueue != null))
                 {
@@ -677,9 +677,7 @@ namespace Gardalia.Synchronisation.Queues
 
         public void ReQueueItem(SyncObject obj)
         {
-            // This uses _requeueSyncLock, not _syncroot, so it does not exclude the worker's own
-            // changes to _requeue.
-            lock (_requeueSyncLock)
+            lock (_syncroot)
             {
                 _requeue.Add(obj);
             }
@@ -817,7 +815,7 @@ namespace Gardalia.Synchronisation.Queues
                 {
                     var completable = removeitem as ICompletable;
                     if (completable != null) completable.Complete();
-                    _queue.Remove(removeitem);
+                    lock (_syncroot) _queue.Remove(removeitem);
                     var dataTransferObject = removeitem as IDataTransferObject;
                     if (dataTransferObject != null && (OnItemRemovedFromQueue != null))
                     {
@@ -844,7 +842,7 @@ namespace Gardalia.Synchronisation.Queues
                 {
                     var completable = removeitem as ICompletable;
                     if (completable != null) completable.Complete();
-                    _requeue.Remove(removeitem);
+                    lock (_syncroot) _requeue.Remove(removeitem);
                     var dataTransferObject = removeitem as IDataTransferObject;
                     if (dataTransferObject != null && (OnItemRemovedFromQueue != null))
                     {
