@@ -184,27 +184,30 @@ namespace Tunnelizer.Core
 				}
 
 				var stopwatch2 = Stopwatch.StartNew();
-				// Track which tunnels are no longer requested
-				var staleTunnels = new HashSet<string>(tunnels.Keys);
+				// Track which tunnels are no longer requested; none are when the requests could not be read
+				var staleTunnels = new HashSet<string>(tunnelRequests != null ? tunnels.Keys : Enumerable.Empty<string>());
 
 				if (tunnelRequests != null)
 				{
 					// Create tunnels for new tunnel requests
 					foreach (var tunnelRequest in tunnelRequests)
 					{
+						ReverseTunnel tunnel = null;
 						try
 						{
 							var tunnelRequestKey = tunnelRequest.LocalHost + ":" + tunnelRequest.LocalPortNumber;
 							if (staleTunnels.Remove(tunnelRequestKey) && tunnels[tunnelRequestKey].IsConnected)
 								continue; // Same tunnel request we've already fulfilled and it's connected
 
-							var tunnel = CreateTunnel(tunnelRequest);
+							tunnel = CreateTunnel(tunnelRequest);
 							tunnel.TunnelRequestId = tunnelRequest.Id;
 							mobilizerService.FulfillTunnelRequest(credentials.EmailAddress, credentials.Password, tunnel);
 							tunnels[tunnelRequestKey] = tunnel;
 						}
 						catch (Exception ex)
 						{
+							if (tunnel != null)
+								tunnel.Dispose();
 							view.SafeInvoke(() => statusAndLog.Error(ex, "There was a problem fulfilling the tunnel request"));
 						}
 					}

@@ -108,6 +108,18 @@ namespace Tunnelizer.Tests
 		}
 
 		[Fact]
+		public void ATunnelStaysOpenWhileTheRequestsCannotBeRead()
+		{
+			LogIn(Password);
+			var remotePort = RemotePort();
+			File.WriteAllText(settings, "{");
+			var status = app.Read("StatusMessageLabel", "text \"There was a problem retrieving tunnel requests - Error reading JObject from JsonReader. Path '', line 1, position 1.\"");
+			Assert.StartsWith("text \"There was a problem retrieving tunnel requests - ", status);
+			Thread.Sleep(1000);
+			Assert.Equal("tunnelled", Fetch(remotePort));
+		}
+
+		[Fact]
 		public void DisconnectClosesEveryTunnelAndConnectServesTheRequestsAgain()
 		{
 			LogIn(Password);
