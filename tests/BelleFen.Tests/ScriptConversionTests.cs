@@ -43,6 +43,13 @@ namespace BelleFen.Tests
 			Assert.Equal("logon done", File.ReadAllText(output).Trim());
 		}
 
+		[Fact]
+		public void AMacMountLineBecomesAWindowsDriveMapping()
+		{
+			var script = new Script(Platforms.MacOSX, new StringReader("mount_smbfs //127.0.0.1/home /Volumes/home"));
+			Assert.Contains("NET USE H: \"\\\\127.0.0.1\\home\" /PERSISTENT:NO", script.ToString(Platforms.WinNT));
+		}
+
 		static string RunAsShellScript(params string[] lines)
 		{
 			var folder = Directory.CreateTempSubdirectory().FullName;

@@ -136,15 +136,14 @@ namespace BelleFen.Application.MonoMac.Windows
                     variables.Add("OS.Architecture", SystemInformation.OperatingSystem.Architecture);
                     variables.Add("OS.Version", SystemInformation.OperatingSystem.Version);
 
-                    // Show Window ...
-                    this.Window.MakeKeyAndOrderFront(this);
-                    // The window is titled after the application, not after the exception.
-                    this.Window.Title = applicationTitle;
-
                     string messageDetail = Strings.GetString("Resources.Strings.txtException_Detail.txt").ReplaceVariables(variables);
                     ApplicationBase.Current.InvokeOnUI(
                         () =>
                         {
+                            // Show Window ...
+                            this.Window.MakeKeyAndOrderFront(this);
+                            // The window is titled after the application, not after the exception.
+                            this.Window.Title = applicationTitle;
                             this.txtMessage.Value = messageDetail;
                             // Runs a modal loop that returns only when Window_WillClose calls
                             // StopModal.

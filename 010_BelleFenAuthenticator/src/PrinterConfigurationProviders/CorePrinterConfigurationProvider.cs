@@ -59,13 +59,13 @@ namespace BelleFen.Authenticator.PrinterConfigurationProviders
 						throw new InvalidOperationException ();
 					}
 
-					// The URL string is fetched before the URL is released, and it is only read
-					// afterwards.
+					// The URL string is not owned, so it is read before the URL that owns it is
+					// released.
 					var deviceURIStringRef = CFURLGetString (deviceURIRef);
-					CFRelease (deviceURIRef);
 
 
 					var deviceURI = (string)new CFString (deviceURIStringRef);
+					CFRelease (deviceURIRef);
 					var name = "localhost";
 
 					// Any URI not starting with one of these schemes counts as local and keeps the

@@ -56,6 +56,16 @@ namespace BelleFen.ScriptConversion.Parsers
                     path = arguments[3];
                     delete = lineString.ContainsIgnoreCase("/DELETE");
                     break;
+                case Platforms.Unix:
+                case Platforms.MacOSX:
+                    arguments = ArgumentsParser.Split(lineString);
+                    // net_use "drive" "path" True|False, as written below; mount and mount_smbfs end
+                    // with the share and the mount point, whose last folder is the drive.
+                    var isNetUse = arguments[0].Equals("net_use", StringComparison.OrdinalIgnoreCase);
+                    drive = isNetUse ? arguments[1] : Path.GetFileName(arguments[arguments.Length - 1].TrimEnd('/'));
+                    path = (isNetUse ? arguments[2] : arguments[arguments.Length - 2]).Replace("/", "\\");
+                    delete = isNetUse && Boolean.Parse(arguments[3]);
+                    break;
                 default:
                     throw new NotImplementedException();
             }

@@ -125,8 +125,8 @@ namespace BelleFen.SystemInformation.Networking
 				{
 					// this information isn't readily available, so 
 					// this is the kind of magic that is needed
-					this.m_isAutomatic = unicastAddress.ToString().StartsWith("169.");
-					this.m_isDhcp = (unicastAddress.DhcpLeaseLifetime != 0);
+					this.m_isAutomatic = unicastAddress.Address.ToString().StartsWith("169.");
+					this.m_isDhcp = OperatingSystem.PlatformID == PlatformID.WinNT && unicastAddress.DhcpLeaseLifetime != 0;
 				}
 			}
 

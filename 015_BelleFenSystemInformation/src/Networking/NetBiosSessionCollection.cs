@@ -58,7 +58,7 @@ namespace BelleFen.SystemInformation.Networking
                 try
                 {
                     // With ERROR_MORE_DATA the buffer still holds valid entries, so they are read
-                    // as well. Any other code adds nothing and does not throw.
+                    // as well. Any other code throws, as Disconnect does.
                     if (result == (int)NERR.NERR_Success || result == (int)NERR.ERROR_MORE_DATA)
                     {
                         // Converting to Int64 keeps the pointer arithmetic correct on both 32-bit
@@ -73,6 +73,10 @@ namespace BelleFen.SystemInformation.Networking
                             m_sessions.Add(new NetBiosSession(server, sessionInfo));
                             bufferRead += sessionBufferLenght;
                         }
+                    }
+                    else
+                    {
+                        throw new System.ComponentModel.Win32Exception(result);
                     }
                 }
                 finally
