@@ -555,7 +555,7 @@ namespace MacClient
 					}
 					return _enckey;
 				}
-				key = GenerateNewKey(AccountId);
+				key = GenerateNewKey();
 				Set(EK_VAL, Convert.ToBase64String(key));
 				lock (this)
 				{
@@ -565,7 +565,7 @@ namespace MacClient
 			}
 		}
 
-		static byte[] GenerateNewKey(int accountid)
+		static byte[] GenerateNewKey()
 		{
 			return System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
 		}

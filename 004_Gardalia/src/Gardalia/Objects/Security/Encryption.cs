@@ -11,14 +11,6 @@ namespace Gardalia.Objects.Security
 		private const int KEY_SIZE = 256;
 		private const string ALGORITHM = "SHA256";
 		private const int MAX_ITERATIONS = 100;
-		private const int MAX_SALT_LENGTH = 10;
-
-		private Random _random;
-
-		public Encryption()
-		{
-			_random = new Random();
-		}
 
 		#region IEncryption
 

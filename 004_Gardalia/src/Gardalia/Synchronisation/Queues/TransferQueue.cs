@@ -1203,7 +1203,6 @@ namespace Gardalia.Synchronisation.Queues
         private bool _haserrors;
         private readonly object _startLock = new object();
         private readonly object _syncroot = new object();
-        private readonly object _requeueSyncLock = new object();
         private SyncObject _current;
 
         private const int MIN_SIZE = 5242880;       // 5mb
