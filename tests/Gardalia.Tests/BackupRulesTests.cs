@@ -42,6 +42,19 @@ namespace Gardalia.Tests
 		}
 
 		[Fact]
+		public void A_scanned_subfolder_leaves_the_root_read_lock_covering_the_rest_of_the_root()
+		{
+			var coordinator = new Gardalia.UserSession.Coordinator();
+			using (coordinator.LockPathForReading("/home/u/docs"))
+			{
+				using (coordinator.LockPathForReading("/home/u/docs/sub"))
+					Assert.NotEqual(PathMatch.MatchType.None, coordinator.WhereIsPathInUse("/home/u/docs/other.txt").matchType);
+				Assert.NotEqual(PathMatch.MatchType.None, coordinator.WhereIsPathInUse("/home/u/docs/other.txt").matchType);
+			}
+			Assert.Equal(PathMatch.MatchType.None, coordinator.WhereIsPathInUse("/home/u/docs/other.txt").matchType);
+		}
+
+		[Fact]
 		public void Uploaded_contents_changes_leave_the_log_and_later_ones_stay()
 		{
 			var data = new GardaliaFileData("/home/u/docs/a.txt", "0123456789abcdef0123456789abcdef");

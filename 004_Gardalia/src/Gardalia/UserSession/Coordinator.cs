@@ -113,11 +113,12 @@ namespace Gardalia.UserSession
 				}
 				
 				// The stored key has to follow the lock's new path, or a later removal by Path
-				// would leave a stale entry.
-				if (pathMatch.matchType == PathMatch.MatchType.Descendent)
+				// would leave a stale entry. A child's lock under this path widens to it; a
+				// parent's lock already covers this path and is used as it is.
+				if (pathMatch.matchType == PathMatch.MatchType.Ancestor)
 				{
-					//the existing parent path will cover this child path too
-					//so use it and deactive it once this path lock is finished
+					//this path covers the existing child path too
+					//so widen it and deactive it once this path lock is finished
 					_inUsePaths.Remove(readerPathLock.Path);
 					readerPathLock.ChangePath(path);
 					_inUsePaths.Add(path, readerPathLock);

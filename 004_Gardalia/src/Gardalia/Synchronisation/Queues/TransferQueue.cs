@@ -1127,15 +1127,16 @@ namespace Gardalia.Synchronisation.Queues
 
         private void ClientOnEnteringOfflineMode()
         {
-            // The offline event is raised asynchronously, so the socket client's thread is not
-            // blocked by the handlers. The callback calls EndInvoke to finish each call.
+            // The offline event is raised asynchronously, each handler on a pool thread of its
+            // own, so the socket client's thread is not blocked by the handlers.
             if (OnEnteringOfflineMode != null)
-                OnEnteringOfflineMode.BeginInvoke(EnterOfflineModeCallback, new object[] { });
+                foreach (var handler in OnEnteringOfflineMode.GetInvocationList())
+                    ThreadPool.QueueUserWorkItem(EnterOfflineModeCallback, handler);
         }
 
-        private void EnterOfflineModeCallback(IAsyncResult asyn)
+        private void EnterOfflineModeCallback(object handler)
         {
-            OnEnteringOfflineMode.EndInvoke(asyn);
+            ((EnteringOfflineModeEvent)handler)();
         }
 
         /// <summary>
@@ -1370,6 +1371,8 @@ namespace Gardalia.Synchronisation.Queues
                             {
                                 if (!_requeue.Contains(item))
                                 {
+                                    // Its size is counted again when the requeue drains back through InsertItem.
+                                    DecrementTotalSize(item);
                                     _requeue.Add(item);
                                 }
                             }
@@ -1402,6 +1405,8 @@ namespace Gardalia.Synchronisation.Queues
                                             {
                                                 if (!_requeue.Contains(item))
                                                 {
+                                                    // Its size is counted again when the requeue drains back through InsertItem.
+                                                    DecrementTotalSize(item);
                                                     _requeue.Add(item);
                                                 }
                                             }
@@ -1579,7 +1584,12 @@ namespace Gardalia.Synchronisation.Queues
                         if (obj != null) obj.Fail(TransferFailedReason.Connection);
                         lock (_syncroot)
                         {
-                            if (!_requeue.Contains(item)) _requeue.Add(item);
+                            if (!_requeue.Contains(item))
+                            {
+                                // Its size is counted again when the requeue drains back through InsertItem.
+                                if (!_ispriority) DecrementTotalSize(item);
+                                _requeue.Add(item);
+                            }
                         }
                         _haserrors = true;
                     }
@@ -1590,7 +1600,12 @@ namespace Gardalia.Synchronisation.Queues
                         if (obj != null) obj.Fail(TransferFailedReason.Unknown);
                         lock (_syncroot)
                         {
-                            if (!_requeue.Contains(item)) _requeue.Add(item);
+                            if (!_requeue.Contains(item))
+                            {
+                                // Its size is counted again when the requeue drains back through InsertItem.
+                                if (!_ispriority) DecrementTotalSize(item);
+                                _requeue.Add(item);
+                            }
                         }
                         _haserrors = true;
                     }
@@ -1604,7 +1619,12 @@ namespace Gardalia.Synchronisation.Queues
 
                         lock (_syncroot)
                         {
-                            if (!_requeue.Contains(item)) _requeue.Add(item);
+                            if (!_requeue.Contains(item))
+                            {
+                                // Its size is counted again when the requeue drains back through InsertItem.
+                                if (!_ispriority) DecrementTotalSize(item);
+                                _requeue.Add(item);
+                            }
                         }
                         _event.Set();
                         _haserrors = true;
@@ -1799,15 +1819,22 @@ namespace Gardalia.Synchronisation.Queues
                 {
                     //Dequeue the requeue... basically, while the priority queue was either in progress or 
                     //scheduled to work at a later time..
-                    _queue.AddRange(_requeue);
-                    _requeue.Clear();
-
-                    // The lists are trimmed back toward DEFAULT_QUEUE_SIZE so that a large burst
-                    // does not keep its memory. For example, a queue of 40 items keeps at most 168
-                    // slots.
-                    if (_requeue.Capacity > DEFAULT_QUEUE_SIZE)
+                    lock (_syncroot)
                     {
-                        _requeue.Capacity = DEFAULT_QUEUE_SIZE;
+                        // Appended through InsertItem, which counts each size in TotalSize again.
+                        foreach (var syncObject in _requeue)
+                        {
+                            InsertItem(syncObject, _queue.Count);
+                        }
+                        _requeue.Clear();
+
+                        // The lists are trimmed back toward DEFAULT_QUEUE_SIZE so that a large burst
+                        // does not keep its memory. For example, a queue of 40 items keeps at most 168
+                        // slots.
+                        if (_requeue.Capacity > DEFAULT_QUEUE_SIZE)
+                        {
+                            _requeue.Capacity = DEFAULT_QUEUE_SIZE;
+                        }
                     }
                 }
                 var filenamequeue = new List<string>(_queue.Count);
