@@ -136,19 +136,23 @@ namespace Tunnelizer.Core
 
 		private void Disconnect()
 		{
-			StopPolling();
+			// Under the lock a running poll takes to add a tunnel or start the timer again
+			lock (tunnels)
+			{
+				StopPolling();
 
-			connected = false;
-			credentials = null;
-			view.ConnectButton.Text = ConnectText;
-			view.ConnectButton.Enabled = true;
-			view.EmailAddressTextBox.Enabled = true;
-			view.PasswordTextBox.Enabled = true;
-			view.EmailAddressTextBox.Show();
-			view.PasswordTextBox.Show();
-			foreach (var tunnel in tunnels.Values)
-				tunnel.Dispose();
-			tunnels.Clear();
+				connected = false;
+				credentials = null;
+				view.ConnectButton.Text = ConnectText;
+				view.ConnectButton.Enabled = true;
+				view.EmailAddressTextBox.Enabled = true;
+				view.PasswordTextBox.Enabled = true;
+				view.EmailAddressTextBox.Show();
+				view.PasswordTextBox.Show();
+				foreach (var tunnel in tunnels.Values)
+					tunnel.Dispose();
+				tunnels.Clear();
+			}
 			SetStartMessage();
 		}
 
@@ -169,6 +173,11 @@ namespace Tunnelizer.Core
 		{
 			Task.Run(() =>
 			{
+				// The session this poll serves; a disconnect ends it
+				var credentials = this.credentials;
+				if (credentials == null)
+					return;
+
 				// Get the set of tunnel requests from the service
 				IEnumerable<TunnelRequest> tunnelRequests = null;
 				try
@@ -202,7 +211,13 @@ namespace Tunnelizer.Core
 							tunnel = CreateTunnel(tunnelRequest);
 							tunnel.TunnelRequestId = tunnelRequest.Id;
 							mobilizerService.FulfillTunnelRequest(credentials.EmailAddress, credentials.Password, tunnel);
-							tunnels[tunnelRequestKey] = tunnel;
+							lock (tunnels)
+							{
+								if (credentials == this.credentials)
+									tunnels[tunnelRequestKey] = tunnel;
+								else
+									tunnel.Dispose();
+							}
 						}
 						catch (Exception ex)
 						{
@@ -233,8 +248,11 @@ namespace Tunnelizer.Core
 					}
 				}
 
-				if (this.polling)
-					timer.Start();
+				lock (tunnels)
+				{
+					if (this.polling && credentials == this.credentials)
+						timer.Start();
+				}
 			});
 		}
 

@@ -135,6 +135,16 @@ namespace Tunnelizer.Tests
 		}
 
 		[Fact]
+		public void DisconnectingWhileATunnelIsMadeLeavesItClosed()
+		{
+			WriteSettings(Request(1, localPort, SlowProxy()));
+			LogIn(Password);
+			app.Read("StatusMessageLabel", "text \"Establishing a tunnel to 127.0.0.1:" + localPort + "...\"");
+			app.Send("click ConnectButton");
+			Assert.Null(Fetch(RemotePort(), "tunnelled"));
+		}
+
+		[Fact]
 		public void QuitEndsTheProgram()
 		{
 			Assert.Equal("button \"Connect\" disabled", app.Read("ConnectButton", "button \"Connect\" disabled"));
@@ -206,6 +216,25 @@ namespace Tunnelizer.Tests
 		{
 			var account = new JObject { { "email", Email }, { "password", Password }, { "tunnel_requests", new JArray(requests) } };
 			File.WriteAllText(settings, new JObject { { "accounts", new JArray(account) } }.ToString());
+		}
+
+		// A proxy port that passes each connection on to the SSH server after two seconds.
+		private static int SlowProxy()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			new Thread(() =>
+			{
+				while (true)
+				{
+					var client = listener.AcceptTcpClient();
+					Thread.Sleep(2000);
+					var server = new TcpClient("127.0.0.1", 2222);
+					client.GetStream().CopyToAsync(server.GetStream());
+					server.GetStream().CopyToAsync(client.GetStream());
+				}
+			}) { IsBackground = true }.Start();
+			return ((IPEndPoint)listener.LocalEndpoint).Port;
 		}
 
 		private static int FreePort()
